@@ -63,6 +63,14 @@ public abstract class FicheSimple : FenetreTitre
     /// <summary>Après la lecture ou la création, avant l'affichage.</summary>
     protected virtual void ApresInitialisation() { }
 
+    private bool _fermee;
+
+    protected override void OnFormClosing(FormClosingEventArgs e)
+    {
+        base.OnFormClosing(e);
+        if (!e.Cancel) _fermee = true;
+    }
+
     private void Initialise()
     {
         if (ModeOuverture == "Création") Creation();
@@ -71,10 +79,14 @@ public abstract class FicheSimple : FenetreTitre
             Outils.Info("L'enregistrement n'existe plus : il a pu être supprimé sur un autre poste.");
             DialogResult = DialogResult.Cancel;
             Close();
+        }
+        // Lit ou Creation a fermé la fiche. Fermer pendant Load ne suffit pas sous Mono : la
+        // fermeture est redemandée une fois la fiche affichée.
+        if (_fermee || IsDisposed)
+        {
+            if (!IsDisposed) BeginInvoke(new Action(() => { DialogResult = DialogResult.Cancel; Close(); }));
             return;
         }
-        // Creation a pu fermer la fiche.
-        if (DialogResult != DialogResult.None || IsDisposed) return;
         ApresInitialisation();
         Control c = ChampInitial is ChampSaisie s ? s.Saisie : ChampInitial is ChampCombo cb ? cb.Combo : ChampInitial;
         if (c != null) ActiveControl = c;

@@ -261,7 +261,7 @@ public class Fiche_Produit : FicheSimple
         foreach (var qualité in new long[] { 85, 70, 55, 40 })
         {
             using var p = new EncoderParameters(1);
-            p.Param[0] = new EncoderParameter(Encoder.Quality, qualité);
+            p.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, qualité);
             using var flux = new MemoryStream();
             dest.Save(flux, codec, p);
             sortie = flux.ToArray();
