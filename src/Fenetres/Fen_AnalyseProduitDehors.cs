@@ -88,7 +88,7 @@ public class Fen_AnalyseProduitDehors : FenListe
 
     public static void Affiche(System.Windows.Forms.IWin32Window parent)
     {
-        if (!FenPiece.ControleParametrage(verrouille: true)) return;
+        if (!FenPiece.ControleParametrage(zonePoste: true)) return;
         using var fen = new Fen_AnalyseProduitDehors();
         fen.ShowDialog(parent);
     }

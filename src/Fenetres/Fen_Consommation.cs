@@ -102,7 +102,7 @@ public class Fen_Consommation : FenListe
 
     public static void Affiche(System.Windows.Forms.IWin32Window parent, string reference = "")
     {
-        if (!FenPiece.ControleParametrage(verrouille: true)) return;
+        if (!FenPiece.ControleParametrage(zonePoste: true)) return;
         // A null reference becomes "", because Load and Remplit test against "".
         using var fen = new Fen_Consommation(reference ?? "");
         fen.ShowDialog(parent);

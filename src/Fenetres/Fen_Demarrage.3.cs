@@ -8,6 +8,8 @@ using ZalriTix.Etats;
 using Syncfusion.WinForms.DataGrid;
 using Syncfusion.WinForms.DataGrid.Enums;
 using Syncfusion.WinForms.DataGrid.Events;
+using static ZalriTix.Commun.Indicateurs;
+using static ZalriTix.Commun.Theme;
 
 namespace ZalriTix.Fenetres
 {
@@ -503,7 +505,7 @@ namespace ZalriTix.Fenetres
 
         // --- choix d'une section ---------------------------------------
 
-        internal void ChoisitSection(Section s)
+        private void ChoisitSection(Section s)
         {
             _section = s;
             foreach (KeyValuePair<Section, OngletSection> o in _onglets)

@@ -48,7 +48,7 @@ namespace ZalriTix.Fenetres
         private CheckBox CB_StockZero;
         private Panel _carteFamilles;
         private Panel _carteAffichage;
-        private Timer _minuteurModifs;
+        private System.Windows.Forms.Timer _minuteurModifs;
         private long _blChoisi;
         private long _cdeChoisie;
         private long _blAffiche;

@@ -14,7 +14,7 @@ public class Fen_Login : Form
     private readonly TextBox _motDePasse = new() { UseSystemPasswordChar = true };
     private readonly TextBox _badge = new() { UseSystemPasswordChar = true };
     private readonly TextBox _premier = new() { MaxLength = 50 };
-    private readonly CheckBox _memorise = new() { Text = "Se connecter automatiquement avec ce collaborateur", AutoSize = true };
+    private readonly CheckBox _memorise = new() { Text = "Connexion automatique", AutoSize = true };
     private readonly int _mode;
     private readonly bool _aucun;
 

@@ -233,7 +233,7 @@ public class Fen_ReceptionCommande : FenetreTitre
     public static bool Receptionne(IWin32Window? parent, long numCommande)
     {
         if (!Droits.Autorise("CF_RECEPTION")) return false;
-        if (!FenPiece.ControleParametrage(avecEmail: false)) return false;
+        if (!FenPiece.ControleParametrage(zonePoste: false)) return false;
         var fiche = Bdd.LitRecherchePremier("COMMANDEFOURNISSEUR", "NUMCOMMANDE", numCommande);
         if (fiche is null) { Outils.Info("Impossible de se positionner sur la commande sélectionnée."); return false; }
         // 3 means fully received and 1 means "En attente"; either one blocks a receipt.
