@@ -954,9 +954,9 @@ public sealed partial class SessionAppareil : IDisposable
     }
 
     /// <summary>Zone vérifiée encore en base.</summary>
-    private string ZoneExistante(string zone)
+    private string ZoneExistante(string zone, FbTransaction tr = null)
     {
-        if (zone == "" || Convert.ToInt32(Val("SELECT COUNT(*) FROM ZONESTOCKAGE WHERE NOMZONE = @Z", null, ("@Z", zone))) == 0)
+        if (zone == "" || Convert.ToInt32(Val("SELECT COUNT(*) FROM ZONESTOCKAGE WHERE NOMZONE = @Z", tr, ("@Z", zone))) == 0)
             throw new MessageException("La zone de stockage « " + zone + " » n'existe plus.");
         return zone;
     }
@@ -1640,7 +1640,7 @@ public sealed partial class SessionAppareil : IDisposable
                 // Prix du colis remisé, ramené à l'unité ; une ligne sans zone entre dans la zone du téléphone.
                 var prixHT = prix * (1 - remise / 100);
                 // The phone's zone is checked only when a line without a zone is received.
-                var zone = zoneLigne == "" ? ZoneExistante(Texte(d, "zone")) : zoneLigne;
+                var zone = zoneLigne == "" ? ZoneExistante(Texte(d, "zone"), tr) : zoneLigne;
                 // Stock moves only for a product still in the catalogue; QLIVREE is increased
                 // either way.
                 if (Convert.ToInt32(Val("SELECT COUNT(*) FROM PRODUIT WHERE REFERENCE = @R", tr, ("@R", reference))) > 0)
