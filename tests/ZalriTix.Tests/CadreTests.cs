@@ -1,5 +1,7 @@
+using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
+using Syncfusion.WinForms.DataGrid;
 using ZalriTix.Fenetres;
 
 namespace ZalriTix.Tests;
@@ -39,6 +41,26 @@ public class CadreTests
     private static T Liste<T>(Control f) where T : Control => Tous(f).OfType<T>().First();
 
     private static object Lit(string sql, params (string, object)[] p) => Bdd.Valeur(sql, p);
+
+    /// <summary>Joue l'action sur la prochaine fenêtre T affichée (ouverte en modal par le code testé).</summary>
+    private static void Attrape<T>(Action<T> action) where T : Form
+    {
+        void Inactif(object s, EventArgs e)
+        {
+            if (Application.OpenForms.OfType<T>().LastOrDefault() is not { Visible: true } f) return;
+            Application.Idle -= Inactif;
+            try { action(f); }
+            finally { if (f.Visible) f.Close(); }
+        }
+        Application.Idle += Inactif;
+    }
+
+    /// <summary>Choisit dans la grille la ligne dont la colonne vaut valeur.</summary>
+    private static void Choisit(Form f, string colonne, object valeur)
+    {
+        SfDataGrid g = Liste<SfDataGrid>(f);
+        g.SelectedItem = ((DataTable)g.DataSource).DefaultView.Cast<DataRowView>().First(v => Outils.ValeursEgales(v[colonne], valeur));
+    }
 
     // ---------------------------------------------------------------- fiches
 
@@ -305,5 +327,144 @@ public class CadreTests
             Clic(fen, "Annuler");
         }
         Assert.Equal("Chantier B", Popup_Commentaire.Ouvre(null, "Chantier B"));
+    }
+
+    // ---------------------------------------------------------------- tableaux
+
+    [Fact]
+    public void UneFamilleRenommeeDansSonTableauEmporteSesSousFamilles()
+    {
+        Bdd.Ajoute("FAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Bois" });
+        Bdd.Ajoute("SOUSFAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Bois", ["SOUSFAMILLE"] = "Chêne" });
+        using var t = new Fen_FamilleTableau();
+        Pilote(t, _ =>
+        {
+            Attrape<Fiche_FAMILLE>(f => { Champ(f, "Famille").Valeur = "Bois massif"; Clic(f, "OK"); });
+            Clic(t, "+");
+            Assert.Equal(new[] { "Bois", "Bois massif" }, ((DataTable)Liste<SfDataGrid>(t).DataSource).Rows.Cast<DataRow>().Select(r => (string)r["FAMILLE"]));
+            Choisit(t, "FAMILLE", "Bois");
+            Attrape<Fiche_FAMILLE>(f => { Assert.Equal("Bois", Champ(f, "Famille").Valeur); Champ(f, "Famille").Valeur = "Résineux"; Clic(f, "OK"); });
+            Clic(t, "M");
+            Assert.Equal("Résineux", ((DataRowView)Liste<SfDataGrid>(t).SelectedItem)["FAMILLE"]);
+        });
+        Assert.True(t.Modifie);
+        Assert.Equal("Résineux", Lit("SELECT FAMILLE FROM SOUSFAMILLE"));
+        Assert.Equal(0, Convert.ToInt32(Lit("SELECT COUNT(*) FROM FAMILLE WHERE FAMILLE = 'Bois'")));
+    }
+
+    [Fact]
+    public void UnDoublonDeCleEstRefuseSansRienEcrire()
+    {
+        Bdd.Ajoute("UNITEMESURE", new Dictionary<string, object> { ["UNITE"] = "KG", ["LIBELLE"] = "Kilogramme" });
+        using var f = new Fiche_UNITEMESURE("Création");
+        Assert.Equal(DialogResult.Cancel, Pilote(f, _ =>
+        {
+            Champ(f, "Unité").Valeur = "KG";
+            Champ(f, "Descriptif").Valeur = "Autre";
+            Clic(f, "OK");
+        }));
+        Assert.Equal("Kilogramme", Lit("SELECT LIBELLE FROM UNITEMESURE"));
+    }
+
+    [Fact]
+    public void UneSousFamilleSeCreeDansLeTableauDeSaFamille()
+    {
+        Bdd.Ajoute("FAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Métal" });
+        using var t = new Fen_SousFamilleTableau("Métal");
+        Pilote(t, _ =>
+        {
+            Attrape<Fiche_SOUSFAMILLE>(f => { Champ(f, "Sous-famille").Valeur = "Acier"; Clic(f, "OK"); });
+            Clic(t, "+");
+            Assert.Equal("Acier", ((DataRowView)Liste<SfDataGrid>(t).SelectedItem)["SOUSFAMILLE"]);
+        });
+        Assert.Equal("Métal", Lit("SELECT FAMILLE FROM SOUSFAMILLE WHERE SOUSFAMILLE = 'Acier'"));
+    }
+
+    [Fact]
+    public void UneZoneCreeeSeLieACePoste()
+    {
+        using var t = new Fen_ZoneTableau();
+        Pilote(t, _ =>
+        {
+            Attrape<Fiche_ZONESTOCKAGE>(f => { Champ(f, "Nom de la zone de stockage").Valeur = "Dépôt"; Clic(f, "OK"); });
+            Clic(t, "+");
+            Tous(t).OfType<BoutonCampinGest>().First(b => b.Text.StartsWith("Ce PC")).PerformClick();
+        });
+        Assert.Equal("Dépôt", ZonePoste.Nom);
+        Assert.Equal("Dépôt", Lit("SELECT NOMZONE FROM ZONESTOCKAGE"));
+    }
+
+    [Fact]
+    public void LeDernierSuperviseurNeRecoitPasDeGroupware()
+    {
+        long groupe;
+        using (var g = new Fen_GroupwareTableau())
+        {
+            Pilote(g, _ =>
+            {
+                Attrape<Fiche_GROUPWARE>(f =>
+                {
+                    Champ(f, "Nom du Groupware").Valeur = "Magasiniers";
+                    Tous(f).OfType<CheckBox>().First(c => c.Text == "Peut créer des produits").Checked = true;
+                    Clic(f, "OK");
+                });
+                Clic(g, "+");
+            });
+        }
+        DataRow gw = Bdd.LitRecherchePremier("GROUPWARE", "NOMGROUPWARE", "Magasiniers");
+        groupe = Convert.ToInt64(gw["IDGROUPWARE"]);
+        Assert.Equal(1, Convert.ToInt32(gw["C_PRODUIT"]));
+        Assert.Equal(0, Convert.ToInt32(gw["S_PRODUIT"]));
+
+        long moi = Globales.gnUtilisateur;
+        using (var t = new Fen_PersonneTableau())
+            Pilote(t, _ =>
+            {
+                // Le seul superviseur : le groupe est refusé.
+                Choisit(t, "PECLEUNIK", moi);
+                Attrape<Fiche_Personne>(f => { Liste<ChampCombo>(f).Valeur = groupe; Clic(f, "OK"); });
+                Clic(t, "M");
+                // Un second collaborateur, créé sans groupe : le premier peut alors en recevoir un.
+                Attrape<Fiche_Personne>(f => { Champ(f, "Nom").Valeur = "Bernard"; Clic(f, "OK"); });
+                Clic(t, "+");
+                Choisit(t, "PECLEUNIK", moi);
+                Attrape<Fiche_Personne>(f => { Liste<ChampCombo>(f).Valeur = groupe; Clic(f, "OK"); });
+                Clic(t, "M");
+            });
+        Assert.Equal(groupe, Convert.ToInt64(Lit("SELECT IDGROUPWARE FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", moi))));
+        Assert.Equal(DBNull.Value, Lit("SELECT IDGROUPWARE FROM PERSONNE WHERE NOMPRENOM = 'Bernard'"));
+    }
+
+    [Fact]
+    public void LaListeDesReferencesChercheParMotsAvecLeStockDeLaZone()
+    {
+        Bdd.Ajoute("ZONESTOCKAGE", new Dictionary<string, object> { ["NOMZONE"] = "Z1" });
+        Bdd.Ajoute("ZONESTOCKAGE", new Dictionary<string, object> { ["NOMZONE"] = "Z2" });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "VIS-4X40", ["LIBPROD"] = "Vis inox tête fraisée", ["QSTOCK"] = 12m });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "VIS-5X60", ["LIBPROD"] = "Vis acier", ["QSTOCK"] = 3m });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "VIS-OLD", ["LIBPROD"] = "Vis inox", ["PLUSAUTILISER"] = 1 });
+        foreach (var (zone, q) in new[] { ("Z1", 10m), ("Z2", 2m) })
+            Bdd.Ajoute("MVTSTOCK", new Dictionary<string, object> { ["REFERENCE"] = "VIS-4X40", ["NOMZONE"] = zone, ["QUANTITE"] = q, ["DATEMVT"] = DateTime.Today, ["ENTREESORTIE"] = 1 });
+        using var proprietaire = new Form();
+        proprietaire.Show();
+        using var popup = new Popup_ProduitparRef("Z1");
+        string choisi = null;
+        popup.Choisi += r => choisi = r;
+        Rectangle ecran = new(0, 0, 1024, 710);
+        popup.Liste("inox vis", proprietaire, new Point(10, 700), new Point(10, 680), ecran);
+        Assert.True(popup.Visible);
+        Assert.Equal("VIS-4X40", popup.Selection);
+        // Trop bas pour tenir sous la cellule : la liste s'ouvre au-dessus.
+        Assert.Equal(680 - popup.Height, popup.Top);
+        ListBox l = Liste<ListBox>(popup);
+        Assert.Equal(1, l.Items.Count);
+        Assert.Contains("Stock = 10", l.Items[0].ToString());
+        popup.Liste("vis", proprietaire, new Point(10, 100), new Point(10, 80), ecran);
+        Assert.Equal(100, popup.Top);
+        popup.Deplace(5);
+        Assert.Equal("VIS-5X60", popup.Selection);
+        popup.Liste("   ", proprietaire, new Point(10, 100), new Point(10, 80), ecran);
+        Assert.False(popup.Visible);
+        Assert.Null(choisi);
     }
 }
