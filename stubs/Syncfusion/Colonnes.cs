@@ -2,6 +2,7 @@
 // chaque colonne enveloppe une colonne du DataGridView qui dessine la grille.
 using System;
 using System.Collections.ObjectModel;
+using System.Drawing;
 using System.Globalization;
 using System.Windows.Forms;
 using Syncfusion.WinForms.DataGrid.Enums;
@@ -93,7 +94,7 @@ public class GridNumericColumn : GridColumn
 /// de la liste s'affiche telle quelle, sans erreur.</summary>
 public class GridComboBoxColumn : GridColumn
 {
-    public GridComboBoxColumn() : base(new DataGridViewComboBoxColumn { FlatStyle = FlatStyle.Flat })
+    public GridComboBoxColumn() : base(new DataGridViewComboBoxColumn { CellTemplate = new CaseListe() })
     {
     }
 
@@ -115,6 +116,25 @@ public class GridComboBoxColumn : GridColumn
     {
         get => Liste.ValueMember;
         set => Liste.ValueMember = value;
+    }
+}
+
+/// <summary>Case d'une colonne à liste : hors saisie, elle s'écrit comme une case de texte (la valeur brute
+/// si elle n'est pas dans la liste) ; la liste ne s'ouvre qu'en saisie.</summary>
+internal sealed class CaseListe : DataGridViewComboBoxCell
+{
+    protected override void Paint(Graphics graphics, Rectangle clipBounds, Rectangle cellBounds, int rowIndex, DataGridViewElementStates cellState,
+        object value, object formattedValue, string errorText, DataGridViewCellStyle cellStyle, DataGridViewAdvancedBorderStyle advancedBorderStyle,
+        DataGridViewPaintParts paintParts)
+    {
+        bool choisie = (cellState & DataGridViewElementStates.Selected) != 0;
+        using (var fond = new SolidBrush(choisie ? cellStyle.SelectionBackColor : cellStyle.BackColor))
+            graphics.FillRectangle(fond, cellBounds);
+        PaintBorder(graphics, clipBounds, cellBounds, cellStyle, advancedBorderStyle);
+        string texte = formattedValue as string is { Length: > 0 } f ? f : value is DBNull ? "" : Convert.ToString(value, CultureInfo.CurrentCulture);
+        var zone = new Rectangle(cellBounds.X + 2, cellBounds.Y, cellBounds.Width - 5, cellBounds.Height - 1);
+        TextRenderer.DrawText(graphics, texte, cellStyle.Font, zone, choisie ? cellStyle.SelectionForeColor : cellStyle.ForeColor,
+            TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
     }
 }
 

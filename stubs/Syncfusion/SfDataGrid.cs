@@ -5,6 +5,7 @@ using System;
 using System.ComponentModel;
 using System.Data;
 using System.Drawing;
+using System.Reflection;
 using System.Windows.Forms;
 using Syncfusion.WinForms.DataGrid.Enums;
 using Syncfusion.WinForms.DataGrid.Events;
@@ -20,6 +21,7 @@ public class SfDataGrid : Control, ISupportInitialize
     private object? _source;
     private bool _allowEditing;
     private bool _remplit;                 // liaison ou choix par le code en cours : pas d'événement
+    private bool _annonceEnAttente;        // SelectionChanged à venir (choix à la souris ou au clavier)
     private DataRow? _choixAnnonce;        // ligne annoncée par le dernier SelectionChanged
     private Font? _policeBase, _policeGrasse;
 
@@ -44,7 +46,9 @@ public class SfDataGrid : Control, ISupportInitialize
         Columns = new GridColumnCollection(this);
         TableControl.CellFormatting += FormateCase;
         TableControl.DataError += (_, e) => e.ThrowException = false;   // valeur hors de la liste d'une colonne à liste
-        TableControl.SelectionChanged += (_, _) => AnnonceChoix();
+        TableControl.SelectionChanged += (_, _) => AnnonceChoixPlusTard();
+        // un tri garde la ligne choisie, là où elle passe
+        TableControl.Sorted += (_, _) => { if (_choixAnnonce != null) Choisit(_choixAnnonce); };
         TableControl.CellClick += (_, e) => { if (EditMode == EditMode.SingleClick) OuvreSaisie(e.RowIndex, e.ColumnIndex); };
         TableControl.CellDoubleClick += (_, e) =>
         {
@@ -57,14 +61,12 @@ public class SfDataGrid : Control, ISupportInitialize
             if (e.Button == MouseButtons.Right && e.RowIndex >= 0 && e.ColumnIndex >= 0)
                 SelectedItem = TableControl.Rows[e.RowIndex].DataBoundItem;
         };
-        // un choix dans une liste s'enregistre aussitôt dans la ligne
-        TableControl.CurrentCellDirtyStateChanged += (_, _) =>
+        // un choix fait dans une liste s'enregistre aussitôt dans la ligne
+        TableControl.EditingControlShowing += (_, e) =>
         {
-            if (TableControl.IsCurrentCellDirty && TableControl.CurrentCell is DataGridViewComboBoxCell)
-            {
-                TableControl.CommitEdit(DataGridViewDataErrorContexts.Commit);
-                BeginInvoke(new Action(() => TableControl.EndEdit()));
-            }
+            if (e.Control is not ComboBox liste) return;
+            liste.SelectionChangeCommitted -= ChoixDansListe;
+            liste.SelectionChangeCommitted += ChoixDansListe;
         };
         TableControl.CellEndEdit += (_, e) =>
         {
@@ -95,10 +97,11 @@ public class SfDataGrid : Control, ISupportInitialize
             _remplit = true;
             try
             {
+                TableControl.SansChoix = true;
                 TableControl.DataSource = null;
                 TableControl.DataSource = value;
-                TableControl.ClearSelection();
                 TableControl.CurrentCell = null;
+                TableControl.ClearSelection();
             }
             finally { _remplit = false; }
             AnnonceChoix();
@@ -112,28 +115,7 @@ public class SfDataGrid : Control, ISupportInitialize
     public object? SelectedItem
     {
         get => TableControl.SelectedRows.Count > 0 ? TableControl.SelectedRows[0].DataBoundItem : null;
-        set
-        {
-            DataGridViewRow? ligne = null;
-            if (value is DataRowView voulue)
-                foreach (DataGridViewRow r in TableControl.Rows)
-                    if (r.DataBoundItem is DataRowView v && v.Row == voulue.Row) { ligne = r; break; }
-            _remplit = true;
-            try
-            {
-                TableControl.ClearSelection();
-                if (ligne == null) TableControl.CurrentCell = null;
-                else
-                {
-                    foreach (DataGridViewCell c in ligne.Cells)
-                        if (c.Visible) { TableControl.CurrentCell = c; break; }
-                    ligne.Selected = true;
-                    if (!ligne.Displayed) TableControl.FirstDisplayedScrollingRowIndex = ligne.Index;
-                }
-            }
-            finally { _remplit = false; }
-            AnnonceChoix();
-        }
+        set => Choisit((value as DataRowView)?.Row);
     }
 
     /// <summary>Autorise la saisie dans les colonnes qui l'autorisent aussi. Faux au départ.</summary>
@@ -182,6 +164,28 @@ public class SfDataGrid : Control, ISupportInitialize
         base.OnContextMenuStripChanged(e);
     }
 
+    /// <summary>Choisit la ligne de la vue liée qui porte cette DataRow ; null ou absente : aucune.</summary>
+    private void Choisit(DataRow? voulue)
+    {
+        DataGridViewRow? ligne = null;
+        if (voulue != null)
+            foreach (DataGridViewRow r in TableControl.Rows)
+                if (r.DataBoundItem is DataRowView v && v.Row == voulue) { ligne = r; break; }
+        _remplit = true;
+        try
+        {
+            TableControl.SansChoix = ligne == null;
+            if (ligne == null) TableControl.CurrentCell = null;
+            else
+                foreach (DataGridViewCell c in ligne.Cells)
+                    if (c.Visible) { TableControl.CurrentCell = c; break; }    // la fait aussi venir à l'écran
+            TableControl.ClearSelection();
+            if (ligne != null) ligne.Selected = true;
+        }
+        finally { _remplit = false; }
+        AnnonceChoix();
+    }
+
     /// <summary>Une colonne n'est modifiable que si la grille et elle le permettent.</summary>
     internal void AppliqueEdition()
     {
@@ -196,6 +200,25 @@ public class SfDataGrid : Control, ISupportInitialize
         if (TableControl.BeginEdit(true) && TableControl.EditingControl is ComboBox liste)
             liste.DroppedDown = true;
     }
+
+    /// <summary>Un choix à la souris ou au clavier passe par plusieurs états (aucune ligne, puis la nouvelle) :
+    /// il n'est annoncé qu'une fois fait.</summary>
+    private void AnnonceChoixPlusTard()
+    {
+        if (_remplit || _annonceEnAttente) return;
+        if (!IsHandleCreated) { AnnonceChoix(); return; }
+        _annonceEnAttente = true;
+        BeginInvoke(new Action(() => { _annonceEnAttente = false; AnnonceChoix(); }));
+    }
+
+    /// <summary>Une valeur prise dans la liste termine la saisie ; la liste refermée sans choix la laisse ouverte.</summary>
+    private void ChoixDansListe(object? sender, EventArgs e)
+        => BeginInvoke(new Action(() =>
+        {
+            if (!TableControl.IsCurrentCellInEditMode) return;
+            TableControl.NotifyCurrentCellDirty(true);
+            TableControl.EndEdit();
+        }));
 
     /// <summary>SelectionChanged, une fois par changement de ligne choisie.</summary>
     private void AnnonceChoix()
@@ -250,28 +273,59 @@ public class SfDataGrid : Control, ISupportInitialize
     }
 }
 
-/// <summary>Le DataGridView de la grille ; VerticalScroll compte en lignes.</summary>
+/// <summary>Le DataGridView de la grille.</summary>
 public class GridTableControl : DataGridView
 {
     public GridTableControl() => VerticalScroll = new GridScrollInfo(this);
 
+    /// <summary>Défilement vertical, en pixels.</summary>
     public GridScrollInfo VerticalScroll { get; }
+
+    /// <summary>Vrai tant qu'aucune ligne n'a été choisie depuis la liaison : le DataGridView ne se place
+    /// alors pas de lui-même sur la première ligne (il le fait à chaque liaison).</summary>
+    internal bool SansChoix { get; set; }
+
+    internal ScrollBar BarreVerticale => VerticalScrollBar;
+
+    protected override bool SetCurrentCellAddressCore(int columnIndex, int rowIndex, bool setAnchorCellAddress, bool validateCurrentCell, bool throughMouseClick)
+        => (rowIndex < 0 || !SansChoix || throughMouseClick) && base.SetCurrentCellAddressCore(columnIndex, rowIndex, setAnchorCellAddress, validateCurrentCell, throughMouseClick);
+
+    protected override void OnMouseDown(MouseEventArgs e)
+    {
+        SansChoix = false;
+        base.OnMouseDown(e);
+    }
+
+    protected override bool ProcessDataGridViewKey(KeyEventArgs e)
+    {
+        SansChoix = false;
+        return base.ProcessDataGridViewKey(e);
+    }
+
+    /// <summary>Fait défiler comme la barre de défilement, dont seul le geste déplace les lignes.</summary>
+    internal void Defile(int valeur)
+    {
+        var barre = VerticalScrollBar;
+        barre.Value = Math.Max(barre.Minimum, Math.Min(valeur, Math.Max(barre.Minimum, barre.Maximum - barre.LargeChange + 1)));
+        typeof(ScrollBar).GetMethod("OnScroll", BindingFlags.Instance | BindingFlags.NonPublic)!
+            .Invoke(barre, new object[] { new ScrollEventArgs(ScrollEventType.ThumbPosition, barre.Value) });
+    }
 }
 
-/// <summary>Défilement vertical, en lignes : Value est la première ligne montrée.</summary>
+/// <summary>Défilement vertical de la grille, en pixels.</summary>
 public sealed class GridScrollInfo
 {
-    private readonly DataGridView _grille;
+    private readonly GridTableControl _grille;
 
-    internal GridScrollInfo(DataGridView grille) => _grille = grille;
+    internal GridScrollInfo(GridTableControl grille) => _grille = grille;
 
     public int Value
     {
-        get => Math.Max(0, _grille.FirstDisplayedScrollingRowIndex);
-        set { if (_grille.RowCount > 0) _grille.FirstDisplayedScrollingRowIndex = Math.Max(0, Math.Min(value, _grille.RowCount - 1)); }
+        get => _grille.BarreVerticale.Value;
+        set => _grille.Defile(value);
     }
 
-    public int Maximum => Math.Max(0, _grille.RowCount - 1);
+    public int Maximum => _grille.BarreVerticale.Maximum;
 }
 
 /// <summary>La case courante.</summary>
