@@ -48,7 +48,7 @@ public class SfDataGrid : Control, ISupportInitialize
         TableControl.DataError += (_, e) => e.ThrowException = false;   // valeur hors de la liste d'une colonne à liste
         TableControl.SelectionChanged += (_, _) => AnnonceChoixPlusTard();
         // un tri garde la ligne choisie, là où elle passe
-        TableControl.Sorted += (_, _) => { if (_choixAnnonce != null) Choisit(_choixAnnonce); };
+        TableControl.Sorted += (_, _) => Choisit(_choixAnnonce);
         TableControl.CellClick += (_, e) => { if (EditMode == EditMode.SingleClick) OuvreSaisie(e.RowIndex, e.ColumnIndex); };
         TableControl.CellDoubleClick += (_, e) =>
         {
@@ -292,7 +292,7 @@ public class GridTableControl : DataGridView
 
     protected override void OnMouseDown(MouseEventArgs e)
     {
-        SansChoix = false;
+        if (HitTest(e.X, e.Y).RowIndex >= 0) SansChoix = false;
         base.OnMouseDown(e);
     }
 
