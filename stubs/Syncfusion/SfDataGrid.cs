@@ -236,7 +236,7 @@ public class SfDataGrid : Control, ISupportInitialize
     private GridColumnInfo? InfoColonne(int index)
         => index < 0 ? null : new GridColumnInfo((GridColumn)TableControl.Columns[index].Tag);
 
-    /// <summary>Style de la colonne puis celui de QueryCellStyle ; une valeur hors de la liste d'une colonne à liste s'écrit telle quelle.</summary>
+    /// <summary>Style de la colonne (alignement compris), puis celui que règle QueryCellStyle.</summary>
     private void FormateCase(object? sender, DataGridViewCellFormattingEventArgs e)
     {
         if (e.RowIndex < 0 || e.ColumnIndex < 0 || TableControl.Columns[e.ColumnIndex].Tag is not GridColumn colonne) return;
