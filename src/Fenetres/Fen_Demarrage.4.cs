@@ -100,9 +100,9 @@ public partial class Fen_Demarrage
         _minuteurModifs.Start();
     }
 
-    /// <summary>Vrai quand la souris est captée par un menu déroulant (ToolStripDropDown).</summary>
+    /// <summary>Vrai quand un menu déroulant (ToolStripDropDown) du menu ou de la liste est ouvert.</summary>
     private bool ToolStripManager_MenuOuvert()
-        => Application.OpenForms.Count > 0 && Control.FromHandle(GetCapture()) is ToolStripDropDown;
+        => Application.OpenForms.Count > 0 && (MainMenuStrip?.Items.OfType<ToolStripMenuItem>().Any(i => i.DropDown.Visible) == true || _table.ContextMenuStrip?.Visible == true);
 
     /// <summary>Zones de stockage.</summary>
     private void RemplitZones()

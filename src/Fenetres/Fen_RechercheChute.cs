@@ -48,9 +48,6 @@ public class Fen_RechercheChute : FenetreTitre
         _coloris = QCombo("Coloris", 180, new[] { "Tous" }.Concat(Bdd.Requete("SELECT COLORIS FROM COLORIS ORDER BY "
             + Bdd.Alpha("COLORIS")).Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0]))), ref bras);
         _type = QCombo("Type", 120, new[] { "Tous", "Neufs", "Chutes" }, ref bras);
-        // Index 2 opens the screen on offcuts only. QCombo already attached SelectedIndexChanged,
-        // so this assignment runs Cherche.
-        _type.SelectedIndex = 2;
         BoutonCampinGest bRecherche = new() { Text = "Rechercher", Location = new Point(bras.x, 64), Size = new Size(110, 28), Principal = true };
         bRecherche.Click += (_, _) => Protege(Cherche);
         Controls.Add(bRecherche);
@@ -88,6 +85,9 @@ public class Fen_RechercheChute : FenetreTitre
         Controls.Add(bChoisir);
         // Escape closes without a choice, so Ouvre returns null.
         CancelButton = bFermer;
+        // Index 2 opens the screen on offcuts only. QCombo already attached SelectedIndexChanged,
+        // so this assignment runs Cherche, once the list and its total exist.
+        _type.SelectedIndex = 2;
         Load += (_, _) => Protege(Cherche);
         Shown += (_, _) => _lo.Focus();
     }
