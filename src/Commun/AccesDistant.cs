@@ -110,7 +110,7 @@ namespace ZalriTix.Commun
             {
                 // Joining from outside the office goes through the relay only; the server is never
                 // contacted directly here.
-                if (!client.ConnectAsync("203.0.113.10", 443).Wait(10000))
+                if (!client.ConnectAsync(Parametres.Relais, Parametres.PortRelais).Wait(10000))
                     throw new InvalidOperationException("Impossible de joindre le relais d'BELVIDEX. Vérifiez la connexion Internet de ce PC.");
                 client.ReceiveTimeout = 20000; client.SendTimeout = 10000;
                 var flux = client.GetStream();

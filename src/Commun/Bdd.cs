@@ -21,7 +21,9 @@ public static class Bdd
     public static string ChaineConnexion()
     {
         bool cs = Globales.ModeFonctionnement == "CS";
-        return cs ? Chaine(Globales.gsAdresseServeur, Globales.gnPort, Globales.gsCheminBaseServeur)
+        // Accès distant actif : le PC serveur est joint par la porte locale de son tunnel.
+        var (hote, port) = AccesDistant.Cible(Globales.gsAdresseServeur, Globales.gnPort);
+        return cs ? Chaine(hote, port, Globales.gsCheminBaseServeur)
                   : Chaine(Parametres.ServeurLocal, Parametres.PortLocal, Dossiers.BaseLocale(Globales.gsNomBase));
     }
 

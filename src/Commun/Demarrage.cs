@@ -41,6 +41,7 @@ public static class Demarrage
         finally
         {
             Bdd.FermeLecture();
+            AccesDistant.Arrete();
         }
     }
 
@@ -49,6 +50,9 @@ public static class Demarrage
     {
         Bdd.FermeLecture();
         Dossiers.Charge(nom);
+        // Client/serveur : en direct, ou par le relais Internet si le PC serveur n'est pas joignable.
+        if (Globales.ModeFonctionnement == "CS") AccesDistant.Choisit(nom, Globales.gsAdresseServeur, Globales.gnPort);
+        else AccesDistant.Arrete();
         Bdd.Valeur("SELECT 1 FROM RDB$DATABASE");
         Globales.LitDevise();
     }

@@ -39,6 +39,7 @@ public class Fen_ChoixDossier : Form
         }
         AcceptButton = Bouton("Ouvrir", Ouvre);
         Bouton("Créer un dossier", Cree);
+        Bouton("Rejoindre avec un code", Rejoint);
         CancelButton = Bouton("Quitter", () => DialogResult = DialogResult.Cancel);
         Remplit();
     }
@@ -73,6 +74,20 @@ public class Fen_ChoixDossier : Form
         if (mode < 0) return;
         Cursor = Cursors.WaitCursor;
         try { Dossiers.Cree(nom, mode == 0 ? "MONO" : "CS", mode == 0 ? "" : Environment.MachineName); }
+        finally { Cursor = Cursors.Default; }
+        Remplit();
+        Termine(nom);
+    }
+
+    /// <summary>Dossier d'un PC serveur rejoint de l'extérieur avec le code donné par le bureau (par le relais).</summary>
+    private void Rejoint()
+    {
+        var code = Saisie("Code donné par le bureau :").Trim();
+        if (code == "") return;
+        string nom;
+        Cursor = Cursors.WaitCursor;
+        try { nom = AccesDistant.RejointAvecCode(code); }
+        catch (InvalidOperationException ex) { Outils.Info(ex.Message); return; }
         finally { Cursor = Cursors.Default; }
         Remplit();
         Termine(nom);
