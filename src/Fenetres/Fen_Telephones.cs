@@ -78,6 +78,7 @@ public class Fen_Telephones : FenetreTitre
         Cursor = Cursors.WaitCursor;
         string message;
         try { message = AccesDistant.AppaireCePC(); }
+        catch (InvalidOperationException ex) { Outils.Info(ex.Message); return; }
         finally { Cursor = Cursors.Default; }
         Remplit();
         Outils.Info(message);
