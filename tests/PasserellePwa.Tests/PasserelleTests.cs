@@ -244,7 +244,7 @@ public sealed class PasserelleTests
     }
 
     [Fact]
-    public async Task Droits_verrou_du_poste_et_limite_de_la_demo()
+    public async Task Droits_badge_exige_verrou_du_poste_et_limite_de_la_demo()
     {
         using (var durand = await b.TelephoneConnecte(empreinte: "EMPREINTE-DURAND", qui: b.Durand))
         {
@@ -253,6 +253,19 @@ public sealed class PasserelleTests
         }
 
         using var t = await b.TelephoneConnecte();
+        // Scan du badge exigé pour valider : seul un badge validé sur ce téléphone, avec le droit, fait l'action.
+        b.Sql("INSERT INTO PRODUIT (REFERENCE, LIBPROD, PMP, QSTOCK) VALUES ('CLOU', 'Clou tête plate', 1, 0)");
+        b.Sql("UPDATE SOCIETE SET SCANCBUTILISATEURANDROID = 1");
+        try
+        {
+            JsonObject Entree(long qui) => new() { ["zone"] = "ATELIER", ["qui"] = qui, ["lignes"] = Lignes(new JsonObject { ["reference"] = "CLOU", ["quantite"] = 5 }) };
+            Assert.Equal("Le scan du badge est obligatoire pour valider.", Message(await t.DemandeAsync("entreesortie", Entree(b.Dupont))));
+            Assert.True((await t.DemandeAsync("badgevalide", new JsonObject { ["code"] = "BADGE-MARTIN", ["droit"] = "A_RECEPTION" }))["nom"] != null);
+            Assert.True(Ok(await t.DemandeAsync("entreesortie", Entree(b.Martin))));
+            Assert.Equal(b.Martin, b.Id("SELECT PECLEUNIK FROM MVTSTOCK WHERE REFERENCE = 'CLOU'"));
+        }
+        finally { b.Sql("UPDATE SOCIETE SET SCANCBUTILISATEURANDROID = 0"); }
+
         var num = b.Id("INSERT INTO BL (NUMEROPIECE, ENATTENTE) VALUES ('BL-VERROU', 1) RETURNING NUMBL");
         b.Sql("INSERT INTO VERROU (FICHIER, IDENREG, POSTE, DATEHEURE) VALUES ('BL', @I, 'PC-COMPTA', CURRENT_TIMESTAMP)", ("@I", num.ToString()));
         Assert.Equal("Ce bon de livraison est actuellement ouvert sur le poste : PC-COMPTA.", Message(await t.DemandeAsync("chargebl", new JsonObject { ["num"] = num })));
