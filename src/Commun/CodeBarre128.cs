@@ -14,13 +14,13 @@ public static class CodeBarre128
     /// </summary>
     public static Bitmap? Dessine(string code, int largeurPx, int hauteurPx, Font? police = null)
     {
-        if (string.IsNullOrEmpty(code) || largeurPx <= 0 || hauteurPx <= 0) return null;
         var w = new BarcodeWriter
         {
             Format = BarcodeFormat.CODE_128,
             Options = new EncodingOptions { Width = largeurPx, Height = hauteurPx, PureBarcode = police == null },
-            Renderer = new BitmapRenderer { TextFont = police ?? new Font(FontFamily.GenericSansSerif, 10) }
+            Renderer = police == null ? new BitmapRenderer() : new BitmapRenderer { TextFont = police }
         };
+        // ZXing refuse un code vide ou hors ASCII par une ArgumentException.
         try { return w.Write(code); }
         catch (ArgumentException) { return null; }
     }

@@ -212,8 +212,7 @@ namespace QuestPDF.Fluent
 
     public static class GenerateExtensions
     {
-        /// <summary>Le document mis en page, en PDF.</summary>
-        public static byte[] GeneratePdf(this IDocument document) => Rendu.Genere(document);
+        /// <summary>Écrit le document mis en page, en PDF.</summary>
         public static void GeneratePdf(this IDocument document, string filePath) => File.WriteAllBytes(filePath, Rendu.Genere(document));
     }
 }
