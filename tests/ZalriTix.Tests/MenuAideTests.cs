@@ -51,4 +51,59 @@ public class MenuAideTests
         }
         Assert.Empty(Licence.AutresPostesDuDossier());
     }
+
+    [Fact]
+    public void LaSauvegardeAutomatiqueSeFaitALaFermetureUneFoisParIntervalle()
+    {
+        BaseDeTest.Nouvelle("CS");
+        Assert.True(SauvegardeAuto.Concerne);
+        var rep = Path.Combine(Globales.RepDossier, "auto");
+        Directory.CreateDirectory(rep);
+        using var fenetre = new System.Windows.Forms.Form();
+        SauvegardeAuto.Regle(rep, 7);
+        SauvegardeAuto.Fermeture(fenetre);
+        Assert.Single(Directory.GetFiles(rep, "*.FBK"));
+        var premiere = (DateTime)Bdd.Valeur("SELECT SAUVEDATE FROM PARAMDOSSIER");
+        Assert.IsType<DBNull>(Bdd.Valeur("SELECT SAUVEENCOURS FROM PARAMDOSSIER"));
+
+        // Not due yet, then due but started by another post a moment ago: nothing is done.
+        Bdd.Execute("UPDATE PARAMDOSSIER SET SAUVEDATE = @D", ("@D", DateTime.Today.AddDays(-6)));
+        SauvegardeAuto.Fermeture(fenetre);
+        Bdd.Execute("UPDATE PARAMDOSSIER SET SAUVEDATE = @D, SAUVEENCOURS = @E", ("@D", DateTime.Today.AddDays(-7)), ("@E", DateTime.Now));
+        SauvegardeAuto.Fermeture(fenetre);
+        Assert.Equal(DateTime.Today.AddDays(-7), Bdd.Valeur("SELECT SAUVEDATE FROM PARAMDOSSIER"));
+
+        Bdd.Execute("UPDATE PARAMDOSSIER SET SAUVEENCOURS = NULL");
+        SauvegardeAuto.Fermeture(fenetre);
+        Assert.True((DateTime)Bdd.Valeur("SELECT SAUVEDATE FROM PARAMDOSSIER") >= premiere);
+
+        // Set by another post: its folder is not this PC's, so this PC does not back up.
+        Bdd.Execute("UPDATE PARAMDOSSIER SET SAUVEPOSTE = 'AUTREPC'");
+        Assert.Equal("", SauvegardeAuto.Dossier());
+    }
+
+    [Fact]
+    public void LaRepriseDUneAncienneVersionImporteUnDossierCsv()
+    {
+        var rep = Path.Combine(Globales.RepDossier, "export");
+        Directory.CreateDirectory(rep);
+        foreach (var table in ImportWinDev.TablesAImporter().Where(t => !ImportWinDev.TablesTelralorSeul.Contains(t)))
+            File.WriteAllText(Path.Combine(rep, table + ".csv"), "");
+        File.WriteAllText(Path.Combine(rep, "ZONESTOCKAGE.csv"), "NomZone\r\nAtelier\r\n", System.Text.Encoding.UTF8);
+        File.WriteAllText(Path.Combine(rep, "PRODUIT.csv"), "Reference;LibProd;PrixAchatHT\r\nP1;\"Planche; chêne\";3\r\nP2;Vis;12,5\r\n", System.Text.Encoding.UTF8);
+
+        using (var fenetre = new Fen_ImportWinDev())
+        {
+            fenetre.Show();
+            ((ChampSaisie)fenetre.Controls["SAI_Dossier"]).Valeur = rep;
+            ((System.Windows.Forms.Button)fenetre.Controls["BTN_OK"]).PerformClick();
+        }
+
+        var produits = Bdd.Requete("SELECT REFERENCE, LIBPROD, PRIXACHATHT FROM PRODUIT ORDER BY REFERENCE").Rows.Cast<DataRow>().ToList();
+        Assert.Equal(new[] { "P1", "P2" }, produits.Select(r => Convert.ToString(r[0])));
+        Assert.Equal("Planche; chêne", produits[0][1]);
+        Assert.Equal(12.5m, Convert.ToDecimal(produits[1][2]));
+        Assert.Equal("Atelier", Convert.ToString(Bdd.Valeur("SELECT NOMZONE FROM ZONESTOCKAGE")));
+        Assert.True(File.Exists(Path.Combine(rep, ImportWinDev.NomCompteRendu)));
+    }
 }
