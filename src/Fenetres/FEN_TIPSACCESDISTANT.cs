@@ -7,7 +7,7 @@ public class FEN_TIPSACCESDISTANT : FenetreTitre
 {
     private static readonly string RC = Environment.NewLine;
 
-    public FEN_TIPSACCESDISTANT() : base("Besoin d'un accès distant ?", 620, 400)
+    public FEN_TIPSACCESDISTANT() : base("Besoin d'un accès distant ?", 620, 440)
     {
         Libelle("Travailler hors du bureau sur les données du PC serveur", 23, 50, 574, 22, ContentAlignment.TopLeft, Theme.PoliceTitre);
         Libelle(
@@ -20,8 +20,8 @@ public class FEN_TIPSACCESDISTANT : FenetreTitre
             "Le PC serveur doit rester allumé, avec le service « SoftyGestStockLicence » démarré. " +
             "La sauvegarde, la restauration et les réglages du dossier se font depuis un poste du bureau." + RC + RC +
             "L'accès à distance est compris dans le contrat de maintenance BELVIDEX : contactez votre revendeur pour l'ouvrir.",
-            23, 80, 574, 250, ContentAlignment.TopLeft, null).Name = "LIB_Explication";
-        var ok = BoutonAction("OK", "IA_ok_gris_24.png", 257, 340, 106, 45);
+            23, 80, 574, 290, ContentAlignment.TopLeft, null).Name = "LIB_Explication";
+        var ok = BoutonAction("OK", "IA_ok_gris_24.png", 257, 380, 106, 45);
         ok.Click += (s, e) => Close();
         AcceptButton = ok;
         CancelButton = ok;
