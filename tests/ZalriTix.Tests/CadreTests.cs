@@ -36,6 +36,8 @@ public class CadreTests
 
     private static ChampSaisie Champ(Control f, string libelle) => Tous(f).OfType<ChampSaisie>().First(c => c.Libelle == libelle);
 
+    private static ChampCombo Combo(Control f, string libelle) => Tous(f).OfType<ChampCombo>().First(c => c.Libelle == libelle);
+
     private static void Clic(Control f, string texte) => Tous(f).OfType<Button>().First(b => b.Text == texte).PerformClick();
 
     private static T Liste<T>(Control f) where T : Control => Tous(f).OfType<T>().First();
@@ -466,5 +468,140 @@ public class CadreTests
         popup.Liste("   ", proprietaire, new Point(10, 100), new Point(10, 80), ecran);
         Assert.False(popup.Visible);
         Assert.Null(choisi);
+    }
+
+    // ---------------------------------------------------------------- produit, société
+
+    [Fact]
+    public void UnProduitSeCreeSeRenommeSeDupliqueEtSeSupprime()
+    {
+        Bdd.Ajoute("FAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Bois" });
+        long ssf = Bdd.AjouteId("SOUSFAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Bois", ["SOUSFAMILLE"] = "Chêne" }, "IDSSFAMILLE");
+        using (var f = new Fiche_Produit("Création"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Champ(f, "Référence").Valeur = "P-1";
+                Champ(f, "Libellé").Valeur = "Planche de chêne";
+                Combo(f, "Famille").Combo.SelectedIndex = 0;           // choix de l'utilisateur : les sous-familles suivent
+                Combo(f, "Sous-famille").Combo.SelectedIndex = 0;
+                Champ(f, "Prix d'achat HT").Valeur = "2,5";
+                Clic(f, "OK");
+                Assert.Equal("P-1", f.Reference);
+            }));
+        DataRow p = Bdd.LitRecherchePremier("PRODUIT", "REFERENCE", "P-1");
+        Assert.Equal(ssf, Convert.ToInt64(p["IDSSFAMILLE"]));
+        Assert.Equal(2.5m, Convert.ToDecimal(p["PMP"]));
+        Assert.Equal(1m, Convert.ToDecimal(p["CONDITIONNEMENT"]));
+        Assert.Matches("^1[0-9]{14}$", (string)p["GENCODE"]);
+
+        long bl = Bdd.AjouteId("BL", new Dictionary<string, object> { ["NUMEROPIECE"] = "BL1" }, "NUMBL");
+        Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "P-1", ["QUANTITE"] = 1m });
+        using (var f = new Fiche_Produit("Modif", "P-1"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Assert.Equal("Chêne", Combo(f, "Sous-famille").Combo.Text);
+                Champ(f, "Référence").Valeur = "P-2";
+                Clic(f, "OK");
+            }));
+        Assert.Equal("P-2", Lit("SELECT REFERENCE FROM LIGNEBL"));
+
+        using (var f = new Fiche_Produit("Duplication", "P-2"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Assert.Equal("P-2_1", Champ(f, "Référence").Valeur);
+                Clic(f, "OK");
+            }));
+        Assert.Equal("Planche de chêne", Lit("SELECT LIBPROD FROM PRODUIT WHERE REFERENCE = 'P-2_1'"));
+        Assert.NotEqual(Lit("SELECT GENCODE FROM PRODUIT WHERE REFERENCE = 'P-2'"), Lit("SELECT GENCODE FROM PRODUIT WHERE REFERENCE = 'P-2_1'"));
+
+        Assert.True(Fiche_Produit.Supprime("P-2_1"));
+        Assert.Equal(1, Convert.ToInt32(Lit("SELECT COUNT(*) FROM PRODUIT")));
+    }
+
+    [Fact]
+    public void LaDemoRefuseUnProduitAuDelaDeDeuxCents()
+    {
+        for (int i = 0; i <= 200; i++) Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "R" + i });
+        Assert.Null(Fiche_Produit.Ouvre(null, "Création"));
+        Assert.Null(Fiche_Produit.Ouvre(null, "Duplication", "R1"));
+    }
+
+    [Fact]
+    public void LaSocieteSeCreeAvecSonModeDeConnexion()
+    {
+        using (var f = new Fiche_Societe("Création"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Champ(f, "Société").Valeur = "Menuiserie Blanc";
+                Champ(f, "Devise affichée").Valeur = "CHF";
+                Clic(f, "OK");
+            }));
+        DataRow s = Bdd.Requete("SELECT * FROM SOCIETE").Rows.Cast<DataRow>().Single();
+        Assert.Equal("Menuiserie Blanc", s["NOMSOCIETE"]);
+        Assert.Equal("CHF", s["DEVISEAFFICHEE"]);
+        Assert.Equal(1, Convert.ToInt32(s["CHOIXLOGINPC"]));
+        using (var f = new Fiche_Societe("Modif"))
+            Pilote(f, _ => Assert.Equal("Menuiserie Blanc", Champ(f, "Société").Valeur));
+    }
+
+    // ---------------------------------------------------------------- listes d'analyse
+
+    private static void Parametrage()
+    {
+        Bdd.Ajoute("ZONESTOCKAGE", new Dictionary<string, object> { ["NOMZONE"] = "Z1" });
+        Bdd.Ajoute("ZONESTOCKAGE", new Dictionary<string, object> { ["NOMZONE"] = "Z2" });
+        ZonePoste.Nom = "Z1";
+        Bdd.Ajoute("NUMEROPIECE", new Dictionary<string, object> { ["NUMEROBL"] = 1, ["NUMEROCDE"] = 1 });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "A", ["LIBPROD"] = "Planche" });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "B", ["LIBPROD"] = "Vis" });
+    }
+
+    [Fact]
+    public void LaConsommationTotaliseLesMouvementsDuMoisParZone()
+    {
+        Parametrage();
+        int an = DateTime.Today.Year;
+        foreach (var (zone, q, mois) in new[] { ("Z1", 10m, 1), ("Z1", -4m, 2), ("Z2", 5m, 1) })
+            Bdd.Ajoute("MVTSTOCK", new Dictionary<string, object> { ["REFERENCE"] = "A", ["NOMZONE"] = zone, ["QUANTITE"] = q, ["DATEMVT"] = new DateTime(an, mois, 3) });
+        string zoneDuPoste = "", toutes = "";
+        int mois12 = 0;
+        Attrape<Fen_Consommation>(f =>
+        {
+            mois12 = Liste<DataGridView>(f).Rows.Count;
+            Label total = Tous(f).OfType<Label>().First(l => l.Text.StartsWith("Année "));
+            zoneDuPoste = total.Text;
+            Combo(f, "Zone").Combo.SelectedIndex = 0;          // « Toutes les zones »
+            toutes = total.Text;
+        });
+        Fen_Consommation.Affiche(null, "A");
+        Assert.Equal(12, mois12);
+        Assert.Equal($"Année {an} :  entrées 10   sorties 4", zoneDuPoste);
+        Assert.Equal($"Année {an} :  entrées 15   sorties 4", toutes);
+    }
+
+    [Fact]
+    public void LesProduitsDehorsSeRegroupentParProduit()
+    {
+        Parametrage();
+        long code = Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Chantier" }, "CODE");
+        foreach (var (piece, attente) in new[] { ("BL1", 0), ("BL2", 0), ("BL3", 1) })
+        {
+            long bl = Bdd.AjouteId("BL", new Dictionary<string, object> { ["CODE"] = code, ["NOM"] = "Chantier", ["NUMEROPIECE"] = piece, ["DATEBL"] = DateTime.Today, ["ENATTENTE"] = attente }, "NUMBL");
+            Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "A", ["LIBPROD"] = "Planche", ["QUANTITE"] = 6m, ["QRETOUR"] = 2m });
+            Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "B", ["LIBPROD"] = "Vis", ["QUANTITE"] = 3m, ["QRETOUR"] = 3m });
+        }
+        int lignes = 0; string total = "", filtre = "";
+        Attrape<Fen_AnalyseProduitDehors>(f =>
+        {
+            lignes = Liste<DataGridView>(f).Rows.Count;
+            Label t = Tous(f).OfType<Label>().First(l => l.Text.Contains("Total dehors"));
+            total = t.Text;
+            Liste<TextBox>(f).Text = "vis";
+            filtre = t.Text;
+        });
+        Fen_AnalyseProduitDehors.Affiche(null);
+        Assert.Equal(3, lignes);                                   // l'en-tête du produit A et ses deux BL validés
+        Assert.Equal("2 ligne(s) de BL     Total dehors : 8", total);
+        Assert.Equal("0 ligne(s) de BL     Total dehors : 0", filtre);
     }
 }
