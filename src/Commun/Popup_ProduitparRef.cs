@@ -89,7 +89,21 @@ public class Popup_ProduitparRef : Form
         int y = dessous.Y + h <= ecran.Bottom ? dessous.Y : dessus.Y - h;
         int x = Math.Max(ecran.Left, Math.Min(dessous.X, ecran.Right - Width));
         Bounds = new Rectangle(x, y, Width, h);
-        if (!Visible) Show(owner);
+        if (Visible) return;
+        // Sous Mono, la fenêtre montrée prend le focus malgré ShowWithoutActivation : il est rendu
+        // au champ où l'on tape.
+        Control saisie = Saisie(owner as Control);
+        Show(owner);
+        saisie?.Focus();
+    }
+
+    /// <summary>Le contrôle qui a le focus dans racine, null s'il n'y en a pas.</summary>
+    private static Control Saisie(Control racine)
+    {
+        if (racine == null || !racine.ContainsFocus) return null;
+        foreach (Control c in racine.Controls)
+            if (c.ContainsFocus) return Saisie(c) ?? c;
+        return racine.Focused ? racine : null;
     }
 
     /// <summary>Déplace la surbrillance de n lignes (négatif : vers le haut), sans sortir de la liste.</summary>

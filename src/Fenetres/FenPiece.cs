@@ -106,7 +106,7 @@ public abstract class FenPiece : FenetreTitre
         };
         t.DefaultCellStyle = new DataGridViewCellStyle
         {
-            BackColor = Color.White, ForeColor = Theme.Texte,
+            BackColor = Color.White, ForeColor = Theme.Texte, Font = t.Font,
             SelectionBackColor = Color.FromArgb(220, 232, 245), SelectionForeColor = Theme.Texte,
             Padding = new Padding(4, 0, 4, 0),
         };
@@ -359,12 +359,15 @@ public abstract class FenPiece : FenetreTitre
         popup.Masque();
         var ligne = Table.Rows[e.RowIndex];
         if (ligne.Cells[ColRef].ReadOnly) return;
-        string saisi = Txt(ligne.Cells[ColRef].Value).Trim();
-        if (saisi == "") return;
         // Deferred until the grid has finished ending the edit, because changing the current cell
-        // or removing rows from inside CellEndEdit raises an exception. The line object is
-        // captured now, so RemplitLigneRef re-checks that it is still in the grid.
-        BeginInvoke(new Action(() => Protege(() => RemplitLigneRef(ligne, saisi))));
+        // or removing rows from inside CellEndEdit raises an exception (and Mono raises
+        // CellEndEdit before the typed text reaches the cell, so it is read there too). The line
+        // object is captured now, so RemplitLigneRef re-checks that it is still in the grid.
+        BeginInvoke(new Action(() => Protege(() =>
+        {
+            string saisi = Txt(ligne.Cells[ColRef].Value).Trim();
+            if (saisi != "") RemplitLigneRef(ligne, saisi);
+        })));
     }
 
     /// <summary>Choix dans la liste déroulante : la saisie de la cellule est interrompue et

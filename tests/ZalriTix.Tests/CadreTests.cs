@@ -604,4 +604,36 @@ public class CadreTests
         Assert.Equal("2 ligne(s) de BL     Total dehors : 8", total);
         Assert.Equal("0 ligne(s) de BL     Total dehors : 0", filtre);
     }
+
+    [Fact]
+    public void UneReferenceTapeeDansUneLigneDeBLProposeLesProduitsPuisRemplitLaLigne()
+    {
+        Parametrage();
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "VIS-4X40", ["LIBPROD"] = "Vis inox tête fraisée", ["UNITE"] = null });
+        long code = Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Chantier" }, "CODE");
+        string proposee = null, reference = null, libelle = null;
+        bool saisieGardee = false;
+        using var f = new Fen_BL(0, code);
+        Pilote(f, _ =>
+        {
+            DataGridView g = Liste<DataGridView>(f);
+            g.Focus();
+            g.CurrentCell = g.Rows[g.NewRowIndex].Cells["REF"];
+            g.BeginEdit(false);
+            ((TextBox)g.EditingControl).Text = "inox vis";
+            Application.DoEvents();
+            Popup_ProduitparRef popup = Application.OpenForms.OfType<Popup_ProduitparRef>().Single();
+            proposee = popup.Selection;
+            saisieGardee = g.IsCurrentCellInEditMode && g.EditingControl.Focused;
+            ((TextBox)g.EditingControl).Text = "vis-4x40";
+            g.EndEdit();
+            for (int i = 0; i < 10; i++) Application.DoEvents();
+            reference = Convert.ToString(g.Rows[0].Cells["REF"].Value);
+            libelle = Convert.ToString(g.Rows[0].Cells["LIB"].Value);
+        });
+        Assert.Equal("VIS-4X40", proposee);
+        Assert.True(saisieGardee);
+        Assert.Equal("VIS-4X40", reference);
+        Assert.Equal("Vis inox tête fraisée", libelle);
+    }
 }
