@@ -636,4 +636,43 @@ public class CadreTests
         Assert.Equal("VIS-4X40", reference);
         Assert.Equal("Vis inox tête fraisée", libelle);
     }
+
+    [Fact]
+    public void LesPiecesCommercialesSeFiltrentParEtatEtParMots()
+    {
+        long code = Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Chantier" }, "CODE");
+        foreach (var (piece, attente, ville) in new[] { ("BL1", 0, "Lyon"), ("BL2", 1, "Vienne"), ("BL3", 0, "Lyon") })
+            Bdd.Ajoute("BL", new Dictionary<string, object> { ["CODE"] = code, ["NOM"] = "Chantier", ["NUMEROPIECE"] = piece, ["VILLE"] = ville, ["DATEBL"] = DateTime.Today, ["ENATTENTE"] = attente });
+        var totaux = new List<string>();
+        Attrape<FEN_PiecesCommerciales>(f =>
+        {
+            Label total = Tous(f).OfType<Label>().First(l => l.Text.Contains("bon(s) de livraison"));
+            totaux.Add(total.Text);
+            Combo(f, "État").Combo.SelectedIndex = 1;                   // En attente
+            totaux.Add(total.Text);
+            Combo(f, "État").Combo.SelectedIndex = 0;
+            Liste<TextBox>(f).Text = "lyon";
+            totaux.Add(total.Text);
+            Tous(f).OfType<RadioButton>().First(r => r.Text == "Commandes fournisseur").Checked = true;
+            totaux.Add(total.Text);
+        });
+        FEN_PiecesCommerciales.Affiche(null);
+        Assert.Equal(new[] { "3 bon(s) de livraison", "1 bon(s) de livraison", "2 bon(s) de livraison", "0 commande(s)" }, totaux);
+    }
+
+    [Fact]
+    public void LeChoixDUnDestinataireRendSonCode()
+    {
+        Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Dupont", ["VILLE"] = "Lyon" }, "CODE");
+        long martin = Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Martin", ["VILLE"] = "Vienne" }, "CODE");
+        Attrape<Fen_ChoixDestinataire>(f =>
+        {
+            Liste<TextBox>(f).Text = "vienne";
+            Assert.Equal(1, Liste<DataGridView>(f).Rows.Count);
+            Clic(f, "Choisir");
+        });
+        Assert.Equal(martin, Fen_ChoixDestinataire.Choisit(null));
+        Attrape<Fen_ChoixDestinataire>(f => Clic(f, "Annuler"));
+        Assert.Equal(0, Fen_ChoixDestinataire.Choisit(null));
+    }
 }
