@@ -12,7 +12,7 @@ public static class SauvegardeAuto
     /// <summary>Une sauvegarde commencée depuis plus longtemps est tenue pour abandonnée.</summary>
     private static readonly TimeSpan DureeEnCours = TimeSpan.FromHours(2);
 
-    public static string Poste => Environment.MachineName;
+    private static string Poste => Environment.MachineName;
 
     /// <summary>La sauvegarde automatique ne vaut que pour les dossiers client/serveur.</summary>
     public static bool Concerne => Globales.ModeFonctionnement == "CS";
@@ -40,7 +40,7 @@ public static class SauvegardeAuto
     }
 
     /// <summary>La sauvegarde est due : jamais faite, ou la dernière date d'au moins SAUVEJOURS jours.</summary>
-    public static bool Due(DataRow p)
+    private static bool Due(DataRow p)
     {
         var jours = Math.Max(1, p["SAUVEJOURS"] is DBNull ? 1 : Convert.ToInt32(p["SAUVEJOURS"]));
         return p["SAUVEDATE"] is not DateTime derniere || (DateTime.Today - derniere.Date).Days >= jours;

@@ -37,7 +37,7 @@ public class FEN_Restaure : FenetreTitre
         using var f = new OpenFileDialog
         {
             Title = "Sauvegarde à restaurer", Filter = "Sauvegarde Firebird (*.fbk)|*.fbk|Tous les fichiers (*.*)|*.*",
-            InitialDirectory = Outils.IniLit("SAUVEGARDE", "REPERTOIRE", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Path.Combine(Globales.RepDossier, "SAUVEGARDE.INI")),
+            InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments),
         };
         if (f.ShowDialog(this) == DialogResult.OK && f.FileName != "") SAI_Fichier.Valeur = f.FileName;
     }

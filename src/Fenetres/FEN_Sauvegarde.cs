@@ -34,8 +34,7 @@ public class FEN_Sauvegarde : FenetreTitre
         var derniere = Outils.IniLit("SAUVEGARDE", "DATE", "", FichierIni);
         LIB_Derniere.Text = DateTime.TryParseExact(derniere, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
             ? "Dernière sauvegarde : le " + d.ToString("dd/MM/yyyy") : "Aucune sauvegarde n'a encore été faite depuis ce poste.";
-        var dossier = Outils.IniLit("SAUVEGARDE", "REPERTOIRE", Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), FichierIni);
-        SAI_Fichier.Valeur = Path.Combine(dossier, NomParDefaut());
+        SAI_Fichier.Valeur = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Globales.gsNomBase + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".FBK");
 
         var ok = BoutonAction("Sauvegarder", "IA_ok_gris_24.png", 190, 210, 130, 45);
         var annuler = BoutonAction("Fermer", "IA_annuler_gris_24.png", 326, 210, 106, 45);
@@ -44,8 +43,6 @@ public class FEN_Sauvegarde : FenetreTitre
         annuler.Click += (s, e) => Close();
         CancelButton = annuler;
     }
-
-    private static string NomParDefaut() => Globales.gsNomBase + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".FBK";
 
     private void Choisit()
     {
@@ -63,7 +60,6 @@ public class FEN_Sauvegarde : FenetreTitre
         var dossier = fichier == "" ? "" : Path.GetDirectoryName(fichier);
         if (dossier == "" || !Directory.Exists(dossier)) { Outils.Info("Choisissez le fichier de sauvegarde dans un répertoire existant."); return; }
         Outils.IniEcrit("SAUVEGARDE", "JOURSAUVEGARDE", ((int)Outils.Val(SAI_Jours.Valeur)).ToString(), FichierIni);
-        Outils.IniEcrit("SAUVEGARDE", "REPERTOIRE", dossier, FichierIni);
         Cursor = Cursors.WaitCursor;
         try
         {
