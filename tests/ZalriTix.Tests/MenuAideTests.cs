@@ -31,8 +31,14 @@ public class MenuAideTests
     {
         Assert.Null(SecretsDll.Licence(1, new byte[] { 1, 2, 3 }));
         Assert.Equal("", SecretsDll.Lit("cle"));
-        var raison = Licence.Enregistre("ABCD-1234-EFGH");
-        Assert.Contains("DEMO", raison);
+        using (var fenetre = new Fen_Enregistrement())
+        {
+            fenetre.Show();
+            ((ChampSaisie)fenetre.Controls["SAI_Numero"]).Valeur = "ABCD-1234-EFGH";
+            ((System.Windows.Forms.Button)fenetre.AcceptButton).PerformClick();
+            Assert.Contains("TelralorCrypt", fenetre.Controls["LIB_Raison"].Text);
+            Assert.Contains("DEMO", fenetre.Controls["LIB_Etat"].Text);
+        }
         Assert.False(Globales.gbActivé);
         Assert.False(File.Exists(Licence.FichierLicence));
     }
