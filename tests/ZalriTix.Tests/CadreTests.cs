@@ -1,5 +1,7 @@
+using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
+using Syncfusion.WinForms.DataGrid;
 using ZalriTix.Fenetres;
 
 namespace ZalriTix.Tests;
@@ -34,11 +36,33 @@ public class CadreTests
 
     private static ChampSaisie Champ(Control f, string libelle) => Tous(f).OfType<ChampSaisie>().First(c => c.Libelle == libelle);
 
+    private static ChampCombo Combo(Control f, string libelle) => Tous(f).OfType<ChampCombo>().First(c => c.Libelle == libelle);
+
     private static void Clic(Control f, string texte) => Tous(f).OfType<Button>().First(b => b.Text == texte).PerformClick();
 
     private static T Liste<T>(Control f) where T : Control => Tous(f).OfType<T>().First();
 
     private static object Lit(string sql, params (string, object)[] p) => Bdd.Valeur(sql, p);
+
+    /// <summary>Joue l'action sur la prochaine fenêtre T affichée (ouverte en modal par le code testé).</summary>
+    private static void Attrape<T>(Action<T> action) where T : Form
+    {
+        void Inactif(object s, EventArgs e)
+        {
+            if (Application.OpenForms.OfType<T>().LastOrDefault() is not { Visible: true } f) return;
+            Application.Idle -= Inactif;
+            try { action(f); }
+            finally { if (f.Visible) f.Close(); }
+        }
+        Application.Idle += Inactif;
+    }
+
+    /// <summary>Choisit dans la grille la ligne dont la colonne vaut valeur.</summary>
+    private static void Choisit(Form f, string colonne, object valeur)
+    {
+        SfDataGrid g = Liste<SfDataGrid>(f);
+        g.SelectedItem = ((DataTable)g.DataSource).DefaultView.Cast<DataRowView>().First(v => Outils.ValeursEgales(v[colonne], valeur));
+    }
 
     // ---------------------------------------------------------------- fiches
 
@@ -305,5 +329,279 @@ public class CadreTests
             Clic(fen, "Annuler");
         }
         Assert.Equal("Chantier B", Popup_Commentaire.Ouvre(null, "Chantier B"));
+    }
+
+    // ---------------------------------------------------------------- tableaux
+
+    [Fact]
+    public void UneFamilleRenommeeDansSonTableauEmporteSesSousFamilles()
+    {
+        Bdd.Ajoute("FAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Bois" });
+        Bdd.Ajoute("SOUSFAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Bois", ["SOUSFAMILLE"] = "Chêne" });
+        using var t = new Fen_FamilleTableau();
+        Pilote(t, _ =>
+        {
+            Attrape<Fiche_FAMILLE>(f => { Champ(f, "Famille").Valeur = "Bois massif"; Clic(f, "OK"); });
+            Clic(t, "+");
+            Assert.Equal(new[] { "Bois", "Bois massif" }, ((DataTable)Liste<SfDataGrid>(t).DataSource).Rows.Cast<DataRow>().Select(r => (string)r["FAMILLE"]));
+            Choisit(t, "FAMILLE", "Bois");
+            Attrape<Fiche_FAMILLE>(f => { Assert.Equal("Bois", Champ(f, "Famille").Valeur); Champ(f, "Famille").Valeur = "Résineux"; Clic(f, "OK"); });
+            Clic(t, "M");
+            Assert.Equal("Résineux", ((DataRowView)Liste<SfDataGrid>(t).SelectedItem)["FAMILLE"]);
+        });
+        Assert.True(t.Modifie);
+        Assert.Equal("Résineux", Lit("SELECT FAMILLE FROM SOUSFAMILLE"));
+        Assert.Equal(0, Convert.ToInt32(Lit("SELECT COUNT(*) FROM FAMILLE WHERE FAMILLE = 'Bois'")));
+    }
+
+    [Fact]
+    public void UnDoublonDeCleEstRefuseSansRienEcrire()
+    {
+        Bdd.Ajoute("UNITEMESURE", new Dictionary<string, object> { ["UNITE"] = "KG", ["LIBELLE"] = "Kilogramme" });
+        using var f = new Fiche_UNITEMESURE("Création");
+        Assert.Equal(DialogResult.Cancel, Pilote(f, _ =>
+        {
+            Champ(f, "Unité").Valeur = "KG";
+            Champ(f, "Descriptif").Valeur = "Autre";
+            Clic(f, "OK");
+        }));
+        Assert.Equal("Kilogramme", Lit("SELECT LIBELLE FROM UNITEMESURE"));
+    }
+
+    [Fact]
+    public void UneSousFamilleSeCreeDansLeTableauDeSaFamille()
+    {
+        Bdd.Ajoute("FAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Métal" });
+        using var t = new Fen_SousFamilleTableau("Métal");
+        Pilote(t, _ =>
+        {
+            Attrape<Fiche_SOUSFAMILLE>(f => { Champ(f, "Sous-famille").Valeur = "Acier"; Clic(f, "OK"); });
+            Clic(t, "+");
+            Assert.Equal("Acier", ((DataRowView)Liste<SfDataGrid>(t).SelectedItem)["SOUSFAMILLE"]);
+        });
+        Assert.Equal("Métal", Lit("SELECT FAMILLE FROM SOUSFAMILLE WHERE SOUSFAMILLE = 'Acier'"));
+    }
+
+    [Fact]
+    public void UneZoneCreeeSeLieACePoste()
+    {
+        using var t = new Fen_ZoneTableau();
+        Pilote(t, _ =>
+        {
+            Attrape<Fiche_ZONESTOCKAGE>(f => { Champ(f, "Nom de la zone de stockage").Valeur = "Dépôt"; Clic(f, "OK"); });
+            Clic(t, "+");
+            Tous(t).OfType<BoutonCampinGest>().First(b => b.Text.StartsWith("Ce PC")).PerformClick();
+        });
+        Assert.Equal("Dépôt", ZonePoste.Nom);
+        Assert.Equal("Dépôt", Lit("SELECT NOMZONE FROM ZONESTOCKAGE"));
+    }
+
+    [Fact]
+    public void LeDernierSuperviseurNeRecoitPasDeGroupware()
+    {
+        long groupe;
+        using (var g = new Fen_GroupwareTableau())
+        {
+            Pilote(g, _ =>
+            {
+                Attrape<Fiche_GROUPWARE>(f =>
+                {
+                    Champ(f, "Nom du Groupware").Valeur = "Magasiniers";
+                    Tous(f).OfType<CheckBox>().First(c => c.Text == "Peut créer des produits").Checked = true;
+                    Clic(f, "OK");
+                });
+                Clic(g, "+");
+            });
+        }
+        DataRow gw = Bdd.LitRecherchePremier("GROUPWARE", "NOMGROUPWARE", "Magasiniers");
+        groupe = Convert.ToInt64(gw["IDGROUPWARE"]);
+        Assert.Equal(1, Convert.ToInt32(gw["C_PRODUIT"]));
+        Assert.Equal(0, Convert.ToInt32(gw["S_PRODUIT"]));
+
+        long moi = Globales.gnUtilisateur;
+        using (var t = new Fen_PersonneTableau())
+            Pilote(t, _ =>
+            {
+                // Le seul superviseur : le groupe est refusé.
+                Choisit(t, "PECLEUNIK", moi);
+                Attrape<Fiche_Personne>(f => { Liste<ChampCombo>(f).Valeur = groupe; Clic(f, "OK"); });
+                Clic(t, "M");
+                // Un second collaborateur, créé sans groupe : le premier peut alors en recevoir un.
+                Attrape<Fiche_Personne>(f => { Champ(f, "Nom").Valeur = "Bernard"; Clic(f, "OK"); });
+                Clic(t, "+");
+                Choisit(t, "PECLEUNIK", moi);
+                Attrape<Fiche_Personne>(f => { Liste<ChampCombo>(f).Valeur = groupe; Clic(f, "OK"); });
+                Clic(t, "M");
+            });
+        Assert.Equal(groupe, Convert.ToInt64(Lit("SELECT IDGROUPWARE FROM PERSONNE WHERE PECLEUNIK = @P", ("@P", moi))));
+        Assert.Equal(DBNull.Value, Lit("SELECT IDGROUPWARE FROM PERSONNE WHERE NOMPRENOM = 'Bernard'"));
+    }
+
+    [Fact]
+    public void LaListeDesReferencesChercheParMotsAvecLeStockDeLaZone()
+    {
+        Bdd.Ajoute("ZONESTOCKAGE", new Dictionary<string, object> { ["NOMZONE"] = "Z1" });
+        Bdd.Ajoute("ZONESTOCKAGE", new Dictionary<string, object> { ["NOMZONE"] = "Z2" });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "VIS-4X40", ["LIBPROD"] = "Vis inox tête fraisée", ["QSTOCK"] = 12m });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "VIS-5X60", ["LIBPROD"] = "Vis acier", ["QSTOCK"] = 3m });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "VIS-OLD", ["LIBPROD"] = "Vis inox", ["PLUSAUTILISER"] = 1 });
+        foreach (var (zone, q) in new[] { ("Z1", 10m), ("Z2", 2m) })
+            Bdd.Ajoute("MVTSTOCK", new Dictionary<string, object> { ["REFERENCE"] = "VIS-4X40", ["NOMZONE"] = zone, ["QUANTITE"] = q, ["DATEMVT"] = DateTime.Today, ["ENTREESORTIE"] = 1 });
+        using var proprietaire = new Form();
+        proprietaire.Show();
+        using var popup = new Popup_ProduitparRef("Z1");
+        string choisi = null;
+        popup.Choisi += r => choisi = r;
+        Rectangle ecran = new(0, 0, 1024, 710);
+        popup.Liste("inox vis", proprietaire, new Point(10, 700), new Point(10, 680), ecran);
+        Assert.True(popup.Visible);
+        Assert.Equal("VIS-4X40", popup.Selection);
+        // Trop bas pour tenir sous la cellule : la liste s'ouvre au-dessus.
+        Assert.Equal(680 - popup.Height, popup.Top);
+        ListBox l = Liste<ListBox>(popup);
+        Assert.Equal(1, l.Items.Count);
+        Assert.Contains("Stock = 10", l.Items[0].ToString());
+        popup.Liste("vis", proprietaire, new Point(10, 100), new Point(10, 80), ecran);
+        Assert.Equal(100, popup.Top);
+        popup.Deplace(5);
+        Assert.Equal("VIS-5X60", popup.Selection);
+        popup.Liste("   ", proprietaire, new Point(10, 100), new Point(10, 80), ecran);
+        Assert.False(popup.Visible);
+        Assert.Null(choisi);
+    }
+
+    // ---------------------------------------------------------------- produit, société
+
+    [Fact]
+    public void UnProduitSeCreeSeRenommeSeDupliqueEtSeSupprime()
+    {
+        Bdd.Ajoute("FAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Bois" });
+        long ssf = Bdd.AjouteId("SOUSFAMILLE", new Dictionary<string, object> { ["FAMILLE"] = "Bois", ["SOUSFAMILLE"] = "Chêne" }, "IDSSFAMILLE");
+        using (var f = new Fiche_Produit("Création"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Champ(f, "Référence").Valeur = "P-1";
+                Champ(f, "Libellé").Valeur = "Planche de chêne";
+                Combo(f, "Famille").Combo.SelectedIndex = 0;           // choix de l'utilisateur : les sous-familles suivent
+                Combo(f, "Sous-famille").Combo.SelectedIndex = 0;
+                Champ(f, "Prix d'achat HT").Valeur = "2,5";
+                Clic(f, "OK");
+                Assert.Equal("P-1", f.Reference);
+            }));
+        DataRow p = Bdd.LitRecherchePremier("PRODUIT", "REFERENCE", "P-1");
+        Assert.Equal(ssf, Convert.ToInt64(p["IDSSFAMILLE"]));
+        Assert.Equal(2.5m, Convert.ToDecimal(p["PMP"]));
+        Assert.Equal(1m, Convert.ToDecimal(p["CONDITIONNEMENT"]));
+        Assert.Matches("^1[0-9]{14}$", (string)p["GENCODE"]);
+
+        long bl = Bdd.AjouteId("BL", new Dictionary<string, object> { ["NUMEROPIECE"] = "BL1" }, "NUMBL");
+        Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "P-1", ["QUANTITE"] = 1m });
+        using (var f = new Fiche_Produit("Modif", "P-1"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Assert.Equal("Chêne", Combo(f, "Sous-famille").Combo.Text);
+                Champ(f, "Référence").Valeur = "P-2";
+                Clic(f, "OK");
+            }));
+        Assert.Equal("P-2", Lit("SELECT REFERENCE FROM LIGNEBL"));
+
+        using (var f = new Fiche_Produit("Duplication", "P-2"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Assert.Equal("P-2_1", Champ(f, "Référence").Valeur);
+                Clic(f, "OK");
+            }));
+        Assert.Equal("Planche de chêne", Lit("SELECT LIBPROD FROM PRODUIT WHERE REFERENCE = 'P-2_1'"));
+        Assert.NotEqual(Lit("SELECT GENCODE FROM PRODUIT WHERE REFERENCE = 'P-2'"), Lit("SELECT GENCODE FROM PRODUIT WHERE REFERENCE = 'P-2_1'"));
+
+        Assert.True(Fiche_Produit.Supprime("P-2_1"));
+        Assert.Equal(1, Convert.ToInt32(Lit("SELECT COUNT(*) FROM PRODUIT")));
+    }
+
+    [Fact]
+    public void LaDemoRefuseUnProduitAuDelaDeDeuxCents()
+    {
+        for (int i = 0; i <= 200; i++) Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "R" + i });
+        Assert.Null(Fiche_Produit.Ouvre(null, "Création"));
+        Assert.Null(Fiche_Produit.Ouvre(null, "Duplication", "R1"));
+    }
+
+    [Fact]
+    public void LaSocieteSeCreeAvecSonModeDeConnexion()
+    {
+        using (var f = new Fiche_Societe("Création"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Champ(f, "Société").Valeur = "Menuiserie Blanc";
+                Champ(f, "Devise affichée").Valeur = "CHF";
+                Clic(f, "OK");
+            }));
+        DataRow s = Bdd.Requete("SELECT * FROM SOCIETE").Rows.Cast<DataRow>().Single();
+        Assert.Equal("Menuiserie Blanc", s["NOMSOCIETE"]);
+        Assert.Equal("CHF", s["DEVISEAFFICHEE"]);
+        Assert.Equal(1, Convert.ToInt32(s["CHOIXLOGINPC"]));
+        using (var f = new Fiche_Societe("Modif"))
+            Pilote(f, _ => Assert.Equal("Menuiserie Blanc", Champ(f, "Société").Valeur));
+    }
+
+    // ---------------------------------------------------------------- listes d'analyse
+
+    private static void Parametrage()
+    {
+        Bdd.Ajoute("ZONESTOCKAGE", new Dictionary<string, object> { ["NOMZONE"] = "Z1" });
+        Bdd.Ajoute("ZONESTOCKAGE", new Dictionary<string, object> { ["NOMZONE"] = "Z2" });
+        ZonePoste.Nom = "Z1";
+        Bdd.Ajoute("NUMEROPIECE", new Dictionary<string, object> { ["NUMEROBL"] = 1, ["NUMEROCDE"] = 1 });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "A", ["LIBPROD"] = "Planche" });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "B", ["LIBPROD"] = "Vis" });
+    }
+
+    [Fact]
+    public void LaConsommationTotaliseLesMouvementsDuMoisParZone()
+    {
+        Parametrage();
+        int an = DateTime.Today.Year;
+        foreach (var (zone, q, mois) in new[] { ("Z1", 10m, 1), ("Z1", -4m, 2), ("Z2", 5m, 1) })
+            Bdd.Ajoute("MVTSTOCK", new Dictionary<string, object> { ["REFERENCE"] = "A", ["NOMZONE"] = zone, ["QUANTITE"] = q, ["DATEMVT"] = new DateTime(an, mois, 3) });
+        string zoneDuPoste = "", toutes = "";
+        int mois12 = 0;
+        Attrape<Fen_Consommation>(f =>
+        {
+            mois12 = Liste<DataGridView>(f).Rows.Count;
+            Label total = Tous(f).OfType<Label>().First(l => l.Text.StartsWith("Année "));
+            zoneDuPoste = total.Text;
+            Combo(f, "Zone").Combo.SelectedIndex = 0;          // « Toutes les zones »
+            toutes = total.Text;
+        });
+        Fen_Consommation.Affiche(null, "A");
+        Assert.Equal(12, mois12);
+        Assert.Equal($"Année {an} :  entrées 10   sorties 4", zoneDuPoste);
+        Assert.Equal($"Année {an} :  entrées 15   sorties 4", toutes);
+    }
+
+    [Fact]
+    public void LesProduitsDehorsSeRegroupentParProduit()
+    {
+        Parametrage();
+        long code = Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Chantier" }, "CODE");
+        foreach (var (piece, attente) in new[] { ("BL1", 0), ("BL2", 0), ("BL3", 1) })
+        {
+            long bl = Bdd.AjouteId("BL", new Dictionary<string, object> { ["CODE"] = code, ["NOM"] = "Chantier", ["NUMEROPIECE"] = piece, ["DATEBL"] = DateTime.Today, ["ENATTENTE"] = attente }, "NUMBL");
+            Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "A", ["LIBPROD"] = "Planche", ["QUANTITE"] = 6m, ["QRETOUR"] = 2m });
+            Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "B", ["LIBPROD"] = "Vis", ["QUANTITE"] = 3m, ["QRETOUR"] = 3m });
+        }
+        int lignes = 0; string total = "", filtre = "";
+        Attrape<Fen_AnalyseProduitDehors>(f =>
+        {
+            lignes = Liste<DataGridView>(f).Rows.Count;
+            Label t = Tous(f).OfType<Label>().First(l => l.Text.Contains("Total dehors"));
+            total = t.Text;
+            Liste<TextBox>(f).Text = "vis";
+            filtre = t.Text;
+        });
+        Fen_AnalyseProduitDehors.Affiche(null);
+        Assert.Equal(3, lignes);                                   // l'en-tête du produit A et ses deux BL validés
+        Assert.Equal("2 ligne(s) de BL     Total dehors : 8", total);
+        Assert.Equal("0 ligne(s) de BL     Total dehors : 0", filtre);
     }
 }
