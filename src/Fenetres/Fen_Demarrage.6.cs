@@ -43,7 +43,7 @@ public partial class Fen_Demarrage
         Empile(lignes,
             Ligne(Txt(p["LIBPROD"]), PoliceTitre, Texte, 26),
             Info("Famille", Txt(p["FAMILLE"])),
-            Info("Stock toutes zones", Nombre(Dec(p["QSTOCK"])) + " " + unite),
+            Info("Stock toutes zones", (Nombre(Dec(p["QSTOCK"])) + " " + unite).Trim()),
             Info("Stock mini", Nombre(Dec(p["STOCKMINI"]))),
             Info("PMP", Dec(p["PMP"]).ToString(Globales.FormatMontant, Fr)),
             Info("Fournisseur", Txt(p["NOMFOURNISSEUR"])),
@@ -59,7 +59,7 @@ public partial class Fen_Demarrage
         var (carteZones, listeZones) = CarteDetail("Stock par zone", 60);
         Empile(listeZones, zones.Rows.Count == 0
             ? new[] { Ligne("Aucun stock.", Police, Gris) }
-            : zones.Rows.Cast<DataRow>().Select(z => Info(Txt(z["NOMZONE"]), Nombre(Dec(z["Q"])) + " " + unite)).ToArray());
+            : zones.Rows.Cast<DataRow>().Select(z => Info(Txt(z["NOMZONE"]), (Nombre(Dec(z["Q"])) + " " + unite).Trim())).ToArray());
         cartes.Add(carteZones);
 
         var mvts = Bdd.Requete("SELECT FIRST " + PiecesAffichees + " M.DATEMVT, M.OBSERVATIONS, M.QUANTITE, M.NOMZONE FROM MVTSTOCK M " +
