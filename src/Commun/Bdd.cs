@@ -20,11 +20,14 @@ public static class Bdd
     /// sinon la base du dossier local, par le serveur Firebird de ce PC.</summary>
     public static string ChaineConnexion()
     {
-        bool cs = Globales.ModeFonctionnement == "CS";
-        // Accès distant actif : le PC serveur est joint par la porte locale de son tunnel.
+        if (Globales.ModeFonctionnement != "CS")
+            return Chaine(Parametres.ServeurLocal, Parametres.PortLocal, Dossiers.BaseLocale(Globales.gsNomBase));
+        // Accès distant actif : le PC serveur est joint par la porte locale de son tunnel, et
+        // reconnaît ce poste à son nom de programme.
         var (hote, port) = AccesDistant.Cible(Globales.gsAdresseServeur, Globales.gnPort);
-        return cs ? Chaine(hote, port, Globales.gsCheminBaseServeur)
-                  : Chaine(Parametres.ServeurLocal, Parametres.PortLocal, Dossiers.BaseLocale(Globales.gsNomBase));
+        var chaine = new FbConnectionStringBuilder(Chaine(hote, port, Globales.gsCheminBaseServeur));
+        if (AccesDistant.NomProgramme != null) chaine.ApplicationName = AccesDistant.NomProgramme;
+        return chaine.ToString();
     }
 
     internal static string Chaine(string hote, int port, string fichier) => new FbConnectionStringBuilder

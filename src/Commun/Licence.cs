@@ -107,7 +107,9 @@ public static class Licence
     private static List<string> DemandeService(string ligne, string fin = null)
     {
         using var client = new TcpClient();
-        if (!client.ConnectAsync(Parametres.Serveur, PortService).Wait(3000)) throw new IOException("délai dépassé.");
+        // Accès distant actif : le service est joint par la porte locale de son tunnel.
+        var (hote, port) = AccesDistant.Cible(Parametres.Serveur, PortService);
+        if (!client.ConnectAsync(hote, port).Wait(3000)) throw new IOException("délai dépassé.");
         client.ReceiveTimeout = 15000;
         using var flux = client.GetStream();
         var envoi = Encoding.UTF8.GetBytes(ligne + "\n");
