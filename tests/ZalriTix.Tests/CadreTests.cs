@@ -590,12 +590,20 @@ public class CadreTests
             Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "A", ["LIBPROD"] = "Planche", ["QUANTITE"] = 6m, ["QRETOUR"] = 2m });
             Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "B", ["LIBPROD"] = "Vis", ["QUANTITE"] = 3m, ["QRETOUR"] = 3m });
         }
-        int lignes = 0; string total = "", filtre = "";
+        int lignes = 0; string total = "", filtre = "", imprime = "";
         Attrape<Fen_AnalyseProduitDehors>(f =>
         {
             lignes = Liste<DataGridView>(f).Rows.Count;
             Label t = Tous(f).OfType<Label>().First(l => l.Text.Contains("Total dehors"));
             total = t.Text;
+            // La liste part à l'impression avec son titre, ses filtres et son total.
+            var avant = new HashSet<string>(Directory.GetFiles(Path.GetTempPath(), "*.pdf"));
+            Clic(f, "Imprimer");
+            string pdf = Directory.GetFiles(Path.GetTempPath(), "*.pdf").Single(x => !avant.Contains(x));
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"\"{pdf}\" -") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 });
+            imprime = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            File.Delete(pdf);
             Liste<TextBox>(f).Text = "vis";
             filtre = t.Text;
         });
@@ -603,6 +611,9 @@ public class CadreTests
         Assert.Equal(3, lignes);                                   // l'en-tête du produit A et ses deux BL validés
         Assert.Equal("2 ligne(s) de BL     Total dehors : 8", total);
         Assert.Equal("0 ligne(s) de BL     Total dehors : 0", filtre);
+        Assert.Contains("Analyse des produits non retournés", imprime);
+        Assert.Contains("Tous les destinataires", imprime);
+        Assert.Contains("Total dehors : 8", imprime);
     }
 
     [Fact]
