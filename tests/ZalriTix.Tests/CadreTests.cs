@@ -704,4 +704,27 @@ public class CadreTests
         });
         Assert.Equal("KG", Lit("SELECT LIST(UNITE) FROM UNITEMESURE"));
     }
+
+    [Fact]
+    public void LeBadgeScanneDesigneLeCollaborateurQuiValide()
+    {
+        long id = Bdd.AjouteId("PERSONNE", new Dictionary<string, object> { ["NOMPRENOM"] = "Badgé", ["CODEBARRE"] = "B-77 " }, "PECLEUNIK");
+        bool ouverteApresInconnu = false;
+        void Scanne(TextBox t, string code)
+        {
+            t.Text = code;
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(t, new object[] { new KeyEventArgs(Keys.Enter) });
+        }
+        Attrape<Popup_VerrouilleCBUser>(f =>
+        {
+            Scanne(Liste<TextBox>(f), "B-00");
+            ouverteApresInconnu = f.Visible;
+            Scanne(Liste<TextBox>(f), "B-77");
+        });
+        Assert.Equal(id, Popup_VerrouilleCBUser.Ouvre(null));
+        Assert.True(ouverteApresInconnu);
+        Attrape<Popup_VerrouilleCBUser>(f => Clic(f, "Annuler"));
+        Assert.Equal(0, Popup_VerrouilleCBUser.Ouvre(null));
+    }
 }
