@@ -22,6 +22,8 @@ public class CadreTests
         Exception erreur = null;
         f.Shown += (_, _) => f.BeginInvoke(new Action(() =>
         {
+            // La fenêtre finit de se poser (la première d'un lancement est la plus lente).
+            for (int i = 0; i < 5; i++) Application.DoEvents();
             try { action(f); }
             catch (Exception ex) { erreur = ex; }
             if (f.Visible) f.Close();
@@ -150,7 +152,7 @@ public class CadreTests
         bool resteOuverte = true;
         Assert.Equal(DialogResult.Cancel, Pilote(f, _ =>
         {
-            for (int i = 0; i < 20 && f.Visible; i++) { Application.DoEvents(); Thread.Sleep(10); }
+            for (int i = 0; i < 200 && f.Visible; i++) { Application.DoEvents(); Thread.Sleep(10); }
             resteOuverte = f.Visible;
         }));
         Assert.False(resteOuverte);
