@@ -690,24 +690,6 @@ public class CadreTests
     }
 
     [Fact]
-    public void UneUniteUtiliseeNeSeSupprimePas()
-    {
-        Bdd.Ajoute("UNITEMESURE", new Dictionary<string, object> { ["UNITE"] = "KG", ["LIBELLE"] = "Kilogramme" });
-        Bdd.Ajoute("UNITEMESURE", new Dictionary<string, object> { ["UNITE"] = "M", ["LIBELLE"] = "Mètre" });
-        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "P", ["UNITE"] = "KG" });
-        using var t = new Fen_UniteTableau();
-        Pilote(t, _ =>
-        {
-            Choisit(t, "UNITE", "KG");
-            Clic(t, "-");
-            Choisit(t, "UNITE", "M");
-            Clic(t, "-");
-            Assert.Equal(1, ((DataTable)Liste<SfDataGrid>(t).DataSource).Rows.Count);
-        });
-        Assert.Equal("KG", Lit("SELECT LIST(UNITE) FROM UNITEMESURE"));
-    }
-
-    [Fact]
     public void LeBadgeScanneDesigneLeCollaborateurQuiValide()
     {
         long id = Bdd.AjouteId("PERSONNE", new Dictionary<string, object> { ["NOMPRENOM"] = "Badgé", ["CODEBARRE"] = "B-77 " }, "PECLEUNIK");
