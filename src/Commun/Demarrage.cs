@@ -36,7 +36,7 @@ public static class Demarrage
             if (!ConnexionAuto())
                 using (var login = new Fen_Login(false))
                     if (login.ShowDialog() != DialogResult.OK) return;
-            Outils.Info("Dossier « " + Globales.gsNomBase + " » ouvert : " + Globales.gsGPWPersonne + " est connecté.");
+            Application.Run(new Fen_Demarrage());
         }
         finally
         {
