@@ -93,11 +93,14 @@ public class StockTests
     private static R Modale<F, R>(Func<R> ouvre, Action<F> agir) where F : Form
     {
         Exception erreur = null;
+        F vue = null;
         var minuteur = new Timer { Interval = 50 };
         minuteur.Tick += (_, _) =>
         {
             var f = Application.OpenForms.OfType<F>().LastOrDefault();
-            if (f == null || !f.Visible) return;
+            // Elle doit être vue à deux tours de suite : son chargement (Load, Shown) est alors fini.
+            if (f == null || !f.Visible) { vue = null; return; }
+            if (f != vue) { vue = f; return; }
             minuteur.Stop();
             try { agir(f); }
             catch (Exception ex) { erreur = ex; }
