@@ -590,12 +590,20 @@ public class CadreTests
             Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "A", ["LIBPROD"] = "Planche", ["QUANTITE"] = 6m, ["QRETOUR"] = 2m });
             Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "B", ["LIBPROD"] = "Vis", ["QUANTITE"] = 3m, ["QRETOUR"] = 3m });
         }
-        int lignes = 0; string total = "", filtre = "";
+        int lignes = 0; string total = "", filtre = "", imprime = "";
         Attrape<Fen_AnalyseProduitDehors>(f =>
         {
             lignes = Liste<DataGridView>(f).Rows.Count;
             Label t = Tous(f).OfType<Label>().First(l => l.Text.Contains("Total dehors"));
             total = t.Text;
+            // La liste part à l'impression avec son titre, ses filtres et son total.
+            var avant = new HashSet<string>(Directory.GetFiles(Path.GetTempPath(), "*.pdf"));
+            Clic(f, "Imprimer");
+            string pdf = Directory.GetFiles(Path.GetTempPath(), "*.pdf").Single(x => !avant.Contains(x));
+            var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("pdftotext", $"\"{pdf}\" -") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 });
+            imprime = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            File.Delete(pdf);
             Liste<TextBox>(f).Text = "vis";
             filtre = t.Text;
         });
@@ -603,5 +611,120 @@ public class CadreTests
         Assert.Equal(3, lignes);                                   // l'en-tête du produit A et ses deux BL validés
         Assert.Equal("2 ligne(s) de BL     Total dehors : 8", total);
         Assert.Equal("0 ligne(s) de BL     Total dehors : 0", filtre);
+        Assert.Contains("Analyse des produits non retournés", imprime);
+        Assert.Contains("Tous les destinataires", imprime);
+        Assert.Contains("Total dehors : 8", imprime);
+    }
+
+    [Fact]
+    public void UneReferenceTapeeDansUneLigneDeBLProposeLesProduitsPuisRemplitLaLigne()
+    {
+        Parametrage();
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "VIS-4X40", ["LIBPROD"] = "Vis inox tête fraisée", ["UNITE"] = null });
+        long code = Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Chantier" }, "CODE");
+        string proposee = null, reference = null, libelle = null;
+        bool saisieGardee = false;
+        using var f = new Fen_BL(0, code);
+        Pilote(f, _ =>
+        {
+            DataGridView g = Liste<DataGridView>(f);
+            g.Focus();
+            g.CurrentCell = g.Rows[g.NewRowIndex].Cells["REF"];
+            g.BeginEdit(false);
+            ((TextBox)g.EditingControl).Text = "inox vis";
+            Application.DoEvents();
+            Popup_ProduitparRef popup = Application.OpenForms.OfType<Popup_ProduitparRef>().Single();
+            proposee = popup.Selection;
+            saisieGardee = g.IsCurrentCellInEditMode && g.EditingControl.Focused;
+            ((TextBox)g.EditingControl).Text = "vis-4x40";
+            g.EndEdit();
+            for (int i = 0; i < 10; i++) Application.DoEvents();
+            reference = Convert.ToString(g.Rows[0].Cells["REF"].Value);
+            libelle = Convert.ToString(g.Rows[0].Cells["LIB"].Value);
+        });
+        Assert.Equal("VIS-4X40", proposee);
+        Assert.True(saisieGardee);
+        Assert.Equal("VIS-4X40", reference);
+        Assert.Equal("Vis inox tête fraisée", libelle);
+    }
+
+    [Fact]
+    public void LesPiecesCommercialesSeFiltrentParEtatEtParMots()
+    {
+        long code = Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Chantier" }, "CODE");
+        foreach (var (piece, attente, ville) in new[] { ("BL1", 0, "Lyon"), ("BL2", 1, "Vienne"), ("BL3", 0, "Lyon") })
+            Bdd.Ajoute("BL", new Dictionary<string, object> { ["CODE"] = code, ["NOM"] = "Chantier", ["NUMEROPIECE"] = piece, ["VILLE"] = ville, ["DATEBL"] = DateTime.Today, ["ENATTENTE"] = attente });
+        var totaux = new List<string>();
+        Attrape<FEN_PiecesCommerciales>(f =>
+        {
+            Label total = Tous(f).OfType<Label>().First(l => l.Text.Contains("bon(s) de livraison"));
+            totaux.Add(total.Text);
+            Combo(f, "État").Combo.SelectedIndex = 1;                   // En attente
+            totaux.Add(total.Text);
+            Combo(f, "État").Combo.SelectedIndex = 0;
+            Liste<TextBox>(f).Text = "lyon";
+            totaux.Add(total.Text);
+            Tous(f).OfType<RadioButton>().First(r => r.Text == "Commandes fournisseur").Checked = true;
+            totaux.Add(total.Text);
+        });
+        FEN_PiecesCommerciales.Affiche(null);
+        Assert.Equal(new[] { "3 bon(s) de livraison", "1 bon(s) de livraison", "2 bon(s) de livraison", "0 commande(s)" }, totaux);
+    }
+
+    [Fact]
+    public void LeChoixDUnDestinataireRendSonCode()
+    {
+        Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Dupont", ["VILLE"] = "Lyon" }, "CODE");
+        long martin = Bdd.AjouteId("DESTINATAIRE", new Dictionary<string, object> { ["NOM"] = "Martin", ["VILLE"] = "Vienne" }, "CODE");
+        Attrape<Fen_ChoixDestinataire>(f =>
+        {
+            Liste<TextBox>(f).Text = "vienne";
+            Assert.Equal(1, Liste<DataGridView>(f).Rows.Count);
+            Clic(f, "Choisir");
+        });
+        Assert.Equal(martin, Fen_ChoixDestinataire.Choisit(null));
+        Attrape<Fen_ChoixDestinataire>(f => Clic(f, "Annuler"));
+        Assert.Equal(0, Fen_ChoixDestinataire.Choisit(null));
+    }
+
+    [Fact]
+    public void UneUniteUtiliseeNeSeSupprimePas()
+    {
+        Bdd.Ajoute("UNITEMESURE", new Dictionary<string, object> { ["UNITE"] = "KG", ["LIBELLE"] = "Kilogramme" });
+        Bdd.Ajoute("UNITEMESURE", new Dictionary<string, object> { ["UNITE"] = "M", ["LIBELLE"] = "Mètre" });
+        Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "P", ["UNITE"] = "KG" });
+        using var t = new Fen_UniteTableau();
+        Pilote(t, _ =>
+        {
+            Choisit(t, "UNITE", "KG");
+            Clic(t, "-");
+            Choisit(t, "UNITE", "M");
+            Clic(t, "-");
+            Assert.Equal(1, ((DataTable)Liste<SfDataGrid>(t).DataSource).Rows.Count);
+        });
+        Assert.Equal("KG", Lit("SELECT LIST(UNITE) FROM UNITEMESURE"));
+    }
+
+    [Fact]
+    public void LeBadgeScanneDesigneLeCollaborateurQuiValide()
+    {
+        long id = Bdd.AjouteId("PERSONNE", new Dictionary<string, object> { ["NOMPRENOM"] = "Badgé", ["CODEBARRE"] = "B-77 " }, "PECLEUNIK");
+        bool ouverteApresInconnu = false;
+        void Scanne(TextBox t, string code)
+        {
+            t.Text = code;
+            typeof(Control).GetMethod("OnKeyDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(t, new object[] { new KeyEventArgs(Keys.Enter) });
+        }
+        Attrape<Popup_VerrouilleCBUser>(f =>
+        {
+            Scanne(Liste<TextBox>(f), "B-00");
+            ouverteApresInconnu = f.Visible;
+            Scanne(Liste<TextBox>(f), "B-77");
+        });
+        Assert.Equal(id, Popup_VerrouilleCBUser.Ouvre(null));
+        Assert.True(ouverteApresInconnu);
+        Attrape<Popup_VerrouilleCBUser>(f => Clic(f, "Annuler"));
+        Assert.Equal(0, Popup_VerrouilleCBUser.Ouvre(null));
     }
 }
