@@ -64,6 +64,15 @@ public abstract class FicheSimple : FenetreTitre
     protected virtual void ApresInitialisation() { }
 
     private bool _fermee;
+    private bool _aFermer;
+
+    protected override void OnShown(EventArgs e)
+    {
+        base.OnShown(e);
+        if (!_aFermer || IsDisposed) return;
+        DialogResult = DialogResult.Cancel;
+        Close();
+    }
 
     protected override void OnFormClosing(FormClosingEventArgs e)
     {
@@ -81,10 +90,10 @@ public abstract class FicheSimple : FenetreTitre
             Close();
         }
         // Lit ou Creation a fermé la fiche. Fermer pendant Load ne suffit pas sous Mono : la
-        // fermeture est redemandée une fois la fiche affichée.
+        // fermeture est redemandée une fois la fiche affichée (OnShown).
         if (_fermee || IsDisposed)
         {
-            if (!IsDisposed) BeginInvoke(new Action(() => { DialogResult = DialogResult.Cancel; Close(); }));
+            _aFermer = true;
             return;
         }
         ApresInitialisation();

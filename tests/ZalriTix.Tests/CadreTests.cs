@@ -149,13 +149,12 @@ public class CadreTests
     public void UneFicheDontLEnregistrementADisparuSeFerme()
     {
         using var f = new Fiche_Destinataire("Modif", 999);
-        bool resteOuverte = true;
-        Assert.Equal(DialogResult.Cancel, Pilote(f, _ =>
-        {
-            for (int i = 0; i < 200 && f.Visible; i++) { Application.DoEvents(); Thread.Sleep(10); }
-            resteOuverte = f.Visible;
-        }));
-        Assert.False(resteOuverte);
+        bool fermeeParLeTest = false;
+        using var minuteur = new System.Windows.Forms.Timer { Interval = 3000 };
+        minuteur.Tick += (_, _) => { minuteur.Stop(); if (!f.IsDisposed && f.Visible) { fermeeParLeTest = true; f.Close(); } };
+        minuteur.Start();
+        Assert.Equal(DialogResult.Cancel, f.ShowDialog());
+        Assert.False(fermeeParLeTest);
     }
 
     [Fact]

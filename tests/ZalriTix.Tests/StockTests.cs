@@ -200,6 +200,8 @@ public class StockTests
             ((ChampCombo)Champ(f, "COMBO_ZONEENTREE")).Valeur = "Dépôt";
             ((ChampSaisie)Champ(f, "Sai_Quantite")).Valeur = "4";
             Appelle(f, "Transfere");
+            if (!f.Modifie) throw new Exception("Transfert refusé : produit=" + (Champ(f, "_produit") == null ? "null" : "ok") + " sortie=" + ((ChampCombo)Champ(f, "COMBO_ZONESORTIE")).ValeurTexte
+                + " entree=" + ((ChampCombo)Champ(f, "COMBO_ZONEENTREE")).ValeurTexte + " q=" + ((ChampSaisie)Champ(f, "Sai_Quantite")).Valeur + " zp=" + ZonePoste.Nom);
         }));
 
         Assert.Equal(6m, Mouvements.StockZone("VIS", "Atelier"));
