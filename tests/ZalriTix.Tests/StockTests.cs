@@ -104,8 +104,11 @@ public class StockTests
             minuteur.Stop();
             try { agir(f); }
             catch (Exception ex) { erreur = ex; }
-            if (!f.IsDisposed && f.Visible) f.Close();
+            if (!f.IsDisposed && f.Visible && f.DialogResult == DialogResult.None) f.Close();
         };
+        // Les messages laissés par les fenêtres des tests précédents sont traités avant d'ouvrir
+        // celle-ci : sinon, sous Mono, une fermeture en attente peut la refermer aussitôt.
+        Application.DoEvents();
         minuteur.Start();
         try { return ouvre(); }
         finally
