@@ -53,6 +53,8 @@ public abstract class GridColumn
         {
             _modeLargeur = value;
             Colonne.AutoSizeMode = value == AutoSizeColumnsMode.Fill ? DataGridViewAutoSizeColumnMode.Fill : DataGridViewAutoSizeColumnMode.None;
+            // Une colonne qui remplit garde une largeur lisible quand les colonnes fixes prennent déjà toute la grille.
+            if (value == AutoSizeColumnsMode.Fill) Colonne.MinimumWidth = 120;
         }
     }
 

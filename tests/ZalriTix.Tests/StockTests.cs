@@ -233,7 +233,12 @@ public class StockTests
         Assert.True(Modale<Fen_Inventaire, bool>(() => Fen_Inventaire.Ouvre(null), f =>
         {
             var produits = (DataTable)Champ(f, "_produits");
-            produits.Rows.Cast<DataRow>().First(r => Mouvements.Txt(r["REFERENCE"]) == "VIS")["COMPTE"] = 7m;
+            // Saisi comme la grille le fait : le total est refait pendant l'édition de la ligne.
+            var vis = produits.DefaultView.Cast<DataRowView>().First(v => Mouvements.Txt(v["REFERENCE"]) == "VIS");
+            vis.BeginEdit(); vis["COMPTE"] = 7m;
+            Appelle(f, "AfficheTotal");
+            Assert.EndsWith("dont 1 avec un écart", ((Label)Champ(f, "_total")).Text);
+            vis.EndEdit();
             Appelle(f, "Scanne", "222");                // ECROU scanné : 1 compté (au lieu de 5)
             Assert.True((bool)Appelle(f, "Valide"));
         }));
