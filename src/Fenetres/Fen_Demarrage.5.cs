@@ -628,7 +628,9 @@ public partial class Fen_Demarrage : Form
         // the item, instead of the label taking the click.
         void Rends(Control c)
         {
-            c.Click += (_, _) => Protege(() => { choisir(); AfficheDetail(); });
+            // The cards are rebuilt once the click is over: Mono raises Click before it opens the
+            // context menu, which a card disposed during the click would never show.
+            c.Click += (_, _) => Protege(() => { choisir(); BeginInvoke(new Action(() => Protege(AfficheDetail))); });
             c.DoubleClick += (_, _) => Protege(ouvrir);
             c.ContextMenuStrip = menu;
             foreach (Control enfant in c.Controls) Rends(enfant);
