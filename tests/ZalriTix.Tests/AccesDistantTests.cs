@@ -67,6 +67,9 @@ public sealed class AccesDistantTests : IDisposable
     {
         Lance("ServiceLocal", "SERVICELOCAL_ECOUTE=" + _hoteService, "SERVICELOCAL_DOSSIER=" + _nom, "SERVICELOCAL_BASE=" + _base,
             "SERVICELOCAL_RELAIS=" + IdRelais);
+        // Une première connexion, sans limite serrée : sur une machine chargée, la première connexion du processus
+        // (compilation de Mono) peut dépasser les 5 s que le programme accorde.
+        using (var essai = new System.Net.Sockets.TcpClient()) essai.ConnectAsync(_hoteService, 3105).Wait(60000);
         // La base reste ouverte par le Firebird de ce PC ; le PC serveur du dossier est l'adresse du service.
         Globales.gsAdresseServeur = _hoteService;
         Telephones.Distance = true;
