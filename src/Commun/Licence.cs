@@ -112,8 +112,7 @@ public static class Licence
         if (!client.ConnectAsync(hote, port).Wait(3000)) throw new IOException("délai dépassé.");
         client.ReceiveTimeout = 15000;
         using var flux = client.GetStream();
-        var envoi = Encoding.UTF8.GetBytes(ligne + "\n");
-        flux.Write(envoi, 0, envoi.Length);
+        TunnelTelephone.EcritLigne(flux, ligne);
         using var lecteur = new StreamReader(flux, new UTF8Encoding(false));
         var lignes = new List<string>();
         for (var l = lecteur.ReadLine(); l != null; l = lecteur.ReadLine())

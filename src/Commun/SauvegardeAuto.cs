@@ -22,9 +22,11 @@ public static class SauvegardeAuto
         => Bdd.Requete("SELECT FIRST 1 * FROM PARAMDOSSIER ORDER BY IDPARAMDOSSIER").Rows.Cast<DataRow>().FirstOrDefault();
 
     /// <summary>Répertoire de la sauvegarde automatique quand elle est faite par ce poste ; "" sinon.</summary>
-    public static string Dossier()
+    public static string Dossier() => Dossier(Parametre());
+
+    /// <summary>Le même, pris dans le réglage p déjà lu (Parametre()).</summary>
+    public static string Dossier(DataRow p)
     {
-        var p = Parametre();
         if (p == null || !string.Equals(Convert.ToString(p["SAUVEPOSTE"]).Trim(), Poste, StringComparison.OrdinalIgnoreCase)) return "";
         return Convert.ToString(p["SAUVEREP"]).Trim();
     }
@@ -51,7 +53,7 @@ public static class SauvegardeAuto
     public static void Fermeture(Form fenetre)
     {
         var p = Parametre();
-        var repertoire = Dossier();
+        var repertoire = Dossier(p);
         if (p == null || repertoire == "" || !Due(p)) return;
         if (p["SAUVEENCOURS"] is DateTime debut && DateTime.Now - debut < DureeEnCours) return;
         var id = p["IDPARAMDOSSIER"];
@@ -59,7 +61,7 @@ public static class SauvegardeAuto
         fenetre.Cursor = Cursors.WaitCursor;
         try
         {
-            FEN_Sauvegarde.Sauve(Path.Combine(repertoire, Globales.gsNomBase + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".FBK"));
+            FEN_Sauvegarde.Sauve(Path.Combine(repertoire, FEN_Sauvegarde.NomFichier()));
             Bdd.Execute("UPDATE PARAMDOSSIER SET SAUVEDATE = @D, SAUVEENCOURS = NULL WHERE IDPARAMDOSSIER = @I", ("@D", DateTime.Now), ("@I", id));
         }
         catch (Exception ex)

@@ -34,7 +34,7 @@ public class FEN_Sauvegarde : FenetreTitre
         var derniere = Outils.IniLit("SAUVEGARDE", "DATE", "", FichierIni);
         LIB_Derniere.Text = DateTime.TryParseExact(derniere, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
             ? "Dernière sauvegarde : le " + d.ToString("dd/MM/yyyy") : "Aucune sauvegarde n'a encore été faite depuis ce poste.";
-        SAI_Fichier.Valeur = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), Globales.gsNomBase + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".FBK");
+        SAI_Fichier.Valeur = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), NomFichier());
 
         var ok = BoutonAction("Sauvegarder", "IA_ok_gris_24.png", 190, 210, 130, 45);
         var annuler = BoutonAction("Fermer", "IA_annuler_gris_24.png", 326, 210, 106, 45);
@@ -75,6 +75,9 @@ public class FEN_Sauvegarde : FenetreTitre
         Outils.Info("La sauvegarde est terminée :" + RC + RC + fichier);
         Close();
     }
+
+    /// <summary>Nom proposé pour une sauvegarde du dossier ouvert : base, date et heure.</summary>
+    public static string NomFichier() => Globales.gsNomBase + "_" + DateTime.Now.ToString("yyyyMMdd_HHmm") + ".FBK";
 
     /// <summary>Sauvegarde la base du dossier ouvert dans le fichier (remplacé s'il existe) et note la date dans
     /// SAUVEGARDE.INI. Base sur ce PC : par le service de sauvegarde de Firebird ; base d'un autre PC serveur : le

@@ -27,7 +27,7 @@ public class FEN_SauvegardeAuto : FenetreTitre
         var etat = Libelle("", 23, 188, 570, 20, ContentAlignment.TopLeft, null);
 
         var p = SauvegardeAuto.Parametre();
-        SAI_Repertoire.Valeur = SauvegardeAuto.Dossier();
+        SAI_Repertoire.Valeur = SauvegardeAuto.Dossier(p);
         SAI_Jours.Valeur = p == null || p["SAUVEJOURS"] is DBNull ? "1" : Convert.ToString(p["SAUVEJOURS"]);
         var poste = p == null ? "" : Convert.ToString(p["SAUVEPOSTE"]).Trim();
         etat.Text = p != null && p["SAUVEDATE"] is DateTime d ? "Dernière sauvegarde automatique : le " + d.ToString("dd/MM/yyyy à HH:mm") + (poste != "" ? ", par le poste " + poste : "")
