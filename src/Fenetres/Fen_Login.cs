@@ -4,7 +4,7 @@ namespace ZalriTix.Fenetres;
 
 /// <summary>
 /// Connexion d'un collaborateur au dossier ouvert, selon SOCIETE.CHOIXLOGINPC : 1 collaborateur et
-/// mot de passe, 2 badge ou mot de passe, 3 badge seul (sans aucun badge enregistré : mode 1).
+/// mot de passe, 2 badge seul, 3 mot de passe ou badge (sans aucun badge enregistré : mode 1).
 /// Un collaborateur sans mot de passe entre sans en saisir. Un dossier sans collaborateur demande
 /// le nom du premier (sans groupe : tous les droits). changement : F1, changement d'utilisateur.
 /// </summary>
@@ -38,7 +38,7 @@ public class Fen_Login : Form
         if (_aucun) Ligne("Premier collaborateur :", _premier);
         else
         {
-            if (_mode != 3)
+            if (_mode != 2)
             {
                 foreach (DataRow r in Bdd.Requete("SELECT PECLEUNIK, NOMPRENOM FROM PERSONNE ORDER BY " + Bdd.Alpha("NOMPRENOM")).Rows)
                     _collaborateurs.Items.Add(new KeyValuePair<long, string>(Convert.ToInt64(r["PECLEUNIK"]), Convert.ToString(r["NOMPRENOM"]).Trim()));
@@ -76,7 +76,7 @@ public class Fen_Login : Form
             (id, nom) = PersonneParBadge(_badge.Text);
             if (id == 0) { Outils.Info("Badge inconnu."); _badge.Clear(); return; }
         }
-        else if (_mode == 3) { Outils.Info("Scannez votre badge."); return; }
+        else if (_mode == 2) { Outils.Info("Scannez votre badge."); return; }
         else
         {
             if (_collaborateurs.SelectedItem is not KeyValuePair<long, string> choisi) { Outils.Info("Choisissez un collaborateur."); return; }

@@ -545,6 +545,22 @@ public class CadreTests
             Pilote(f, _ => Assert.Equal("Menuiserie Blanc", Champ(f, "Société").Valeur));
     }
 
+    [Fact]
+    public void LaConnexionParBadgeSeulDeLaSocieteNeDemandeQueLeBadge()
+    {
+        Bdd.Execute("UPDATE PERSONNE SET CODEBARRE = 'B1'");
+        using (var f = new Fiche_Societe("Création"))
+            Assert.Equal(DialogResult.OK, Pilote(f, _ =>
+            {
+                Champ(f, "Société").Valeur = "Menuiserie Blanc";
+                Tous(f).OfType<ComboBox>().First(c => c.Items.Contains("Code-barres (badge)")).SelectedItem = "Code-barres (badge)";
+                Clic(f, "OK");
+            }));
+        using var login = new Fen_Login(false);
+        Assert.Empty(Tous(login).OfType<ComboBox>());
+        Assert.Single(Tous(login).OfType<TextBox>(), t => t.UseSystemPasswordChar);
+    }
+
     // ---------------------------------------------------------------- listes d'analyse
 
     private static void Parametrage()
