@@ -157,7 +157,7 @@ namespace ZalriTix.Fenetres
                 }
                 try
                 {
-                    Process.Start(new ProcessStartInfo(Environment.ProcessPath, "/changedossier") { UseShellExecute = false });
+                    Process.Start(new ProcessStartInfo(Application.ExecutablePath, "/changedossier") { UseShellExecute = false });
                 }
                 catch (Exception ex)
                 {
