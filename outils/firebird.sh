@@ -1,5 +1,6 @@
 #!/usr/bin/env bash
-# Démarre (si besoin) un serveur Firebird 3 privé sur 127.0.0.1:3100, sans systemd ni /etc.
+# Démarre (si besoin) un serveur Firebird 3 privé sur le port 3100 de toutes les interfaces (il sert aussi les autres
+# postes d'un dossier client/serveur), sans systemd ni /etc.
 # Dossier du serveur : $FIREBIRD_PRIVE (défaut /tmp/zalritix-firebird). Mot de passe SYSDBA : $ZALRITIX_FB_MDP (défaut masterkey).
 set -e
 R=${FIREBIRD_PRIVE:-/tmp/zalritix-firebird}
@@ -7,7 +8,7 @@ MDP=${ZALRITIX_FB_MDP:-masterkey}
 if (exec 3<>/dev/tcp/127.0.0.1/3100) 2>/dev/null; then exit 0; fi
 LIB=/usr/lib/$(dpkg-architecture -qDEB_HOST_MULTIARCH)/firebird/3.0
 mkdir -p $R/lock $R/data
-printf 'RemoteServicePort = 3100\nRemoteBindAddress = 127.0.0.1\nSecurityDatabase = %s/security3.fdb\n' $R > $R/firebird.conf
+printf 'RemoteServicePort = 3100\nSecurityDatabase = %s/security3.fdb\n' $R > $R/firebird.conf
 printf 'security.db = %s/security3.fdb\n{\n\tRemoteAccess = false\n}\n' $R > $R/databases.conf
 cp /etc/firebird/3.0/plugins.conf $R/; ln -sfn $LIB/firebird.msg $R/firebird.msg; ln -sfn $LIB/intl $R/intl
 export FIREBIRD=$R FIREBIRD_LOCK=$R/lock

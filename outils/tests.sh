@@ -5,6 +5,9 @@ set -u
 cd "$(dirname "$0")/.."
 bash outils/firebird.sh || { echo "0 passed, 1 failed"; exit 1; }
 export MONO_IOMAP=all
+# Pas de carte son ici : sous Mono, un bip du programme (SystemSounds) sans périphérique occupe un cœur sans fin ;
+# un périphérique ALSA nul le joue.
+export ALSA_CONFIG_PATH=$(mktemp); printf 'pcm.!default { type null }\n' > "$ALSA_CONFIG_PATH"
 passed=0; failed=0
 journal=$(mktemp -d)
 for proj in tests/*/*.csproj; do

@@ -36,6 +36,9 @@ public static class Demarrage
             if (!ConnexionAuto())
                 using (var login = new Fen_Login(false))
                     if (login.ShowDialog() != DialogResult.OK) return;
+            // Client/serveur : le collaborateur connecté est noté pour la liste des postes connectés.
+            if (Globales.ModeFonctionnement == "CS")
+                Licence.NotePoste();
             Application.Run(new Fen_Demarrage());
         }
         finally

@@ -59,6 +59,44 @@ public class MenuAideTests
     }
 
     [Fact]
+    public void UnDossierClientServeurCreeSurCePCSOuvreParLeNomDuPC()
+    {
+        var nom = "T" + Guid.NewGuid().ToString("N").Substring(0, 12);
+        Dossiers.Cree(nom, "CS", Environment.MachineName);     // comme « Créer un dossier », client/serveur
+        Demarrage.OuvreDossier(nom);
+        Assert.Single(Licence.Postes(), p => p.CetAppareil);
+    }
+
+    [Fact]
+    public void LeDemarrageNommeLeCollaborateurDansLesPostesConnectes()
+    {
+        var nom = BaseDeTest.Nouvelle("CS");
+        var ini = Path.Combine(Globales.RepDossier, "LOGINAUTO.ini");
+        Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", Globales.gnUtilisateur.ToString(), ini);
+        Outils.IniEcrit("LOGINAUTO", "TOAST", "1", ini);
+        Dossiers.DossierAuto = nom;
+        string poste = null;
+        void Inactif(object s, EventArgs e)
+        {
+            if (System.Windows.Forms.Application.OpenForms.OfType<Fen_Demarrage>().LastOrDefault() is not { Visible: true } f) return;
+            System.Windows.Forms.Application.Idle -= Inactif;
+            poste = Licence.Postes().Single(p => p.CetAppareil).Libelle;
+            f.Close();
+        }
+        // Le Application.Exit d'une reprise d'ancienne version laisse une demande de sortie en attente : elle
+        // est traitée ici, sinon la fenêtre principale se fermerait aussitôt ouverte.
+        System.Windows.Forms.Application.DoEvents();
+        System.Windows.Forms.Application.Idle += Inactif;
+        try { Demarrage.Main(new string[0]); }
+        finally
+        {
+            System.Windows.Forms.Application.Idle -= Inactif;
+            Dossiers.DossierAuto = Globales.DossierStocké = "";
+        }
+        Assert.EndsWith(": Testeur", poste);
+    }
+
+    [Fact]
     public void LaSauvegardeAutomatiqueSeFaitALaFermetureUneFoisParIntervalle()
     {
         BaseDeTest.Nouvelle("CS");
