@@ -234,11 +234,13 @@ public class Fen_BL : FenPiece
 	{
 		if (Table.Columns[e.ColumnIndex].Name != ColQte || Table.Rows[e.RowIndex].IsNewRow) return;
 		// The delivered quantity may not drop below the returned quantity. Example: with 2
-		// returned, typing 1 is refused and the previous value comes back.
+		// returned, typing 1 is refused and the previous value comes back (e.Cancel: the refused
+		// value is not committed).
 		if (Outils.Val(Convert.ToString(e.FormattedValue)) < Dec(Table.Rows[e.RowIndex].Cells[ColRetour].Value))
 		{
 			Outils.Info("La quantité de livraison ne peut être inférieure à la quantité de retour.");
 			Table.CancelEdit();
+			e.Cancel = true;
 		}
 	}
 

@@ -421,16 +421,18 @@ public class Fen_CommandeFournisseur : FenPiece
         string colonne = Table.Columns[e.ColumnIndex].Name;
         decimal val = Outils.Val(System.Convert.ToString(e.FormattedValue));
         // The ordered quantity may not go below what was already received. CancelEdit restores the
-        // cell's previous value instead of keeping the rejected entry.
+        // cell's previous value, and e.Cancel keeps the rejected entry from being committed.
         if (colonne == ColQte && val < Dec(Table.Rows[e.RowIndex].Cells[ColRecue].Value))
         {
             Outils.Info("La quantité commandée ne peut être inférieure à la quantité livrée.");
             Table.CancelEdit();
+            e.Cancel = true;
         }
         else if (colonne == ColRemise && (val < 0 || val > 100))
         {
             Outils.Info("La remise est un pourcentage entre 0 et 100.");
             Table.CancelEdit();
+            e.Cancel = true;
         }
     }
 

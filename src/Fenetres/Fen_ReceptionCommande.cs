@@ -94,11 +94,13 @@ public class Fen_ReceptionCommande : FenetreTitre
         Table_Reception.CellValidating += (s, e) =>
         {
             if (Table_Reception.Columns[e.ColumnIndex].Name is not ("Q" or "PU")) return;
-            // CancelEdit puts back the previous value and leaves the cell. e.Cancel is not set.
+            // CancelEdit puts back the previous value, and e.Cancel keeps the refused one from being
+            // committed.
             if (Outils.Val(Convert.ToString(e.FormattedValue)) < 0)
             {
                 Outils.Info("Saisissez une valeur positive.");
                 Table_Reception.CancelEdit();
+                e.Cancel = true;
             }
         };
         carte.Controls.Add(Table_Reception);

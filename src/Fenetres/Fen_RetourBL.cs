@@ -101,13 +101,14 @@ public class Fen_RetourBL : FenetreTitre
             if (Table_Reception.Columns[e.ColumnIndex].Name != "Q")
                 return;
             // Retour must stay between 0 and the quantity still out. CancelEdit puts back the
-            // cell's previous value.
+            // cell's previous value, and e.Cancel keeps the refused one from being committed.
             decimal val = Outils.Val(Convert.ToString(e.FormattedValue));
             decimal max = Mouvements.Dec(Table_Reception.Rows[e.RowIndex].Cells["DEHORS"].Value);
             if (val < 0 || val > max)
             {
                 Outils.Info("La quantité retournée doit être comprise entre 0 et " + max.ToString("#,##0.##", Fr) + ".");
                 Table_Reception.CancelEdit();
+                e.Cancel = true;
             }
         };
         carte.Controls.Add(Table_Reception);

@@ -88,6 +88,18 @@ public class StockTests
         Assert.Equal(decimal.Parse(texte), Convert.ToDecimal(c.Value));
     }
 
+    /// <summary>Frappe d'une valeur que la grille refuse (message) : la case garde sa valeur d'avant.</summary>
+    private static void Refuse(DataGridView g, DataGridViewCell c, string texte)
+    {
+        var avant = Mouvements.Dec(c.Value);
+        g.CurrentCell = c;
+        g.BeginEdit(true);
+        g.EditingControl.Text = texte;
+        g.NotifyCurrentCellDirty(true);
+        g.EndEdit();
+        Assert.Equal(avant, Mouvements.Dec(c.Value));
+    }
+
     /// <summary>Lance une ouverture modale du programme et agit dans sa fenêtre F dès qu'elle est visible,
     /// puis la ferme si l'action ne l'a pas fait.</summary>
     private static R Modale<F, R>(Func<R> ouvre, Action<F> agir) where F : Form
@@ -175,6 +187,49 @@ public class StockTests
         Assert.Equal(1m, Mouvements.Dec(Bdd.Valeur("SELECT QRETOUR FROM LIGNEBL WHERE NUMBL = @N", ("@N", num))));
         Assert.Equal("", Verrous.BloquePar("BL", num));
         Assert.Equal(0, Nombre("SELECT COUNT(*) FROM VERROU"));
+        Coherent();
+    }
+
+    [Fact]
+    public void UneValeurRefuseeDansLesGrillesDesPiecesNEstPasGardee()
+    {
+        Entree("VIS", 10, 0.01m);
+        long bl = BLDeDeuxVis(Destinataire());
+        Assert.True(Modale<Fen_RetourBL, bool>(() => Fen_RetourBL.Ouvre(null, bl), f =>
+        {
+            var g = (DataGridView)Champ(f, "Table_Reception");
+            Refuse(g, g.Rows[0].Cells["Q"], "3");           // 2 seulement sont dehors
+            Saisit(g, g.Rows[0].Cells["Q"], "1");
+            Appelle(f, "Valide");
+        }));
+        Outils.ReponseOuiNon = false;
+        Modale<Fen_BL, bool>(() => Fen_BL.Modifie(null, bl), f =>
+        {
+            var g = (DataGridView)Champ(f, "Table");
+            Refuse(g, g.Rows[0].Cells["QTE"], "0");         // sous le 1 retourné
+            Appelle(f, "Enregistre", false);
+        });
+        Assert.Equal(2m, Mouvements.Dec(Bdd.Valeur("SELECT QUANTITE FROM LIGNEBL WHERE NUMBL = @N", ("@N", bl))));
+
+        long cde = CommandeDeVis(10, 0.01m);
+        Assert.True(Modale<Fen_ReceptionCommande, bool>(() => Fen_ReceptionCommande.Receptionne(null, cde), f =>
+        {
+            var g = (DataGridView)Champ(f, "Table_Reception");
+            Refuse(g, g.Rows[0].Cells["Q"], "-1");
+            Saisit(g, g.Rows[0].Cells["Q"], "4");
+            Appelle(f, "Valide");
+        }));
+        Modale<Fen_CommandeFournisseur, bool>(() => Fen_CommandeFournisseur.Modifie(null, cde), f =>
+        {
+            var g = (DataGridView)Champ(f, "Table");
+            Refuse(g, g.Rows[0].Cells["QTE"], "3");         // 4 déjà reçus
+            Refuse(g, g.Rows[0].Cells["REMISE"], "150");
+            Appelle(f, "Enregistre", false);
+        });
+        Outils.ReponseOuiNon = true;
+        Assert.Equal(10m, Mouvements.Dec(Bdd.Valeur("SELECT QUANTITE FROM LIGNECDEFOURNISSEUR WHERE NUMCOMMANDE = @N", ("@N", cde))));
+        Assert.Equal(0m, Mouvements.Dec(Bdd.Valeur("SELECT REMISE FROM LIGNECDEFOURNISSEUR WHERE NUMCOMMANDE = @N", ("@N", cde))));
+        Assert.Equal(13m, Stock("VIS"));
         Coherent();
     }
 
