@@ -105,7 +105,9 @@ public class Fen_ChoixEtiquettes : FenetreTitre
         // The text is escaped for a DataView RowFilter. Quotes are doubled, and [ is bracketed
         // first so the brackets added around * and % are not escaped again. For example, "ab*"
         // becomes "ab[*]". Words are combined with AND, and each word may match L1, L2 or CODE. An
-        // empty filter shows every row.
+        // empty filter shows every row. A pending cell edit is ended first, so that it stays on its
+        // own row.
+        _liste.EndEdit();
         var items = _filtre.Text.Trim().Replace("'", "''").Replace("[", "[[]").Replace("*", "[*]").Replace("%", "[%]")
             .Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Select(m => $"(L1 LIKE '*{m}*' OR L2 LIKE '*{m}*' OR CODE LIKE '*{m}*')");
