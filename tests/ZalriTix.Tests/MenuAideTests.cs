@@ -1,10 +1,12 @@
+using System.Diagnostics;
+using System.Threading;
 using FirebirdSql.Data.FirebirdClient;
 using ZalriTix.Fenetres;
 
 namespace ZalriTix.Tests;
 
 /// <summary>Le menu « ? » : sauvegarde et restauration, rappel de sauvegarde, licence, postes connectés, reprise
-/// d'une ancienne version.</summary>
+/// d'une ancienne version ; le démarrage d'un dossier client/serveur et le changement de dossier.</summary>
 public class MenuAideTests
 {
     private readonly string _nom = BaseDeTest.Nouvelle();
@@ -94,6 +96,62 @@ public class MenuAideTests
             Dossiers.DossierAuto = Globales.DossierStocké = "";
         }
         Assert.EndsWith(": Testeur", poste);
+    }
+
+    /// <summary>xdotool sur l'écran des tests (Xvfb) ; sa sortie.</summary>
+    private static string Xdotool(string arguments)
+    {
+        var p = Process.Start(new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+        var sortie = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        return sortie;
+    }
+
+    /// <summary>La première fenêtre visible dont le titre contient ce texte et la largeur convient, attendue
+    /// secondes au plus : (id, largeur, hauteur), ou null.</summary>
+    private static (string id, int largeur, int hauteur)? Fenetre(string titre, Func<int, bool> largeur, int secondes = 60)
+    {
+        for (var fin = DateTime.Now.AddSeconds(secondes); DateTime.Now < fin; Thread.Sleep(500))
+            foreach (var id in Xdotool($"search --onlyvisible --name \"{titre}\"").Split('\n', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var g = Xdotool("getwindowgeometry --shell " + id).Split('\n').Where(l => l.Contains('=')).ToDictionary(l => l.Split('=')[0], l => l.Split('=')[1]);
+                if (g.TryGetValue("WIDTH", out var l) && largeur(int.Parse(l))) return (id, int.Parse(l), int.Parse(g["HEIGHT"]));
+            }
+        return null;
+    }
+
+    [Fact]
+    public void ChangerDeDossierRelanceLeProgrammeSurLeChoixDuDossier()
+    {
+        var ini = Path.Combine(Globales.RepDossier, "LOGINAUTO.ini");
+        Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", Globales.gnUtilisateur.ToString(), ini);
+        Outils.IniEcrit("LOGINAUTO", "TOAST", "1", ini);
+        Dossiers.DossierAuto = _nom;
+        // Le programme lui-même, ouvert sur ce dossier, puis Fichier › Changer de dossier… › Oui à la souris.
+        var programme = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Demarrage).Assembly.Location + "\"") { UseShellExecute = false });
+        try
+        {
+            var principale = Fenetre("SoftyGest", l => l >= 800) ?? throw new Exception("La fenêtre principale ne s'ouvre pas.");
+            (string id, int largeur, int hauteur)? question = null;
+            // Le menu est repris tant que la question ne vient pas (fenêtre encore en chargement).
+            for (int essai = 0; essai < 5 && question == null; essai++)
+            {
+                Thread.Sleep(1000);
+                Xdotool($"mousemove --window {principale.id} 40 15 click 1");
+                Thread.Sleep(1000);
+                Xdotool($"mousemove --window {principale.id} 125 40 click 1");
+                question = Fenetre("SoftyGest", l => l < 600, 5);
+            }
+            if (question == null) throw new Exception("La question ne vient pas.");
+            Xdotool($"mousemove --window {question.Value.id} {question.Value.largeur / 2 - 45} {question.Value.hauteur - 22} click 1");
+            Assert.NotNull(Fenetre("Choix du dossier", _ => true));
+        }
+        finally
+        {
+            Dossiers.DossierAuto = "";
+            if (!programme.HasExited) programme.Kill();
+            Process.Start("pkill", "-f \"ZalriTix.exe /changedossier\"").WaitForExit();
+        }
     }
 
     [Fact]
