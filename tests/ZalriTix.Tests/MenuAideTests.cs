@@ -69,14 +69,19 @@ public class MenuAideTests
         Assert.Single(Licence.Postes(), p => p.CetAppareil);
     }
 
-    [Fact]
-    public void LeDemarrageNommeLeCollaborateurDansLesPostesConnectes()
+    /// <summary>Le démarrage ouvrira ce dossier (déjà ouvert) et y connectera son collaborateur, sans message.</summary>
+    private static void OuvertureAutomatique(string nom)
     {
-        var nom = BaseDeTest.Nouvelle("CS");
         var ini = Path.Combine(Globales.RepDossier, "LOGINAUTO.ini");
         Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", Globales.gnUtilisateur.ToString(), ini);
         Outils.IniEcrit("LOGINAUTO", "TOAST", "1", ini);
         Dossiers.DossierAuto = nom;
+    }
+
+    [Fact]
+    public void LeDemarrageNommeLeCollaborateurDansLesPostesConnectes()
+    {
+        OuvertureAutomatique(BaseDeTest.Nouvelle("CS"));
         string poste = null;
         void Inactif(object s, EventArgs e)
         {
@@ -123,10 +128,7 @@ public class MenuAideTests
     [Fact]
     public void ChangerDeDossierRelanceLeProgrammeSurLeChoixDuDossier()
     {
-        var ini = Path.Combine(Globales.RepDossier, "LOGINAUTO.ini");
-        Outils.IniEcrit("LOGINAUTO", "LOGINAUTO", Globales.gnUtilisateur.ToString(), ini);
-        Outils.IniEcrit("LOGINAUTO", "TOAST", "1", ini);
-        Dossiers.DossierAuto = _nom;
+        OuvertureAutomatique(_nom);
         // Le programme lui-même, ouvert sur ce dossier, puis Fichier › Changer de dossier… › Oui à la souris.
         var programme = Process.Start(new ProcessStartInfo("mono", "\"" + typeof(Demarrage).Assembly.Location + "\"") { UseShellExecute = false });
         try
