@@ -7,7 +7,8 @@
 //       ou INCONNU ; l'étiquette de licence n'est jamais une licence valable (le programme reste en DEMO) ;
 //   TELRALOR-POSTES → les postes connectés au dossier (« clé TAB libellé »), puis FIN.
 // Réglages (« --NOM=valeur » ou variable d'environnement) : SERVICELOCAL_PORT (3105), SERVICELOCAL_ECOUTE
-// (127.0.0.1), SERVICELOCAL_PORT_RELAIS (port où le relais Internet amène les connexions de l'extérieur ; aucun),
+// (0.0.0.0 : toutes les interfaces, il sert les autres postes du réseau), SERVICELOCAL_PORT_RELAIS (port où le
+// relais Internet amène les connexions de l'extérieur ; aucun),
 // SERVICELOCAL_DOSSIER (nom du dossier), SERVICELOCAL_BASE (chemin de sa base sur le Firebird local, port 3100),
 // SERVICELOCAL_MDP (mot de passe SYSDBA ; à défaut ZALRITIX_FB_MDP, puis masterkey), SERVICELOCAL_RELAIS
 // (identifiant du relais de ce PC ; vide), SERVICELOCAL_ADRESSE (adresse du PC serveur donnée aux PC appairés ;
@@ -67,7 +68,7 @@ public sealed class Service : IDisposable
         _motDePasse = Reglage("SERVICELOCAL_MDP", Reglage("ZALRITIX_FB_MDP", "masterkey"));
         _idRelais = Reglage("SERVICELOCAL_RELAIS", "");
         _adresse = Reglage("SERVICELOCAL_ADRESSE", Environment.MachineName);
-        var ecoute = IPAddress.Parse(Reglage("SERVICELOCAL_ECOUTE", "127.0.0.1"));
+        var ecoute = IPAddress.Parse(Reglage("SERVICELOCAL_ECOUTE", "0.0.0.0"));
         Ecoute(ecoute, int.Parse(Reglage("SERVICELOCAL_PORT", "3105")), false);
         var portRelais = Reglage("SERVICELOCAL_PORT_RELAIS", "");
         if (portRelais != "") Ecoute(ecoute, int.Parse(portRelais), true);
