@@ -33,7 +33,7 @@ public class CadreTests
         return r;
     }
 
-    private static IEnumerable<Control> Tous(Control racine)
+    internal static IEnumerable<Control> Tous(Control racine)
         => racine.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Tous(c)));
 
     private static ChampSaisie Champ(Control f, string libelle) => Tous(f).OfType<ChampSaisie>().First(c => c.Libelle == libelle);
@@ -47,7 +47,7 @@ public class CadreTests
     private static object Lit(string sql, params (string, object)[] p) => Bdd.Valeur(sql, p);
 
     /// <summary>Joue l'action sur la prochaine fenêtre T affichée (ouverte en modal par le code testé).</summary>
-    private static void Attrape<T>(Action<T> action) where T : Form
+    internal static void Attrape<T>(Action<T> action) where T : Form
     {
         void Inactif(object s, EventArgs e)
         {

@@ -141,19 +141,14 @@ public class EtatsTests
     {
         foreach (var r in new[] { "AAA", "VIS" })
             Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = r, ["LIBPROD"] = "Produit " + r, ["GENCODE"] = "G" + r });
-        IEnumerable<Control> Tous(Control c) => c.Controls.Cast<Control>().SelectMany(e => Tous(e).Prepend(e));
         string[] coches = null;
-        void Inactif(object s, EventArgs e)
+        CadreTests.Attrape<Fenetres.Fen_ChoixEtiquettes>(f =>
         {
-            if (Application.OpenForms.OfType<Fenetres.Fen_ChoixEtiquettes>().LastOrDefault() is not { Visible: true } f) return;
-            Application.Idle -= Inactif;
-            Tous(f).OfType<TextBox>().First(t => t.Text == "VIS").Text = "";    // la croix du filtre
-            var g = Tous(f).OfType<DataGridView>().Single();
+            CadreTests.Tous(f).OfType<TextBox>().First(t => t.Text == "VIS").Text = "";    // la croix du filtre
+            var g = CadreTests.Tous(f).OfType<DataGridView>().Single();
             g.EndEdit();
             coches = g.Rows.Cast<DataGridViewRow>().Where(l => l.Cells[0].Value is true).Select(l => (string)l.Cells[1].Value).ToArray();
-            f.Close();
-        }
-        Application.Idle += Inactif;
+        });
         Fenetres.Fen_ChoixEtiquettes.Produit(null, "VIS");
         Assert.Equal(new[] { "VIS" }, coches);
     }
