@@ -672,8 +672,8 @@ SELECT TRIM(RC.RDB$RELATION_NAME), TRIM(S.RDB$FIELD_NAME),
                     if (long.TryParse(t, NumberStyles.Integer, invariant, out var n)) return Borne(col, n, table, bilan, numLigne, t);
                     // A number with a fraction is truncated toward zero, so "12.7" gives 12 and
                     // "-3.9" gives -3. A comma is not accepted here, so "12,7" is counted as
-                    // invalid.
-                    if (decimal.TryParse(t, NumberStyles.Float, invariant, out var d)) return Borne(col, (long)decimal.Truncate(d), table, bilan, numLigne, t);
+                    // invalid, and so is a whole number beyond the 64-bit range.
+                    if (decimal.TryParse(t, NumberStyles.Float, invariant, out var d) && decimal.Truncate(d) >= long.MinValue && decimal.Truncate(d) <= long.MaxValue) return Borne(col, (long)decimal.Truncate(d), table, bilan, numLigne, t);
                     return Invalide(col, t, bilan, numLigne);
                 }
                 // Entier à échelle : séparateur point, sinon virgule à la française.

@@ -40,7 +40,8 @@ namespace ZalriTix.Etats
         {
             if (string.IsNullOrWhiteSpace(code)) return null;
             if (_codes.TryGetValue(code, out var b)) return b;
-            using (var b128 = Commun.CodeBarre128.Dessine(code, 900, 260, new System.Drawing.Font("Segoe UI", 20)))
+            using (var police = new System.Drawing.Font("Segoe UI", 20))
+            using (var b128 = Commun.CodeBarre128.Dessine(code, 900, 260, police))
             {
                 // Caching null means a code that cannot be drawn is not tried again for each copy.
                 if (b128 == null) return _codes[code] = null;

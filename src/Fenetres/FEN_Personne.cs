@@ -212,6 +212,7 @@ public class Fen_PersonneTableau : TableauSP
                 "Le collaborateur sélectionné n'a pas encore saisi son mot de passe." + Environment.NewLine + Environment.NewLine +
                 "Dans la fenêtre qui va s'ouvrir, ne renseignez donc pas l'ancien mot de passe et saisissez 2 fois le mot de passe que vous souhaitez créer.");
         using var f = new FEN_ModifPasse(Convert.ToInt64(v["PECLEUNIK"]));
-        f.ShowDialog(this);
+        // The list is reloaded so that the new login is seen on the next choice.
+        if (f.ShowDialog(this) == DialogResult.OK) Affiche();
     }
 }

@@ -197,8 +197,9 @@ public class Fen_BL : FenPiece
 		{
 			string zone = Txt(l["NOMZONE"]);
 			ZoneConnue(zone);
-			// An empty zone is stored in the cell as null, not as an empty string.
-			AjouteLigne(Txt(l["REFERENCE"]), Txt(l["LIBPROD"]), zone == "" ? (object)null : zone, Txt(l[ColUnite]), Dec(l["QUANTITE"]), Dec(l[ColRetour]));
+			// An empty zone is stored in the cell as null, not as an empty string. The lines of a
+			// duplicated note start with nothing returned.
+			AjouteLigne(Txt(l["REFERENCE"]), Txt(l["LIBPROD"]), zone == "" ? (object)null : zone, Txt(l[ColUnite]), Dec(l["QUANTITE"]), numBL == _numBL ? Dec(l[ColRetour]) : 0m);
 		}
 	}
 

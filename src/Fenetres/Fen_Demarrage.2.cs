@@ -233,8 +233,9 @@ public partial class Fen_Demarrage : Form
     private void BasculeToasts()
     {
         var fichierIni = Path.Combine(Globales.RepDossier, "LOGINAUTO.ini");
-        // A nonzero _casToast means the startup messages are shown. The ini value written is the
-        // opposite state: "0" hides them, "1" shows them.
+        // A nonzero _casToast means the startup messages are hidden, so active is true when they
+        // are about to be shown again. The ini value written is the new state: "0" shows them,
+        // "1" hides them.
         bool active = _casToast != 0;
         if (!Outils.IniEcrit("LOGINAUTO", "TOAST", active ? "0" : "1", fichierIni))
             Outils.Info("impossible d'écrire dans le répertoire du logiciel." + Environment.NewLine + Environment.NewLine + "Traitement annulé.");

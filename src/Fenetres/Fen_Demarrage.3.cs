@@ -77,9 +77,10 @@ namespace ZalriTix.Fenetres
                 Size = new Size(70, 58),
                 Fort = fort
             };
-            // Each button gets its own tooltip.
+            // Each button gets its own tooltip, disposed with it.
             ToolTip t = new();
             t.SetToolTip(b, aide);
+            b.Disposed += (_, _) => t.Dispose();
             b.Click += (_, _) => Protege(action);
             return b;
         }
@@ -255,7 +256,8 @@ namespace ZalriTix.Fenetres
             // letter.
             System.Windows.Forms.Timer minuteur = new() { Interval = 350 };
             minuteur.Tick += (_, _) => { minuteur.Stop(); Protege(() => AfficheListe(true)); };
-            SAI_Filtre.TextChanged += (_, _) => { minuteur.Stop(); minuteur.Start(); };
+            // Text cleared by code (_remplit) only stops it: the caller reloads the list itself.
+            SAI_Filtre.TextChanged += (_, _) => { minuteur.Stop(); if (!_remplit) minuteur.Start(); };
             filtreInterne.Controls.Add(SAI_Filtre);
             AjouteDans(filtre, filtreInterne);
 

@@ -94,7 +94,7 @@ public partial class Fen_Demarrage
                 try { _table.TableControl.VerticalScroll.Value = Math.Min(defilement,
                     _table.TableControl.VerticalScroll.Maximum); } catch { }
             }
-            catch { _compteurModifs = compteur; }      // on relancera au prochain tour
+            catch { }      // _compteurModifs inchangé : on relancera au prochain tour
             finally { _minuteurModifs.Start(); }
         };
         _minuteurModifs.Start();
@@ -135,9 +135,12 @@ public partial class Fen_Demarrage
         try
         {
             _familles.BeginUpdate();
+            // The root's bold font goes with the nodes it was made for.
+            var ancienne = _familles.Nodes.Count > 0 ? _familles.Nodes[0].NodeFont : null;
             _familles.Nodes.Clear();
-            using var gras = new Font(Theme.Police, FontStyle.Bold);
-            var toutes = new TreeNode("Toutes les familles") { Tag = ("", ""), NodeFont = new Font(Theme.Police, FontStyle.Bold) };
+            ancienne?.Dispose();
+            var gras = new Font(Theme.Police, FontStyle.Bold);
+            var toutes = new TreeNode("Toutes les familles") { Tag = ("", ""), NodeFont = gras };
             _familles.Nodes.Add(toutes);
             // Counts are read once and summed in memory. With an empty sub-family, all rows of the
             // family are added up.

@@ -623,14 +623,21 @@ public partial class Fen_Demarrage : Form
 
     void RendPiece(Control ligne, bool choisie, Action choisir, Action ouvrir, ContextMenuStrip menu)
     {
-        if (choisie) ligne.BackColor = Color.FromArgb(0xe3, 0xec, 0xf7);
+        var fondChoisi = Color.FromArgb(0xe3, 0xec, 0xf7);
+        if (choisie) ligne.BackColor = fondChoisi;
         // Handlers are attached recursively so that clicking a child label also selects or opens
         // the item, instead of the label taking the click.
         void Rends(Control c)
         {
-            // The cards are rebuilt once the click is over: Mono raises Click before it opens the
-            // context menu, which a card disposed during the click would never show.
-            c.Click += (_, _) => Protege(() => { choisir(); BeginInvoke(new Action(() => Protege(AfficheDetail))); });
+            // The cards are not rebuilt on a click: the row keeps the second click of a
+            // double-click, and under Mono the context menu that opens after Click. Only the
+            // chosen row changes colour.
+            c.Click += (_, _) => Protege(() =>
+            {
+                choisir();
+                foreach (Control autre in ligne.Parent.Controls) if (autre.BackColor == fondChoisi) autre.BackColor = Color.White;
+                ligne.BackColor = fondChoisi;
+            });
             c.DoubleClick += (_, _) => Protege(ouvrir);
             c.ContextMenuStrip = menu;
             foreach (Control enfant in c.Controls) Rends(enfant);

@@ -113,7 +113,7 @@ public partial class Fen_Demarrage
             string date = r["DATEBL"] is DateTime dt ? dt.ToString("dd/MM/yyyy", Fr) : "";
             string etat = Dec(r["ENATTENTE"]) == 1 ? "en attente" : Dec(r["DEHORS"]) > 0 ? Dec(r["DEHORS"]) + " produit(s) dehors" : "rentré";
             var ligne = LigneMouvement(Txt(r["NUMEROPIECE"]) + "  du " + date + "  ·  " + etat, "", true);
-            RendPiece(ligne, num == _blAffiche, () => _blChoisi = num, () => { _blChoisi = _blAffiche = num; ModifieBL(); }, menu);
+            RendPiece(ligne, num == _blAffiche, () => _blChoisi = _blAffiche = num, () => { _blChoisi = _blAffiche = num; ModifieBL(); }, menu);
             lignesBL.Add(ligne);
         }
         if (lignesBL.Count == 0) lignesBL.Add(Ligne("Aucun bon de livraison.", Police, Gris));
@@ -167,7 +167,7 @@ public partial class Fen_Demarrage
             string date = r["DATECOMMANDE"] is DateTime dt ? dt.ToString("dd/MM/yyyy", Fr) : "";
             var ligne = LigneMouvement(Txt(r["NUMEROPIECE"]) + "  du " + date + "  ·  " + EtatCommande((int)Dec(r["ETATCOMMANDE"])),
                 Dec(r["TOTALHT"]).ToString(Globales.FormatMontant, Fr), true);
-            RendPiece(ligne, num == _cdeAffichee, () => _cdeChoisie = num, () => { _cdeChoisie = _cdeAffichee = num; ModifieCommande(); }, menu);
+            RendPiece(ligne, num == _cdeAffichee, () => _cdeChoisie = _cdeAffichee = num, () => { _cdeChoisie = _cdeAffichee = num; ModifieCommande(); }, menu);
             lignesCde.Add(ligne);
         }
         if (lignesCde.Count == 0) lignesCde.Add(Ligne("Aucune commande.", Police, Gris));

@@ -109,7 +109,8 @@ namespace ZalriTix.Fenetres
                 // A reference that is not found leaves the window in its no-product state.
                 if (reference != "") Protege(delegate { Prend(reference); });
             };
-            Shown += delegate { SAI_ChampCB.Focus(); };
+            // A product taken at Load keeps the focus on the quantity.
+            Shown += delegate { (_produit == null ? SAI_ChampCB : Sai_Quantite.Saisie).Focus(); };
         }
 
         /// <summary>

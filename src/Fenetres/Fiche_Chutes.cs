@@ -199,7 +199,8 @@ namespace ZalriTix.Fenetres
                     using MemoryStream flux = new(_photo);
                     // Copying into a new Bitmap removes the image's dependence on the stream,
                     // which is closed when this block ends.
-                    IMG_Photo.Image = new Bitmap(Image.FromStream(flux));
+                    using Image source = Image.FromStream(flux);
+                    IMG_Photo.Image = new Bitmap(source);
                 }
                 catch (Exception)
                 {

@@ -278,7 +278,7 @@ public class Fiche_Produit : FicheSimple
         IMG_Photo.Image = null;                            // libère l'image partagée avant le Dispose
         ancienne?.Dispose();
         if (_photo is not null)
-            try { using var flux = new MemoryStream(_photo); IMG_Photo.Image = new Bitmap(Image.FromStream(flux)); }
+            try { using var flux = new MemoryStream(_photo); using var source = Image.FromStream(flux); IMG_Photo.Image = new Bitmap(source); }
             catch (Exception) { /* photo illisible : cadre vide */ }
         IMG_Photo.Invalidate();
     }

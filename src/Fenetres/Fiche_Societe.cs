@@ -115,7 +115,7 @@ public class Fiche_Societe : FicheSimple
         Img_Logo.Image?.Dispose();
         Img_Logo.Image = null;
         if (_logo != null)
-            try { using var ms = new MemoryStream(_logo); Img_Logo.Image = new Bitmap(Image.FromStream(ms)); }
+            try { using var ms = new MemoryStream(_logo); using var source = Image.FromStream(ms); Img_Logo.Image = new Bitmap(source); }
             catch { /* fichier non-image : on laisse le logo vide */ }
     }
 
@@ -154,7 +154,7 @@ public class Fiche_Societe : FicheSimple
 
         // Si le scan-badge est imposé, il faut d'abord des collaborateurs qui ont un code-barres
         // (sinon personne ne pourra jamais pointer et l'utilisateur serait coincé).
-        if (ScanCBUtilisateurPC.Checked || ChoixLoginPC.SelectedIndex == 1)
+        if (ScanCBUtilisateurPC.Checked || ChoixLoginPC.SelectedIndex == 1 || ScanCBUtilisateurAndroid.Checked)
         {
             var nbBadges = Convert.ToInt32(Valeur(
                 "SELECT COUNT(*) FROM PERSONNE WHERE COALESCE(TRIM(CODEBARRE), '') <> ''"));

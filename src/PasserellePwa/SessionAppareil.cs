@@ -1448,7 +1448,7 @@ public sealed partial class SessionAppareil : IDisposable
         foreach (var (reference, libelle, unite, q, recue, prix, remise, cond, zone) in bruts)
         {
             var z = zone == "" ? zoneTel : zone;
-            var p = LitUnProduit(reference, zoneTel) ?? new JsonObject { ["reference"] = reference, ["libelle"] = libelle, ["unite"] = unite, ["stockTotal"] = 0, ["stockMini"] = 0 };
+            var p = LitUnProduit(reference, z) ?? new JsonObject { ["reference"] = reference, ["libelle"] = libelle, ["unite"] = unite, ["stockTotal"] = 0, ["stockMini"] = 0 };
             // The line's packaging overrides the product's in the reply.
             p["conditionnement"] = cond;
             lignes.Add(new JsonObject { ["produit"] = p, ["quantite"] = q, ["recue"] = recue, ["prixColis"] = prix, ["remise"] = remise, ["zone"] = z });

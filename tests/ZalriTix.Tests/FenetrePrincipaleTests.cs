@@ -98,9 +98,21 @@ public class FenetrePrincipaleTests : IDisposable
         Assert.Equal(dernier, Champ<long>("_blAffiche"));
         Assert.Contains(TextesDuDetail(), t => t.StartsWith("BL7"));
 
-        // Un clic sur un autre BL de la fiche le choisit.
-        typeof(Fen_Demarrage).GetField("_blChoisi", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(_fen, ancien);
-        Appelle("AfficheDetail");
+        // Un double-clic (à la souris, xdotool) sur un autre BL de la fiche le choisit et l'ouvre.
+        var bl7 = CadreTests.Tous(Champ<Panel>("_detail")).First(c => c.Text.StartsWith("BL7"));
+        var centre = bl7.PointToScreen(new System.Drawing.Point(bl7.Width / 2, bl7.Height / 2));
+        Fen_BL ouvert = null;
+        var minuteur = new Timer { Interval = 50 };
+        minuteur.Tick += (_, _) => { foreach (var f in Application.OpenForms.OfType<Fen_BL>().ToList()) { ouvert = f; f.Close(); } };
+        minuteur.Start();
+        try
+        {
+            var souris = System.Diagnostics.Process.Start("xdotool", $"mousemove {centre.X} {centre.Y} click --repeat 2 --delay 100 1");
+            for (var fin = DateTime.Now.AddSeconds(10); ouvert == null && DateTime.Now < fin; System.Threading.Thread.Sleep(10)) Application.DoEvents();
+            souris.WaitForExit();
+        }
+        finally { minuteur.Dispose(); }
+        Assert.NotNull(ouvert);
         Assert.Equal(ancien, Champ<long>("_blAffiche"));
     }
 

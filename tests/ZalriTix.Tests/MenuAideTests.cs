@@ -194,7 +194,7 @@ public class MenuAideTests
         foreach (var table in ImportWinDev.TablesAImporter().Where(t => !ImportWinDev.TablesTelralorSeul.Contains(t)))
             File.WriteAllText(Path.Combine(rep, table + ".csv"), "");
         File.WriteAllText(Path.Combine(rep, "ZONESTOCKAGE.csv"), "NomZone\r\nAtelier\r\n", System.Text.Encoding.UTF8);
-        File.WriteAllText(Path.Combine(rep, "PRODUIT.csv"), "Reference;LibProd;PrixAchatHT\r\nP1;\"Planche; chêne\";3\r\nP2;Vis;12,5\r\n", System.Text.Encoding.UTF8);
+        File.WriteAllText(Path.Combine(rep, "PRODUIT.csv"), "Reference;LibProd;PrixAchatHT;IdSsFamille\r\nP1;\"Planche; chêne\";3;99999999999999999999\r\nP2;Vis;12,5;\r\n", System.Text.Encoding.UTF8);
 
         using (var fenetre = new Fen_ImportWinDev())
         {
@@ -203,8 +203,10 @@ public class MenuAideTests
             ((System.Windows.Forms.Button)fenetre.Controls["BTN_OK"]).PerformClick();
         }
 
-        var produits = Bdd.Requete("SELECT REFERENCE, LIBPROD, PRIXACHATHT FROM PRODUIT ORDER BY REFERENCE").Rows.Cast<DataRow>().ToList();
+        // Un code entier trop grand pour 64 bits est enregistré vide, sans arrêter la reprise.
+        var produits = Bdd.Requete("SELECT REFERENCE, LIBPROD, PRIXACHATHT, IDSSFAMILLE FROM PRODUIT ORDER BY REFERENCE").Rows.Cast<DataRow>().ToList();
         Assert.Equal(new[] { "P1", "P2" }, produits.Select(r => Convert.ToString(r[0])));
+        Assert.Equal(DBNull.Value, produits[0][3]);
         Assert.Equal("Planche; chêne", produits[0][1]);
         Assert.Equal(12.5m, Convert.ToDecimal(produits[1][2]));
         Assert.Equal("Atelier", Convert.ToString(Bdd.Valeur("SELECT NOMZONE FROM ZONESTOCKAGE")));

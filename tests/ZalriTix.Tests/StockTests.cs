@@ -174,7 +174,8 @@ public class StockTests
     public void UnRetourDeBLRameneLeStockEtReduitCeQuiEstDehors()
     {
         Entree("VIS", 10, 2);
-        long num = BLDeDeuxVis(Destinataire());
+        long code = Destinataire();
+        long num = BLDeDeuxVis(code);
 
         Assert.True(Modale<Fen_RetourBL, bool>(() => Fen_RetourBL.Ouvre(null, num), f =>
         {
@@ -188,6 +189,11 @@ public class StockTests
         Assert.Equal("", Verrous.BloquePar("BL", num));
         Assert.Equal(0, Nombre("SELECT COUNT(*) FROM VERROU"));
         Coherent();
+
+        // Sa copie (Dupliquer BL) part sans rien de retourné.
+        Outils.ReponseOuiNon = false;
+        long copie = Modale<Fen_BL, long>(() => { using var f = new Fen_BL(0, code, num); f.ShowDialog(); return f.NumBLEnregistre; }, f => Appelle(f, "Enregistre", false));
+        Assert.Equal(0m, Mouvements.Dec(Bdd.Valeur("SELECT QRETOUR FROM LIGNEBL WHERE NUMBL = @N", ("@N", copie))));
     }
 
     [Fact]
