@@ -102,16 +102,13 @@ public class FenetrePrincipaleTests : IDisposable
         var bl7 = CadreTests.Tous(Champ<Panel>("_detail")).First(c => c.Text.StartsWith("BL7"));
         var centre = bl7.PointToScreen(new System.Drawing.Point(bl7.Width / 2, bl7.Height / 2));
         Fen_BL ouvert = null;
-        var minuteur = new Timer { Interval = 50 };
-        minuteur.Tick += (_, _) => { foreach (var f in Application.OpenForms.OfType<Fen_BL>().ToList()) { ouvert = f; f.Close(); } };
-        minuteur.Start();
-        try
+        StockTests.Modale<Fen_BL, bool>(() =>
         {
             var souris = System.Diagnostics.Process.Start("xdotool", $"mousemove {centre.X} {centre.Y} click --repeat 2 --delay 100 1");
             for (var fin = DateTime.Now.AddSeconds(10); ouvert == null && DateTime.Now < fin; System.Threading.Thread.Sleep(10)) Application.DoEvents();
             souris.WaitForExit();
-        }
-        finally { minuteur.Dispose(); }
+            return true;
+        }, f => ouvert = f);
         Assert.NotNull(ouvert);
         Assert.Equal(ancien, Champ<long>("_blAffiche"));
     }

@@ -102,7 +102,7 @@ public class StockTests
 
     /// <summary>Lance une ouverture modale du programme et agit dans sa fenêtre F dès qu'elle est visible,
     /// puis la ferme si l'action ne l'a pas fait.</summary>
-    private static R Modale<F, R>(Func<R> ouvre, Action<F> agir) where F : Form
+    internal static R Modale<F, R>(Func<R> ouvre, Action<F> agir) where F : Form
     {
         Exception erreur = null;
         F vue = null;
