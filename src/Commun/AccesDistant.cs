@@ -175,7 +175,7 @@ namespace ZalriTix.Commun
             // is plain line I/O on sond.
             var tunnel = TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L');
             var (dissimule, sond) = TunnelTelephone.PaireLocale();
-            var fil = new Thread(() => { TunnelTelephone.Relie(tunnel.Item2, new NetworkStream(dissimule, true), tunnel.Item3, tunnel.Item4); })
+            var fil = new Thread(() => { TunnelTelephone.Relie(tunnel.flux, new NetworkStream(dissimule, true), tunnel.idTel, tunnel.cible); })
             { IsBackground = true };
             fil.Start();
             try
@@ -188,7 +188,7 @@ namespace ZalriTix.Commun
                     return TunnelTelephone.LitLigne(flux).Trim();
                 }
             }
-            finally { fil.Join(2000); tunnel.Item1.Dispose(); }
+            finally { fil.Join(2000); tunnel.client.Dispose(); }
         }
 
         /// <summary>Demande au PC serveur l'identifiant du relais pour ce dossier ;
@@ -253,7 +253,7 @@ namespace ZalriTix.Commun
             if (idRelais == "") return;
             // A test tunnel is opened and closed at once, so redirection only starts when the
             // relay actually reaches the server.
-            try { TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L').Item1.Dispose(); }
+            try { TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L').client.Dispose(); }
             catch (Exception exception)
             {
                 Outils.Info("Le PC serveur n'est pas joignable sur le réseau, ni à distance par Internet." + Environment.NewLine + Environment.NewLine + exception.Message);
@@ -306,7 +306,7 @@ namespace ZalriTix.Commun
             var (dissimule, sond) = TunnelTelephone.PaireLocale();
             new Thread(() =>
             {
-                using (tunnel.Item1) TunnelTelephone.Relie(tunnel.Item2, new NetworkStream(sond, true), tunnel.Item3, tunnel.Item4);
+                using (tunnel.client) TunnelTelephone.Relie(tunnel.flux, new NetworkStream(sond, true), tunnel.idTel, tunnel.cible);
             })
             { IsBackground = true, Name = "AccesDistantDocuments" }.Start();
             return new NetworkStream(dissimule, true);
@@ -346,7 +346,7 @@ namespace ZalriTix.Commun
                 // Small request/response packets are sent without waiting to be coalesced.
                 dissimule.NoDelay = true;
                 var tunnel = TunnelTelephone.OuvreDepuisTelephone(identite.idRelais, identite.idTel, identite.cle, cible);
-                using (tunnel.Item1) TunnelTelephone.Relie(tunnel.Item2, new NetworkStream(dissimule, true), tunnel.Item3, tunnel.Item4);
+                using (tunnel.client) TunnelTelephone.Relie(tunnel.flux, new NetworkStream(dissimule, true), tunnel.idTel, tunnel.cible);
             }
             catch (Exception)
             {

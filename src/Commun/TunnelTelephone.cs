@@ -44,7 +44,7 @@ public static class TunnelTelephone
 
     /// <summary>Ouvre un tunnel vers la cible du PC serveur à travers le relais. Rend la connexion (à libérer),
     /// son flux, puis l'appareil et la cible, que Relie reprend pour nommer ses fils.</summary>
-    public static (TcpClient, Stream, string, char) OuvreDepuisTelephone(string idRelais, string idTel, byte[] cle, char cible)
+    public static (TcpClient client, Stream flux, string idTel, char cible) OuvreDepuisTelephone(string idRelais, string idTel, byte[] cle, char cible)
     {
         var client = new TcpClient();
         try
