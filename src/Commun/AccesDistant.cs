@@ -172,16 +172,16 @@ namespace ZalriTix.Commun
         private static string DemandeParRelais(string idRelais, string idTel, byte[] cle, string ligne)
         {
             // The tunnel is bridged to a local socket pair by a background thread, so the request
-            // is plain line I/O on sond.
+            // is plain line I/O on coteLocal.
             var tunnel = TunnelTelephone.OuvreDepuisTelephone(idRelais, idTel, cle, 'L');
-            var (dissimule, sond) = TunnelTelephone.PaireLocale();
-            var fil = new Thread(() => { TunnelTelephone.Relie(tunnel.flux, new NetworkStream(dissimule, true), tunnel.idTel, tunnel.cible); })
+            var (coteTunnel, coteLocal) = TunnelTelephone.PaireLocale();
+            var fil = new Thread(() => { TunnelTelephone.Relie(tunnel.flux, new NetworkStream(coteTunnel, true), tunnel.idTel, tunnel.cible); })
             { IsBackground = true };
             fil.Start();
             try
             {
-                sond.ReceiveTimeout = 20000;
-                using (var flux = new NetworkStream(sond, true))
+                coteLocal.ReceiveTimeout = 20000;
+                using (var flux = new NetworkStream(coteLocal, true))
                 {
                     var envoi = Encoding.UTF8.GetBytes(ligne + "\n");
                     flux.Write(envoi, 0, envoi.Length);
@@ -303,13 +303,13 @@ namespace ZalriTix.Commun
             // _identite is set only in Choisit. Each call opens its own tunnel, which the thread
             // disposes when the relay ends.
             var tunnel = TunnelTelephone.OuvreDepuisTelephone(_identite.idRelais, _identite.idTel, _identite.cle, 'D');
-            var (dissimule, sond) = TunnelTelephone.PaireLocale();
+            var (coteLocal, coteTunnel) = TunnelTelephone.PaireLocale();
             new Thread(() =>
             {
-                using (tunnel.client) TunnelTelephone.Relie(tunnel.flux, new NetworkStream(sond, true), tunnel.idTel, tunnel.cible);
+                using (tunnel.client) TunnelTelephone.Relie(tunnel.flux, new NetworkStream(coteTunnel, true), tunnel.idTel, tunnel.cible);
             })
             { IsBackground = true, Name = "AccesDistantDocuments" }.Start();
-            return new NetworkStream(dissimule, true);
+            return new NetworkStream(coteLocal, true);
         }
 
         /// <summary>
@@ -326,11 +326,11 @@ namespace ZalriTix.Commun
             {
                 while (true)
                 {
-                    Socket dissimule;
-                    try { dissimule = ecoute.AcceptSocket(); }
+                    Socket local;
+                    try { local = ecoute.AcceptSocket(); }
                     catch (Exception) { break; }
                     // One thread and one tunnel per accepted local connection.
-                    new Thread(() => Relie(dissimule, cible, identite)) { IsBackground = true, Name = "AccesDistant" }.Start();
+                    new Thread(() => Relie(local, cible, identite)) { IsBackground = true, Name = "AccesDistant" }.Start();
                 }
             })
             { IsBackground = true, Name = "AccesDistantPorte" }.Start();
@@ -339,20 +339,20 @@ namespace ZalriTix.Commun
 
         private static string _serveur = "";
 
-        private static void Relie(Socket dissimule, char cible, (string idTel, byte[] cle, string idRelais) identite)
+        private static void Relie(Socket local, char cible, (string idTel, byte[] cle, string idRelais) identite)
         {
             try
             {
                 // Small request/response packets are sent without waiting to be coalesced.
-                dissimule.NoDelay = true;
+                local.NoDelay = true;
                 var tunnel = TunnelTelephone.OuvreDepuisTelephone(identite.idRelais, identite.idTel, identite.cle, cible);
-                using (tunnel.client) TunnelTelephone.Relie(tunnel.flux, new NetworkStream(dissimule, true), tunnel.idTel, tunnel.cible);
+                using (tunnel.client) TunnelTelephone.Relie(tunnel.flux, new NetworkStream(local, true), tunnel.idTel, tunnel.cible);
             }
             catch (Exception)
             {
                 // Closing the local socket lets the client see the connection drop instead of
                 // hanging.
-                try { dissimule.Dispose(); } catch (Exception) { }
+                try { local.Dispose(); } catch (Exception) { }
             }
         }
     }

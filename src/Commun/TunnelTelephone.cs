@@ -78,11 +78,11 @@ public static class TunnelTelephone
         ecoute.Start();
         try
         {
-            var sond = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            sond.Connect((IPEndPoint)ecoute.LocalEndpoint);
-            var dissimule = ecoute.AcceptSocket();
-            dissimule.NoDelay = sond.NoDelay = true;
-            return (dissimule, sond);
+            var connectee = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            connectee.Connect((IPEndPoint)ecoute.LocalEndpoint);
+            var acceptee = ecoute.AcceptSocket();
+            acceptee.NoDelay = connectee.NoDelay = true;
+            return (acceptee, connectee);
         }
         finally { ecoute.Stop(); }
     }
