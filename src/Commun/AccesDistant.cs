@@ -122,7 +122,7 @@ namespace ZalriTix.Commun
                 if (recu.Length != 2 || recu[0] != "OK")
                     throw new InvalidOperationException(
                         "Code inconnu ou expiré." + Environment.NewLine + Environment.NewLine +
-                        "Vérifiez le code (il ne sert qu'une fois et n'est valable que " + 5 + " minutes), ou demandez-en un " +
+                        "Vérifiez le code (il ne sert qu'une fois et n'est valable que " + Telephones.MinutesCode + " minutes), ou demandez-en un " +
                         "nouveau au bureau. L'accès à distance doit aussi être activé sur le PC serveur.");
                 idRelais = recu[1];
                 // The same pairing line as AppaireCePC, now carried over the relay connection.
@@ -152,7 +152,7 @@ namespace ZalriTix.Commun
             var champs = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cleTel, alea2), infos).Split('\n');
             // Field 2 is the database path on the server. When it is empty, the path is built from
             // the dossier name.
-            var base2 = champs.Length > 2 ? champs[2].Trim() : "";
+            var baseServeur = champs.Length > 2 ? champs[2].Trim() : "";
 
             // Avoids overwriting a local dossier: "Stock" becomes "Stock 2", then "Stock 3".
             var nomFinal = nomDossier; int n = 2;
@@ -161,7 +161,7 @@ namespace ZalriTix.Commun
             Globales.gsAdresseServeur = adresse != "" ? adresse : "localhost";
             Globales.gnPort = 3100;
             // Uses the server's dossier name, not the suffixed local one.
-            Globales.gsCheminBaseServeur = base2 != "" ? base2 : Dossiers.BaseSurServeur(nomDossier);
+            Globales.gsCheminBaseServeur = baseServeur != "" ? baseServeur : Dossiers.BaseSurServeur(nomDossier);
             Dossiers.EnregistreConnexionClientServeur(nomFinal);
             // Stored under the final local name so Identite finds it when that dossier opens.
             Enregistre(nomFinal, alea, cleTel, idRelais);
@@ -198,8 +198,7 @@ namespace ZalriTix.Commun
             var alea = ProtocoleTelephone.NouvelAlea();
             var reponse = Demande(hote, port, "TELRALOR-TEL-MDP " + idTel + " " + alea);
             if (reponse == "" || reponse == "INCONNU") return "";
-            var cle2 = ProtocoleTelephone.CleConnexion(cle, alea);
-            var champs = ProtocoleTelephone.Dechiffre(cle2, reponse).Split('\n');
+            var champs = ProtocoleTelephone.Dechiffre(ProtocoleTelephone.CleConnexion(cle, alea), reponse).Split('\n');
             // The relay id is field 4. With fewer than 5 fields the result is "", meaning remote
             // access is not open.
             return champs.Length >= 5 ? champs[4].Trim() : "";
@@ -216,8 +215,7 @@ namespace ZalriTix.Commun
                 {
                     var bytes = Encoding.UTF8.GetBytes(ligne + "\n");
                     flux.Write(bytes, 0, bytes.Length);
-                    var reponse = TunnelTelephone.LitLigne(flux).Trim();
-                    return reponse;
+                    return TunnelTelephone.LitLigne(flux).Trim();
                 }
             }
         }
