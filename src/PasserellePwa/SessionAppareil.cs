@@ -275,7 +275,7 @@ public sealed partial class SessionAppareil : IDisposable
         };
     }
 
-    private static List<ZalriTix.Commun.PostesConnectes.Poste> Postes(FbConnection cnx)
+    private static List<PostesConnectes.Poste> Postes(FbConnection cnx)
     {
         var fb = new List<(string, string, bool, DateTime?)>();
         using (var cmd = new FbCommand("SELECT MON$REMOTE_HOST || COALESCE('|' || TRIM(MON$REMOTE_OS_USER), ''), MON$REMOTE_PROCESS, IIF(MON$ATTACHMENT_ID = CURRENT_CONNECTION, 1, 0), " +
@@ -297,19 +297,19 @@ public sealed partial class SessionAppareil : IDisposable
                 break;
             }
             catch (FbException) { noms.Clear(); }
-        return ZalriTix.Commun.PostesConnectes.Liste(fb, noms, "LORLEMEX");
+        return PostesConnectes.Liste(fb, noms, "LORLEMEX");
     }
 
     /// <summary>Postes du dossier fusionnés avec la liste renvoyée par le PC serveur pour les autres dossiers ;
     /// la liste du dossier seul si elle n'est pas disponible.</summary>
-    private static List<ZalriTix.Commun.PostesConnectes.Poste> PostesTousDossiers(List<ZalriTix.Commun.PostesConnectes.Poste> dossier)
+    private static List<PostesConnectes.Poste> PostesTousDossiers(List<PostesConnectes.Poste> dossier)
     {
         try
         {
             var lignes = ServeurLocal.DemandeLignes("TELRALOR-POSTES", "FIN");
             // With no answer lines, only this folder's list is used.
             if (lignes == null) return dossier;
-            return ZalriTix.Commun.PostesConnectes.Fusion(dossier, lignes.Select(ZalriTix.Commun.PostesConnectes.Lit).Where(p => p != null));
+            return PostesConnectes.Fusion(dossier, lignes.Select(PostesConnectes.Lit).Where(p => p != null));
         }
         catch { return dossier; }   // sans réponse, la liste du dossier seul
     }
@@ -473,7 +473,7 @@ public sealed partial class SessionAppareil : IDisposable
                 "CAST(MON$TIMESTAMP AS TIMESTAMP) FROM MON$ATTACHMENTS", _cnx);
             using (var r = lit.ExecuteReader())
                 while (r.Read()) fb.Add((r.IsDBNull(0) ? "" : r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1), Convert.ToInt32(r[2]) == 1, r.IsDBNull(3) ? (DateTime?)null : r.GetDateTime(3)));
-            var cle = ZalriTix.Commun.PostesConnectes.CleCourante(fb, "LORLEMEX");
+            var cle = PostesConnectes.CleCourante(fb, "LORLEMEX");
             // If no key is found for this attachment, nothing is recorded.
             if (cle == null) return;
             // MATCHING (POSTE) keeps one row per post, updated at each login.
@@ -588,7 +588,7 @@ public sealed partial class SessionAppareil : IDisposable
     /// <summary>Texte vide ou blanc → NULL, sinon le texte sans espaces autour.</summary>
     private static object Vide(string s) => string.IsNullOrWhiteSpace(s) ? DBNull.Value : s.Trim();
 
-    private static decimal Nombre(System.Text.Json.Nodes.JsonNode n)
+    private static decimal Nombre(JsonNode n)
     {
         // A missing value counts as 0.
         if (n == null) return 0;
@@ -625,7 +625,7 @@ public sealed partial class SessionAppareil : IDisposable
         try { var valeur = travail(tr); tr.Commit(); return valeur; }
         catch { try { tr.Rollback(); } catch { } throw; }
     }
-    private static JsonArray Tableau<T>(IEnumerable<T> liste, Func<T, System.Text.Json.Nodes.JsonNode> f)
+    private static JsonArray Tableau<T>(IEnumerable<T> liste, Func<T, JsonNode> f)
     {
         var ja = new JsonArray();
         foreach (var x in liste) ja.Add(f(x));
@@ -821,7 +821,7 @@ public sealed partial class SessionAppareil : IDisposable
     {
         var p = new List<(string, object)> { ("@ZONE", zone) };
         var where = new List<string> { "COALESCE(P.PLUSAUTILISER, 0) = 0" };
-        var lettres = ZalriTix.Commun.RechercheMots.Condition(texte, p, "M", "P.REFERENCE", "P.LIBPROD", "P.GENCODE", "P.GENCODEPERSO");
+        var lettres = RechercheMots.Condition(texte, p, "M", "P.REFERENCE", "P.LIBPROD", "P.GENCODE", "P.GENCODEPERSO");
         if (lettres != "") where.Add(lettres);
         // Fournisseur choisi : null = toutes les références.
         if (fournisseur != null) { where.Add("P.NOMFOURNISSEUR = @F"); p.Add(("@F", fournisseur)); }
@@ -848,7 +848,7 @@ public sealed partial class SessionAppareil : IDisposable
             while (r.Read()) liste.Add(LitProduit(r));
         // RechercheChutes passes false to keep its size order.
         if (trie) liste.Sort((a, b) => Alpha.Compare(a["libelle"].GetValue<string>(), b["libelle"].GetValue<string>()));
-        return new JsonObject { ["ok"] = true, ["liste"] = Tableau(liste, x => (System.Text.Json.Nodes.JsonNode)x) };
+        return new JsonObject { ["ok"] = true, ["liste"] = Tableau(liste, x => x) };
     }
 
     /// <summary>Un produit par sa référence, null s'il n'existe plus.</summary>
@@ -1291,7 +1291,7 @@ public sealed partial class SessionAppareil : IDisposable
     private JsonObject Destinataires(string texte)
     {
         var p = new List<(string, object)>();
-        var where = ZalriTix.Commun.RechercheMots.Condition(texte, p, "M", "NOM", "PRENOM", "VILLE", "GENCODE");
+        var where = RechercheMots.Condition(texte, p, "M", "NOM", "PRENOM", "VILLE", "GENCODE");
         var liste = new List<(long code, string nom, string ville)>();
         using (var cmd = Cmd("SELECT FIRST 100 CODE, TRIM(COALESCE(NOM, '') || ' ' || COALESCE(PRENOM, '')), VILLE FROM DESTINATAIRE" +
             (where == "" ? "" : " WHERE " + where) + " ORDER BY NOM", p.ToArray()))
@@ -1603,7 +1603,7 @@ public sealed partial class SessionAppareil : IDisposable
                 liste.Add(new JsonObject { ["produit"] = p, ["quantite"] = affiche, ["prixColis"] = prix * cond, ["zone"] = zone });
             }
         liste.Sort((a, b) => Alpha.Compare(a["produit"]["libelle"].GetValue<string>(), b["produit"]["libelle"].GetValue<string>()));
-        return new JsonObject { ["ok"] = true, ["liste"] = Tableau(liste, x => (System.Text.Json.Nodes.JsonNode)x) };
+        return new JsonObject { ["ok"] = true, ["liste"] = Tableau(liste, x => x) };
     }
 
     /// <summary>Réception des marchandises d'une commande validée : pour chaque ligne reçue (quantité &gt; 0), entrée
