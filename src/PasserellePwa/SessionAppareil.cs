@@ -277,16 +277,16 @@ public sealed partial class SessionAppareil : IDisposable
 
     private static List<PostesConnectes.Poste> Postes(FbConnection cnx)
     {
-        var fb = new List<(string, string, bool, DateTime?)>();
+        var attachements = new List<(string, string, bool, DateTime?)>();
         using (var cmd = new FbCommand("SELECT MON$REMOTE_HOST || COALESCE('|' || TRIM(MON$REMOTE_OS_USER), ''), MON$REMOTE_PROCESS, IIF(MON$ATTACHMENT_ID = CURRENT_CONNECTION, 1, 0), " +
             "CAST(MON$TIMESTAMP AS TIMESTAMP) FROM MON$ATTACHMENTS", cnx))
         using (var r = cmd.ExecuteReader())
-            while (r.Read()) fb.Add((r.IsDBNull(0) ? "" : r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1), Convert.ToInt32(r[2]) == 1, r.IsDBNull(3) ? (DateTime?)null : r.GetDateTime(3)));
+            while (r.Read()) attachements.Add((r.IsDBNull(0) ? "" : r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1), Convert.ToInt32(r[2]) == 1, r.IsDBNull(3) ? null : r.GetDateTime(3)));
         // Les noms : téléphones et postes connectés, repli sur les téléphones seuls si la première requête échoue.
-        var durees = new[] { "SELECT 'T', CODETEL, NOM FROM TELEPHONE UNION ALL SELECT 'P', C.POSTE, P.NOMPRENOM FROM POSTECONNECTE C LEFT JOIN PERSONNE P ON P.PECLEUNIK = C.PECLEUNIK", "SELECT 'T', CODETEL, NOM FROM TELEPHONE" };
+        var requetes = new[] { "SELECT 'T', CODETEL, NOM FROM TELEPHONE UNION ALL SELECT 'P', C.POSTE, P.NOMPRENOM FROM POSTECONNECTE C LEFT JOIN PERSONNE P ON P.PECLEUNIK = C.PECLEUNIK", "SELECT 'T', CODETEL, NOM FROM TELEPHONE" };
         var noms = new List<(string, string, string)>();
         // The first query needs POSTECONNECTE. When it fails, the phones-only query is tried.
-        foreach (var sql in durees)
+        foreach (var sql in requetes)
             try
             {
                 // Cleared before each try so rows from a failed query never mix with the next one.
@@ -297,7 +297,7 @@ public sealed partial class SessionAppareil : IDisposable
                 break;
             }
             catch (FbException) { noms.Clear(); }
-        return PostesConnectes.Liste(fb, noms, "LORLEMEX");
+        return PostesConnectes.Liste(attachements, noms, "LORLEMEX");
     }
 
     /// <summary>Postes du dossier fusionnés avec la liste renvoyée par le PC serveur pour les autres dossiers ;
@@ -369,8 +369,8 @@ public sealed partial class SessionAppareil : IDisposable
         // Badge modes fall back to 1 when no person has a barcode, so a badge-only mode never
         // applies with no badge to scan.
         if (choix == 1) return 1;
-        using var cole = new FbCommand("SELECT COUNT(*) FROM PERSONNE WHERE COALESCE(TRIM(CODEBARRE), '') <> ''", _cnx);
-        return Convert.ToInt32(cole.ExecuteScalar()) == 0 ? 1 : choix;
+        using var cmdBadges = new FbCommand("SELECT COUNT(*) FROM PERSONNE WHERE COALESCE(TRIM(CODEBARRE), '') <> ''", _cnx);
+        return Convert.ToInt32(cmdBadges.ExecuteScalar()) == 0 ? 1 : choix;
     }
 
     private JsonObject LoginBadge(string code)
@@ -450,11 +450,11 @@ public sealed partial class SessionAppareil : IDisposable
                 return liste;
             }
         }
-        using var tete = new FbCommand("SELECT COALESCE(IDGROUPWARE, 0) FROM PERSONNE WHERE PECLEUNIK = @P", _cnx);
-        tete.Parameters.AddWithValue("@P", personne);
+        using var cmdGroupe = new FbCommand("SELECT COALESCE(IDGROUPWARE, 0) FROM PERSONNE WHERE PECLEUNIK = @P", _cnx);
+        cmdGroupe.Parameters.AddWithValue("@P", personne);
         // A group id without its GROUPWARE row gives an empty object, so everything is refused. No
         // group, or no such person, gives null, so everything is allowed.
-        return Convert.ToInt64(tete.ExecuteScalar() ?? 0L) != 0 ? new JsonObject() : null;
+        return Convert.ToInt64(cmdGroupe.ExecuteScalar() ?? 0L) != 0 ? new JsonObject() : null;
     }
 
     /// <summary>
@@ -468,12 +468,12 @@ public sealed partial class SessionAppareil : IDisposable
     {
         try
         {
-            var fb = new List<(string, string, bool, DateTime?)>();
+            var attachements = new List<(string, string, bool, DateTime?)>();
             using var lit = new FbCommand("SELECT MON$REMOTE_HOST || COALESCE('|' || TRIM(MON$REMOTE_OS_USER), ''), MON$REMOTE_PROCESS, IIF(MON$ATTACHMENT_ID = CURRENT_CONNECTION, 1, 0), " +
                 "CAST(MON$TIMESTAMP AS TIMESTAMP) FROM MON$ATTACHMENTS", _cnx);
             using (var r = lit.ExecuteReader())
-                while (r.Read()) fb.Add((r.IsDBNull(0) ? "" : r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1), Convert.ToInt32(r[2]) == 1, r.IsDBNull(3) ? (DateTime?)null : r.GetDateTime(3)));
-            var cle = PostesConnectes.CleCourante(fb, "LORLEMEX");
+                while (r.Read()) attachements.Add((r.IsDBNull(0) ? "" : r.GetString(0), r.IsDBNull(1) ? "" : r.GetString(1), Convert.ToInt32(r[2]) == 1, r.IsDBNull(3) ? null : r.GetDateTime(3)));
+            var cle = PostesConnectes.CleCourante(attachements, "LORLEMEX");
             // If no key is found for this attachment, nothing is recorded.
             if (cle == null) return;
             // MATCHING (POSTE) keeps one row per post, updated at each login.
