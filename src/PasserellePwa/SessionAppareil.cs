@@ -164,7 +164,7 @@ public sealed partial class SessionAppareil : IDisposable
             catch (MessageException ex) { sortie = new JsonObject { ["ok"] = false, ["message"] = ex.Message }; }
             catch (Exception ex)
             {
-                Journal.Ecrit("Appareil " + Court(_idTel) + " : erreur (" + op(demande) + ") " + ex.GetType().Name + " : " + ex.Message);
+                Journal.Ecrit("Appareil " + Court(_idTel) + " : erreur (" + Op(demande) + ") " + ex.GetType().Name + " : " + ex.Message);
                 sortie = new JsonObject { ["ok"] = false, ["message"] = "Erreur sur le PC serveur : " + ex.Message };
             }
             // The counter is echoed so the client can pair each reply with its request.
@@ -181,7 +181,7 @@ public sealed partial class SessionAppareil : IDisposable
         var recu = await Relais.LitTexteAsync(_ws, 1000);
         JsonObject demande;
         try { demande = JsonNode.Parse(ProtocoleTelephone.Dechiffre(_cle, recu ?? "")) as JsonObject; } catch { return; }
-        if (op(demande) != "adieu") return;
+        if (Op(demande) != "adieu") return;
         var retire = ServeurLocal.RetireAppareil(_idTel);
         // Session encore ouverte pour cet appareil : coupée.
         if (Actives.TryGetValue(_idTel, out var ancienne))
@@ -195,7 +195,7 @@ public sealed partial class SessionAppareil : IDisposable
         await EnvoieAsync(new JsonObject { ["ok"] = retire });
     }
 
-    private static string op(JsonObject d) { try { return d?["op"]?.GetValue<string>() ?? ""; } catch { return ""; } }
+    private static string Op(JsonObject d) { try { return d?["op"]?.GetValue<string>() ?? ""; } catch { return ""; } }
 
     /// <summary>
     /// Every reply after the opening line is encrypted with the connection key.
