@@ -821,8 +821,8 @@ public sealed partial class SessionAppareil : IDisposable
     {
         var p = new List<(string, object)> { ("@ZONE", zone) };
         var where = new List<string> { "COALESCE(P.PLUSAUTILISER, 0) = 0" };
-        var lettres = RechercheMots.Condition(texte, p, "M", "P.REFERENCE", "P.LIBPROD", "P.GENCODE", "P.GENCODEPERSO");
-        if (lettres != "") where.Add(lettres);
+        var condition = RechercheMots.Condition(texte, p, "M", "P.REFERENCE", "P.LIBPROD", "P.GENCODE", "P.GENCODEPERSO");
+        if (condition != "") where.Add(condition);
         // Fournisseur choisi : null = toutes les références.
         if (fournisseur != null) { where.Add("P.NOMFOURNISSEUR = @F"); p.Add(("@F", fournisseur)); }
         // The first 100 are picked in LIBPROD database order, then re-sorted for display without
@@ -1333,10 +1333,10 @@ public sealed partial class SessionAppareil : IDisposable
         var v = d["valeurs"] as JsonObject ?? new JsonObject();
         string Chaine(string k) => v[k]?.GetValue<string>() ?? "";
         // NOM in capitals, EMAIL and WEB in lower case, blank values as NULL.
-        object Val_(string k) => Vide(k switch { "NOM" => Chaine(k).ToUpperInvariant(), "EMAIL" or "WEB" => Chaine(k).ToLowerInvariant(), _ => Chaine(k) });
+        object Valeur(string k) => Vide(k switch { "NOM" => Chaine(k).ToUpperInvariant(), "EMAIL" or "WEB" => Chaine(k).ToLowerInvariant(), _ => Chaine(k) });
         if (Chaine("NOM").Trim() == "") throw new MessageException("Le nom est obligatoire.");
         // Parameter names are "@" plus the column name, shared by the INSERT and the UPDATE.
-        var p = ChampsDestinataire.Select(k => ("@" + k, Val_(k))).ToList();
+        var p = ChampsDestinataire.Select(k => ("@" + k, Valeur(k))).ToList();
         var nouveau = Transaction(tr =>
         {
             if (code == 0) return Convert.ToInt64(Val("INSERT INTO DESTINATAIRE (" + string.Join(", ", ChampsDestinataire) + ") " +
@@ -1426,7 +1426,7 @@ public sealed partial class SessionAppareil : IDisposable
     /// <summary>
     /// State 1 is pending and 2 is validated. State 3, fully received, is not listed.
     /// </summary>
-    private JsonObject Commandes(int a) => new() { ["ok"] = true, ["attente"] = ListeCommandes(1), ["valides"] = ListeCommandes(2) };
+    private JsonObject Commandes(int etat) => new() { ["ok"] = true, ["attente"] = ListeCommandes(1), ["valides"] = ListeCommandes(2) };
 
     /// <summary>Chargement d'une commande dans la saisie : en-tête + lignes.</summary>
     private JsonObject ChargeCommande(long num, string zoneTel)
@@ -1480,7 +1480,7 @@ public sealed partial class SessionAppareil : IDisposable
         if (lignes.Count == 0) throw new MessageException("Votre commande est vide.");
         // Lines with neither quantity nor receipt are dropped. The emptiness check above still
         // counts them.
-        var keep = lignes.Where(l => l.q > 0 || l.recue > 0).ToList();  // lignes sans quantité ni réception sautées
+        var gardees = lignes.Where(l => l.q > 0 || l.recue > 0).ToList();  // lignes sans quantité ni réception sautées
         var (numEnregistre, numeroEnregistre, etatEnregistre) = Transaction(tr =>
         {
             // Reçu déjà constaté sur les lignes de ce numéro (quantité en colis).
@@ -1494,7 +1494,7 @@ public sealed partial class SessionAppareil : IDisposable
             var recues = new List<(string reference, string libelle, string unite, decimal q, decimal recue, decimal prix, decimal remise, (decimal cond, string zone) fin)>();
             // The client's "recue" is set aside; the received quantity comes only from the
             // database.
-            foreach (var (reference, q, _, prix, remise, cond, zone) in keep)
+            foreach (var (reference, q, _, prix, remise, cond, zone) in gardees)
             {
                 string libelle = ""; string unite = "";
                 using (var cmd = CmdT("SELECT LIBPROD, UNITE FROM PRODUIT WHERE REFERENCE = @R", tr, ("@R", reference)))
@@ -1598,9 +1598,9 @@ public sealed partial class SessionAppareil : IDisposable
                 var mini = M(r, 12); var stock = M(r, 11); var cond = M(r, 13); var prix = M(r, 9);
                 // Orders enough to reach twice the minimum, in whole packs, and at least one. A
                 // minimum of 10, stock of 4 and packs of 6 give ⌈(20 - 4) / 6⌉ = 3 packs.
-                var affiche = Math.Max(1, Math.Ceiling((2 * mini - stock) / cond));
+                var quantite = Math.Max(1, Math.Ceiling((2 * mini - stock) / cond));
                 // A unit price of 2.50 in packs of 6 gives a pack price of 15.
-                liste.Add(new JsonObject { ["produit"] = p, ["quantite"] = affiche, ["prixColis"] = prix * cond, ["zone"] = zone });
+                liste.Add(new JsonObject { ["produit"] = p, ["quantite"] = quantite, ["prixColis"] = prix * cond, ["zone"] = zone });
             }
         liste.Sort((a, b) => Alpha.Compare(a["produit"]["libelle"].GetValue<string>(), b["produit"]["libelle"].GetValue<string>()));
         return new JsonObject { ["ok"] = true, ["liste"] = Tableau(liste, x => x) };
