@@ -78,7 +78,7 @@ public partial class Fen_Demarrage
             if (Application.OpenForms.Cast<Form>().Any(f => f != this && f.Visible)) return;
             if (_table.CurrentCell?.IsEditing == true) return;       // saisie en cours : on attend
             // Bouton de souris enfoncé ou menu déroulant ouvert : on attend.
-            if (MouseButtons != MouseButtons.None || ToolStripManager_MenuOuvert()) return;
+            if (MouseButtons != MouseButtons.None || MenuDeroulantOuvert()) return;
             var compteur = Bdd.CompteurModifications();
             // A negative counter leaves _compteurModifs unchanged, so the next tick tries again.
             if (compteur < 0 || compteur == _compteurModifs) return;
@@ -101,7 +101,7 @@ public partial class Fen_Demarrage
     }
 
     /// <summary>Vrai quand un menu déroulant (ToolStripDropDown) du menu ou de la liste est ouvert.</summary>
-    private bool ToolStripManager_MenuOuvert()
+    private bool MenuDeroulantOuvert()
         => Application.OpenForms.Count > 0 && (MainMenuStrip?.Items.OfType<ToolStripMenuItem>().Any(i => i.DropDown.Visible) == true || _table.ContextMenuStrip?.Visible == true);
 
     /// <summary>Zones de stockage.</summary>

@@ -138,7 +138,7 @@ public class FenetrePrincipaleTests : IDisposable
     [Fact]
     public void LeRafraichissementDesTroisSecondesTourneSousMonoEtRechargeLaListe()
     {
-        Assert.False((bool)Appelle("ToolStripManager_MenuOuvert"));
+        Assert.False((bool)Appelle("MenuDeroulantOuvert"));
         Bdd.Ajoute("PRODUIT", new Dictionary<string, object> { ["REFERENCE"] = "AUTRE", ["LIBPROD"] = "Ajouté ailleurs" });
         var minuteur = Champ<Timer>("_minuteurModifs");
         typeof(Timer).GetMethod("OnTick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(minuteur, new object[] { EventArgs.Empty });
