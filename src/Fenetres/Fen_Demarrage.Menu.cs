@@ -349,7 +349,7 @@ public partial class Fen_Demarrage : Form
     /// </summary>
     private Control ConstruitOnglets()
     {
-        var bas = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = Look.Fond };
+        var bandeau = new Panel { Dock = DockStyle.Top, Height = 54, BackColor = Look.Fond };
         var onglets = new FlowLayoutPanel { Dock = DockStyle.Fill, WrapContents = false, BackColor = Look.Fond, Padding = new Padding(0, 8, 0, 0) };
         foreach (var (sec, texte, icone) in new[]
         {
@@ -385,9 +385,9 @@ public partial class Fen_Demarrage : Form
 
         // The Fill tab strip is added before the Right input panel so that it takes only the width
         // the input panel leaves.
-        bas.Controls.Add(onglets);
-        bas.Controls.Add(saisie);
-        return bas;
+        bandeau.Controls.Add(onglets);
+        bandeau.Controls.Add(saisie);
+        return bandeau;
     }
 
     // ============================================================ actions
@@ -399,9 +399,9 @@ public partial class Fen_Demarrage : Form
     /// </summary>
     private Control ConstruitRuban()
     {
-        var bas = new Panel { Dock = DockStyle.Top, Height = 84, BackColor = Look.Cadre, Padding = new Padding(1) };
+        var cadre = new Panel { Dock = DockStyle.Top, Height = 84, BackColor = Look.Cadre, Padding = new Padding(1) };
         var ruban = new FlowLayoutPanel { Dock = DockStyle.Fill, BackColor = Color.White, WrapContents = false, Padding = new Padding(0) };
-        bas.Controls.Add(ruban);
+        cadre.Controls.Add(ruban);
         // The section group starts with an empty title. Its title and buttons are filled when a
         // tab is chosen.
         _actionsSection = Groupe(ruban, "", 430, out _titreGroupeSection, false);
@@ -424,6 +424,6 @@ public partial class Fen_Demarrage : Form
             ("≡", "Mouvements", "Consulter tous les mouvements de stock", () => TousLesMouvements("")),
         })
             analyses.Controls.Add(Bouton(icone, texte, bulle, act));
-        return bas;
+        return cadre;
     }
 }

@@ -158,9 +158,9 @@ namespace ZalriTix.Fenetres
         private void ConstruitColonneGauche()
         {
             // --- la zone de stockage : tout en haut -------------------------
-            Panel bas = Carte("Zone de stockage", out _);
-            bas.Dock = DockStyle.Top;
-            bas.Height = 170;
+            Panel carteZones = Carte("Zone de stockage", out _);
+            carteZones.Dock = DockStyle.Top;
+            carteZones.Height = 170;
 
             // With IntegralHeight off the list fills the card exactly. Its 26 px owner-drawn rows
             // come from DessineChoix.
@@ -177,7 +177,7 @@ namespace ZalriTix.Fenetres
                     Protege(() => AfficheListe(true));
                 }
             };
-            AjouteDans(bas, _zones);
+            AjouteDans(carteZones, _zones);
 
             _carteFamilles = Carte("Familles", out _);
             _carteFamilles.Dock = DockStyle.Fill;   // prend la place disponible
@@ -272,7 +272,7 @@ namespace ZalriTix.Fenetres
             _gauche.Controls.Add(Espace());
             _gauche.Controls.Add(filtre);
             _gauche.Controls.Add(Espace());
-            _gauche.Controls.Add(bas);
+            _gauche.Controls.Add(carteZones);
         }
 
         /// <summary>Place le contenu dans la zone interne blanche d'une carte.</summary>
