@@ -314,7 +314,7 @@ public partial class Fen_Demarrage
             " OR D.TELEPHONE LIKE @T OR D.MOBILE LIKE @T OR D.GENCODE = @CB";
         return Bdd.Requete("SELECT D.CODE, D.NOM, D.PRENOM, D.VILLE, D.TELEPHONE, D.MOBILE, " +
             "(SELECT COUNT(*) FROM BL B WHERE B.CODE = D.CODE) AS NBBL FROM DESTINATAIRE D" + condition +
-            " ORDER BY " + Bdd.Alpha("D.NOM"), ("@T", (object)("%" + Filtre + "%")), ("@CB", (object)Filtre));
+            " ORDER BY " + Bdd.Alpha("D.NOM"), ("@T", "%" + Filtre + "%"), ("@CB", Filtre));
     }
 
     /// <summary>Fournisseurs, avec leur nombre de commandes en cours.</summary>
@@ -324,7 +324,7 @@ public partial class Fen_Demarrage
             " WHERE UPPER(F.NOMFOURNISSEUR) LIKE UPPER(@T) OR UPPER(F.VILLE) LIKE UPPER(@T) OR F.TELEPHONE LIKE @T";
         return Bdd.Requete("SELECT F.NOMFOURNISSEUR, F.VILLE, F.TELEPHONE, F.EMAIL, " +
             "(SELECT COUNT(*) FROM COMMANDEFOURNISSEUR C WHERE C.NOMFOURNISSEUR = F.NOMFOURNISSEUR AND COALESCE(C.ETATCOMMANDE, 0) IN (1, 2)) AS ENCOURS " +
-            "FROM FOURNISSEUR F" + condition + " ORDER BY " + Bdd.Alpha("F.NOMFOURNISSEUR"), ("@T", (object)("%" + Filtre + "%")));
+            "FROM FOURNISSEUR F" + condition + " ORDER BY " + Bdd.Alpha("F.NOMFOURNISSEUR"), ("@T", "%" + Filtre + "%"));
     }
 
     /// <summary>Quantité restant à livrer sur les commandes fournisseur dans les états donnés.</summary>
@@ -346,7 +346,7 @@ public partial class Fen_Demarrage
         var t = Bdd.Requete("SELECT P.REFERENCE, P.LIBPROD, COALESCE(P.QSTOCK, 0) AS STOCK, COALESCE(P.STOCKMINI, 0) AS MINI, " +
             "P.NOMFOURNISSEUR, COALESCE(P.CONDITIONNEMENT, 0) AS COND, " + EnCommande("1, 2") + " AS ENCDE FROM PRODUIT P WHERE " +
             ConditionACommander + condition + " ORDER BY " + Bdd.Alpha("P.NOMFOURNISSEUR") + ", " + Bdd.Alpha("P.REFERENCE"),
-            ("@T", (object)("%" + Filtre + "%")));
+            ("@T", "%" + Filtre + "%"));
         t.Columns.Add("PROPOSE", typeof(decimal));
         foreach (DataRow r in t.Rows)
         {
@@ -424,7 +424,7 @@ public partial class Fen_Demarrage
         // Matches either barcode or the reference, ignoring case. When several products match,
         // FIRST 1 keeps only one.
         var reference = Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODE = @C OR GENCODEPERSO = @C OR UPPER(REFERENCE) = UPPER(@C)",
-            ("@C", (object)code));
+            ("@C", code));
         if (reference != null && reference != DBNull.Value)
         {
             // Tous les filtres sont levés pour que le produit soit dans la liste.
@@ -452,7 +452,7 @@ public partial class Fen_Demarrage
             return;
         }
         // Recipients are matched on GENCODE only.
-        var destinataire = Bdd.Valeur("SELECT FIRST 1 CODE FROM DESTINATAIRE WHERE GENCODE = @C", ("@C", (object)code));
+        var destinataire = Bdd.Valeur("SELECT FIRST 1 CODE FROM DESTINATAIRE WHERE GENCODE = @C", ("@C", code));
         if (destinataire != null && destinataire != DBNull.Value)
         {
             if (_section != Section.Destinataires) ChoisitSection(Section.Destinataires);

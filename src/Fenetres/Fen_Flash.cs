@@ -72,8 +72,8 @@ namespace ZalriTix.Fenetres
             {
                 // Only GENCODE, then GENCODEPERSO, are searched. Unlike the transfer window, a
                 // typed reference is not accepted.
-                DataTable T = Bdd.Requete("SELECT FIRST 1 REFERENCE, LIBPROD, PMP FROM PRODUIT WHERE GENCODE = @C", ("@C", (object)Code));
-                if (T.Rows.Count == 0) T = Bdd.Requete("SELECT FIRST 1 REFERENCE, LIBPROD, PMP FROM PRODUIT WHERE GENCODEPERSO = @C", ("@C", (object)Code));
+                DataTable T = Bdd.Requete("SELECT FIRST 1 REFERENCE, LIBPROD, PMP FROM PRODUIT WHERE GENCODE = @C", ("@C", Code));
+                if (T.Rows.Count == 0) T = Bdd.Requete("SELECT FIRST 1 REFERENCE, LIBPROD, PMP FROM PRODUIT WHERE GENCODEPERSO = @C", ("@C", Code));
                 if (T.Rows.Count == 0)
                 {
                     Ligne("", Code, "Code-barres inconnu", "", true);

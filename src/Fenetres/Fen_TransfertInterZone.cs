@@ -150,9 +150,9 @@ namespace ZalriTix.Fenetres
             // The lookup order is GENCODE, then GENCODEPERSO, then the reference ignoring case.
             // The first match wins, so a code that is also another product's reference resolves to
             // the barcode's product.
-            object Ref = Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODE = @C", ("@C", (object)Duree))
-                      ?? Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODEPERSO = @C", ("@C", (object)Duree))
-                      ?? Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE UPPER(REFERENCE) = UPPER(@C)", ("@C", (object)Duree));
+            object Ref = Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODE = @C", ("@C", Duree))
+                      ?? Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODEPERSO = @C", ("@C", Duree))
+                      ?? Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE UPPER(REFERENCE) = UPPER(@C)", ("@C", Duree));
             // ?? falls through only on null, so a DBNull from an earlier query ends the chain and
             // is treated here as not found.
             if (Ref == null || Ref is DBNull)
@@ -242,7 +242,7 @@ namespace ZalriTix.Fenetres
             if (Utilisateur == 0) return;
             // PMP is read again from the database rather than from _produit, which was loaded when
             // the product was picked.
-            decimal PMP = Mouvements.Dec(Bdd.Valeur("SELECT PMP FROM PRODUIT WHERE REFERENCE = @R", ("@R", (object)Ref)));
+            decimal PMP = Mouvements.Dec(Bdd.Valeur("SELECT PMP FROM PRODUIT WHERE REFERENCE = @R", ("@R", Ref)));
             // Both movements share one transaction, so a failure on either leaves neither booked.
             // They carry the same quantity and PMP with opposite signs, so the product's total
             // stock is unchanged.
