@@ -145,20 +145,20 @@ namespace ZalriTix.Fenetres
 
         private void Cherche()
         {
-            string Duree = SAI_ChampCB.Text.Trim();
-            if (Duree == "") return;
+            string Code = SAI_ChampCB.Text.Trim();
+            if (Code == "") return;
             // The lookup order is GENCODE, then GENCODEPERSO, then the reference ignoring case.
             // The first match wins, so a code that is also another product's reference resolves to
             // the barcode's product.
-            object Ref = Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODE = @C", ("@C", Duree))
-                      ?? Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODEPERSO = @C", ("@C", Duree))
-                      ?? Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE UPPER(REFERENCE) = UPPER(@C)", ("@C", Duree));
+            object Ref = Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODE = @C", ("@C", Code))
+                      ?? Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE GENCODEPERSO = @C", ("@C", Code))
+                      ?? Bdd.Valeur("SELECT FIRST 1 REFERENCE FROM PRODUIT WHERE UPPER(REFERENCE) = UPPER(@C)", ("@C", Code));
             // ?? falls through only on null, so a DBNull from an earlier query ends the chain and
             // is treated here as not found.
             if (Ref == null || Ref is DBNull)
             {
                 System.Media.SystemSounds.Hand.Play();
-                Outils.Info("Aucun produit ne correspond à « " + Duree + " ».");
+                Outils.Info("Aucun produit ne correspond à « " + Code + " ».");
                 NonTrouve();
                 return;
             }
