@@ -149,7 +149,7 @@ namespace ZalriTix.Fenetres
             foreach (var (icone, texte, bulle, action, fort) in actions)
                 _actionsSection.Controls.Add(Bouton(icone, texte, bulle, action, fort));
             // le groupe s'elargit selon le nombre de boutons, 430 px au moins
-            _ = _actionsSection.Parent!.Width = Math.Max(430, actions.Length * 70 + 14);
+            _actionsSection.Parent!.Width = Math.Max(430, actions.Length * 70 + 14);
             _actionsSection.ResumeLayout();
         }
 
