@@ -53,7 +53,7 @@ public class Fen_ChoixEtiquettes : FenetreTitre
         _liste = new DataGridView
         {
             Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackgroundColor = Color.White,
-            GridColor = Color.FromArgb(230, 235, 241), AutoGenerateColumns = false,
+            GridColor = Theme.GrisClair, AutoGenerateColumns = false,
             AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false,
             RowHeadersVisible = false, EditMode = DataGridViewEditMode.EditOnEnter, SelectionMode = DataGridViewSelectionMode.CellSelect,
             MultiSelect = false, EnableHeadersVisualStyles = false, Font = Theme.Police,

@@ -371,7 +371,7 @@ public partial class Fen_Demarrage : Form
         }
 
         var saisie = new Panel { Dock = DockStyle.Right, Width = 380, BackColor = Look.Fond, Padding = new Padding(0, 10, 0, 6) };
-        var cadre = new Panel { Dock = DockStyle.Fill, BackColor = Color.FromArgb(201, 213, 226), Padding = new Padding(1) };
+        var cadre = new Panel { Dock = DockStyle.Fill, BackColor = Look.Cadre, Padding = new Padding(1) };
         var champ = new Panel { Dock = DockStyle.Fill, BackColor = Color.White, Padding = new Padding(10, 9, 10, 0) };
         SAI_ChampCB = new TextBox { Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, Font = new Font("Segoe UI", 10f), PlaceholderText = "Scannez un code-barre ou tapez une référence (F2)" };
         // SuppressKeyPress stops the Enter key from going on to the text box after the search is

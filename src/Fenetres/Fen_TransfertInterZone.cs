@@ -50,7 +50,7 @@ namespace ZalriTix.Fenetres
                 }
             };
             Contenu.Controls.Add(SAI_ChampCB);
-            Lib_ProduitTrouve = new Label { Location = new Point(14, 52), Size = new Size(576, 26), Font = new Font("Segoe UI", 11F, FontStyle.Bold), ForeColor = Color.FromArgb(31, 63, 96), UseMnemonic = false, AutoEllipsis = true };
+            Lib_ProduitTrouve = new Label { Location = new Point(14, 52), Size = new Size(576, 26), Font = new Font("Segoe UI", 11F, FontStyle.Bold), ForeColor = Look.TexteTitre, UseMnemonic = false, AutoEllipsis = true };
             Lib_Stock = new Label { Location = new Point(14, 78), Size = new Size(576, 20), Font = Theme.Police, ForeColor = Theme.Gris, UseMnemonic = false };
             Contenu.Controls.Add(Lib_ProduitTrouve);
             Contenu.Controls.Add(Lib_Stock);

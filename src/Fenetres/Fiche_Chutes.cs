@@ -124,7 +124,7 @@ namespace ZalriTix.Fenetres
             SAI_Etat = Pn(new ChampSaisie { Libelle = "État", LargeurLibelle = 120, Location = new Point(12, 460), Size = new Size(482, 56), MaxLength = 200, Multiligne = true });
 
             // l'image à droite et les valeurs par défaut
-            IMG_Photo = Pn(new PictureBox { Location = new Point(510, 222), Size = new Size(230, 160), BorderStyle = BorderStyle.FixedSingle, BackColor = Color.FromArgb(241, 244, 249), SizeMode = PictureBoxSizeMode.Zoom });
+            IMG_Photo = Pn(new PictureBox { Location = new Point(510, 222), Size = new Size(230, 160), BorderStyle = BorderStyle.FixedSingle, BackColor = Look.Fond, SizeMode = PictureBoxSizeMode.Zoom });
             IMG_Photo.Paint += (s, e) =>
             {
                 // The placeholder text is drawn only while there is no image.
