@@ -55,12 +55,12 @@ namespace ZalriTix.Fenetres
             : base("Création rapide d'une chute", 760, 560, "Création", 0L, 664, 44)
         {
             // bouton « + » à droite d'un champ
-            void P(int x, int y, string aide, Action clic) => Plus(x, y + 2, aide, clic);
+            void PlusDuChamp(int x, int y, string aide, Action clic) => Plus(x, y + 2, aide, clic);
 
             // Méthode de calcul de la référence
-            RefAuto = Pn(new RadioButton { Text = "Référence automatique", Location = new Point(132, 46), AutoSize = true, Checked = true, Font = Theme.Police, ForeColor = Theme.Texte });
-            RefSaisie = Pn(new RadioButton { Text = "Référence saisie :", Location = new Point(312, 46), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte });
-            Sai_Reference = po("", 448, 42, 200, 50, 0);
+            RefAuto = Ajoute(new RadioButton { Text = "Référence automatique", Location = new Point(132, 46), AutoSize = true, Checked = true, Font = Theme.Police, ForeColor = Theme.Texte });
+            RefSaisie = Ajoute(new RadioButton { Text = "Référence saisie :", Location = new Point(312, 46), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte });
+            Sai_Reference = Champ("", 448, 42, 200, 50, 0);
             Sai_Reference.Enabled = false;
             // The manual reference field is editable only while its radio button is checked, and
             // it takes focus when the button is selected.
@@ -72,28 +72,28 @@ namespace ZalriTix.Fenetres
             Bulle.SetToolTip(RefAuto, "C + n° utilisateur + U + compteur + LO longueur + LA largeur + E épaisseur (comme SelviVia Stock WinDev)");
 
             // Libellé : laissé vide, le libellé reste CHUTE + matière + dimensions
-            Sai_Libelle = po("Libellé", 12, 78, 636, 250, lib2: 120);
+            Sai_Libelle = Champ("Libellé", 12, 78, 636, 250, largeurLibelle: 120);
             Bulle.SetToolTip(Sai_Libelle.Saisie, "Laissé vide : CHUTE, la matière et les dimensions");
 
             // dimensions
-            SAI_LONGUE = pp("Longueur", 12, 116, 240);
-            SAI_LARGE = pp("Largeur", 12, 150, 240);
-            SAI_EPAISSE = pp("Épaisseur", 12, 184, 240);
-            Sai_Quantite = pp("Quantité", 270, 116, 200, 80);
+            SAI_LONGUE = Chiffres("Longueur", 12, 116, 240);
+            SAI_LARGE = Chiffres("Largeur", 12, 150, 240);
+            SAI_EPAISSE = Chiffres("Épaisseur", 12, 184, 240);
+            Sai_Quantite = Chiffres("Quantité", 270, 116, 200, 80);
             Sai_Quantite.Valeur = "1";
-            COMBO_ZONE = pq("Zone", 270, 150, 260, 80);
+            COMBO_ZONE = Combo("Zone", 270, 150, 260, 80);
 
             // tableaux cliquables de chutes
-            CB_MATIERE = pq("Matière", 12, 222, 450);
-            P(468, 222, "Tableau des matières", () => Tableau(new Fen_MatiereTableau(), CB_MATIERE, "MATIERE", "MATIERE"));
-            CB_COLORIS = pq("Coloris", 12, 256, 450);
-            P(468, 256, "Tableau des coloris", () => Tableau(new Fen_ColorisTableau(), CB_COLORIS, "COLORIS", "COLORIS"));
-            CB_FamilleProduit = pq("Famille", 12, 290, 450);
+            CB_MATIERE = Combo("Matière", 12, 222, 450);
+            PlusDuChamp(468, 222, "Tableau des matières", () => Tableau(new Fen_MatiereTableau(), CB_MATIERE, "MATIERE", "MATIERE"));
+            CB_COLORIS = Combo("Coloris", 12, 256, 450);
+            PlusDuChamp(468, 256, "Tableau des coloris", () => Tableau(new Fen_ColorisTableau(), CB_COLORIS, "COLORIS", "COLORIS"));
+            CB_FamilleProduit = Combo("Famille", 12, 290, 450);
             // The family list may have changed, so the sub-families are reloaded to match the
             // current family.
-            P(468, 290, "Tableau des familles", () => { Tableau(new Fen_FamilleTableau(), CB_FamilleProduit, "FAMILLE", "FAMILLE"); RemplitSousFamilles(); });
-            CB_SousFamilleProduit = pq("Sous-famille", 12, 324, 450);
-            P(468, 324, "Tableau des sous-familles", () =>
+            PlusDuChamp(468, 290, "Tableau des familles", () => { Tableau(new Fen_FamilleTableau(), CB_FamilleProduit, "FAMILLE", "FAMILLE"); RemplitSousFamilles(); });
+            CB_SousFamilleProduit = Combo("Sous-famille", 12, 324, 450);
+            PlusDuChamp(468, 324, "Tableau des sous-familles", () =>
             {
                 // Sub-families belong to a family, so their table cannot be opened without one.
                 if (CB_FamilleProduit.ValeurTexte == "")
@@ -108,8 +108,8 @@ namespace ZalriTix.Fenetres
                 RemplitSousFamilles();
             });
             CB_FamilleProduit.SelectionLigne += (s, e) => Protege(RemplitSousFamilles);
-            CB_Fournisseur = pq("Fournisseur", 12, 358, 450);
-            P(468, 358, "Nouveau fournisseur", () =>
+            CB_Fournisseur = Combo("Fournisseur", 12, 358, 450);
+            PlusDuChamp(468, 358, "Nouveau fournisseur", () =>
             {
                 string ref_ = Fiche_Fournisseur.Ouvre(this, "Création", "");
                 if (ref_ is null) { return; }
@@ -117,22 +117,22 @@ namespace ZalriTix.Fenetres
                 CB_Fournisseur.Remplit(Bdd.Requete("SELECT NOMFOURNISSEUR FROM FOURNISSEUR ORDER BY " + Bdd.Alpha("NOMFOURNISSEUR")), "NOMFOURNISSEUR", "NOMFOURNISSEUR", "");
                 CB_Fournisseur.Valeur = ref_;
             });
-            SAI_PrixNetAchatProduit = pp("Prix d'achat HT", 12, 392, 240);
-            Sai_GenCodePerso = po("Code-barres", 262, 392, 232, 50, 90);
+            SAI_PrixNetAchatProduit = Chiffres("Prix d'achat HT", 12, 392, 240);
+            Sai_GenCodePerso = Champ("Code-barres", 262, 392, 232, 50, 90);
             Sai_GenCodePerso.Indication = "Scannez ou saisissez";
-            SAI_EMPLACE = po("Emplacement", 12, 426, 482, 50);
-            SAI_Etat = Pn(new ChampSaisie { Libelle = "État", LargeurLibelle = 120, Location = new Point(12, 460), Size = new Size(482, 56), MaxLength = 200, Multiligne = true });
+            SAI_EMPLACE = Champ("Emplacement", 12, 426, 482, 50);
+            SAI_Etat = Ajoute(new ChampSaisie { Libelle = "État", LargeurLibelle = 120, Location = new Point(12, 460), Size = new Size(482, 56), MaxLength = 200, Multiligne = true });
 
             // l'image à droite et les valeurs par défaut
-            IMG_Photo = Pn(new PictureBox { Location = new Point(510, 222), Size = new Size(230, 160), BorderStyle = BorderStyle.FixedSingle, BackColor = Look.Fond, SizeMode = PictureBoxSizeMode.Zoom });
+            IMG_Photo = Ajoute(new PictureBox { Location = new Point(510, 222), Size = new Size(230, 160), BorderStyle = BorderStyle.FixedSingle, BackColor = Look.Fond, SizeMode = PictureBoxSizeMode.Zoom });
             IMG_Photo.Paint += (s, e) =>
             {
                 // The placeholder text is drawn only while there is no image.
                 if (IMG_Photo.Image is not null) { return; }
                 TextRenderer.DrawText(e.Graphics, "Aucune photo", Theme.Police, IMG_Photo.ClientRectangle, Color.FromArgb(159, 179, 200), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
             };
-            Pn(new BoutonCampinGest { Text = "Choisir une photo...", Location = new Point(510, 388), Size = new Size(140, 24) }).Click += (s, e) => Protege(ChoisitPhoto);
-            Pn(new BoutonCampinGest { Text = "Aucune", Location = new Point(658, 388), Size = new Size(82, 24) }).Click += (s, e) => Protege(() => AffichePhoto(null));
+            Ajoute(new BoutonCampinGest { Text = "Choisir une photo...", Location = new Point(510, 388), Size = new Size(140, 24) }).Click += (s, e) => Protege(ChoisitPhoto);
+            Ajoute(new BoutonCampinGest { Text = "Aucune", Location = new Point(658, 388), Size = new Size(82, 24) }).Click += (s, e) => Protege(() => AffichePhoto(null));
             CB_Fournisseur.Remplit(Bdd.Requete("SELECT NOMFOURNISSEUR FROM FOURNISSEUR ORDER BY " + Bdd.Alpha("NOMFOURNISSEUR")), "NOMFOURNISSEUR", "NOMFOURNISSEUR", "");
             CB_FamilleProduit.Remplit(Bdd.Requete("SELECT FAMILLE FROM FAMILLE ORDER BY " + Bdd.Alpha("FAMILLE")), "FAMILLE", "FAMILLE", "");
             CB_MATIERE.Remplit(Bdd.Requete("SELECT MATIERE FROM MATIERE ORDER BY " + Bdd.Alpha("MATIERE")), "MATIERE", "MATIERE", "");
@@ -404,19 +404,18 @@ namespace ZalriTix.Fenetres
         }
 
         // helpers de construction
-        private T Pn<T>(T c) where T : Control { Controls.Add(c); return c; }
-        private ChampSaisie po(string lib, int x, int y, int l, int max, int lib2 = 120) =>
-            Pn(new ChampSaisie { Libelle = lib, LargeurLibelle = lib2, Location = new Point(x, y), Size = new Size(l, 28), MaxLength = max });
-        private ChampSaisie pp(string lib, int x, int y, int l, int lib2 = 120)
+        private ChampSaisie Champ(string libelle, int x, int y, int largeur, int max, int largeurLibelle = 120) =>
+            Ajoute(new ChampSaisie { Libelle = libelle, LargeurLibelle = largeurLibelle, Location = new Point(x, y), Size = new Size(largeur, 28), MaxLength = max });
+        private ChampSaisie Chiffres(string libelle, int x, int y, int largeur, int largeurLibelle = 120)
         {
-            ChampSaisie c = po(lib, x, y, l, 20, lib2);
+            ChampSaisie c = Champ(libelle, x, y, largeur, 20, largeurLibelle);
             c.AlignementDroite = true;
             // On leaving the field the value is rewritten in French format with up to six
             // decimals, so 12.5 is shown as "12,5".
             c.Saisie.Leave += (s, e) => c.Valeur = Outils.Val(c.Valeur).ToString("0.######", Fr);
             return c;
         }
-        private ChampCombo pq(string lib, int x, int y, int l, int lib2 = 120) =>
-            Pn(new ChampCombo { Libelle = lib, LargeurLibelle = lib2, Location = new Point(x, y), Size = new Size(l, 26) });
+        private ChampCombo Combo(string libelle, int x, int y, int largeur, int largeurLibelle = 120) =>
+            Ajoute(new ChampCombo { Libelle = libelle, LargeurLibelle = largeurLibelle, Location = new Point(x, y), Size = new Size(largeur, 26) });
     }
 }
