@@ -111,11 +111,11 @@ namespace ZalriTix.Fenetres
             CB_Fournisseur = Combo("Fournisseur", 12, 358, 450);
             PlusDuChamp(468, 358, "Nouveau fournisseur", () =>
             {
-                string ref_ = Fiche_Fournisseur.Ouvre(this, "Création", "");
-                if (ref_ is null) { return; }
+                string nom = Fiche_Fournisseur.Ouvre(this, "Création", "");
+                if (nom is null) { return; }
                 // The list is reloaded so the new supplier is in it before it is selected.
                 CB_Fournisseur.Remplit(Bdd.Requete("SELECT NOMFOURNISSEUR FROM FOURNISSEUR ORDER BY " + Bdd.Alpha("NOMFOURNISSEUR")), "NOMFOURNISSEUR", "NOMFOURNISSEUR", "");
-                CB_Fournisseur.Valeur = ref_;
+                CB_Fournisseur.Valeur = nom;
             });
             SAI_PrixNetAchatProduit = Chiffres("Prix d'achat HT", 12, 392, 240);
             Sai_GenCodePerso = Champ("Code-barres", 262, 392, 232, 50, 90);
@@ -350,8 +350,8 @@ namespace ZalriTix.Fenetres
             // during the insert is read back from the database.
             if (qte > 0 && Outils.OuiNon("La création de la chute s'est bien déroulée." + Environment.NewLine + Environment.NewLine + "Souhaitez-vous imprimer les étiquettes code-barres associées ?"))
             {
-                string saisi = Convert.ToString(Bdd.Valeur("SELECT GENCODE FROM PRODUIT WHERE REFERENCE = @R", ("@R", reference))) ?? "";
-                Popup_Etiquette.Ouvre(this, new List<Etiquette> { new(reference, libelle, gencode != "" ? gencode : saisi.Trim(), (int)Math.Ceiling(qte)) });
+                string genere = Convert.ToString(Bdd.Valeur("SELECT GENCODE FROM PRODUIT WHERE REFERENCE = @R", ("@R", reference))) ?? "";
+                Popup_Etiquette.Ouvre(this, new List<Etiquette> { new(reference, libelle, gencode != "" ? gencode : genere.Trim(), (int)Math.Ceiling(qte)) });
             }
             return true;
         }
