@@ -533,9 +533,9 @@ public partial class Fen_Demarrage : Form
         long num = Fen_BL.Duplique(this, _blAffiche);
         if (num == 0) return;
         // code du destinataire du BL copié, pour le re-sélectionner
-        object? created = Bdd.Valeur("SELECT CODE FROM BL WHERE NUMBL = @N", ("@N", num));
+        object? destinataire = Bdd.Valeur("SELECT CODE FROM BL WHERE NUMBL = @N", ("@N", num));
         ApresBL(num);
-        if (created is not null and not DBNull && Reselectionne(Convert.ToString(created, Fr)!))
+        if (destinataire is not null and not DBNull && Reselectionne(Convert.ToString(destinataire, Fr)!))
         {
             // The copy is set as the chosen BL again after reselecting the recipient, and then the
             // detail is rebuilt for that row.
