@@ -35,20 +35,20 @@ public class Fen_RechercheChute : FenetreTitre
 
         // Assigning the single field makes the struct definitely assigned, so it can be passed by
         // ref.
-        Bras bras;
-        bras.x = 16;
-        _lo = QChamp("Longueur mini", 70, ref bras);
-        bras.x += 6;
-        _la = QChamp("Largeur mini", 70, ref bras);
-        bras.x += 6;
-        _ep = QChamp("Épaisseur mini", 70, ref bras);
-        bras.x += 10;
+        Curseur curseur;
+        curseur.x = 16;
+        _lo = QChamp("Longueur mini", 70, ref curseur);
+        curseur.x += 6;
+        _la = QChamp("Largeur mini", 70, ref curseur);
+        curseur.x += 6;
+        _ep = QChamp("Épaisseur mini", 70, ref curseur);
+        curseur.x += 10;
         _matiere = QCombo("Matière", 180, new[] { "Toutes" }.Concat(Bdd.Requete("SELECT MATIERE FROM MATIERE ORDER BY "
-            + Bdd.Alpha("MATIERE")).Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0]))), ref bras);
+            + Bdd.Alpha("MATIERE")).Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0]))), ref curseur);
         _coloris = QCombo("Coloris", 180, new[] { "Tous" }.Concat(Bdd.Requete("SELECT COLORIS FROM COLORIS ORDER BY "
-            + Bdd.Alpha("COLORIS")).Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0]))), ref bras);
-        _type = QCombo("Type", 120, new[] { "Tous", "Neufs", "Chutes" }, ref bras);
-        BoutonCampinGest bRecherche = new() { Text = "Rechercher", Location = new Point(bras.x, 64), Size = new Size(110, 28), Principal = true };
+            + Bdd.Alpha("COLORIS")).Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0]))), ref curseur);
+        _type = QCombo("Type", 120, new[] { "Tous", "Neufs", "Chutes" }, ref curseur);
+        BoutonCampinGest bRecherche = new() { Text = "Rechercher", Location = new Point(curseur.x, 64), Size = new Size(110, 28), Principal = true };
         bRecherche.Click += (_, _) => Protege(Cherche);
         Controls.Add(bRecherche);
 
@@ -173,31 +173,31 @@ public class Fen_RechercheChute : FenetreTitre
     /// Passed by ref so each helper moves the shared horizontal cursor. Passed by value, every
     /// control would land at the same x.
     /// </summary>
-    private struct Bras { public int x; }
+    private struct Curseur { public int x; }
 
-    private TextBox QChamp(string lib, int l, ref Bras bras)
+    private TextBox QChamp(string lib, int l, ref Curseur curseur)
     {
-        Controls.Add(new Label { Text = lib, Location = new Point(bras.x, 46), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte, BackColor = Look.Fond });
-        TextBox t = new() { Location = new Point(bras.x, 66), Size = new Size(l, 26), Font = Theme.Police, TextAlign = HorizontalAlignment.Right };
+        Controls.Add(new Label { Text = lib, Location = new Point(curseur.x, 46), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte, BackColor = Look.Fond });
+        TextBox t = new() { Location = new Point(curseur.x, 66), Size = new Size(l, 26), Font = Theme.Police, TextAlign = HorizontalAlignment.Right };
         // Enter and leaving a field both rerun the search, so results follow the typed minimums.
         t.KeyDown += (_, e) => { if (e.KeyCode == Keys.Enter) { e.SuppressKeyPress = true; Protege(Cherche); } };
         t.Leave += (_, _) => Protege(Cherche);
         Controls.Add(t);
         // The next control starts after this one's width plus a 14 px gap.
-        bras.x += l + 14;
+        curseur.x += l + 14;
         return t;
     }
 
-    private ComboBox QCombo(string lib, int l, IEnumerable<string> valeurs, ref Bras bras)
+    private ComboBox QCombo(string lib, int l, IEnumerable<string> valeurs, ref Curseur curseur)
     {
-        Controls.Add(new Label { Text = lib, Location = new Point(bras.x, 46), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte, BackColor = Look.Fond });
-        ComboBox c = new() { Location = new Point(bras.x, 66), Size = new Size(l, 26), Font = Theme.Police, DropDownStyle = ComboBoxStyle.DropDownList };
+        Controls.Add(new Label { Text = lib, Location = new Point(curseur.x, 46), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte, BackColor = Look.Fond });
+        ComboBox c = new() { Location = new Point(curseur.x, 66), Size = new Size(l, 26), Font = Theme.Police, DropDownStyle = ComboBoxStyle.DropDownList };
         c.Items.AddRange(valeurs.Cast<object>().ToArray());
         // Set before the handler is attached, so building a combo does not trigger a search.
         c.SelectedIndex = 0;
         c.SelectedIndexChanged += (_, _) => Protege(Cherche);
         Controls.Add(c);
-        bras.x += l + 14;
+        curseur.x += l + 14;
         return c;
     }
 
