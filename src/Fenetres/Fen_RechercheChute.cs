@@ -37,17 +37,17 @@ public class Fen_RechercheChute : FenetreTitre
         // ref.
         Curseur curseur;
         curseur.x = 16;
-        _lo = QChamp("Longueur mini", 70, ref curseur);
+        _lo = Champ("Longueur mini", 70, ref curseur);
         curseur.x += 6;
-        _la = QChamp("Largeur mini", 70, ref curseur);
+        _la = Champ("Largeur mini", 70, ref curseur);
         curseur.x += 6;
-        _ep = QChamp("Épaisseur mini", 70, ref curseur);
+        _ep = Champ("Épaisseur mini", 70, ref curseur);
         curseur.x += 10;
-        _matiere = QCombo("Matière", 180, new[] { "Toutes" }.Concat(Bdd.Requete("SELECT MATIERE FROM MATIERE ORDER BY "
+        _matiere = Combo("Matière", 180, new[] { "Toutes" }.Concat(Bdd.Requete("SELECT MATIERE FROM MATIERE ORDER BY "
             + Bdd.Alpha("MATIERE")).Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0]))), ref curseur);
-        _coloris = QCombo("Coloris", 180, new[] { "Tous" }.Concat(Bdd.Requete("SELECT COLORIS FROM COLORIS ORDER BY "
+        _coloris = Combo("Coloris", 180, new[] { "Tous" }.Concat(Bdd.Requete("SELECT COLORIS FROM COLORIS ORDER BY "
             + Bdd.Alpha("COLORIS")).Rows.Cast<DataRow>().Select(r => Convert.ToString(r[0]))), ref curseur);
-        _type = QCombo("Type", 120, new[] { "Tous", "Neufs", "Chutes" }, ref curseur);
+        _type = Combo("Type", 120, new[] { "Tous", "Neufs", "Chutes" }, ref curseur);
         BoutonCampinGest bRecherche = new() { Text = "Rechercher", Location = new Point(curseur.x, 64), Size = new Size(110, 28), Principal = true };
         bRecherche.Click += (_, _) => Protege(Cherche);
         Controls.Add(bRecherche);
@@ -59,16 +59,16 @@ public class Fen_RechercheChute : FenetreTitre
             AllowUserToAddRows = false, AllowUserToDeleteRows = false, RowHeadersVisible = false, MultiSelect = false,
             SelectionMode = DataGridViewSelectionMode.FullRowSelect, AutoGenerateColumns = false };
         FenPiece.StyleTable(_liste);
-        QColonne("Référence", "REFERENCE", 150);
-        QColonne("Libellé", "LIBPROD", 230);
-        QColonne("Stock", "QSTOCK", 60, nombre: true);
-        QColonne("Longueur", "LONGUE", 75, nombre: true);
-        QColonne("Largeur", "LARGE", 75, nombre: true);
-        QColonne("Épaisseur", "EPAISSE", 75, nombre: true);
-        QColonne("Matière", "MATIERE", 110);
-        QColonne("Coloris", "COLORIS", 100);
-        QColonne("Emplacement", "EMPLACE", 110);
-        QColonne("Type", "TYPE", 60);
+        Colonne("Référence", "REFERENCE", 150);
+        Colonne("Libellé", "LIBPROD", 230);
+        Colonne("Stock", "QSTOCK", 60, nombre: true);
+        Colonne("Longueur", "LONGUE", 75, nombre: true);
+        Colonne("Largeur", "LARGE", 75, nombre: true);
+        Colonne("Épaisseur", "EPAISSE", 75, nombre: true);
+        Colonne("Matière", "MATIERE", 110);
+        Colonne("Coloris", "COLORIS", 100);
+        Colonne("Emplacement", "EMPLACE", 110);
+        Colonne("Type", "TYPE", 60);
         _liste.Columns[1].AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
         _liste.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Choisit(); };
         // SuppressKeyPress stops the grid from also moving to the next row on Enter.
@@ -85,7 +85,7 @@ public class Fen_RechercheChute : FenetreTitre
         Controls.Add(bChoisir);
         // Escape closes without a choice, so Ouvre returns null.
         CancelButton = bFermer;
-        // Index 2 opens the screen on offcuts only. QCombo already attached SelectedIndexChanged,
+        // Index 2 opens the screen on offcuts only. Combo already attached SelectedIndexChanged,
         // so this assignment runs Cherche, once the list and its total exist.
         _type.SelectedIndex = 2;
         Load += (_, _) => Protege(Cherche);
@@ -175,7 +175,7 @@ public class Fen_RechercheChute : FenetreTitre
     /// </summary>
     private struct Curseur { public int x; }
 
-    private TextBox QChamp(string lib, int l, ref Curseur curseur)
+    private TextBox Champ(string lib, int l, ref Curseur curseur)
     {
         Controls.Add(new Label { Text = lib, Location = new Point(curseur.x, 46), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte, BackColor = Look.Fond });
         TextBox t = new() { Location = new Point(curseur.x, 66), Size = new Size(l, 26), Font = Theme.Police, TextAlign = HorizontalAlignment.Right };
@@ -188,7 +188,7 @@ public class Fen_RechercheChute : FenetreTitre
         return t;
     }
 
-    private ComboBox QCombo(string lib, int l, IEnumerable<string> valeurs, ref Curseur curseur)
+    private ComboBox Combo(string lib, int l, IEnumerable<string> valeurs, ref Curseur curseur)
     {
         Controls.Add(new Label { Text = lib, Location = new Point(curseur.x, 46), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte, BackColor = Look.Fond });
         ComboBox c = new() { Location = new Point(curseur.x, 66), Size = new Size(l, 26), Font = Theme.Police, DropDownStyle = ComboBoxStyle.DropDownList };
@@ -201,7 +201,7 @@ public class Fen_RechercheChute : FenetreTitre
         return c;
     }
 
-    private void QColonne(string titre, string rub, int l, bool nombre = false)
+    private void Colonne(string titre, string rub, int l, bool nombre = false)
     {
         DataGridViewTextBoxColumn col = new() { HeaderText = titre, DataPropertyName = rub, Width = l };
         if (nombre)
