@@ -118,9 +118,9 @@ namespace ZalriTix.Fenetres
 
         private void Ligne(string heure, string reference, string libelle, string stock, bool erreur)
         {
-            ListViewItem Ligne = new ListViewItem(new[] { heure, reference, libelle, stock }) { ForeColor = erreur ? Color.FromArgb(155, 28, 28) : Theme.Texte };
+            ListViewItem item = new ListViewItem(new[] { heure, reference, libelle, stock }) { ForeColor = erreur ? Color.FromArgb(155, 28, 28) : Theme.Texte };
             // The newest line goes to the top.
-            _liste.Items.Insert(0, Ligne);
+            _liste.Items.Insert(0, item);
             // ++ runs before formatting, so the first successful scan shows "1 scan(s)". Unknown
             // codes are not counted.
             if (!erreur) Text = (_sortie ? "Sortie" : "Réception") + " en mode FLASH : " + ++_nombre + " scan(s)";
