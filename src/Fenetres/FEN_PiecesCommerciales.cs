@@ -54,7 +54,7 @@ public class FEN_PiecesCommerciales : FenListe
         _mots.TextChanged += (_, _) => Relance();
         Liste.CellDoubleClick += (_, e) => { if (e.RowIndex >= 0) Protege(Ouvrir); };
         BoutonBas("Ouvrir", 100, Ouvrir, true);
-        BoutonBas("Retour / réception", 140, Action2, false);
+        BoutonBas("Retour / réception", 140, RetourOuReception, false);
         BoutonBas("Imprimer la pièce", 130, () => { long id = Choisie(); if (id != 0) { if (Commandes) Etats.ImpressionsStock.Commande(this, id); else Etats.ImpressionsStock.BL(this, id); } }, false);
         Colonnes();
     }
@@ -140,13 +140,13 @@ public class FEN_PiecesCommerciales : FenListe
         long id = Choisie(); if (id == 0) return;
         bool ok = Commandes ? Fen_CommandeFournisseur.Modifie(this, id) : Fen_BL.Modifie(this, id);
         // Modifie accumulates over the whole session and becomes the return value of Affiche.
-        // Opening always reloads the list, while Action2 reloads only when the child window
+        // Opening always reloads the list, while RetourOuReception reloads only when the child window
         // reports a change.
         Modifie |= ok;
         Remplit();
     }
 
-    private void Action2()
+    private void RetourOuReception()
     {
         long id = Choisie(); if (id == 0) return;
         bool ok = Commandes ? Fen_ReceptionCommande.Receptionne(this, id) : Fen_RetourBL.Ouvre(this, id, false);
