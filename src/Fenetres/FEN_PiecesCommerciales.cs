@@ -26,20 +26,20 @@ public class FEN_PiecesCommerciales : FenListe
     {
         _code = codeDestinataire;
         _fournisseur = fournisseur ?? "";
-        _bl = new RadioButton { Text = "Bons de livraison", Location = new System.Drawing.Point(10, 13), AutoSize = true, Font = Theme.PoliceTitre, ForeColor = Theme.Texte, Checked = !commandes };
-        _cde = new RadioButton { Text = "Commandes fournisseur", Location = new System.Drawing.Point(150, 13), AutoSize = true, Font = Theme.PoliceTitre, ForeColor = Theme.Texte, Checked = commandes };
+        _bl = new RadioButton { Text = "Bons de livraison", Location = new Point(10, 13), AutoSize = true, Font = Theme.PoliceTitre, ForeColor = Theme.Texte, Checked = !commandes };
+        _cde = new RadioButton { Text = "Commandes fournisseur", Location = new Point(150, 13), AutoSize = true, Font = Theme.PoliceTitre, ForeColor = Theme.Texte, Checked = commandes };
         // The delivery-note/order switch is shown only for the general view, since a recipient or
         // supplier filter already fixes the kind of document.
         _bl.Visible = _cde.Visible = codeDestinataire == 0 && _fournisseur == "";
         int x0 = _bl.Visible ? 330 : 10;
-        Du = new ChampDate { Libelle = "Du", LargeurLibelle = 26, Location = new System.Drawing.Point(x0, 9), Size = new System.Drawing.Size(160, 28) };
-        Au = new ChampDate { Libelle = "au", LargeurLibelle = 26, Location = new System.Drawing.Point(x0 + 166, 9), Size = new System.Drawing.Size(160, 28) };
-        _etat = new ChampCombo { Libelle = "État", LargeurLibelle = 36, Location = new System.Drawing.Point(x0 + 340, 10), Size = new System.Drawing.Size(200, 26) };
-        const int wF = 1068;
+        Du = new ChampDate { Libelle = "Du", LargeurLibelle = 26, Location = new Point(x0, 9), Size = new Size(160, 28) };
+        Au = new ChampDate { Libelle = "au", LargeurLibelle = 26, Location = new Point(x0 + 166, 9), Size = new Size(160, 28) };
+        _etat = new ChampCombo { Libelle = "État", LargeurLibelle = 36, Location = new Point(x0 + 340, 10), Size = new Size(200, 26) };
+        const int largeurFiltres = 1068;
         // The text box fills the rest of the 1068-pixel filter bar minus a 10-pixel margin. With
         // x0 = 330 it starts at 884 and is 174 wide; with x0 = 10 it starts at 564 and is 494
         // wide.
-        _mots = new TextBox { Location = new System.Drawing.Point(x0 + 340 + 200 + 14, 11), Size = new System.Drawing.Size(wF - (x0 + 340 + 200 + 14) - 10, 26), Font = Theme.Police, PlaceholderText = "N° de pièce, nom, ville..." };
+        _mots = new TextBox { Location = new Point(x0 + 340 + 200 + 14, 11), Size = new Size(largeurFiltres - (x0 + 340 + 200 + 14) - 10, 26), Font = Theme.Police, PlaceholderText = "N° de pièce, nom, ville..." };
         CroixEffacer.Ajoute(_mots);
         Filtres.Controls.AddRange(new Control[] { _bl, _cde, Du, Au, _etat, _mots });
         RemplitEtats();
@@ -85,8 +85,8 @@ public class FEN_PiecesCommerciales : FenListe
 
     protected override void Remplit()
     {
-        var p = new System.Collections.Generic.List<(string, object)>();
-        var w = new System.Collections.Generic.List<string>();
+        var p = new List<(string, object)>();
+        var w = new List<string>();
         DataTable t;
         if (!Commandes)
         {
