@@ -28,8 +28,8 @@ public class Fen_ReceptionCommande : FenetreTitre
     /// Right-aligned numeric cell style in French format; each call returns a new instance, so
     /// callers can copy and recolour it.
     /// </summary>
-    internal static DataGridViewCellStyle rn(string f = "#,##0.##") => new()
-        { Alignment = DataGridViewContentAlignment.MiddleRight, Format = f, FormatProvider = Fr };
+    internal static DataGridViewCellStyle StyleNombre(string format = "#,##0.##") => new()
+        { Alignment = DataGridViewContentAlignment.MiddleRight, Format = format, FormatProvider = Fr };
 
     private Fen_ReceptionCommande(long numCommande, string numeroPiece, long utilisateur)
         : base("Réception de la commande " + numeroPiece, 1080, 560, false)
@@ -71,10 +71,10 @@ public class Fen_ReceptionCommande : FenetreTitre
         // missing from it.
         zone.Items.AddRange(Bdd.Requete("SELECT NOMZONE FROM ZONESTOCKAGE ORDER BY " + Bdd.Alpha("NOMZONE")).Rows.Cast<DataRow>().Select(r => (object)Convert.ToString(r["NOMZONE"])).ToArray());
         Table_Reception.Columns.Add(zone);
-        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "Q", HeaderText = "Colis reçus", Width = 80, ValueType = typeof(decimal), DefaultCellStyle = rn("#,##0.##") });
-        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "COND", HeaderText = "Cond.", Width = 54, ReadOnly = true, ValueType = typeof(decimal), DefaultCellStyle = new DataGridViewCellStyle(rn("#,##0.##")) { ForeColor = grise.ForeColor } });
-        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "PU", HeaderText = "PU net colis", Width = 90, ValueType = typeof(decimal), DefaultCellStyle = rn("#,##0.00##") });
-        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "TOTAL", HeaderText = "Total HT", Width = 86, ReadOnly = true, ValueType = typeof(decimal), DefaultCellStyle = new DataGridViewCellStyle(rn("#,##0.00")) { ForeColor = grise.ForeColor } });
+        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "Q", HeaderText = "Colis reçus", Width = 80, ValueType = typeof(decimal), DefaultCellStyle = StyleNombre("#,##0.##") });
+        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "COND", HeaderText = "Cond.", Width = 54, ReadOnly = true, ValueType = typeof(decimal), DefaultCellStyle = new DataGridViewCellStyle(StyleNombre("#,##0.##")) { ForeColor = grise.ForeColor } });
+        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "PU", HeaderText = "PU net colis", Width = 90, ValueType = typeof(decimal), DefaultCellStyle = StyleNombre("#,##0.00##") });
+        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "TOTAL", HeaderText = "Total HT", Width = 86, ReadOnly = true, ValueType = typeof(decimal), DefaultCellStyle = new DataGridViewCellStyle(StyleNombre("#,##0.00")) { ForeColor = grise.ForeColor } });
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "COM", HeaderText = "Commentaire du mouvement", Width = 230, MaxInputLength = 250 });
 
         // les erreurs de saisie ne lèvent pas d'exception
