@@ -50,8 +50,8 @@ public class Fiche_MVTSTOCK : FicheSimple
         COMBO_ZONE.Remplit(Bdd.Requete("SELECT NOMZONE FROM ZONESTOCKAGE ORDER BY " + Bdd.Alpha("NOMZONE")), "NOMZONE", "NOMZONE");
         Sai_Observation = Ajoute(new ChampSaisie { Libelle = "Observations", LargeurLibelle = 106, Location = new(16, 280), Size = new(496, 76), MaxLength = 250, Multiligne = true });
 
-        var condit = Ajoute(new BoutonCampinGest { Text = "Ajouter un texte métier...", Location = new(122, 362), Size = new(180, 24) });
-        condit.Click += (_, _) => Protege(() => Sai_Observation.Valeur = Popup_Commentaire.Ouvre(this, Sai_Observation.Valeur));
+        var bTexteMetier = Ajoute(new BoutonCampinGest { Text = "Ajouter un texte métier...", Location = new(122, 362), Size = new(180, 24) });
+        bTexteMetier.Click += (_, _) => Protege(() => Sai_Observation.Valeur = Popup_Commentaire.Ouvre(this, Sai_Observation.Valeur));
         LibPar = Ajoute(new Label { Location = new(16, 398), Size = new(496, 20), Font = Theme.Police, ForeColor = Theme.Gris, UseMnemonic = false });
 
         Sortie.CheckedChanged += (_, _) =>
@@ -141,11 +141,11 @@ public class Fiche_MVTSTOCK : FicheSimple
 
         bool sortie = Sortie.Checked;
         // Exits are stored as negative quantities.
-        decimal sens = sortie ? -quantite : quantite;
+        decimal quantiteSignee = sortie ? -quantite : quantite;
         // This is the id of the person validating, not a movement id. 0 means the badge scan or
         // the rights check was refused.
-        long idMvt = Mouvements.PersonneQuiValide(this, ModeOuverture == "Création" ? "C_MVSTOCK" : "M_MVSTOCK");
-        if (idMvt == 0) return false;
+        long personne = Mouvements.PersonneQuiValide(this, ModeOuverture == "Création" ? "C_MVSTOCK" : "M_MVSTOCK");
+        if (personne == 0) return false;
 
         Bdd.TransactionDebut();
         try
@@ -153,14 +153,14 @@ public class Fiche_MVTSTOCK : FicheSimple
             if (ModeOuverture == "Création")
             {
                 // An exit is recorded at the current PMP and an entry at the typed purchase price.
-                Mouvements.Ajoute(_reference, sens, sortie ? _pmp : Outils.Val(Sai_PrixAchat.Valeur),
-                    zone, Sai_Date.Valeur.Value, Sai_Observation.Valeur, idMvt);
+                Mouvements.Ajoute(_reference, quantiteSignee, sortie ? _pmp : Outils.Val(Sai_PrixAchat.Valeur),
+                    zone, Sai_Date.Valeur.Value, Sai_Observation.Valeur, personne);
             }
             else
             {
                 var modif = new Dictionary<string, object?>
                 {
-                    ["QUANTITE"] = sens,
+                    ["QUANTITE"] = quantiteSignee,
                     ["DATEMVT"] = Sai_Date.Valeur.Value.Date,
                     ["PRIXACHAT"] = sortie ? _ancienPrix : Outils.Val(Sai_PrixAchat.Valeur),
                     ["NOMZONE"] = zone,
@@ -168,7 +168,7 @@ public class Fiche_MVTSTOCK : FicheSimple
                 };
                 // The author is replaced only when a badge scan is required. Otherwise the
                 // original author is kept.
-                if (Mouvements.ScanBadgeObligatoire()) modif["PECLEUNIK"] = idMvt;
+                if (Mouvements.ScanBadgeObligatoire()) modif["PECLEUNIK"] = personne;
                 // The stored quantity is locked and reread inside the transaction, so the stock
                 // delta uses the current value, not the one loaded when the form opened. A null
                 // result means another workstation deleted the row.
@@ -183,7 +183,7 @@ public class Fiche_MVTSTOCK : FicheSimple
                 // Stock moves by the difference between the new and stored quantity. For example,
                 // stored -3 and new -5 give QSTOCK += -2.
                 Bdd.Execute("UPDATE PRODUIT SET QSTOCK = COALESCE(QSTOCK, 0) + @Q WHERE REFERENCE = @R",
-                    ("@Q", sens - Mouvements.Dec(ancienneSaisie)), ("@R", _reference));
+                    ("@Q", quantiteSignee - Mouvements.Dec(ancienneSaisie)), ("@R", _reference));
                 // Unlike Ajoute, the PMP is recalculated for both entries and exits when a
                 // movement is edited.
                 FenPiece.RecalculePMP(_reference);
