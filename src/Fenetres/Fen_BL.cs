@@ -85,16 +85,16 @@ public class Fen_BL : FenPiece
 
 		// Boutons d'action sur les lignes
 		int yb = 292;
-		var oc = new Func<string, string, Action, BoutonCampinGest>((t, aide, a) =>
+		var boutonLigne = new Func<string, string, Action, BoutonCampinGest>((t, aide, a) =>
 			{ var b = Bouton(t, 928, yb, 136, 30, aide, a, false, AnchorStyles.Top | AnchorStyles.Left); yb += 36; return b; });
-		oc("▲  Monter", "Monter la ligne sélectionnée", () => Deplace(-1));
-		oc("▼  Descendre", "Descendre la ligne sélectionnée", () => Deplace(1));
-		oc("✕  Supprimer", "Supprimer la ligne sélectionnée", SupprimeLigne);
+		boutonLigne("▲  Monter", "Monter la ligne sélectionnée", () => Deplace(-1));
+		boutonLigne("▼  Descendre", "Descendre la ligne sélectionnée", () => Deplace(1));
+		boutonLigne("✕  Supprimer", "Supprimer la ligne sélectionnée", SupprimeLigne);
 		yb += 10;
-		oc("Voir le produit", "Fiche du produit de la ligne sélectionnée", VoirProduit);
-		oc("En commande", "Commandes fournisseur en cours pour le produit de la ligne sélectionnée", ProduitEnCommande);
+		boutonLigne("Voir le produit", "Fiche du produit de la ligne sélectionnée", VoirProduit);
+		boutonLigne("En commande", "Commandes fournisseur en cours pour le produit de la ligne sélectionnée", ProduitEnCommande);
 		yb += 10;
-		BT_ModifQRetour = oc("Modifier Q retour", "Corriger la quantité retournée du produit sélectionné", ModifQRetour);
+		BT_ModifQRetour = boutonLigne("Modifier Q retour", "Corriger la quantité retournée du produit sélectionné", ModifQRetour);
 
 		// Contrôles pied de fenêtre : imprimer + retour de BL à gauche / annuler + attente + valider à droite
 		BTN_IMPRIMER = Bouton("Imprimer", 16, 640, 110, 34, "Imprimer le bon de livraison enregistré", () =>
@@ -334,13 +334,13 @@ public class Fen_BL : FenPiece
 		if (lignes.Count == 0) { Outils.Info("Vous n'avez pas sélectionné des produits ou services."); FocusCB(); return; }
 		if (!ControleZones(lignes)) return;
 		if (!SAIS_DATEPC.Valeur.HasValue) { Outils.Info("La date du bon de livraison est obligatoire."); return; }
-		long PECLEUNIK = PersonneQuiValide("CA_BL");
-		if (PECLEUNIK == 0) { FocusCB(); return; }
+		long clePersonne = PersonneQuiValide("CA_BL");
+		if (clePersonne == 0) { FocusCB(); return; }
 
 		DateTime dateBL = SAIS_DATEPC.Valeur.Value.Date;
 		var valeurs = new Dictionary<string, object>
 		{
-			["DATEBL"] = dateBL, ["PECLEUNIK"] = PECLEUNIK, ["CODE"] = _code,
+			["DATEBL"] = dateBL, ["PECLEUNIK"] = clePersonne, ["CODE"] = _code,
 			["OBSERVATIONS"] = VideEnNull(SAI_Commentaire.Valeur), ["NOM"] = SAIS_Destinataire.Valeur.Trim(),
 			["ADRESSE"] = VideEnNull(SAIS_ADRESSE.Valeur), ["CODEPOSTAL"] = VideEnNull(SAIS_CODPOS.Valeur), ["VILLE"] = VideEnNull(SAIS_VILLE.Valeur),
 			["ENATTENTE"] = attente ? 1 : 0, ["BLCLASSE"] = 0,
@@ -408,7 +408,7 @@ public class Fen_BL : FenPiece
 								["REFERENCE"] = réf, ["QUANTITE"] = -qte, ["DATEMVT"] = dateBL, ["PRIXACHAT"] = pmp,
 								["ENTREESORTIE"] = 2, ["OBSERVATIONS"] = "Sortie suite à Bon de Livraison n° " + _numeroPiece,
 								["NUMBL"] = numBL, ["NUMCOMMANDE"] = DBNull.Value, ["NOMZONE"] = zone,
-								["PECLEUNIK"] = PECLEUNIK,
+								["PECLEUNIK"] = clePersonne,
 							});
 							Bdd.Execute("UPDATE PRODUIT SET QSTOCK = COALESCE(QSTOCK, 0) - @Q WHERE REFERENCE = @R", ("@Q", qte), ("@R", réf));
 						}
