@@ -199,7 +199,7 @@ public class Fen_BL : FenPiece
 			ZoneConnue(zone);
 			// An empty zone is stored in the cell as null, not as an empty string. The lines of a
 			// duplicated note start with nothing returned.
-			AjouteLigne(Txt(l["REFERENCE"]), Txt(l["LIBPROD"]), zone == "" ? (object)null : zone, Txt(l[ColUnite]), Dec(l["QUANTITE"]), numBL == _numBL ? Dec(l[ColRetour]) : 0m);
+			AjouteLigne(Txt(l["REFERENCE"]), Txt(l["LIBPROD"]), zone == "" ? null : zone, Txt(l[ColUnite]), Dec(l["QUANTITE"]), numBL == _numBL ? Dec(l[ColRetour]) : 0m);
 		}
 	}
 
@@ -207,7 +207,7 @@ public class Fen_BL : FenPiece
 	{
 		row.Cells[ColRef].Value = Txt(p["REFERENCE"]).Trim();
 		row.Cells[ColLib].Value = Txt(p["LIBPROD"]);
-		row.Cells[ColZone].Value = ZonePosteNom == "" ? (object)null : ZonePosteNom;
+		row.Cells[ColZone].Value = ZonePosteNom == "" ? null : ZonePosteNom;
 		row.Cells[ColUnite].Value = Txt(p[ColUnite]);
 		// A newly added product line starts with quantity 1 and nothing returned.
 		row.Cells[ColQte].Value = 1m;
@@ -227,7 +227,7 @@ public class Fen_BL : FenPiece
 			Table.CurrentCell = existant.Cells[ColQte];
 			return;
 		}
-		int idx = AjouteLigne(réf, Txt(p["LIBPROD"]), ZonePosteNom == "" ? (object)null : ZonePosteNom, Txt(p[ColUnite]), 1m, 0m);
+		int idx = AjouteLigne(réf, Txt(p["LIBPROD"]), ZonePosteNom == "" ? null : ZonePosteNom, Txt(p[ColUnite]), 1m, 0m);
 		Table.CurrentCell = Table.Rows[idx].Cells[ColQte];
 	}
 
@@ -362,7 +362,7 @@ public class Fen_BL : FenPiece
 			{
 				// The number is taken inside the transaction, so a rollback also undoes it. The
 				// catch block puts the old text back.
-				_numeroPiece = "BL" + NumeroSuivant("NUMEROBL").ToString(System.Globalization.CultureInfo.InvariantCulture);
+				_numeroPiece = "BL" + NumeroSuivant("NUMEROBL").ToString(CultureInfo.InvariantCulture);
 				valeurs["NUMEROPIECE"] = _numeroPiece;
 				numBL = Bdd.AjouteId("BL", valeurs, "NUMBL");
 			}
