@@ -272,8 +272,7 @@ public abstract class FenPiece : FenetreTitre
             if (!PeutAjouter()) e.Cancel = true;
             return;
         }
-        var existeProduit = Txt(ligne.Cells[ColRef].Value).Trim() != "";
-        if (!existeProduit)
+        if (Txt(ligne.Cells[ColRef].Value).Trim() == "")
         {
             // Any other column needs a product first. Only quantity and unit produce a message;
             // the rest are refused silently.
@@ -467,7 +466,7 @@ public abstract class FenPiece : FenetreTitre
         Table.EndEdit();
         var ligne = LigneChoisie();
         if (ligne == null) { FocusCB(); return; }
-        int idx = ((DataGridViewBand)ligne).Index;
+        int idx = ligne.Index;
         int dest = idx + sens;
         // A line cannot move past the new-row placeholder, which must stay last.
         if (dest < 0 || dest >= Table.Rows.Count || Table.Rows[dest].IsNewRow) { FocusCB(); return; }
