@@ -14,7 +14,7 @@ namespace ZalriTix.Fenetres;
 /// </summary>
 public class Fen_RetourBL : FenetreTitre
 {
-    private static readonly System.Globalization.CultureInfo Fr = System.Globalization.CultureInfo.GetCultureInfo("fr-FR");
+    private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
 
     private readonly long _numBL;
     private readonly string _numeroPiece;
@@ -33,11 +33,11 @@ public class Fen_RetourBL : FenetreTitre
         this.Controls.Add(new Label
         {
             Text = "Saisissez les quantités qui reviennent (0 = rien) et la zone où elles reviennent, puis validez : le stock est mis à jour.",
-            Location = new System.Drawing.Point(16, 42), Size = new System.Drawing.Size(940, 22),
-            Font = Theme.Police, ForeColor = System.Drawing.Color.FromArgb(107, 119, 133), BackColor = Look.Fond
+            Location = new Point(16, 42), Size = new Size(940, 22),
+            Font = Theme.Police, ForeColor = Color.FromArgb(107, 119, 133), BackColor = Look.Fond
         });
 
-        var carte = new Panel { Location = new System.Drawing.Point(16, 68), Size = new System.Drawing.Size(948, 390) };
+        var carte = new Panel { Location = new Point(16, 68), Size = new Size(948, 390) };
         Look.Carte(carte);
         this.Controls.Add(carte);
 
@@ -45,8 +45,8 @@ public class Fen_RetourBL : FenetreTitre
         {
             Dock = DockStyle.Fill,
             BorderStyle = BorderStyle.None,
-            BackgroundColor = System.Drawing.Color.White,
-            GridColor = System.Drawing.Color.FromArgb(230, 235, 241),
+            BackgroundColor = Color.White,
+            GridColor = Color.FromArgb(230, 235, 241),
             AllowUserToAddRows = false,
             AllowUserToDeleteRows = false,
             AllowUserToResizeRows = false,
@@ -63,7 +63,7 @@ public class Fen_RetourBL : FenetreTitre
         FenPiece.StyleTable(Table_Reception);
         Table_Reception.RowTemplate.Height = 28;
 
-        var gris = new DataGridViewCellStyle { ForeColor = System.Drawing.Color.FromArgb(107, 119, 133) };
+        var gris = new DataGridViewCellStyle { ForeColor = Color.FromArgb(107, 119, 133) };
 
         DataGridViewCellStyle ChiffreDoux(bool lecture = false) => new DataGridViewCellStyle
         {
@@ -83,7 +83,7 @@ public class Fen_RetourBL : FenetreTitre
 
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "DEHORS", HeaderText = "Dehors", Width = 70, ReadOnly = true, ValueType = typeof(decimal), DefaultCellStyle = ChiffreDoux(lecture: true) });
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "Q", HeaderText = "Retour", Width = 70, ValueType = typeof(decimal),
-            DefaultCellStyle = new DataGridViewCellStyle(ChiffreDoux()) { BackColor = System.Drawing.Color.FromArgb(255, 251, 234), Font = Theme.PoliceTitre } });
+            DefaultCellStyle = new DataGridViewCellStyle(ChiffreDoux()) { BackColor = Color.FromArgb(255, 251, 234), Font = Theme.PoliceTitre } });
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "COM", HeaderText = "Commentaire du mouvement", Width = 250, MaxInputLength = 250 });
 
         // Swallows grid data errors, such as a value missing from the zone list or a non-numeric
@@ -113,7 +113,7 @@ public class Fen_RetourBL : FenetreTitre
         };
         carte.Controls.Add(Table_Reception);
 
-        var bToutCoche = new ZalriTix.Commun.BoutonCampinGest { Text = "Tout revient", Location = new System.Drawing.Point(16, 472), Size = new System.Drawing.Size(110, 34) };
+        var bToutCoche = new BoutonCampinGest { Text = "Tout revient", Location = new Point(16, 472), Size = new Size(110, 34) };
         bToutCoche.Click += (s, e) =>
         {
             // Ends any pending edit first so it cannot overwrite the copied quantities afterwards.
@@ -122,9 +122,9 @@ public class Fen_RetourBL : FenetreTitre
                 l.Cells["Q"].Value = l.Cells["DEHORS"].Value;
         };
 
-        var bAnnuler = new ZalriTix.Commun.BoutonCampinGest { Text = "Annuler", Location = new System.Drawing.Point(730, 472), Size = new System.Drawing.Size(110, 34) };
+        var bAnnuler = new BoutonCampinGest { Text = "Annuler", Location = new Point(730, 472), Size = new Size(110, 34) };
         bAnnuler.Click += (s, e) => Close();
-        var bValider = new ZalriTix.Commun.BoutonCampinGest { Text = "Valider le retour", Location = new System.Drawing.Point(848, 472), Size = new System.Drawing.Size(116, 34), Principal = true };
+        var bValider = new BoutonCampinGest { Text = "Valider le retour", Location = new Point(848, 472), Size = new Size(116, 34), Principal = true };
         // Catches errors raised outside the transaction, so a failure shows a message instead of
         // escaping the click handler.
         bValider.Click += (s, e) => { try { Valide(); } catch (Exception ex) { Outils.Erreur(ex.Message); } };
@@ -152,7 +152,7 @@ public class Fen_RetourBL : FenetreTitre
                 colZone.Items.Add(zone);
             // An empty zone becomes null so the combo shows nothing and Valide forces a choice.
             // Retour starts at 0, so untouched lines are ignored.
-            Table_Reception.Rows.Add(l["IDLIGNEBL"], Mouvements.Txt(l["REFERENCE"]), Mouvements.Txt(l["LIBPROD"]), zone == "" ? null : (object)zone,
+            Table_Reception.Rows.Add(l["IDLIGNEBL"], Mouvements.Txt(l["REFERENCE"]), Mouvements.Txt(l["LIBPROD"]), zone == "" ? null : zone,
                 Mouvements.Dec(l["DEHORS"]), 0m,
                 "Entrée en stock suite à Retour de Marchandises du Bon de Livraison n° " + _numeroPiece);
         }
@@ -291,7 +291,7 @@ public class Fen_RetourBL : FenetreTitre
             // Runs whether the window was validated, cancelled or failed, so the lock taken above
             // is always given back.
             if (!dejaTenu)
-                ZalriTix.Commun.Verrous.Debloque("BL", numBL);
+                Verrous.Debloque("BL", numBL);
         }
     }
 }
