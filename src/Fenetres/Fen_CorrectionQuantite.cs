@@ -19,12 +19,11 @@ public class Fen_CorrectionQuantite : FicheSimple
     private readonly string _reference;
     private readonly decimal _actuel;
     private readonly decimal _conditionnement;
-    private readonly Commun.ChampSaisie Sai_Nouvelle = null!;
+    private readonly ChampSaisie Sai_Nouvelle;
     private long _utilisateur;
 
     // Formatage des nombres à la française
-    private static readonly System.Globalization.CultureInfo Fr =
-        System.Globalization.CultureInfo.GetCultureInfo("fr-FR");
+    private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
 
     /// <summary>
     /// Private: opened only through CorrigeRetour and CorrigeReception, which check rights and load
@@ -178,7 +177,7 @@ public class Fen_CorrectionQuantite : FicheSimple
             ("@R", _reference)));
         // The wrong receipt movement is left in place and offset by an outgoing movement at the
         // current PMP, so the history shows both.
-        Bdd.Ajoute("MVTSTOCK", new System.Collections.Generic.Dictionary<string, object?>
+        Bdd.Ajoute("MVTSTOCK", new Dictionary<string, object?>
         {
             ["REFERENCE"] = _reference,
             ["QUANTITE"] = -aSortir,
