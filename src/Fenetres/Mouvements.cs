@@ -70,7 +70,7 @@ public static class Mouvements
     }
 
     /// <summary>Personne qui valide le mouvement : badge scanné si obligatoire, sinon utilisateur connecté (0 si refusé)</summary>
-    public static long PersonneQuiValide(System.Windows.Forms.IWin32Window? parent, string droit)
+    public static long PersonneQuiValide(IWin32Window? parent, string droit)
     {
         // Without a mandatory badge, the connected user is returned with no rights check here.
         if (!ScanBadgeObligatoire()) return Globales.gnUtilisateur;
@@ -106,17 +106,17 @@ public static class Mouvements
     }
 
     /// <summary>Création d'un mouvement pour un produit</summary>
-    public static bool Nouveau(System.Windows.Forms.IWin32Window? parent, string reference, int sens)
+    public static bool Nouveau(IWin32Window? parent, string reference, int sens)
     {
         // The demo message only appears for users who are allowed to create.
         if (!Droits.Autorise("C_MVSTOCK") || LimiteDemo()) return false;
         if (!FenPiece.ControleParametrage()) return false;
         using var f = new Fiche_MVTSTOCK("Création", 0, reference, sens);
-        return f.ShowDialog(parent) == System.Windows.Forms.DialogResult.OK;
+        return f.ShowDialog(parent) == DialogResult.OK;
     }
 
     /// <summary>Modification d'un mouvement existant</summary>
-    public static bool Modifie(System.Windows.Forms.IWin32Window? parent, long idMvt)
+    public static bool Modifie(IWin32Window? parent, long idMvt)
     {
         if (!Droits.Autorise("M_MVSTOCK")) return false;
         DataRow? r = Bdd.LitRecherchePremier("MVTSTOCK", "IDMVTSTOCK", idMvt);
@@ -124,7 +124,7 @@ public static class Mouvements
         // The direction passed here is overridden by Lit, which reads it again from the row.
         using var f = new Fiche_MVTSTOCK("Modif", idMvt, Txt(r["REFERENCE"]),
             (int)Dec(r["ENTREESORTIE"]));
-        return f.ShowDialog(parent) == System.Windows.Forms.DialogResult.OK;
+        return f.ShowDialog(parent) == DialogResult.OK;
     }
 
     /// <summary>
