@@ -2,6 +2,8 @@ using System;
 using System.Data;
 using System.Windows.Forms;
 using ZalriTix.Commun;
+using Syncfusion.WinForms.DataGrid;
+using Syncfusion.WinForms.DataGrid.Enums;
 
 namespace ZalriTix.Fenetres;
 
@@ -14,7 +16,7 @@ namespace ZalriTix.Fenetres;
 public abstract class TableauTarif : FenetreTitre
 {
     /// <summary>Grille affichée ; construite par les fenêtres via TableTarif.</summary>
-    protected Syncfusion.WinForms.DataGrid.SfDataGrid TABLE;
+    protected SfDataGrid TABLE;
     /// <summary>Boutons de la liste (créés par Boutons).</summary>
     protected Button NOUVEAU, MODIFIER, SUPPRIME;
 
@@ -51,7 +53,7 @@ public abstract class TableauTarif : FenetreTitre
         MODIFIER.Click += (_, _) => Protege(MODIFIER_Clic);
         SUPPRIME.Click += (_, _) => Protege(SUPPRIME_Clic);
         // Only data rows react. A double-click on the header does not open a form.
-        TABLE.CellDoubleClick += (_, e) => { if (e.DataRow.RowType == Syncfusion.WinForms.DataGrid.Enums.RowType.DefaultRow) Protege(MODIFIER_Clic); };
+        TABLE.CellDoubleClick += (_, e) => { if (e.DataRow.RowType == RowType.DefaultRow) Protege(MODIFIER_Clic); };
         Load += (_, _) => Protege(() => AfficheTable());
     }
 
@@ -110,9 +112,9 @@ public abstract class TableauTarif : FenetreTitre
     }
 
     /// <summary>Grille de la liste avec la hauteur d'en-tête des tableaux de tarifs.</summary>
-    protected Syncfusion.WinForms.DataGrid.SfDataGrid TableTarif(int x, int y, int l, int h, params (string titre, string rub, int largeur, string format, HorizontalAlignment align)[] colonnes)
+    protected SfDataGrid TableTarif(int x, int y, int l, int h, params (string titre, string rub, int largeur, string format, HorizontalAlignment align)[] colonnes)
     {
-        Syncfusion.WinForms.DataGrid.SfDataGrid grille = Table("TABLE", x, y, l, h, colonnes);
+        SfDataGrid grille = Table("TABLE", x, y, l, h, colonnes);
         grille.HeaderRowHeight = EchelleEcran.Px(42);
         return grille;
     }
