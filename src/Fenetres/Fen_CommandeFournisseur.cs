@@ -95,7 +95,7 @@ public class Fen_CommandeFournisseur : FenPiece
         BandeauScan(16, 236, 1208);
 
         //  Table des lignes
-        var cardeTable = Carte(16, 292, 872, 340, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
+        var carteTable = Carte(16, 292, 872, 340, AnchorStyles.Top | AnchorStyles.Left);
         ColonneTexte(ColRef, "Référence", 110, 50);
         ColonneTexte(ColLib, "Désignation", 0, 2000);
         ColonneZone();
@@ -108,7 +108,7 @@ public class Fen_CommandeFournisseur : FenPiece
         ColonneNombre(ColPu, "PU HT colis", 86, false, "#,##0.00##");
         ColonneNombre(ColRemise, "Rem. %", 58, false, "#,##0.##");
         ColonneNombre(ColTotal, "Total HT", 86, true, "#,##0.00");
-        cardeTable.Controls.Add(Table);
+        carteTable.Controls.Add(Table);
         Table.CellValidating += Table_CellValidating;
 
         //  Boutons de la table
@@ -131,7 +131,7 @@ public class Fen_CommandeFournisseur : FenPiece
         Controls.Add(SAIS_TOTALHT);
 
         //  Produits du fournisseur : double-clic pour ajouter
-        var cardeAchat = Carte(900, 292, 324, 340, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
+        var carteAchat = Carte(900, 292, 324, 340, AnchorStyles.Top | AnchorStyles.Left);
         var titreAchat = new Label { Text = "PRODUITS DE CE FOURNISSEUR (double-clic pour ajouter)", Dock = System.Windows.Forms.DockStyle.Top, Height = 26, BackColor = Look.FondTitre, ForeColor = Look.TexteTitre, Font = new System.Drawing.Font("Segoe UI", 8.25F, System.Drawing.FontStyle.Bold), TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Padding = new System.Windows.Forms.Padding(8, 0, 0, 0), UseMnemonic = false };
         Table_Rech_ProduitFournisseur = new System.Windows.Forms.DataGridView
         {
@@ -162,8 +162,8 @@ public class Fen_CommandeFournisseur : FenPiece
         };
         // A negative index is the header row, so double-clicking it adds nothing.
         Table_Rech_ProduitFournisseur.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) Protege(AjouteProduitFournisseur); };
-        cardeAchat.Controls.Add(Table_Rech_ProduitFournisseur);
-        cardeAchat.Controls.Add(titreAchat);
+        carteAchat.Controls.Add(Table_Rech_ProduitFournisseur);
+        carteAchat.Controls.Add(titreAchat);
 
         //  Boutons d'action
         BTN_IMPRIMER = Bouton("Imprimer", 16, 684, 110, 34, "Imprimer la commande enregistrée", () =>
@@ -282,16 +282,16 @@ public class Fen_CommandeFournisseur : FenPiece
     /// <summary>Affiche les produits du fournisseur.</summary>
     private void RemplitProduitsFournisseur()
     {
-        var pS = new List<(string, object?)> { ("@F", _fournisseur) };
+        var parametres = new List<(string, object?)> { ("@F", _fournisseur) };
         string stock = "COALESCE(P.QSTOCK, 0)";
         // With a workstation zone, stock is the sum of that zone's movements instead of the
         // product's global QSTOCK.
         if (ZonePosteNom != "")
         {
             stock = "(SELECT COALESCE(SUM(M.QUANTITE), 0) FROM MVTSTOCK M WHERE M.REFERENCE = P.REFERENCE AND M.NOMZONE = @Z)";
-            pS.Add(("@Z", ZonePosteNom)); // stock de la zone du poste
+            parametres.Add(("@Z", ZonePosteNom)); // stock de la zone du poste
         }
-        Table_Rech_ProduitFournisseur.DataSource = Bdd.Requete("SELECT P.REFERENCE, P.LIBPROD, " + stock + " AS STOCK, COALESCE(P.STOCKMINI, 0) AS STOCKMINI FROM PRODUIT P WHERE COALESCE(P.PLUSAUTILISER, 0) = 0 AND P.NOMFOURNISSEUR = @F ORDER BY " + Bdd.Alpha("P.LIBPROD"), pS.ToArray());
+        Table_Rech_ProduitFournisseur.DataSource = Bdd.Requete("SELECT P.REFERENCE, P.LIBPROD, " + stock + " AS STOCK, COALESCE(P.STOCKMINI, 0) AS STOCKMINI FROM PRODUIT P WHERE COALESCE(P.PLUSAUTILISER, 0) = 0 AND P.NOMFOURNISSEUR = @F ORDER BY " + Bdd.Alpha("P.LIBPROD"), parametres.ToArray());
         Table_Rech_ProduitFournisseur.Columns[1].HeaderText = ZonePosteNom == "" ? "Stock" : "Stock " + ZonePosteNom;
     }
 
@@ -705,7 +705,7 @@ public class Fen_CommandeFournisseur : FenPiece
     /// pour les produits dont la quantité proposée est positive. Les produits sans fournisseur
     /// sont laissés de côté. Renvoie les numéros de commande créés.
     /// </summary>
-    public static List<(long num, string pieceN)> CreeDepuisACommander(System.Collections.Generic.List<System.Data.DataRow> produits, string zone)
+    public static List<(long num, string numeroPiece)> CreeDepuisACommander(List<DataRow> produits, string zone)
     {
         var crees = new System.Collections.Generic.List<(long, string)>();
         if (!Controles(creation: true)) return crees;
