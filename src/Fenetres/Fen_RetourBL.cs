@@ -113,8 +113,8 @@ public class Fen_RetourBL : FenetreTitre
         };
         carte.Controls.Add(Table_Reception);
 
-        var bToutCoche = new BoutonCampinGest { Text = "Tout revient", Location = new Point(16, 472), Size = new Size(110, 34) };
-        bToutCoche.Click += (s, e) =>
+        var bToutRevient = new BoutonCampinGest { Text = "Tout revient", Location = new Point(16, 472), Size = new Size(110, 34) };
+        bToutRevient.Click += (s, e) =>
         {
             // Ends any pending edit first so it cannot overwrite the copied quantities afterwards.
             Table_Reception.EndEdit();
@@ -128,7 +128,7 @@ public class Fen_RetourBL : FenetreTitre
         // Catches errors raised outside the transaction, so a failure shows a message instead of
         // escaping the click handler.
         bValider.Click += (s, e) => { try { Valide(); } catch (Exception ex) { Outils.Erreur(ex.Message); } };
-        this.Controls.Add(bToutCoche);
+        this.Controls.Add(bToutRevient);
         this.Controls.Add(bAnnuler);
         this.Controls.Add(bValider);
 
