@@ -54,7 +54,7 @@ public abstract class FenPiece : FenetreTitre
             Dock = DockStyle.Fill,
             BorderStyle = BorderStyle.None,
             BackgroundColor = Color.White,
-            GridColor = Color.FromArgb(230, 235, 241),
+            GridColor = Theme.GrisClair,
             AllowUserToAddRows = true,
             AllowUserToDeleteRows = false,
             AllowUserToResizeRows = false,
@@ -133,7 +133,7 @@ public abstract class FenPiece : FenetreTitre
         carte.Controls.Add(new Label
         {
             Text = "ou, dans la dernière ligne vide, tapez une référence ou des morceaux du libellé dans la colonne Référence",
-            Location = new Point(466, 13), AutoSize = true, Font = Theme.Police, ForeColor = Color.FromArgb(107, 119, 133), BackColor = Color.White,
+            Location = new Point(466, 13), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Gris, BackColor = Color.White,
         });
     }
 
@@ -148,14 +148,14 @@ public abstract class FenPiece : FenetreTitre
         var col = new DataGridViewTextBoxColumn { Name = nom, HeaderText = titre, MaxInputLength = max, ReadOnly = lectureSeule, SortMode = DataGridViewColumnSortMode.NotSortable };
         // A width of zero or less makes the column fill the remaining space.
         if (largeur > 0) col.Width = largeur; else col.AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill;
-        if (lectureSeule) col.DefaultCellStyle = new DataGridViewCellStyle { ForeColor = Color.FromArgb(107, 119, 133) };
+        if (lectureSeule) col.DefaultCellStyle = new DataGridViewCellStyle { ForeColor = Theme.Gris };
         Table.Columns.Add(col);
     }
 
     protected void ColonneNombre(string nom, string titre, int largeur, bool lectureSeule = false, string format = "#,##0.##")
     {
         var style = StyleNombre(format);
-        if (lectureSeule) style.ForeColor = Color.FromArgb(107, 119, 133);
+        if (lectureSeule) style.ForeColor = Theme.Gris;
         Table.Columns.Add(new DataGridViewTextBoxColumn { Name = nom, HeaderText = titre, Width = largeur, ReadOnly = lectureSeule, ValueType = typeof(decimal), DefaultCellStyle = style, SortMode = DataGridViewColumnSortMode.NotSortable });
     }
 

@@ -42,8 +42,8 @@ public class Fen_BL : FenPiece
 		_numBL = numBL;
 		_code = codeDestinataire;
 		_source = blADupliquer;
-		LibNoPC = new Label { Location = new Point(16, 40), Size = new Size(1040, 30), Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = Color.FromArgb(31, 63, 96), UseMnemonic = false, BackColor = Look.Fond };
-		Etat = new Label { Location = new Point(16, 70), Size = new Size(1040, 20), Font = Theme.Police, ForeColor = Color.FromArgb(107, 119, 133), UseMnemonic = false, BackColor = Look.Fond };
+		LibNoPC = new Label { Location = new Point(16, 40), Size = new Size(1040, 30), Font = new Font("Segoe UI", 13, FontStyle.Bold), ForeColor = Look.TexteTitre, UseMnemonic = false, BackColor = Look.Fond };
+		Etat = new Label { Location = new Point(16, 70), Size = new Size(1040, 20), Font = Theme.Police, ForeColor = Theme.Gris, UseMnemonic = false, BackColor = Look.Fond };
 		Controls.Add(LibNoPC);
 		Controls.Add(Etat);
 

@@ -55,8 +55,8 @@ public class Fen_CommandeFournisseur : FenPiece
         _fournisseur = fournisseur ?? "";
         _source = commandeADupliquer;
 
-        LibNoPC = new Label { Location = new System.Drawing.Point(16, 40), Size = new System.Drawing.Size(1200, 30), Font = new System.Drawing.Font("Segoe UI", 13F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(31, 63, 96), UseMnemonic = false, BackColor = Look.Fond };
-        Etat = new Label { Location = new System.Drawing.Point(16, 70), Size = new System.Drawing.Size(1200, 20), Font = Theme.Police, ForeColor = System.Drawing.Color.FromArgb(107, 119, 133), UseMnemonic = false, BackColor = Look.Fond };
+        LibNoPC = new Label { Location = new System.Drawing.Point(16, 40), Size = new System.Drawing.Size(1200, 30), Font = new System.Drawing.Font("Segoe UI", 13F, System.Drawing.FontStyle.Bold), ForeColor = Look.TexteTitre, UseMnemonic = false, BackColor = Look.Fond };
+        Etat = new Label { Location = new System.Drawing.Point(16, 70), Size = new System.Drawing.Size(1200, 20), Font = Theme.Police, ForeColor = Theme.Gris, UseMnemonic = false, BackColor = Look.Fond };
         Controls.Add(LibNoPC);
         Controls.Add(Etat);
 
@@ -127,7 +127,7 @@ public class Fen_CommandeFournisseur : FenPiece
             xBouton += 110;
         }
 
-        SAIS_TOTALHT = new Label { Location = new System.Drawing.Point(680, 640), Size = new System.Drawing.Size(208, 30), TextAlign = System.Drawing.ContentAlignment.MiddleRight, Font = new System.Drawing.Font("Segoe UI", 10F, System.Drawing.FontStyle.Bold), ForeColor = System.Drawing.Color.FromArgb(31, 63, 96), BackColor = Look.Fond, UseMnemonic = false };
+        SAIS_TOTALHT = new Label { Location = new System.Drawing.Point(680, 640), Size = new System.Drawing.Size(208, 30), TextAlign = System.Drawing.ContentAlignment.MiddleRight, Font = new System.Drawing.Font("Segoe UI", 10F, System.Drawing.FontStyle.Bold), ForeColor = Look.TexteTitre, BackColor = Look.Fond, UseMnemonic = false };
         Controls.Add(SAIS_TOTALHT);
 
         //  Produits du fournisseur : double-clic pour ajouter
@@ -138,7 +138,7 @@ public class Fen_CommandeFournisseur : FenPiece
             Dock = System.Windows.Forms.DockStyle.Fill,
             BorderStyle = System.Windows.Forms.BorderStyle.None,
             BackgroundColor = System.Drawing.Color.White,
-            GridColor = System.Drawing.Color.FromArgb(230, 235, 241),
+            GridColor = Theme.GrisClair,
             ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false,
             RowHeadersVisible = false, AutoGenerateColumns = false,
             SelectionMode = System.Windows.Forms.DataGridViewSelectionMode.FullRowSelect, MultiSelect = false,

@@ -39,7 +39,7 @@ public class Fen_CorrectionQuantite : FicheSimple
         string libelle = Mouvements.Txt(Bdd.Valeur("SELECT LIBPROD FROM PRODUIT WHERE REFERENCE = @R",
             ("@R", reference)));
         Ajoute(new Label { Text = reference + "  ·  " + libelle, Location = new Point(16, 44),
-            Size = new Size(436, 24), Font = Theme.PoliceTitre, ForeColor = Color.FromArgb(31, 63, 96),
+            Size = new Size(436, 24), Font = Theme.PoliceTitre, ForeColor = Look.TexteTitre,
             UseMnemonic = false, AutoEllipsis = true });
         Ajoute(new Label { Text = (commande ? "Commande " : "Bon de livraison ") + numero + " :  "
             + (commande ? "commandé " : "livré ") + commandeOuLivre.ToString("#,##0.##", Fr)

@@ -44,7 +44,7 @@ public class Fen_ReceptionCommande : FenetreTitre
         {
             Text = "Corrigez si besoin les quantités reçues (en colis), les prix et les zones, puis validez : le stock est mis à jour.",
             Location = new Point(16, 42), Size = new Size(1040, 22),
-            Font = Theme.Police, ForeColor = Color.FromArgb(107, 119, 133), BackColor = Look.Fond
+            Font = Theme.Police, ForeColor = Theme.Gris, BackColor = Look.Fond
         });
 
         var carte = new Panel { Location = new Point(16, 68), Size = new Size(1048, 430) };
@@ -53,7 +53,7 @@ public class Fen_ReceptionCommande : FenetreTitre
         Table_Reception = new DataGridView
         {
             Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackgroundColor = Color.White,
-            GridColor = Color.FromArgb(230, 235, 241), AllowUserToAddRows = false, AllowUserToDeleteRows = false,
+            GridColor = Theme.GrisClair, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
             AllowUserToResizeRows = false, RowHeadersVisible = false, SelectionMode = DataGridViewSelectionMode.CellSelect,
             MultiSelect = false, EditMode = DataGridViewEditMode.EditOnEnter, ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing,
             ColumnHeadersHeight = 32, EnableHeadersVisualStyles = false, CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal,
@@ -62,7 +62,7 @@ public class Fen_ReceptionCommande : FenetreTitre
         FenPiece.StyleTable(Table_Reception);
         Table_Reception.RowTemplate.Height = 28;
 
-        var grise = new DataGridViewCellStyle { ForeColor = Color.FromArgb(107, 119, 133) };
+        var grise = new DataGridViewCellStyle { ForeColor = Theme.Gris };
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "ID", Visible = false });
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "REF", HeaderText = "Référence", Width = 110, ReadOnly = true, DefaultCellStyle = grise });
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "LIB", HeaderText = "Désignation", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill, ReadOnly = true, DefaultCellStyle = grise });

@@ -34,7 +34,7 @@ public class Fen_RetourBL : FenetreTitre
         {
             Text = "Saisissez les quantités qui reviennent (0 = rien) et la zone où elles reviennent, puis validez : le stock est mis à jour.",
             Location = new Point(16, 42), Size = new Size(940, 22),
-            Font = Theme.Police, ForeColor = Color.FromArgb(107, 119, 133), BackColor = Look.Fond
+            Font = Theme.Police, ForeColor = Theme.Gris, BackColor = Look.Fond
         });
 
         var carte = new Panel { Location = new Point(16, 68), Size = new Size(948, 390) };
@@ -46,7 +46,7 @@ public class Fen_RetourBL : FenetreTitre
             Dock = DockStyle.Fill,
             BorderStyle = BorderStyle.None,
             BackgroundColor = Color.White,
-            GridColor = Color.FromArgb(230, 235, 241),
+            GridColor = Theme.GrisClair,
             AllowUserToAddRows = false,
             AllowUserToDeleteRows = false,
             AllowUserToResizeRows = false,
@@ -63,7 +63,7 @@ public class Fen_RetourBL : FenetreTitre
         FenPiece.StyleTable(Table_Reception);
         Table_Reception.RowTemplate.Height = 28;
 
-        var gris = new DataGridViewCellStyle { ForeColor = Color.FromArgb(107, 119, 133) };
+        var gris = new DataGridViewCellStyle { ForeColor = Theme.Gris };
 
         DataGridViewCellStyle ChiffreDoux(bool lecture = false) => new DataGridViewCellStyle
         {

@@ -34,7 +34,7 @@ public class Fiche_MVTSTOCK : FicheSimple
 
         LibProduit = Ajoute(new Label
         { Location = new(16, 44), Size = new(496, 24), Font = new("Segoe UI", 11F, FontStyle.Bold),
-            ForeColor = Color.FromArgb(31, 63, 96), UseMnemonic = false, AutoEllipsis = true });
+            ForeColor = Look.TexteTitre, UseMnemonic = false, AutoEllipsis = true });
         LibStock = Ajoute(new Label { Location = new(16, 70), Size = new(496, 20), Font = Theme.Police, ForeColor = Theme.Gris, UseMnemonic = false });
 
         Entree = Ajoute(new RadioButton { Text = "Entrée en stock", Location = new(122, 104), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte });
