@@ -575,7 +575,7 @@ public class Fen_CommandeFournisseur : FenPiece
             {
                 // The piece number is drawn only at save time, inside the transaction. A new order
                 // has no number until then.
-                _numeroPiece = "CDF" + FenPiece.NumeroSuivant("NUMEROCDE").ToString(System.Globalization.CultureInfo.InvariantCulture);
+                _numeroPiece = "CDF" + NumeroSuivant("NUMEROCDE").ToString(CultureInfo.InvariantCulture);
                 rangee["NUMEROPIECE"] = _numeroPiece;
                 rangee["PECLEUNIK"] = clePersonne;
                 numeroC = Bdd.AjouteId("COMMANDEFOURNISSEUR", rangee, "NUMCOMMANDE");
@@ -729,7 +729,7 @@ public class Fen_CommandeFournisseur : FenPiece
             Bdd.TransactionDebut();
             try
             {
-                string numero = "CDF" + FenPiece.NumeroSuivant("NUMEROCDE").ToString(System.Globalization.CultureInfo.InvariantCulture);
+                string numero = "CDF" + NumeroSuivant("NUMEROCDE").ToString(CultureInfo.InvariantCulture);
                 var fou = Bdd.LitRecherchePremier("FOURNISSEUR", "NOMFOURNISSEUR", groupe.Key);
                 long numCde = Bdd.AjouteId("COMMANDEFOURNISSEUR", new Dictionary<string, object?>
                 {
