@@ -65,12 +65,12 @@ public class Fen_RetourBL : FenetreTitre
 
         var gris = new DataGridViewCellStyle { ForeColor = Theme.Gris };
 
-        DataGridViewCellStyle ChiffreDoux(bool lecture = false) => new DataGridViewCellStyle
+        DataGridViewCellStyle StyleNombre(bool lectureSeule = false) => new DataGridViewCellStyle
         {
             Alignment = DataGridViewContentAlignment.MiddleRight,
             Format = "#,##0.##",
             FormatProvider = Fr,
-            ForeColor = lecture ? gris.ForeColor : Theme.Texte
+            ForeColor = lectureSeule ? gris.ForeColor : Theme.Texte
         };
 
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "ID", Visible = false });
@@ -81,9 +81,9 @@ public class Fen_RetourBL : FenetreTitre
         colZone.Items.AddRange(Bdd.Requete("SELECT NOMZONE FROM ZONESTOCKAGE ORDER BY " + Bdd.Alpha("NOMZONE")).Rows.Cast<DataRow>().Select(r => (object)Convert.ToString(r["NOMZONE"])).ToArray());
         Table_Reception.Columns.Add(colZone);
 
-        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "DEHORS", HeaderText = "Dehors", Width = 70, ReadOnly = true, ValueType = typeof(decimal), DefaultCellStyle = ChiffreDoux(lecture: true) });
+        Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "DEHORS", HeaderText = "Dehors", Width = 70, ReadOnly = true, ValueType = typeof(decimal), DefaultCellStyle = StyleNombre(lectureSeule: true) });
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "Q", HeaderText = "Retour", Width = 70, ValueType = typeof(decimal),
-            DefaultCellStyle = new DataGridViewCellStyle(ChiffreDoux()) { BackColor = Color.FromArgb(255, 251, 234), Font = Theme.PoliceTitre } });
+            DefaultCellStyle = new DataGridViewCellStyle(StyleNombre()) { BackColor = Color.FromArgb(255, 251, 234), Font = Theme.PoliceTitre } });
         Table_Reception.Columns.Add(new DataGridViewTextBoxColumn { Name = "COM", HeaderText = "Commentaire du mouvement", Width = 250, MaxInputLength = 250 });
 
         // Swallows grid data errors, such as a value missing from the zone list or a non-numeric
