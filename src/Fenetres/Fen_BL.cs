@@ -71,14 +71,14 @@ public class Fen_BL : FenPiece
 		BandeauScan(16, 236, 1048);
 
 		// Lignes du BL
-		var card = Carte(16, 292, 900, 330, AnchorStyles.Top | AnchorStyles.Left);
+		var carteTable = Carte(16, 292, 900, 330, AnchorStyles.Top | AnchorStyles.Left);
 		ColonneTexte(ColRef, "Référence", 150, max: 50);
 		ColonneTexte(ColLib, "Désignation", 0, max: 2000);
 		ColonneZone();
 		ColonneTexte(ColUnite, "Unité", 60, max: 3);
 		ColonneNombre(ColQte, "Quantité", 90);
 		ColonneNombre(ColRetour, "Q retour", 80, true);
-		card.Controls.Add(Table);
+		carteTable.Controls.Add(Table);
 
 		// Une quantité livrée ne peut pas passer sous la quantité déjà retournée
 		Table.CellValidating += Table_CellValidating;
