@@ -31,18 +31,18 @@ public sealed class EtatPiece : IDocument
     {
         var e = new EtatPiece(pret ? Genre.Pret : Genre.BL);
         var bl = Bdd.LitRecherchePremier("BL", "NUMBL", numBL) ?? throw new InvalidOperationException("Bon de livraison introuvable.");
-        e._numero = "Bon de livraison N° " + Mouv(bl["NUMEROPIECE"]);
+        e._numero = "Bon de livraison N° " + Txt(bl["NUMEROPIECE"]);
         // A date that is not a DateTime, including DBNull, leaves only the label.
         e._date = "Date : " + (bl["DATEBL"] is DateTime d ? d.ToString("dd/MM/yyyy", Style.Fr) : "");
-        e._code = "Code destinataire : " + Mouv(bl["CODE"]);
-        e._commentaire = Mouv(bl["OBSERVATIONS"]);
-        e._nom = Mouv(bl["NOM"]); e._adresse = Mouv(bl["ADRESSE"]);
+        e._code = "Code destinataire : " + Txt(bl["CODE"]);
+        e._commentaire = Txt(bl["OBSERVATIONS"]);
+        e._nom = Txt(bl["NOM"]); e._adresse = Txt(bl["ADRESSE"]);
         // Trim removes the gap when postcode or city is missing; both missing gives "", which
         // hides that line in the header.
-        e._cpVille = (Mouv(bl["CODEPOSTAL"]) + " " + Mouv(bl["VILLE"])).Trim();
+        e._cpVille = (Txt(bl["CODEPOSTAL"]) + " " + Txt(bl["VILLE"])).Trim();
         foreach (DataRow l in Bdd.Requete("SELECT REFERENCE, LIBPROD, UNITE, QUANTITE, QRETOUR FROM LIGNEBL WHERE NUMBL = @N ORDER BY IDLIGNEBL", ("@N", numBL)).Rows)
         {
-            var ligne = new List<string> { Mouv(l["REFERENCE"]).Trim(), Mouv(l["LIBPROD"]), Mouv(l["UNITE"]), Style.N(Dec(l["QUANTITE"])) };
+            var ligne = new List<string> { Txt(l["REFERENCE"]).Trim(), Txt(l["LIBPROD"]), Txt(l["UNITE"]), Style.N(Dec(l["QUANTITE"])) };
             // A null or zero returned quantity leaves the cell blank instead of printing 0.
             if (pret) ligne.Add(Dec(l["QRETOUR"]) == 0 ? "" : Style.N(Dec(l["QRETOUR"])));
             e._lignes.Add(ligne.ToArray());
@@ -54,14 +54,14 @@ public sealed class EtatPiece : IDocument
     {
         var e = new EtatPiece(valorisee ? Genre.CommandeValorisee : Genre.CommandeNonValorisee);
         var c = Bdd.LitRecherchePremier("COMMANDEFOURNISSEUR", "NUMCOMMANDE", numCommande) ?? throw new InvalidOperationException("Commande introuvable.");
-        e._numero = "Bon de commande N° " + Mouv(c["NUMEROPIECE"]);
+        e._numero = "Bon de commande N° " + Txt(c["NUMEROPIECE"]);
         e._date = "Date : " + (c["DATECOMMANDE"] is DateTime d1 ? d1.ToString("dd/MM/yyyy", Style.Fr) : "");
         // Without a delivery date the whole text is empty, so the right cell of the title band
         // stays blank.
         e._livraison = c["DATELIVRAISON"] is DateTime d2 ? "Livraison souhaitée le " + d2.ToString("dd/MM/yyyy", Style.Fr) : "";
-        e._commentaire = Mouv(c["OBSERVATIONS"]);
-        e._nom = Mouv(c["NOMFOURNISSEUR"]); e._adresse = Mouv(c["ADRESSE"]);
-        e._cpVille = (Mouv(c["CODEPOSTAL"]) + " " + Mouv(c["VILLE"])).Trim();
+        e._commentaire = Txt(c["OBSERVATIONS"]);
+        e._nom = Txt(c["NOMFOURNISSEUR"]); e._adresse = Txt(c["ADRESSE"]);
+        e._cpVille = (Txt(c["CODEPOSTAL"]) + " " + Txt(c["VILLE"])).Trim();
         foreach (DataRow l in Bdd.Requete("SELECT REFERENCE, LIBPROD, UNITE, QUANTITE, CONDITIONNEMENT, PRIXACHAT, REMISE FROM LIGNECDEFOURNISSEUR WHERE NUMCOMMANDE = @N ORDER BY IDLIGNECDEFOURNISSEUR", ("@N", numCommande)).Rows)
         {
             decimal q = Dec(l["QUANTITE"]), pu = Dec(l["PRIXACHAT"]), rem = Dec(l["REMISE"]);
@@ -71,7 +71,7 @@ public sealed class EtatPiece : IDocument
             // The total is a sum of rounded line amounts, so it matches the printed lines. It is
             // also summed for unpriced orders but printed only for priced ones.
             e._total += ht;
-            var cells = new List<string> { Mouv(l["REFERENCE"]).Trim(), Mouv(l["LIBPROD"]), Mouv(l["UNITE"]), Style.N(q), Style.N(Dec(l["CONDITIONNEMENT"])) };
+            var cells = new List<string> { Txt(l["REFERENCE"]).Trim(), Txt(l["LIBPROD"]), Txt(l["UNITE"]), Style.N(q), Style.N(Dec(l["CONDITIONNEMENT"])) };
             // Unit price shows 2 to 4 decimals, e.g. 1.5 → "1,50" and 1.23456 → "1,2346". A zero
             // discount leaves its cell blank.
             if (valorisee) cells.AddRange(new[] { pu.ToString("#,##0.00##", Style.Fr), rem == 0 ? "" : Style.N(rem) + " %", Style.Euro(ht) });
@@ -83,7 +83,7 @@ public sealed class EtatPiece : IDocument
     /// <summary>
     /// DBNull and null become an empty string, other values are formatted with fr-FR.
     /// </summary>
-    private static string Mouv(object v) => v is DBNull || v == null ? "" : Convert.ToString(v, Style.Fr) ?? "";
+    private static string Txt(object v) => v is DBNull || v == null ? "" : Convert.ToString(v, Style.Fr) ?? "";
 
     /// <summary>
     /// DBNull and null count as zero.
