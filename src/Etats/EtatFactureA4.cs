@@ -210,7 +210,7 @@ public sealed class EtatFactureA4 : IDocument
                 new[] { CadrageH.Centre, CadrageH.Droite });
 
             // les zones des totaux : libelle sur fond noir, montant encadre
-            void compare(float y, string libelle, decimal montant)
+            void total(float y, string libelle, decimal montant)
             {
                 Cellule(abs(133, y, 30, 6).Background(Colors.Black),
                     libelle, CadrageH.Gauche, Colors.White);
@@ -220,11 +220,11 @@ public sealed class EtatFactureA4 : IDocument
             }
 
             // Total HT and Total TVA stay fixed; only the three totals below follow extra.
-            compare(1, "Total HT", D.TotHT);
-            compare(7, "Total TVA", D.TotTVA);
-            compare(13 + extra, "Total TTC", D.TotTTC);
-            compare(20 + extra, "Règlements", D.TotAcompte);
-            compare(26 + extra, "Net à régler", D.NetARegler);
+            total(1, "Total HT", D.TotHT);
+            total(7, "Total TVA", D.TotTVA);
+            total(13 + extra, "Total TTC", D.TotTTC);
+            total(20 + extra, "Règlements", D.TotAcompte);
+            total(26 + extra, "Net à régler", D.NetARegler);
 
             // les textes legaux
             var zone = abs(0, 21.49f + extra, 132.32f, 13.76f)
