@@ -15,14 +15,14 @@ public class Fen_Valorisation : FenListe
     private Fen_Valorisation(long numBL, long code, string titre) : base(titre, 980, 600, 48)
     {
         _numBL = numBL; _code = code;
-        Filtres.Controls.Add(new System.Windows.Forms.Label { Text = "Si rien n'est listé : tous les produits sont revenus en stock, ou les prix d'achat / PMP ne sont pas gérés sur ces produits.", Location = new System.Drawing.Point(10, 15), AutoSize = true, Font = ZalriTix.Commun.Theme.Police, ForeColor = ZalriTix.Commun.Theme.Gris });
+        Filtres.Controls.Add(new Label { Text = "Si rien n'est listé : tous les produits sont revenus en stock, ou les prix d'achat / PMP ne sont pas gérés sur ces produits.", Location = new Point(10, 15), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Gris });
         Colonne("NUMEROPIECE", "BL", 90);
         Colonne("DATEBL", "Date", 90, "dd/MM/yyyy");
         Colonne("REFERENCE", "Référence", 130);
         Colonne("LIBPROD", "Libellé", 0, null, false);
         Colonne("QEFFECTIVE", "Quantité", 80, "#,##0.##", center: true);
         Colonne("PMP", "PMP", 90, "#,##0.00##", center: true);
-        Colonne("COUT", "Coût total", 110, Commun.Globales.FormatMontant, center: true);
+        Colonne("COUT", "Coût total", 110, Globales.FormatMontant, center: true);
     }
 
     protected override void Remplit()
@@ -31,30 +31,30 @@ public class Fen_Valorisation : FenListe
         // non-waiting BLs of the destinataire are shown, and the same @N parameter carries either
         // value.
         string cond = _numBL != 0 ? "B.NUMBL = @N" : "B.CODE = @N AND COALESCE(B.ENATTENTE, 0) = 0";
-        System.Data.DataTable tab = Commun.Bdd.Requete("SELECT B.NUMEROPIECE, B.DATEBL, L.REFERENCE, L.LIBPROD, "
+        DataTable tab = Bdd.Requete("SELECT B.NUMEROPIECE, B.DATEBL, L.REFERENCE, L.LIBPROD, "
             + "COALESCE(L.QUANTITE, 0) - COALESCE(L.QRETOUR, 0) AS QEFFECTIVE, COALESCE(P.PMP, 0) AS PMP, "
             + "ROUND((COALESCE(L.QUANTITE, 0) - COALESCE(L.QRETOUR, 0)) * COALESCE(P.PMP, 0), 2) AS COUT FROM BL B JOIN LIGNEBL L ON L.NUMBL = B.NUMBL "
             + "JOIN PRODUIT P ON P.REFERENCE = L.REFERENCE WHERE " + cond + " AND COALESCE(L.QUANTITE, 0) - COALESCE(L.QRETOUR, 0) <> 0 "
-            + "ORDER BY B.DATEBL, B.NUMBL, L.REFERENCE", new System.ValueTuple<string, object>("@N", _numBL != 0 ? _numBL : (object)_code));
+            + "ORDER BY B.DATEBL, B.NUMBL, L.REFERENCE", ("@N", _numBL != 0 ? _numBL : _code));
         Liste.DataSource = tab;
-        Total.Text = tab.Rows.Count + " ligne(s)     Coût total : " + System.Linq.Enumerable.Sum(System.Linq.Enumerable.Cast<System.Data.DataRow>(tab.Rows), r => Dec(r["COUT"])).ToString(Commun.Globales.FormatMontant, Fr);
+        Total.Text = tab.Rows.Count + " ligne(s)     Coût total : " + tab.Rows.Cast<DataRow>().Sum(r => Dec(r["COUT"])).ToString(Globales.FormatMontant, Fr);
     }
 
     /// <summary>Ouvre le suivi d'un bon de livraison précis.</summary>
-    public static void DuBL(System.Windows.Forms.IWin32Window parent, long numBL)
+    public static void DuBL(IWin32Window parent, long numBL)
     {
-        string numero = Txt(Commun.Bdd.Valeur("SELECT NUMEROPIECE FROM BL WHERE NUMBL = @N", new System.ValueTuple<string, object>("@N", numBL)));
+        string numero = Txt(Bdd.Valeur("SELECT NUMEROPIECE FROM BL WHERE NUMBL = @N", ("@N", numBL)));
         using var fen = new Fen_Valorisation(numBL, 0, "Suivi des coûts du bon de livraison " + numero + " (valorisation au PMP)");
         fen.ShowDialog(parent);
     }
 
     /// <summary>Ouvre le suivi des coûts d'un destinataire/client.</summary>
-    public static void DuDestinataire(System.Windows.Forms.IWin32Window parent, long code)
+    public static void DuDestinataire(IWin32Window parent, long code)
     {
-        string nom = Txt(Commun.Bdd.Valeur("SELECT NOM FROM DESTINATAIRE WHERE CODE = @C", new System.ValueTuple<string, object>("@C", code)));
-        int nb = System.Convert.ToInt32(Commun.Bdd.Valeur("SELECT COUNT(*) FROM BL WHERE CODE = @C", new System.ValueTuple<string, object>("@C", code)));
+        string nom = Txt(Bdd.Valeur("SELECT NOM FROM DESTINATAIRE WHERE CODE = @C", ("@C", code)));
+        int nb = Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM BL WHERE CODE = @C", ("@C", code)));
         // Stops before opening when the destinataire has no BL at all, waiting ones included.
-        if (nb == 0) { Commun.Outils.Info("Il n'y a eu aucun BL pour le destinataire sélectionné."); return; }
+        if (nb == 0) { Outils.Info("Il n'y a eu aucun BL pour le destinataire sélectionné."); return; }
         using var fen = new Fen_Valorisation(0, code, "Suivi des coûts de " + nom + " (valorisation au PMP des bons de livraison)");
         fen.ShowDialog(parent);
     }
