@@ -13,30 +13,30 @@ public class FEN_PurgeProduit : FenListe
     /// These two boxes combine with AND. With both unchecked there is no WHERE clause, so every
     /// product is listed.
     /// </summary>
-    private readonly System.Windows.Forms.CheckBox _obsoletes, _sansStock;
+    private readonly CheckBox _obsoletes, _sansStock;
     public bool Modifie { get; private set; }
 
     private FEN_PurgeProduit() : base("Purge des produits obsolètes", 1000, 660, 48)
     {
-        _obsoletes = new System.Windows.Forms.CheckBox { Text = "Seulement les produits « plus à utiliser »", Location = new System.Drawing.Point(10, 13), AutoSize = true, Font = ZalriTix.Commun.Theme.Police, ForeColor = ZalriTix.Commun.Theme.Texte, Checked = true };
-        _sansStock = new System.Windows.Forms.CheckBox { Text = "Seulement les produits sans stock", Location = new System.Drawing.Point(320, 13), AutoSize = true, Font = ZalriTix.Commun.Theme.Police, ForeColor = ZalriTix.Commun.Theme.Texte, Checked = true };
+        _obsoletes = new CheckBox { Text = "Seulement les produits « plus à utiliser »", Location = new Point(10, 13), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte, Checked = true };
+        _sansStock = new CheckBox { Text = "Seulement les produits sans stock", Location = new Point(320, 13), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Texte, Checked = true };
         _obsoletes.CheckedChanged += (s, e) => Relance();
         _sansStock.CheckedChanged += (s, e) => Relance();
         Filtres.Controls.Add(_obsoletes);
         Filtres.Controls.Add(_sansStock);
         Liste.ReadOnly = false;
-        Liste.Columns.Add(new System.Windows.Forms.DataGridViewCheckBoxColumn { Name = "SUPPR", DataPropertyName = "SUPPR", HeaderText = "Suppr.", Width = 56 });
+        Liste.Columns.Add(new DataGridViewCheckBoxColumn { Name = "SUPPR", DataPropertyName = "SUPPR", HeaderText = "Suppr.", Width = 56 });
         Colonne("REFERENCE", "Référence", 140);
         Colonne("LIBPROD", "Libellé", 0);
         Colonne("FAMILLE", "Famille", 150);
         Colonne("QSTOCK", "Stock", 80, "#,##0.##", center: true);
         Colonne("NBMVT", "Mouvements", 100, center: true);
         // Only the SUPPR column can be edited. The product data stays read-only.
-        foreach (System.Windows.Forms.DataGridViewColumn ligne in Liste.Columns) ligne.ReadOnly = ligne.Name != "SUPPR";
+        foreach (DataGridViewColumn c in Liste.Columns) c.ReadOnly = c.Name != "SUPPR";
         // A checkbox edit stays pending until the cell loses focus. Committing it as soon as it
         // turns dirty makes CellValueChanged fire at once, so the checked count follows each
         // click.
-        Liste.CurrentCellDirtyStateChanged += (s, e) => { if (Liste.IsCurrentCellDirty) Liste.CommitEdit(System.Windows.Forms.DataGridViewDataErrorContexts.Commit); };
+        Liste.CurrentCellDirtyStateChanged += (s, e) => { if (Liste.IsCurrentCellDirty) Liste.CommitEdit(DataGridViewDataErrorContexts.Commit); };
         Liste.CellValueChanged += (s, e) => Compte();
         BoutonBas("Supprimer les produits cochés", 210, Supprime, true);
         BoutonBas("Tout cocher", 110, () => Coche(true));
@@ -45,35 +45,35 @@ public class FEN_PurgeProduit : FenListe
 
     protected override void Remplit()
     {
-        var conditions = new System.Collections.Generic.List<string>();
+        var conditions = new List<string>();
         if (_obsoletes.Checked) conditions.Add("COALESCE(P.PLUSAUTILISER, 0) = 1");
         if (_sansStock.Checked) conditions.Add("COALESCE(P.QSTOCK, 0) = 0");
-        System.Data.DataTable tab = Commun.Bdd.Requete("SELECT P.REFERENCE, P.LIBPROD, P.FAMILLE, COALESCE(P.QSTOCK, 0) AS QSTOCK, "
+        DataTable tab = Bdd.Requete("SELECT P.REFERENCE, P.LIBPROD, P.FAMILLE, COALESCE(P.QSTOCK, 0) AS QSTOCK, "
             + "(SELECT COUNT(*) FROM MVTSTOCK M WHERE M.REFERENCE = P.REFERENCE) AS NBMVT FROM PRODUIT P"
-            + (conditions.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : "") + " ORDER BY " + Commun.Bdd.Alpha("P.REFERENCE"));
+            + (conditions.Count > 0 ? " WHERE " + string.Join(" AND ", conditions) : "") + " ORDER BY " + Bdd.Alpha("P.REFERENCE"));
         // SUPPR exists only on the client. It starts at false, not DBNull, so the "is bool b" test
         // in Coches() reads it as unchecked.
         tab.Columns.Add("SUPPR", typeof(bool));
-        foreach (System.Data.DataRow ligne in tab.Rows) ligne["SUPPR"] = false;
+        foreach (DataRow ligne in tab.Rows) ligne["SUPPR"] = false;
         // Columns filled by the query may come back read-only. Clearing the flag lets the bound
         // grid write the checkbox values back.
-        foreach (System.Data.DataColumn c in tab.Columns) c.ReadOnly = false;
+        foreach (DataColumn c in tab.Columns) c.ReadOnly = false;
         Liste.DataSource = tab;
         Compte();
     }
 
     /// <summary>Les références des produits cochés.</summary>
-    private System.Collections.Generic.List<string> Coches()
+    private List<string> Coches()
     {
         // Before the first Remplit no table is bound, so the result is an empty list.
-        if (!(Liste.DataSource is System.Data.DataTable tab)) return new System.Collections.Generic.List<string>();
-        return System.Linq.Enumerable.Cast<System.Data.DataRow>(tab.Rows)
+        if (!(Liste.DataSource is DataTable tab)) return new List<string>();
+        return tab.Rows.Cast<DataRow>()
             .Where(r => r["SUPPR"] is bool b && b).Select(r => Txt(r["REFERENCE"])).ToList();
     }
 
     private void Compte()
     {
-        int nb = (Liste.DataSource as System.Data.DataTable)?.Rows.Count ?? 0;
+        int nb = (Liste.DataSource as DataTable)?.Rows.Count ?? 0;
         Total.Text = nb + " produit(s)     " + Coches().Count + " coché(s)";
     }
 
@@ -81,8 +81,8 @@ public class FEN_PurgeProduit : FenListe
     {
         // Ends any pending cell edit first, so it cannot later overwrite the value set here.
         Liste.EndEdit();
-        if (!(Liste.DataSource is System.Data.DataTable tab)) return;
-        foreach (System.Data.DataRow ligne in tab.Rows) ligne["SUPPR"] = oui;
+        if (!(Liste.DataSource is DataTable tab)) return;
+        foreach (DataRow ligne in tab.Rows) ligne["SUPPR"] = oui;
         Compte();
     }
 
@@ -91,37 +91,37 @@ public class FEN_PurgeProduit : FenListe
     {
         // Commits a checkbox still in edit, so Coches() sees the last click.
         Liste.EndEdit();
-        System.Collections.Generic.List<string> refs = Coches();
-        if (refs.Count == 0) { Commun.Outils.Info("Aucun produit coché dans la table."); return; }
-        if (!Commun.Outils.OuiNon("Voulez-vous vraiment supprimer les " + refs.Count + " produit(s) coché(s) ?" + System.Environment.NewLine
-            + System.Environment.NewLine + "ATTENTION : leurs mouvements de stock seront supprimés en conséquence.")) return;
+        List<string> refs = Coches();
+        if (refs.Count == 0) { Outils.Info("Aucun produit coché dans la table."); return; }
+        if (!Outils.OuiNon("Voulez-vous vraiment supprimer les " + refs.Count + " produit(s) coché(s) ?" + Environment.NewLine
+            + Environment.NewLine + "ATTENTION : leurs mouvements de stock seront supprimés en conséquence.")) return;
         // Every DELETE runs in one transaction. Any failure rolls all of them back, which is why
         // the error message can say that nothing was deleted.
-        Commun.Bdd.TransactionDebut();
+        Bdd.TransactionDebut();
         try
         {
             foreach (string r in refs)
-                Commun.Bdd.Execute("DELETE FROM PRODUIT WHERE REFERENCE = @R", new System.ValueTuple<string, object>("@R", r));
-            Commun.Bdd.TransactionFin();
+                Bdd.Execute("DELETE FROM PRODUIT WHERE REFERENCE = @R", ("@R", r));
+            Bdd.TransactionFin();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
-            Commun.Bdd.TransactionAnnule();
-            Commun.Outils.Erreur("La suppression n'a pas pu se faire : rien n'a été supprimé." + System.Environment.NewLine + System.Environment.NewLine + ex.Message);
+            Bdd.TransactionAnnule();
+            Outils.Erreur("La suppression n'a pas pu se faire : rien n'a été supprimé." + Environment.NewLine + Environment.NewLine + ex.Message);
             return;
         }
         // Reloading drops the deleted products from the grid. Modifie tells the caller of Ouvre
         // that data changed.
         Modifie = true; Remplit();
-        Commun.Outils.Info("La suppression des produits s'est bien déroulée (" + refs.Count + " produit(s)).");
+        Outils.Info("La suppression des produits s'est bien déroulée (" + refs.Count + " produit(s)).");
     }
 
     /// <summary>
     /// Returns false without the S_PRODUIT right, or when nothing was deleted.
     /// </summary>
-    public static bool Ouvre(System.Windows.Forms.IWin32Window parent)
+    public static bool Ouvre(IWin32Window parent)
     {
-        if (!Commun.Droits.Autorise("S_PRODUIT")) return false;
+        if (!Droits.Autorise("S_PRODUIT")) return false;
         using (var fen = new FEN_PurgeProduit())
         {
             fen.ShowDialog(parent);
