@@ -19,25 +19,25 @@ public sealed class EtatTable : IDocument
     private readonly string _total;
 
     /// <param name="gras">Optionnel : lignes à imprimer en gras.</param>
-    public EtatTable(System.Windows.Forms.DataGridView table, string titre,
+    public EtatTable(DataGridView table, string titre,
         string sousTitre = "", string total = "",
-        Func<System.Windows.Forms.DataGridViewRow, bool>? gras = null)
+        Func<DataGridViewRow, bool>? gras = null)
     {
         _titre = titre;
         _sousTitre = sousTitre ?? "";
         _total = total ?? "";
         // Checkbox columns are left out. Sorting by DisplayIndex keeps the screen order even after
         // the user has dragged columns around.
-        var cols = table.Columns.Cast<System.Windows.Forms.DataGridViewColumn>()
-            .Where(c => c.Visible && c is not System.Windows.Forms.DataGridViewCheckBoxColumn)
+        var cols = table.Columns.Cast<DataGridViewColumn>()
+            .Where(c => c.Visible && c is not DataGridViewCheckBoxColumn)
             .OrderBy(c => c.DisplayIndex).ToList();
-        foreach (System.Windows.Forms.DataGridViewColumn c in cols)
+        foreach (DataGridViewColumn c in cols)
             _colonnes.Add((c.HeaderText, Math.Max(30, c.Width),
-                c.DefaultCellStyle.Alignment == System.Windows.Forms.DataGridViewContentAlignment.MiddleRight
-                || c.InheritedStyle?.Alignment == System.Windows.Forms.DataGridViewContentAlignment.MiddleRight));
+                c.DefaultCellStyle.Alignment == DataGridViewContentAlignment.MiddleRight
+                || c.InheritedStyle?.Alignment == DataGridViewContentAlignment.MiddleRight));
         // The placeholder new row and hidden (filtered-out) rows are skipped. FormattedValue makes
         // the printed text match the display. Without a gras callback, no row is bold.
-        foreach (System.Windows.Forms.DataGridViewRow r in table.Rows)
+        foreach (DataGridViewRow r in table.Rows)
             if (!r.IsNewRow && r.Visible)
                 _lignes.Add((cols.Select(c => Convert.ToString(r.Cells[c.Index].FormattedValue, Style.Fr) ?? "").ToArray(),
                     gras?.Invoke(r) == true));
@@ -148,12 +148,12 @@ public static class ImpressionsStock
     }
 
     /// <summary>État de la table affichée à l'écran.</summary>
-    public static void Table(IWin32Window parent, System.Windows.Forms.DataGridView table, string titre,
+    public static void Table(IWin32Window parent, DataGridView table, string titre,
         string sousTitre = "", string total = "",
-        Func<System.Windows.Forms.DataGridViewRow, bool>? gras = null)
+        Func<DataGridViewRow, bool>? gras = null)
     {
         // Prevents building a document with only the header row when nothing visible remains.
-        if (!table.Rows.Cast<System.Windows.Forms.DataGridViewRow>()
+        if (!table.Rows.Cast<DataGridViewRow>()
                 .Any(r => !r.IsNewRow && r.Visible))
         { Outils.Info("La table est vide."); return; }
         var etat = new EtatTable(table, titre, sousTitre, total, gras);
