@@ -26,11 +26,11 @@ namespace ZalriTix.Etats
             // On sheets, premiere is a 1-based position and _debut counts the empty slots before
             // it: premiere = 5 leaves 4 blank slots, and values below 1 give 0. A roll prints one
             // page per label, so it always starts at 0.
-            _debut = rouleau ? 0 : System.Math.Max(0, premiere - 1);   // rouleau : toujours du début
+            _debut = rouleau ? 0 : Math.Max(0, premiere - 1);   // rouleau : toujours du début
             // Each label is added once per copy. A Copies value of 0 or less still prints one
             // label.
             foreach (Etiquette e in etiquettes)
-                for (int k = 0; k < System.Math.Max(1, e.Copies); k++) _liste.Add(e);
+                for (int k = 0; k < Math.Max(1, e.Copies); k++) _liste.Add(e);
         }
 
         public DocumentMetadata GetMetadata() => new DocumentMetadata { Title = "Étiquettes", Creator = "SoftyGest Stock" };
@@ -40,12 +40,12 @@ namespace ZalriTix.Etats
         {
             if (string.IsNullOrWhiteSpace(code)) return null;
             if (_codes.TryGetValue(code, out var b)) return b;
-            using (var police = new System.Drawing.Font("Segoe UI", 20))
-            using (var b128 = Commun.CodeBarre128.Dessine(code, 900, 260, police))
+            using (var police = new Font("Segoe UI", 20))
+            using (var b128 = CodeBarre128.Dessine(code, 900, 260, police))
             {
                 // Caching null means a code that cannot be drawn is not tried again for each copy.
                 if (b128 == null) return _codes[code] = null;
-                using (var ms = new System.IO.MemoryStream())
+                using (var ms = new MemoryStream())
                 {
                     b128.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                     return _codes[code] = ms.ToArray();
@@ -71,7 +71,7 @@ namespace ZalriTix.Etats
             var par = _f.NbLargeur * _f.NbHauteur;
             // The leading nulls fill the skipped positions and render as empty cells, which shifts
             // the first real label to the chosen slot.
-            var liste = System.Linq.Enumerable.Repeat((Etiquette)null, _debut).Concat(_liste).ToList();
+            var liste = Enumerable.Repeat((Etiquette)null, _debut).Concat(_liste).ToList();
             // Example: 4 skipped + 30 labels = 34 slots at 24 per sheet, so 2 sheets, the second
             // holding 10.
             for (int feuille = 0; feuille * par < liste.Count; feuille++)
