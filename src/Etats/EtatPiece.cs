@@ -117,7 +117,7 @@ public sealed class EtatPiece : IDocument
                     if (_s.Logo != null && _s.Logo.Length > 0) g.Item().Height(22, Unit.Millimetre).AlignLeft().Image(_s.Logo).FitArea();
                     g.Item().Text(_s.Nom).FontSize(14).Bold().FontColor(Style.Titre);
                 });
-                r.ConstantItem(85, Unit.Millimetre).Border(0.5f).BorderColor("#D3DCE6").Padding(8).Column(d =>
+                r.ConstantItem(85, Unit.Millimetre).Border(0.5f).BorderColor(Style.Trait).Padding(8).Column(d =>
                 {
                     d.Item().Text(Commande ? "Fournisseur" : "Destinataire").FontSize(7).FontColor(Style.Gris);
                     d.Item().Text(_nom).FontSize(11).Bold();
@@ -125,7 +125,7 @@ public sealed class EtatPiece : IDocument
                     if (_cpVille != "") d.Item().Text(_cpVille);
                 });
             });
-            col.Item().PaddingTop(10).Background("#E3ECF5").Padding(6).Row(r =>
+            col.Item().PaddingTop(10).Background(Style.FondTitre).Padding(6).Row(r =>
             {
                 r.RelativeItem().Text(_numero).FontSize(12).Bold().FontColor(Style.Titre);
                 r.RelativeItem().AlignCenter().AlignMiddle().Text(_date);
@@ -196,7 +196,7 @@ public sealed class EtatPiece : IDocument
                 col.Item().PaddingTop(20).Row(r =>
                 {
                     r.RelativeItem();
-                    r.ConstantItem(80, Unit.Millimetre).Height(28, Unit.Millimetre).Border(0.5f).BorderColor("#D3DCE6").Padding(4).Text("Date et signature du destinataire").FontSize(8).FontColor(Style.Gris);
+                    r.ConstantItem(80, Unit.Millimetre).Height(28, Unit.Millimetre).Border(0.5f).BorderColor(Style.Trait).Padding(4).Text("Date et signature du destinataire").FontSize(8).FontColor(Style.Gris);
                 });
         });
     }
