@@ -116,7 +116,7 @@ public class Fen_ImportExcel : FenetreTitre
             Dock = DockStyle.Fill, BorderStyle = BorderStyle.None, BackgroundColor = Color.White,
             ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false,
             RowHeadersVisible = false, EnableHeadersVisualStyles = false, Font = Theme.Police,
-            CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal, GridColor = Color.FromArgb(230, 235, 241),
+            CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal, GridColor = Theme.GrisClair,
             ColumnHeadersHeight = 30, ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing
         };
         FenPiece.StyleTable(_apercu);
