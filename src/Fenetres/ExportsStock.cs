@@ -8,7 +8,7 @@ namespace ZalriTix.Fenetres;
 /// </summary>
 public static class ExportsStock
 {
-    private static void Ecrit(IWin32Window parent, string nom, IReadOnlyList<string> titres, System.Data.DataTable t)
+    private static void Ecrit(IWin32Window parent, string nom, IReadOnlyList<string> titres, DataTable t)
     {
         // An empty result only shows a message, so no save dialog opens and no file is created.
         if (t.Rows.Count == 0) { Outils.Info("Il n'y a rien à exporter."); return; }
@@ -23,7 +23,7 @@ public static class ExportsStock
             // The wait cursor is reset in finally. Only IOException gets a message here; any other
             // exception still propagates, after the cursor is restored.
             Cursor.Current = Cursors.WaitCursor;
-            ExportExcel.Ecrit(d.FileName, titres, t.Rows.Cast<System.Data.DataRow>().Select(r => r.ItemArray));
+            ExportExcel.Ecrit(d.FileName, titres, t.Rows.Cast<DataRow>().Select(r => r.ItemArray));
         }
         catch (IOException ex) { Outils.Erreur("Impossible d'écrire le fichier Excel." + Environment.NewLine + ex.Message); return; }
         finally { Cursor.Current = Cursors.Default; }
