@@ -71,12 +71,3 @@ public static class Look
         p.Padding = new Padding(1);
     }
 }
-
-/// <summary>Ancrages, en toutes lettres.</summary>
-public static class PosF
-{
-    public const AnchorStyles Gauche = AnchorStyles.Left;
-    public const AnchorStyles Droite = AnchorStyles.Right;
-    public const AnchorStyles Haut = AnchorStyles.Top;
-    public const AnchorStyles Bas = AnchorStyles.Bottom;
-}

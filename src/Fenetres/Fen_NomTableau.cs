@@ -43,7 +43,7 @@ namespace ZalriTix.Fenetres
                 Location = new(14, 44),
                 Size = new(largeurTable, hauteurTable),
                 AutoGenerateColumns = false,
-                Anchor = PosF.Gauche | PosF.Droite | PosF.Haut | PosF.Bas
+                Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top | AnchorStyles.Bottom
             };
             TABLE.BeginInit();
             foreach (var (c, d, f) in colonnes)
@@ -88,7 +88,7 @@ namespace ZalriTix.Fenetres
                 Location = new(TABLE.Right + 8, TABLE.Top + _yBouton),
                 Size = new(30, 30),
                 Image = ImagesCampinGest.Charge(image),
-                Anchor = PosF.Haut | PosF.Droite
+                Anchor = AnchorStyles.Top | AnchorStyles.Right
             };
             if (bouton.Image == null) bouton.Text = texte;     // repli s'il n'y a pas d'image
             _bulle.SetToolTip(bouton, aide);

@@ -89,7 +89,7 @@ namespace ZalriTix.Fenetres
                 Location = new(14, 44),
                 Size = new(480, 380),
                 AutoGenerateColumns = false,
-                Anchor = PosF.Gauche | PosF.Droite | PosF.Haut | PosF.Bas
+                Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top | AnchorStyles.Bottom
             };
             TABLE.Columns.Add(new GridTextColumn { MappingName = "FAMILLE", HeaderText = "Famille", Width = 200 });
             TABLE.Columns.Add(new GridTextColumn { MappingName = "SOUSFAMILLE", HeaderText = "Sous-famille", AutoSizeColumnsMode = AutoSizeColumnsMode.Fill });
@@ -110,7 +110,7 @@ namespace ZalriTix.Fenetres
                     Location = new(TABLE.Right + 8, TABLE.Top + y),
                     Size = new(30, 30),
                     Image = ImagesCampinGest.Charge(image),
-                    Anchor = PosF.Haut | PosF.Droite
+                    Anchor = AnchorStyles.Top | AnchorStyles.Right
                 };
                 if (bouton.Image == null) bouton.Text = texte;     // repli s'il n'y a pas d'image
                 bulle.SetToolTip(bouton, libelle);

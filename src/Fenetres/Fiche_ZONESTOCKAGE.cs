@@ -66,7 +66,7 @@ namespace ZalriTix.Fenetres
             // le bouton « lier cette zone a ce PC » sous le tableau
             Height += 56;
             TABLE.Height -= 56;
-            BT_LierZoneStockage = new BoutonCampinGest { Location = new(14, TABLE.Bottom + 10), Size = new(420, 44), Anchor = PosF.Gauche | PosF.Bas, Principal = true };
+            BT_LierZoneStockage = new BoutonCampinGest { Location = new(14, TABLE.Bottom + 10), Size = new(420, 44), Anchor = AnchorStyles.Left | AnchorStyles.Bottom, Principal = true };
             BT_LierZoneStockage.Click += (s, e) => Protege(LieZone);
             Controls.Add(BT_LierZoneStockage);
 
