@@ -18,7 +18,7 @@ public partial class FenetreTitre : Form
     protected readonly Label RADTITRE;
 
     /// <summary>Largeur et hauteur de la fenêtre telle que dessinée (bandeau compris).</summary>
-    protected readonly int CW, H;
+    protected readonly int Largeur, Hauteur;
 
     private readonly Button _fermer, _agrandir, _reduire;
     private readonly bool _maximise;
@@ -27,8 +27,8 @@ public partial class FenetreTitre : Form
 
     public FenetreTitre(string titre, int largeur, int hauteur, bool maximise = false)
     {
-        CW = largeur;
-        H = hauteur;
+        Largeur = largeur;
+        Hauteur = hauteur;
         _maximise = maximise;
         Text = titre ?? "";
         FormBorderStyle = FormBorderStyle.None;

@@ -90,7 +90,7 @@ public class Fen_ImportExcel : FenetreTitre
         {
             Text = "Les colonnes du fichier doivent être dans l'ordre des titres du tableau ci-dessous." +
                    (genre == Genre.Produits ? " Les colonnes 15 à 23 (dimensions) sont facultatives." : ""),
-            Location = new Point(16, 48), Size = new Size(CW - 32, 24), Font = Theme.Police, ForeColor = Theme.Gris, BackColor = Look.Fond,
+            Location = new Point(16, 48), Size = new Size(Largeur - 32, 24), Font = Theme.Police, ForeColor = Theme.Gris, BackColor = Look.Fond,
             Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right
         });
         _fichier = new TextBox { Location = new Point(16, 86), Size = new Size(640, 26), Font = Theme.Police, ReadOnly = true, PlaceholderText = "Fichier Excel (.xlsx, .xls) ou .csv" };
@@ -105,7 +105,7 @@ public class Fen_ImportExcel : FenetreTitre
 
         var carte = new Panel
         {
-            Location = new Point(16, 122), Size = new Size(CW - 32, H - 192),
+            Location = new Point(16, 122), Size = new Size(Largeur - 32, Hauteur - 192),
             Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right
         };
         Look.Carte(carte);
@@ -125,15 +125,15 @@ public class Fen_ImportExcel : FenetreTitre
 
         _info = new Label
         {
-            Location = new Point(16, H - 60), Size = new Size(700, 40), Font = Theme.PoliceTitre,
+            Location = new Point(16, Hauteur - 60), Size = new Size(700, 40), Font = Theme.PoliceTitre,
             ForeColor = Look.TexteTitre, BackColor = Look.Fond,
             Anchor = AnchorStyles.Bottom | AnchorStyles.Left
         };
         Controls.Add(_info);
 
-        var bf = new BoutonCampinGest { Text = "Fermer", Location = new Point(CW - 244, H - 56), Size = new Size(100, 34), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+        var bf = new BoutonCampinGest { Text = "Fermer", Location = new Point(Largeur - 244, Hauteur - 56), Size = new Size(100, 34), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
         bf.Click += (_, _) => Close();
-        var bi = new BoutonCampinGest { Text = "Importer", Location = new Point(CW - 136, H - 56), Size = new Size(120, 34), Principal = true, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+        var bi = new BoutonCampinGest { Text = "Importer", Location = new Point(Largeur - 136, Hauteur - 56), Size = new Size(120, 34), Principal = true, Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
         bi.Click += (_, _) => Protege(Importe);
         Controls.Add(bf);
         Controls.Add(bi);
