@@ -140,7 +140,7 @@ public class OngletSection : Control
         Color texte = _selectionne ? Look.TexteTitre : Theme.Gris;
         TextRenderer.DrawText(e.Graphics, _icone, PoliceIcone, new Rectangle(8, 0, 26, Height - 4), texte, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         TextRenderer.DrawText(e.Graphics, Text, Font, new Rectangle(36, 0, Width - 36, Height - 4), texte, TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
-        string nombre = _nombre.ToString("#,##0", System.Globalization.CultureInfo.GetCultureInfo("fr-FR"));
+        string nombre = _nombre.ToString("#,##0", CultureInfo.GetCultureInfo("fr-FR"));
         Color couleurNombre = _alerte && _nombre > 0 ? Indicateurs.TexteZero : Theme.Gris;
         TextRenderer.DrawText(e.Graphics, nombre, Theme.Police, new Rectangle(0, 0, Width - 8, Height - 4), couleurNombre, TextFormatFlags.Right | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPrefix);
         if (_selectionne)

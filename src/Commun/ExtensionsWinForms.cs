@@ -65,6 +65,6 @@ public static class ExtensionsWinForms
     private static void PlaceIndication(TextBox t, Label l)
     {
         l.Visible = t.Text == "" && l.Text != "";
-        l.Bounds = new Rectangle(2, 0, System.Math.Max(0, t.ClientSize.Width - 4), t.ClientSize.Height);
+        l.Bounds = new Rectangle(2, 0, Math.Max(0, t.ClientSize.Width - 4), t.ClientSize.Height);
     }
 }
