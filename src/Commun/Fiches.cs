@@ -16,7 +16,7 @@ namespace ZalriTix.Commun;
 public abstract class FicheSimple : FenetreTitre
 {
     protected static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-    private static readonly CultureInfo FrFr = CultureInfo.GetCultureInfo("fr-FR");
+    private static readonly CultureInfo Fr = CultureInfo.GetCultureInfo("fr-FR");
 
     /// <summary>"Création", "Modif" ou "Duplication".</summary>
     public string ModeOuverture { get; }
@@ -137,7 +137,7 @@ public abstract class FicheSimple : FenetreTitre
     public static object VideEnNull(string v) => (v ?? "").Trim() == "" ? DBNull.Value : v.Trim();
 
     /// <summary>Null et DBNull donnent "" ; les nombres s'écrivent à la française.</summary>
-    public static string Txt(object v) => v is null or DBNull ? "" : Convert.ToString(v, FrFr) ?? "";
+    public static string Txt(object v) => v is null or DBNull ? "" : Convert.ToString(v, Fr) ?? "";
 
     /// <summary>Null et DBNull valent 0.</summary>
     public static decimal Dec(object v) => v is null or DBNull ? 0 : Convert.ToDecimal(v, Inv);
