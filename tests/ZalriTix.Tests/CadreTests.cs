@@ -244,8 +244,6 @@ public class CadreTests
         long bl = Bdd.AjouteId("BL", new Dictionary<string, object> { ["CODE"] = code, ["NUMEROPIECE"] = "BL7", ["DATEBL"] = DateTime.Today, ["ENATTENTE"] = 0 }, "NUMBL");
         Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "A", ["LIBPROD"] = "Planche", ["QUANTITE"] = 4m, ["QRETOUR"] = 1m });
         Bdd.Ajoute("LIGNEBL", new Dictionary<string, object> { ["NUMBL"] = bl, ["REFERENCE"] = "B", ["LIBPROD"] = "Vis", ["QUANTITE"] = 10m });
-        Form ouverte = null;
-        void Regarde(object s, EventArgs e) { if (s is Fen_Valorisation v) ouverte = v; }
         string total = "";
         int lignes = 0;
         // DuBL ouvre la liste lui-même : elle est lue puis fermée dès qu'elle est affichée.
