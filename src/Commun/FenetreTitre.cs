@@ -12,7 +12,7 @@ namespace ZalriTix.Commun;
 /// </summary>
 public partial class FenetreTitre : Form
 {
-    private const int HauteurTitre = 32;
+    protected const int HauteurTitre = 32;
 
     /// <summary>Le bandeau de titre. Une fenêtre qui change son Text après construction y recopie le titre elle-même.</summary>
     protected readonly Label RADTITRE;
