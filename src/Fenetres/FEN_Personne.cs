@@ -45,7 +45,7 @@ public abstract class TableauSP : FenetreTitre
         TABLE.EndInit();
         Theme.StyleTable(TABLE, false);
         CadrageCampinGest.Applique(TABLE);
-        TABLE.ContextMenuStrip = Menu;
+        TABLE.ContextMenuStrip = MenuTable;
         // Only data rows react to a double-click, not header rows.
         TABLE.CellDoubleClick += (_, e) => { if (e.DataRow.RowType == Syncfusion.WinForms.DataGrid.Enums.RowType.DefaultRow) Protege(Modifier); };
         Controls.Add(TABLE);
@@ -53,8 +53,8 @@ public abstract class TableauSP : FenetreTitre
         Action("Nouveau", "IA_Nouveau_Bleu_16.png", "+", "Nouveau", Nouveau);
         Action("Modifier", "IA_Modifier_Bleu_16.png", "M", "Modifier la ligne sélectionnée", Modifier);
         Action("Supprimer", "IA_Supprimer_Rouge_16.png", "-", "Supprimer la ligne sélectionnée", Supprimer);
-        Menu.Items.Add(new ToolStripSeparator());
-        Menu.Items.Add("Rafraîchir", null, (_, _) => Protege(() => { Cursor = Cursors.WaitCursor; try { Affiche(); } finally { Cursor = Cursors.Default; } }));
+        MenuTable.Items.Add(new ToolStripSeparator());
+        MenuTable.Items.Add("Rafraîchir", null, (_, _) => Protege(() => { Cursor = Cursors.WaitCursor; try { Affiche(); } finally { Cursor = Cursors.Default; } }));
         // Loading on Load rather than in the constructor lets derived constructors finish adding
         // their actions first.
         Load += (_, _) => Protege(Affiche);
@@ -66,7 +66,7 @@ public abstract class TableauSP : FenetreTitre
     /// </summary>
     protected void Action(string libelle, string image, string texte, string aide, Action a)
     {
-        Menu.Items.Add(libelle, ImagesCampinGest.Charge(image), (_, _) => Protege(a));
+        MenuTable.Items.Add(libelle, ImagesCampinGest.Charge(image), (_, _) => Protege(a));
         var b = new BoutonCampinGest { Location = new System.Drawing.Point(TABLE.Right + 8, TABLE.Top + _yBouton), Size = new System.Drawing.Size(30, 30), Image = ImagesCampinGest.Charge(image), Anchor = AnchorStyles.Top | AnchorStyles.Right };
         if (b.Image == null) b.Text = texte;
         _bulle.SetToolTip(b, aide);
@@ -125,10 +125,10 @@ public abstract class TableauSP : FenetreTitre
     internal static System.Drawing.Color Couleur(int c) => System.Drawing.Color.FromArgb(c & 255, (c >> 8) & 255, (c >> 16) & 255);
 
     /// <summary>
-    /// Field initializers run before the base constructor, so Menu already exists when the
+    /// Field initializers run before the base constructor, so MenuTable already exists when the
     /// constructor attaches it and adds actions.
     /// </summary>
-    protected readonly ContextMenuStrip Menu = new() { Font = Theme.Police };
+    protected readonly ContextMenuStrip MenuTable = new() { Font = Theme.Police };
 }
 
 // Le nom ne peut pas contenir le caractère ;.
@@ -153,9 +153,9 @@ public class Fen_PersonneTableau : TableauSP
         Action("Saisir/modifier le mot de passe", "IA_ChangerMotDePasse_Bleu_16.png", "*", "Saisir ou modifier le mot de passe du collaborateur sélectionné", MotDePasse);
         // The password action is added last, then moved to index 4 between two separators. The
         // order becomes: Nouveau, Modifier, Supprimer, separator, password, separator, Rafraîchir.
-        var dernier = Menu.Items[^1]; Menu.Items.Remove(dernier);
-        Menu.Items.Insert(3, new ToolStripSeparator());
-        Menu.Items.Insert(4, dernier);
+        var dernier = MenuTable.Items[^1]; MenuTable.Items.Remove(dernier);
+        MenuTable.Items.Insert(3, new ToolStripSeparator());
+        MenuTable.Items.Insert(4, dernier);
     }
 
     protected override void Nouveau()
