@@ -3,13 +3,15 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
+using Syncfusion.WinForms.DataGrid;
+using Syncfusion.WinForms.DataGrid.Enums;
 
 namespace ZalriTix.Fenetres;
 
 // Fenêtre abstraite pour un tableau avec barre d'actions.
 public abstract class TableauSP : FenetreTitre
 {
-    protected readonly Syncfusion.WinForms.DataGrid.SfDataGrid TABLE;
+    protected readonly SfDataGrid TABLE;
     private readonly string _sql;
     private readonly string _colId;
     private int _yBouton;
@@ -33,13 +35,13 @@ public abstract class TableauSP : FenetreTitre
         _colId = colId;
         BoutonsTitre(true, true);
         StartPosition = FormStartPosition.CenterParent;
-        TABLE = new Syncfusion.WinForms.DataGrid.SfDataGrid { Name = "TABLE_SP", Location = new System.Drawing.Point(14, 44), Size = new System.Drawing.Size(largeurTable, hauteurTable), AutoGenerateColumns = false, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
+        TABLE = new SfDataGrid { Name = "TABLE_SP", Location = new Point(14, 44), Size = new Size(largeurTable, hauteurTable), AutoGenerateColumns = false, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Bottom };
         TABLE.BeginInit();
-        foreach ((string c, string e, int l) in colonnes)
+        foreach ((string colonne, string entete, int largeur) in colonnes)
         {
-            var col = new Syncfusion.WinForms.DataGrid.GridTextColumn { MappingName = c, HeaderText = e };
+            var col = new GridTextColumn { MappingName = colonne, HeaderText = entete };
             // A width of 0 or less makes the column fill the remaining width.
-            if (l > 0) col.Width = l; else col.AutoSizeColumnsMode = Syncfusion.WinForms.DataGrid.Enums.AutoSizeColumnsMode.Fill;
+            if (largeur > 0) col.Width = largeur; else col.AutoSizeColumnsMode = AutoSizeColumnsMode.Fill;
             TABLE.Columns.Add(col);
         }
         TABLE.EndInit();
@@ -47,7 +49,7 @@ public abstract class TableauSP : FenetreTitre
         CadrageCampinGest.Applique(TABLE);
         TABLE.ContextMenuStrip = MenuTable;
         // Only data rows react to a double-click, not header rows.
-        TABLE.CellDoubleClick += (_, e) => { if (e.DataRow.RowType == Syncfusion.WinForms.DataGrid.Enums.RowType.DefaultRow) Protege(Modifier); };
+        TABLE.CellDoubleClick += (_, e) => { if (e.DataRow.RowType == RowType.DefaultRow) Protege(Modifier); };
         Controls.Add(TABLE);
 
         Action("Nouveau", "IA_Nouveau_Bleu_16.png", "+", "Nouveau", Nouveau);
@@ -67,7 +69,7 @@ public abstract class TableauSP : FenetreTitre
     protected void Action(string libelle, string image, string texte, string aide, Action a)
     {
         MenuTable.Items.Add(libelle, ImagesCampinGest.Charge(image), (_, _) => Protege(a));
-        var b = new BoutonCampinGest { Location = new System.Drawing.Point(TABLE.Right + 8, TABLE.Top + _yBouton), Size = new System.Drawing.Size(30, 30), Image = ImagesCampinGest.Charge(image), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+        var b = new BoutonCampinGest { Location = new Point(TABLE.Right + 8, TABLE.Top + _yBouton), Size = new Size(30, 30), Image = ImagesCampinGest.Charge(image), Anchor = AnchorStyles.Top | AnchorStyles.Right };
         if (b.Image == null) b.Text = texte;
         _bulle.SetToolTip(b, aide);
         b.Click += (_, _) => Protege(a);
@@ -122,7 +124,7 @@ public abstract class TableauSP : FenetreTitre
     /// The integer holds red in its low byte, then green, then blue. Example: 0x3366CC gives R =
     /// 204, G = 102, B = 51.
     /// </summary>
-    internal static System.Drawing.Color Couleur(int c) => System.Drawing.Color.FromArgb(c & 255, (c >> 8) & 255, (c >> 16) & 255);
+    internal static Color Couleur(int c) => Color.FromArgb(c & 255, (c >> 8) & 255, (c >> 16) & 255);
 
     /// <summary>
     /// Field initializers run before the base constructor, so MenuTable already exists when the
