@@ -46,12 +46,12 @@ namespace ZalriTix.Fenetres
                 Anchor = AnchorStyles.Left | AnchorStyles.Right | AnchorStyles.Top | AnchorStyles.Bottom
             };
             TABLE.BeginInit();
-            foreach (var (c, d, f) in colonnes)
+            foreach (var (colonne, texte, largeur) in colonnes)
             {
-                var col = new GridTextColumn { MappingName = c, HeaderText = d };
+                var col = new GridTextColumn { MappingName = colonne, HeaderText = texte };
                 // For example, the units table gives UNITE a fixed width of 90, and LIBELLE (width
                 // 0) takes the rest.
-                if (f > 0) col.Width = f; else col.AutoSizeColumnsMode = AutoSizeColumnsMode.Fill;
+                if (largeur > 0) col.Width = largeur; else col.AutoSizeColumnsMode = AutoSizeColumnsMode.Fill;
                 TABLE.Columns.Add(col);
             }
             TABLE.EndInit();
