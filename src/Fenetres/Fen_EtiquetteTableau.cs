@@ -22,7 +22,7 @@ public class Fen_EtiquetteTableau : TableauNom
     protected override void Supprimer() => SupprimeLigne("ETIQUETTE", "Impossible de supprimer ce format d'étiquettes.");
 
     /// <summary>Ouvre le tableau après contrôle du droit A_ETIQUETTE.</summary>
-    public static new void Ouvre(IWin32Window? parent)
+    public static void Ouvre(IWin32Window? parent)
     {
         // Without the A_ETIQUETTE right, the table does not open.
         if (!Droits.Autorise("A_ETIQUETTE")) return;
