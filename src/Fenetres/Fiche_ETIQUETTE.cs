@@ -19,15 +19,15 @@ public class Fiche_ETIQUETTE : FicheParametre
     {
         // Format name limited to 50 characters.
         NOMFORMAT = Saisie("Nom du format", 16, 44, 494, 28, 150, 50);
-        LARGEUR     = ru("Largeur d'une étiquette", 16,  92, 150);
-        HAUTEUR     = ru("Hauteur d'une étiquette", 16, 126, 150);
-        NBLARGEUR   = ru("Étiquettes en largeur",   16, 160, 150);
-        ESPACEH     = ru("Espace horizontal",       16, 194, 150);
-        ESPACEV     = ru("Espace vertical",         16, 228, 150);
-        MARGEH      = ru("Marge haute",  270,  92, 110);
-        MARGEB      = ru("Marge basse",  270, 126, 110);
-        MARGEG      = ru("Marge gauche", 270, 160, 110);
-        MARGED      = ru("Marge droite", 270, 194, 110);
+        LARGEUR     = Dimension("Largeur d'une étiquette", 16,  92, 150);
+        HAUTEUR     = Dimension("Hauteur d'une étiquette", 16, 126, 150);
+        NBLARGEUR   = Dimension("Étiquettes en largeur",   16, 160, 150);
+        ESPACEH     = Dimension("Espace horizontal",       16, 194, 150);
+        ESPACEV     = Dimension("Espace vertical",         16, 228, 150);
+        MARGEH      = Dimension("Marge haute",  270,  92, 110);
+        MARGEB      = Dimension("Marge basse",  270, 126, 110);
+        MARGEG      = Dimension("Marge gauche", 270, 160, 110);
+        MARGED      = Dimension("Marge droite", 270, 194, 110);
         Ajoute(new Label { Text = "Tailles en millimètres. Marges et espaces servent aux planches A4 ; pour un rouleau, seules la largeur et la hauteur comptent.",
             Location = new Point(16, 270), Size = new Size(494, 40), Font = Theme.Police, ForeColor = Theme.Gris });
     }
@@ -83,10 +83,10 @@ public class Fiche_ETIQUETTE : FicheParametre
     }
 
     /// <summary>Dimension en millimètres - décimales, cadrée à droite comme les nombres.</summary>
-    private ChampSaisie ru(string lib, int x, int y, int lib2 = 150)
+    private ChampSaisie Dimension(string libelle, int x, int y, int largeurLibelle = 150)
     {
         // Input capped at 8 characters. The field is 80 pixels wider than its label.
-        var champ = Saisie(lib, x, y, lib2 + 80, 28, lib2, 8);
+        var champ = Saisie(libelle, x, y, largeurLibelle + 80, 28, largeurLibelle, 8);
         champ.AlignementDroite = true;
         return champ;
     }
