@@ -29,8 +29,8 @@ public class Fiche_Personne : FicheSimple
     {
         // Converts positions from the window design to tab-page coordinates. For example, (21,
         // 153) becomes (6, 41).
-        static Point acr(int x, int y) => new Point(x - 15, y - 112);
-        static T acs<T>(TabPage v, T c) where T : Control { v.Controls.Add(c); return c; }
+        static Point PositionOnglet(int x, int y) => new Point(x - 15, y - 112);
+        static T Pose<T>(TabPage v, T c) where T : Control { v.Controls.Add(c); return c; }
         // .NET : rappel qu'un seul compte "Superviseur" (sans groupware) doit subsister.
         Ajoute<Label>(new Label { Text = "ATTENTION : pensez à laisser au moins une personne en mode \"Superviseur\"", Location = new Point(15, 44), Size = new Size(496, 20), ForeColor = Color.Red, Font = Theme.Police });
         ONG_Onglet1 = Ajoute<OngletTelralor>(new OngletTelralor { Location = new Point(15, 86), Size = new Size(586, 477) });
@@ -38,25 +38,25 @@ public class Fiche_Personne : FicheSimple
         var t2 = new TabPage("Commentaire") { BackColor = Color.White };
         ONG_Onglet1.TabPages.AddRange(new[] { t1, t2 });
         // Onglet 1 (Nom du volet tel que dessiné au design .NET)
-        acs(t1, new Label { Text = "Civilité", Location = acr(21, 128), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
-        Combo_Civilite = acs(t1, new ComboTelralor { Location = acr(91, 123), Width = 195 });
+        Pose(t1, new Label { Text = "Civilité", Location = PositionOnglet(21, 128), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
+        Combo_Civilite = Pose(t1, new ComboTelralor { Location = PositionOnglet(91, 123), Width = 195 });
         Combo_Civilite.Items.AddRange(Civilites);
-        SAI_NOMPRENOM = act("Nom", 21, 153, 572, 32, 50); Bulle.SetToolTip(SAI_NOMPRENOM, "Nom + prénom du collaborateur");
-        EMail = act("E-Mail", 21, 214, 572, 32, 250);
-        Adresse = act("Adresse", 21, 244, 572, 90, 250); Adresse.Multiligne = true;
-        CodePostal = act("CP", 21, 334, 163, 32, 10);
-        Ville = acs(t1, new ChampSaisie { Libelle = "Ville", LargeurLibelle = 40, Location = acr(184, 334), Size = new Size(409, 32), MaxLength = 100 });
-        Pays = act("Pays", 21, 364, 572, 32, 100);
-        Telephone1 = act("Tél. (1)", 21, 394, 279, 32, 20);
-        Telephone2 = acs(t1, new ChampSaisie { Libelle = "Tél. (2)", LargeurLibelle = 70, Location = acr(301, 394), Size = new Size(292, 32), MaxLength = 20 });
-        Mobile = act("Mobile", 21, 424, 279, 32, 20);
-        CodeBarre = acs(t1, new ChampSaisie { Libelle = "Code-barres", LargeurLibelle = 90, Location = acr(301, 119), Size = new Size(292, 32), MaxLength = 50 });
+        SAI_NOMPRENOM = Champ("Nom", 21, 153, 572, 32, 50); Bulle.SetToolTip(SAI_NOMPRENOM, "Nom + prénom du collaborateur");
+        EMail = Champ("E-Mail", 21, 214, 572, 32, 250);
+        Adresse = Champ("Adresse", 21, 244, 572, 90, 250); Adresse.Multiligne = true;
+        CodePostal = Champ("CP", 21, 334, 163, 32, 10);
+        Ville = Pose(t1, new ChampSaisie { Libelle = "Ville", LargeurLibelle = 40, Location = PositionOnglet(184, 334), Size = new Size(409, 32), MaxLength = 100 });
+        Pays = Champ("Pays", 21, 364, 572, 32, 100);
+        Telephone1 = Champ("Tél. (1)", 21, 394, 279, 32, 20);
+        Telephone2 = Pose(t1, new ChampSaisie { Libelle = "Tél. (2)", LargeurLibelle = 70, Location = PositionOnglet(301, 394), Size = new Size(292, 32), MaxLength = 20 });
+        Mobile = Champ("Mobile", 21, 424, 279, 32, 20);
+        CodeBarre = Pose(t1, new ChampSaisie { Libelle = "Code-barres", LargeurLibelle = 90, Location = PositionOnglet(301, 119), Size = new Size(292, 32), MaxLength = 50 });
         Bulle.SetToolTip(CodeBarre, "Code-barres du badge du collaborateur (connexion ou signature d'un bon de livraison par scan)");
         // .NET : droits par GROUPWARE — le combo remplace le cochage de chaque droit volet par volet.
-        acs(t1, new Label { Text = "Droits utilisateur - Sélectionnez un profil de groupware" + Environment.NewLine + "Sans groupware, le collaborateur est \"Superviseur\", c'est à dire avec tous les droits.", Location = acr(20, 470), Size = new Size(573, 36), Font = Theme.Police, ForeColor = Theme.Texte });
-        Combo_Groupware = acs(t1, new ChampCombo { Libelle = "Groupware", LargeurLibelle = 80, Location = acr(21, 509), Size = new Size(265, 24) });
+        Pose(t1, new Label { Text = "Droits utilisateur - Sélectionnez un profil de groupware" + Environment.NewLine + "Sans groupware, le collaborateur est \"Superviseur\", c'est à dire avec tous les droits.", Location = PositionOnglet(20, 470), Size = new Size(573, 36), Font = Theme.Police, ForeColor = Theme.Texte });
+        Combo_Groupware = Pose(t1, new ChampCombo { Libelle = "Groupware", LargeurLibelle = 80, Location = PositionOnglet(21, 509), Size = new Size(265, 24) });
         RemplitGroupwares();
-        var btnGest = acs(t1, new BoutonCampinGest { Location = acr(290, 509), Size = new Size(26, 24), Image = ImagesCampinGest.Charge("IA_Modifier_Bleu_16.png") });
+        var btnGest = Pose(t1, new BoutonCampinGest { Location = PositionOnglet(290, 509), Size = new Size(26, 24), Image = ImagesCampinGest.Charge("IA_Modifier_Bleu_16.png") });
         if (btnGest.Image == null) btnGest.Text = "...";
         Bulle.SetToolTip(btnGest, "Gérer les Groupwares");
         btnGest.Click += (s, e) => Protege(() =>
@@ -71,12 +71,12 @@ public class Fiche_Personne : FicheSimple
             RemplitGroupwares();
             Combo_Groupware.Valeur = avant;
         });
-        Commentaire = acs(t2, new ChampSaisie { Libelle = "Commentaire", LibelleEnHaut = true, Multiligne = true, Location = acr(21, 122), Size = new Size(540, 420), MaxLength = 500 });
+        Commentaire = Pose(t2, new ChampSaisie { Libelle = "Commentaire", LibelleEnHaut = true, Multiligne = true, Location = PositionOnglet(21, 122), Size = new Size(540, 420), MaxLength = 500 });
 
         // Helper for the usual first-tab field: label width 70, with the position passed through
-        // acr.
-        ChampSaisie act(string lib, int x, int y, int l, int h, int max) =>
-            acs(t1, new ChampSaisie { Libelle = lib, LargeurLibelle = 70, Location = acr(x, y), Size = new Size(l, h), MaxLength = max });
+        // PositionOnglet.
+        ChampSaisie Champ(string libelle, int x, int y, int l, int h, int max) =>
+            Pose(t1, new ChampSaisie { Libelle = libelle, LargeurLibelle = 70, Location = PositionOnglet(x, y), Size = new Size(l, h), MaxLength = max });
     }
 
     private void RemplitGroupwares() => Combo_Groupware.Remplit(Bdd.Requete(
