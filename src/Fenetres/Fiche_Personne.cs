@@ -18,7 +18,7 @@ public class Fiche_Personne : FicheSimple
     private readonly ChampSaisie SAI_NOMPRENOM; private readonly ChampSaisie EMail; private readonly ChampSaisie Adresse; private readonly ChampSaisie CodePostal;
     private readonly ChampSaisie Ville; private readonly ChampSaisie Pays; private readonly ChampSaisie Telephone1; private readonly ChampSaisie Telephone2;
     private readonly ChampSaisie Mobile; private readonly ChampSaisie Commentaire;
-    // .NET : le profil de groupware est désormais sélectionné ici, dans la fiche personne. L'absence de groupware signifie "Superviseur".
+    // Le profil de groupware est sélectionné ici, dans la fiche personne. L'absence de groupware signifie "Superviseur".
     private readonly ChampCombo Combo_Groupware;
     private readonly OngletTelralor ONG_Onglet1;
     // Badge : le collaborateur se connecte (et peut signer un BL) en scannant ce code-barres.
@@ -31,13 +31,13 @@ public class Fiche_Personne : FicheSimple
         // 153) becomes (6, 41).
         static Point PositionOnglet(int x, int y) => new Point(x - 15, y - 112);
         static T Pose<T>(TabPage v, T c) where T : Control { v.Controls.Add(c); return c; }
-        // .NET : rappel qu'un seul compte "Superviseur" (sans groupware) doit subsister.
+        // Rappel qu'un seul compte "Superviseur" (sans groupware) doit subsister.
         Ajoute<Label>(new Label { Text = "ATTENTION : pensez à laisser au moins une personne en mode \"Superviseur\"", Location = new Point(15, 44), Size = new Size(496, 20), ForeColor = Color.Red, Font = Theme.Police });
         ONG_Onglet1 = Ajoute<OngletTelralor>(new OngletTelralor { Location = new Point(15, 86), Size = new Size(586, 477) });
         var t1 = new TabPage("Coordonnées") { BackColor = Color.White };
         var t2 = new TabPage("Commentaire") { BackColor = Color.White };
         ONG_Onglet1.TabPages.AddRange(new[] { t1, t2 });
-        // Onglet 1 (Nom du volet tel que dessiné au design .NET)
+        // Onglet 1 : Coordonnées
         Pose(t1, new Label { Text = "Civilité", Location = PositionOnglet(21, 128), AutoSize = true, ForeColor = Theme.Gris, Font = Theme.Police });
         Combo_Civilite = Pose(t1, new ComboTelralor { Location = PositionOnglet(91, 123), Width = 195 });
         Combo_Civilite.Items.AddRange(Civilites);
@@ -52,7 +52,7 @@ public class Fiche_Personne : FicheSimple
         Mobile = Champ("Mobile", 21, 424, 279, 32, 20);
         CodeBarre = Pose(t1, new ChampSaisie { Libelle = "Code-barres", LargeurLibelle = 90, Location = PositionOnglet(301, 119), Size = new Size(292, 32), MaxLength = 50 });
         Bulle.SetToolTip(CodeBarre, "Code-barres du badge du collaborateur (connexion ou signature d'un bon de livraison par scan)");
-        // .NET : droits par GROUPWARE — le combo remplace le cochage de chaque droit volet par volet.
+        // Droits par GROUPWARE — le combo remplace le cochage de chaque droit volet par volet.
         Pose(t1, new Label { Text = "Droits utilisateur - Sélectionnez un profil de groupware" + Environment.NewLine + "Sans groupware, le collaborateur est \"Superviseur\", c'est à dire avec tous les droits.", Location = PositionOnglet(20, 470), Size = new Size(573, 36), Font = Theme.Police, ForeColor = Theme.Texte });
         Combo_Groupware = Pose(t1, new ChampCombo { Libelle = "Groupware", LargeurLibelle = 80, Location = PositionOnglet(21, 509), Size = new Size(265, 24) });
         RemplitGroupwares();
