@@ -117,9 +117,9 @@ public class Fiche_GROUPWARE : FicheSimple
     public Fiche_GROUPWARE(string mode = "Création", long id = 0)
         : base("Gestion du Groupware", 922, 427, mode, id, 829, 52)
     {
-        Ajoute<Label>(new Label { Text = "Note : inutile de créer un groupware ayant tous les droits. Il suffit de ne pas sélectionner de groupware dans la fiche du collaborateur pour être \"Superviseur\"", Location = new Point(10, 35), Size = new Size(906, 20), ForeColor = Theme.Texte, Font = Theme.PoliceTitre, UseMnemonic = false });
+        Ajoute(new Label { Text = "Note : inutile de créer un groupware ayant tous les droits. Il suffit de ne pas sélectionner de groupware dans la fiche du collaborateur pour être \"Superviseur\"", Location = new Point(10, 35), Size = new Size(906, 20), ForeColor = Theme.Texte, Font = Theme.PoliceTitre, UseMnemonic = false });
         NOMGROUPWARE = Saisie("Nom du Groupware", 17, 64, 636, 32, 110, 50);
-        var onglet = Ajoute<OngletTelralor>(new OngletTelralor { Location = new Point(6, 115), Size = new Size(908, 300) });
+        var onglet = Ajoute(new OngletTelralor { Location = new Point(6, 115), Size = new Size(908, 300) });
         foreach (string v in Volets) onglet.TabPages.Add(new TabPage(v) { BackColor = Color.White });
         var rang = new int[Volets.Length];            // case suivante libre par colonne (7 par colonne)
         foreach (var (champ, volet, libelle) in Cases)

@@ -32,8 +32,8 @@ public class Fiche_Personne : FicheSimple
         static Point PositionOnglet(int x, int y) => new Point(x - 15, y - 112);
         static T Pose<T>(TabPage v, T c) where T : Control { v.Controls.Add(c); return c; }
         // Rappel qu'un seul compte "Superviseur" (sans groupware) doit subsister.
-        Ajoute<Label>(new Label { Text = "ATTENTION : pensez à laisser au moins une personne en mode \"Superviseur\"", Location = new Point(15, 44), Size = new Size(496, 20), ForeColor = Color.Red, Font = Theme.Police });
-        ONG_Onglet1 = Ajoute<OngletTelralor>(new OngletTelralor { Location = new Point(15, 86), Size = new Size(586, 477) });
+        Ajoute(new Label { Text = "ATTENTION : pensez à laisser au moins une personne en mode \"Superviseur\"", Location = new Point(15, 44), Size = new Size(496, 20), ForeColor = Color.Red, Font = Theme.Police });
+        ONG_Onglet1 = Ajoute(new OngletTelralor { Location = new Point(15, 86), Size = new Size(586, 477) });
         var t1 = new TabPage("Coordonnées") { BackColor = Color.White };
         var t2 = new TabPage("Commentaire") { BackColor = Color.White };
         ONG_Onglet1.TabPages.AddRange(new[] { t1, t2 });
