@@ -44,20 +44,20 @@ public class Fiche_Societe : FicheSimple
             Font = Theme.Police, ForeColor = Theme.Gris
         });
 
-        NomSociete = abx("Société", 16, 70, 500, 250);
+        NomSociete = Champ("Société", 16, 70, 500, 250);
         Adresse = Ajoute(new ChampSaisie { Libelle = "Adresse", LargeurLibelle = 100, Location = new Point(16, 104), Size = new Size(500, 56), MaxLength = 250, Multiligne = true });
-        CodePostal = abx("Code postal", 16, 166, 210, 10);
-        Ville = abx("Ville", 236, 166, 280, 100, 50);
-        Pays = abx("Pays", 16, 200, 500, 100);
-        Telephone = abx("Téléphone", 16, 244, 250, 20);
-        EMail = abx("E-mail", 16, 278, 500, 250);
-        SiteWeb = abx("Site web", 16, 312, 500, 250);
-        Siret = abx("Siret", 16, 356, 250, 20);
-        Naf = abx("Code NAF", 276, 356, 240, 20, 70);
-        Rcs = abx("R.C.S.", 16, 390, 250, 50);
-        TvaIntra = abx("N° Intracom", 276, 390, 240, 50, 70);
+        CodePostal = Champ("Code postal", 16, 166, 210, 10);
+        Ville = Champ("Ville", 236, 166, 280, 100, 50);
+        Pays = Champ("Pays", 16, 200, 500, 100);
+        Telephone = Champ("Téléphone", 16, 244, 250, 20);
+        EMail = Champ("E-mail", 16, 278, 500, 250);
+        SiteWeb = Champ("Site web", 16, 312, 500, 250);
+        Siret = Champ("Siret", 16, 356, 250, 20);
+        Naf = Champ("Code NAF", 276, 356, 240, 20, 70);
+        Rcs = Champ("R.C.S.", 16, 390, 250, 50);
+        TvaIntra = Champ("N° Intracom", 276, 390, 240, 50, 70);
         Divers = Ajoute(new ChampSaisie { Libelle = "Divers", LargeurLibelle = 100, Location = new Point(16, 424), Size = new Size(500, 56), MaxLength = 250, Multiligne = true });
-        DeviseAffichee = abx("Devise affichée", 16, 498, 250, 7, 100);
+        DeviseAffichee = Champ("Devise affichée", 16, 498, 250, 7, 100);
         DeviseAffichee.Indication = "€ si vide";
         Coordonnees.VilleParCodePostal(this, CodePostal, Ville);
 
@@ -205,5 +205,5 @@ public class Fiche_Societe : FicheSimple
         return f.ShowDialog(parent) == DialogResult.OK;
     }
 
-    private ChampSaisie abx(string lib, int x, int y, int l, int max, int lib2 = 100) => Saisie(lib, x, y, l, 28, lib2, max);
+    private ChampSaisie Champ(string libelle, int x, int y, int l, int max, int largeurLibelle = 100) => Saisie(libelle, x, y, l, 28, largeurLibelle, max);
 }
