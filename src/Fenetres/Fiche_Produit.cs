@@ -48,8 +48,8 @@ public class Fiche_Produit : FicheSimple
         _onglets.TabPages.AddRange(new[] { detail, dim });
 
         static T Pose<T>(TabPage v, T c) where T : Control { v.Controls.Add(c); return c; }
-        static ChampSaisie Par(TabPage v, string lib, int x, int y, int l, int max, int lib2 = 120) => Pose(v,
-            new ChampSaisie { Libelle = lib, LargeurLibelle = lib2, Location = new Point(x, y), Size = new Size(l, 28), MaxLength = max });
+        static ChampSaisie Champ(TabPage v, string lib, int x, int y, int l, int max, int largeurLibelle = 120) => Pose(v,
+            new ChampSaisie { Libelle = lib, LargeurLibelle = largeurLibelle, Location = new Point(x, y), Size = new Size(l, 28), MaxLength = max });
         ChampCombo Cbo(TabPage v, string lib, int x, int y, int l) => Pose(v,
             new ChampCombo { Libelle = lib, LargeurLibelle = 120, Location = new Point(x, y), Size = new Size(l, 26) });
         void Plus(TabPage v, int x, int y, string aide, Action clic)
@@ -60,9 +60,9 @@ public class Fiche_Produit : FicheSimple
             Bulle.SetToolTip(g, aide);
             g.Click += (_, _) => Protege(clic);
         }
-        static ChampSaisie Chiffres(TabPage v, string lib, int x, int y, int l, int lib2 = 120)
+        static ChampSaisie Chiffres(TabPage v, string lib, int x, int y, int l, int largeurLibelle = 120)
         {
-            var c = Par(v, lib, x, y, l, 20, lib2);
+            var c = Champ(v, lib, x, y, l, 20, largeurLibelle);
             c.AlignementDroite = true;
             c.Saisie.Leave += (_, _) => c.Valeur = Nombre(Outils.Val(c.Valeur));
             return c;
@@ -71,13 +71,13 @@ public class Fiche_Produit : FicheSimple
             { Text = lib, Location = new Point(x, y), Size = new Size(250, h), ForeColor = Theme.Texte, Font = Theme.Police, UseMnemonic = false, TextAlign = ContentAlignment.MiddleLeft, CheckAlign = ContentAlignment.MiddleLeft });
 
         // --- Onglet Détail -----------------------------------------------------------------------
-        Sai_Reference = Par(detail, "Référence", 12, 14, 360, 50);
-        Sai_Libelle = Par(detail, "Libellé", 12, 48, 480, 250);
+        Sai_Reference = Champ(detail, "Référence", 12, 14, 360, 50);
+        Sai_Libelle = Champ(detail, "Libellé", 12, 48, 480, 250);
         CB_Fournisseur = Cbo(detail, "Fournisseur", 12, 84, 450); Plus(detail, 468, 84, "Nouveau fournisseur", NouveauFournisseur);
         CB_FamilleProduit = Cbo(detail, "Famille", 12, 118, 450); Plus(detail, 468, 118, "Tableau des familles", TableauFamilles);
         CB_SousFamilleProduit = Cbo(detail, "Sous-famille", 12, 152, 450); Plus(detail, 468, 152, "Tableau des sous-familles de la famille", TableauSousFamilles);
         Combo_Unite = Cbo(detail, "Unité", 12, 186, 250); Plus(detail, 268, 186, "Tableau des unités de mesure", TableauUnites);
-        Sai_GenCodePerso = Par(detail, "Code-barres", 12, 220, 400, 50);
+        Sai_GenCodePerso = Champ(detail, "Code-barres", 12, 220, 400, 50);
         Sai_GenCodePerso.Indication = "Scannez le code-barres ou saisissez-le";
         SAI_PrixNetAchatProduit = Chiffres(detail, "Prix d'achat HT", 12, 254, 240);
         SAI_PMP = Chiffres(detail, "PMP", 262, 254, 230, 70);
@@ -120,7 +120,7 @@ public class Fiche_Produit : FicheSimple
 
         CB_MATIERE = Cbo(dim, "Matière", 12, 124, 450); Plus(dim, 468, 124, "Tableau des matières", TableauMatieres);
         CB_COLORIS = Cbo(dim, "Coloris", 12, 158, 450); Plus(dim, 468, 158, "Tableau des coloris", TableauColoris);
-        SAI_EMPLACE = Par(dim, "Emplacement", 12, 200, 480, 50);
+        SAI_EMPLACE = Champ(dim, "Emplacement", 12, 200, 480, 50);
         SAI_Etat = Pose(dim, new ChampSaisie { Libelle = "État", LargeurLibelle = 120, Location = new Point(12, 234), Size = new Size(480, 70), MaxLength = 200, Multiligne = true });
         Neuf = Pose(dim, new RadioButton { Text = "Produit neuf", Location = new Point(134, 318), AutoSize = true, ForeColor = Theme.Texte, Font = Theme.Police, Checked = true });
         Chute = Pose(dim, new RadioButton { Text = "Chute", Location = new Point(264, 318), AutoSize = true, ForeColor = Theme.Texte, Font = Theme.Police });
