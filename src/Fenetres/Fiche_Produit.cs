@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Globalization;
 using System.IO;
@@ -249,9 +250,9 @@ public class Fiche_Produit : FicheSimple
             // JPEG has no alpha channel, so transparent areas of PNG or GIF sources are painted
             // white rather than black.
             g.Clear(Color.White);
-            g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-            g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-            g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+            g.InterpolationMode = InterpolationMode.HighQualityBicubic;
+            g.SmoothingMode = SmoothingMode.HighQuality;
+            g.PixelOffsetMode = PixelOffsetMode.HighQuality;
             g.DrawImage(orig, 0, 0, w, h);
         }
         var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
@@ -301,7 +302,7 @@ public class Fiche_Produit : FicheSimple
         var t = DateTime.Now;
         for (var essai = 0; essai < 1000; essai++)
         {
-            var code = "1" + t.ToString("yyMMddHHmmss", CultureInfo.InvariantCulture) + (t.Millisecond / 10).ToString("00", CultureInfo.InvariantCulture);
+            var code = "1" + t.ToString("yyMMddHHmmss", Inv) + (t.Millisecond / 10).ToString("00", Inv);
             if (Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM PRODUIT WHERE GENCODE = @G", ("@G", code))) == 0) return code;
             // Each retry moves on one hundredth of a second. That gives 1000 candidates covering
             // the next 10 seconds before giving up.
