@@ -201,7 +201,7 @@ namespace ZalriTix.Fenetres
             }
             using var f = new Fiche_Destinataire(mode, code);
             // The form is disposed on return, and 0 means cancelled or not saved.
-            return f.ShowDialog(parent) == System.Windows.Forms.DialogResult.OK ? f.CodeEnregistre : 0;
+            return f.ShowDialog(parent) == DialogResult.OK ? f.CodeEnregistre : 0;
         }
 
         /// <summary>Supprime un destinataire, s'il n'a aucun bon de livraison.</summary>

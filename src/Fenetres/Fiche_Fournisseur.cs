@@ -44,8 +44,8 @@ namespace ZalriTix.Fenetres
             {
                 Libelle = "Observations",
                 LargeurLibelle = 100,
-                Location = new System.Drawing.Point(16, 312),
-                Size = new System.Drawing.Size(576, 110),
+                Location = new Point(16, 312),
+                Size = new Size(576, 110),
                 MaxLength = 1000,
                 Multiligne = true,
             });
@@ -90,7 +90,7 @@ namespace ZalriTix.Fenetres
             if (!nom.Equals(_ancienNom, StringComparison.OrdinalIgnoreCase)
                 && Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM FOURNISSEUR WHERE UPPER(NOMFOURNISSEUR) = UPPER(@N)",
                     ("@N", nom))) > 0)
-                return FicheSimple.Refuse(Sai_NomFournisseur.Saisie, "Le fournisseur « " + nom + " » existe déjà.");
+                return Refuse(Sai_NomFournisseur.Saisie, "Le fournisseur « " + nom + " » existe déjà.");
             return true;
         }
 
@@ -113,7 +113,7 @@ namespace ZalriTix.Fenetres
             if (!Droits.Autorise(mode == "Modif" ? "M_FOUR" : "C_FOUR")) return null;
             using var f = new Fiche_Fournisseur(mode, nom);
             // Returns the saved name, or null when cancelled. The form is disposed on return.
-            return f.ShowDialog(parent) == System.Windows.Forms.DialogResult.OK ? f.Valeur : null;
+            return f.ShowDialog(parent) == DialogResult.OK ? f.Valeur : null;
         }
 
         /// <summary>Supprime un fournisseur s'il n'a aucune commande ; ses produits sont

@@ -38,8 +38,8 @@ namespace ZalriTix.Fenetres
 
         protected override void FichierVersEcran(DataRow r)
         {
-            Sai_UNITE.Valeur   = FicheSimple.Txt(r["UNITE"]);
-            SAI_LIBELLE.Valeur = FicheSimple.Txt(r["LIBELLE"]);
+            Sai_UNITE.Valeur   = Txt(r["UNITE"]);
+            SAI_LIBELLE.Valeur = Txt(r["LIBELLE"]);
         }
     }
 

@@ -42,7 +42,7 @@ namespace ZalriTix.Fenetres
 
         protected override Dictionary<string, object?> EcranVersFichier() => new() { ["NOMZONE"] = SAI_ZONESTOCKAGE.Valeur.Trim() };
 
-        protected override void FichierVersEcran(DataRow r) => SAI_ZONESTOCKAGE.Valeur = FicheSimple.Txt(r["NOMZONE"]);
+        protected override void FichierVersEcran(DataRow r) => SAI_ZONESTOCKAGE.Valeur = Txt(r["NOMZONE"]);
 
         protected override bool Valide()
         {
