@@ -68,18 +68,18 @@ public class Fiche_Societe : FicheSimple
         Ajoute(new BoutonCampinGest { Text = "Aucun", Location = new Point(698, 228), Size = new Size(90, 24) }).Click += (_, _) => AfficheLogo(null);
 
         // Mode de fonctionnement (droite, sous le logo)
-        CheckBox C(string t, int y) => Ajoute(new CheckBox { Text = t, Location = new Point(540, y), Size = new Size(420, 24), Font = Theme.Police, ForeColor = Theme.Texte });
+        CheckBox Case(string texte, int y) => Ajoute(new CheckBox { Text = texte, Location = new Point(540, y), Size = new Size(420, 24), Font = Theme.Police, ForeColor = Theme.Texte });
 
-        ComboBox L(string lib, int y)
+        ComboBox ComboConnexion(string libelle, int y)
         {
-            Ajoute(new Label { Text = lib, Location = new Point(540, y + 4), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Gris });
+            Ajoute(new Label { Text = libelle, Location = new Point(540, y + 4), AutoSize = true, Font = Theme.Police, ForeColor = Theme.Gris });
             var combo = Ajoute(new ComboBox { Location = new Point(700, y), Size = new Size(260, 26), DropDownStyle = ComboBoxStyle.DropDownList, Font = Theme.Police });
             combo.Items.AddRange(Logins);
             combo.SelectedIndex = 0;
             return combo;
         }
 
-        GestionChute = C("Mettre à jour les chutes de tubes lors des sorties et déstockages", 272);
+        GestionChute = Case("Mettre à jour les chutes de tubes lors des sorties et déstockages", 272);
 
         Ajoute(new Label
         {
@@ -87,10 +87,10 @@ public class Fiche_Societe : FicheSimple
             Location = new Point(540, 310), Size = new Size(420, 36),
             Font = Theme.Police, ForeColor = Theme.Gris
         });
-        ScanCBUtilisateurPC = C("Sur PC", 346);
-        ScanCBUtilisateurAndroid = C("Sur Android (tablette portative)", 372);
-        ChoixLoginPC = L("Connexion sur PC", 416);
-        ChoixLoginAndroid = L("Connexion sur Android", 450);
+        ScanCBUtilisateurPC = Case("Sur PC", 346);
+        ScanCBUtilisateurAndroid = Case("Sur Android (tablette portative)", 372);
+        ChoixLoginPC = ComboConnexion("Connexion sur PC", 416);
+        ChoixLoginAndroid = ComboConnexion("Connexion sur Android", 450);
 
         ChampInitial = NomSociete;
     }
