@@ -233,14 +233,14 @@ public class Fiche_Produit : FicheSimple
     /// <summary>Réduction de l'image pour stockage : taille max côté, puis redimensionnement réel,
     /// ré-encodage JPEG, 4 qualités décroissantes jusqu'à passer sous la limite.
     /// Les images déjà sous les seuils repartent telles quelles.</summary>
-    internal static byte[] Vignette(byte[] source, int Cote = 400, int Limite = 50000)
+    internal static byte[] Vignette(byte[] source, int cote = 400, int limite = 50000)
     {
         using var mem = new MemoryStream(source);
         using var orig = Image.FromStream(mem);
-        if (source.Length <= Limite && orig.Width <= Cote && orig.Height <= Cote) return source;
+        if (source.Length <= limite && orig.Width <= cote && orig.Height <= cote) return source;
         // Math.Min(1.0, …) never enlarges. For a 1600×1200 image, ratio = 400/1600 = 0.25, giving
         // 400×300. A 300×200 file over 50000 bytes keeps ratio 1 and is only re-encoded.
-        var ratio = Math.Min(1.0, (double)Cote / Math.Max(orig.Width, orig.Height));
+        var ratio = Math.Min(1.0, (double)cote / Math.Max(orig.Width, orig.Height));
         // Math.Max(1, …) keeps very thin images drawable. For 4000×5, ratio 0.1 gives 400 ×
         // round(0.5) = 400×0, which becomes 400×1.
         var (w, h) = (Math.Max(1, (int)Math.Round(orig.Width * ratio)), Math.Max(1, (int)Math.Round(orig.Height * ratio)));
@@ -257,8 +257,8 @@ public class Fiche_Produit : FicheSimple
         }
         var codec = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
         byte[]? sortie = null;
-        // Tries each quality in turn and stops at the first result under Limite. If even quality
-        // 40 is too big, that last encoding is returned anyway, so the result can exceed Limite.
+        // Tries each quality in turn and stops at the first result under limite. If even quality
+        // 40 is too big, that last encoding is returned anyway, so the result can exceed limite.
         foreach (var qualité in new long[] { 85, 70, 55, 40 })
         {
             using var p = new EncoderParameters(1);
@@ -266,7 +266,7 @@ public class Fiche_Produit : FicheSimple
             using var flux = new MemoryStream();
             dest.Save(flux, codec, p);
             sortie = flux.ToArray();
-            if (sortie.Length <= Limite) break;
+            if (sortie.Length <= limite) break;
         }
         return sortie!;
     }
