@@ -66,7 +66,7 @@ public static class ImportWinDev
         return trouves;
     }
 
-    public static bool BaseSansTicket(string chaineConnexion)
+    public static bool BaseSansProduit(string chaineConnexion)
     {
         using var cnx = new FbConnection(chaineConnexion);
         cnx.Open();
@@ -121,7 +121,7 @@ public static class ImportWinDev
 
         // Both checks run before anything is deleted. Either one failing returns with no change to
         // the database.
-        if (!BaseSansTicket(chaineConnexion))
+        if (!BaseSansProduit(chaineConnexion))
         {
             res.Erreur = MessageBaseNonVide;
             return res;

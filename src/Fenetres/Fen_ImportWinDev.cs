@@ -71,7 +71,7 @@ public class Fen_ImportWinDev : FenetreTitre
         }
         // The checks run before anything is erased: empty base, then complete files, then no other
         // workstation, then confirmation. Any failure returns with the data untouched.
-        if (!ImportWinDev.BaseSansTicket(Bdd.ChaineConnexion()))
+        if (!ImportWinDev.BaseSansProduit(Bdd.ChaineConnexion()))
         {
             Outils.Info("La reprise des données n'est possible que sur une base sans aucun produit : elle efface toutes les données du dossier avant l'import.");
             return;
@@ -112,7 +112,7 @@ public class Fen_ImportWinDev : FenetreTitre
         string sVerdict = r.Reussi
             ? $"L'import est terminé : {r.TotalImportees} lignes importées, {r.TotalRejetees} refusées."
             : "L'import a été interrompu :" + RC + RC + r.Erreur + RC + RC +
-              (ImportWinDev.BaseSansTicket(Bdd.ChaineConnexion())
+              (ImportWinDev.BaseSansProduit(Bdd.ChaineConnexion())
                   ? "Vous pouvez relancer l'import (les données sont à nouveau effacées avant)."
                   : "Des produits ont déjà été importés : l'import ne peut plus être relancé sur cette base. Recommencez dans un nouveau dossier.");
         if (Outils.OuiNon(sVerdict + RC + RC + "Le compte rendu est enregistré dans :" + RC + r.FichierCompteRendu + RC + RC + "Voulez-vous l'afficher ?"))
