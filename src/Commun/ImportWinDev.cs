@@ -484,7 +484,7 @@ SELECT TRIM(RC.RDB$RELATION_NAME), TRIM(S.RDB$FIELD_NAME),
         int colPrenom = table.Equals("PERSONNE", StringComparison.OrdinalIgnoreCase)
             ? entetes.FindIndex(e => SansAccents(e).Trim().Equals("PRENOM", StringComparison.OrdinalIgnoreCase))
             : -1;
-        var de = new Colonne[entetes.Count];
+        var colonneDeRubrique = new Colonne[entetes.Count];
         for (int i = 0; i < entetes.Count; i++)
         {
             if (i == colPrenom) continue;
@@ -508,11 +508,11 @@ SELECT TRIM(RC.RDB$RELATION_NAME), TRIM(S.RDB$FIELD_NAME),
                 res.Remarques.Add($"{table} : rubrique « {entetes[i]} » sans colonne correspondante, ignorée.");
                 continue;
             }
-            de[i] = col;
+            colonneDeRubrique[i] = col;
         }
 
         // Les colonnes effectivement renseignées par l'import.
-        var utilisees = de.Where(c => c != null).Distinct().ToList();
+        var utilisees = colonneDeRubrique.Where(c => c != null).Distinct().ToList();
         // When no heading matches a column, nothing is inserted and no line is counted.
         if (utilisees.Count == 0) return bilan;
 
@@ -551,12 +551,12 @@ SELECT TRIM(RC.RDB$RELATION_NAME), TRIM(S.RDB$FIELD_NAME),
             bilan.Lues++;
 
             valeurs.Clear();
-            for (int i = 0; i < de.Length; i++)
+            for (int i = 0; i < colonneDeRubrique.Length; i++)
             {
-                if (de[i] == null) continue;
+                if (colonneDeRubrique[i] == null) continue;
                 // Cells missing at the end of a short line are read as empty.
                 string brut = i < ligne.Count ? ligne[i] : "";
-                valeurs[de[i].Nom] = Convertit(de[i], brut, table, bilan, lecteur.NumeroLigne);
+                valeurs[colonneDeRubrique[i].Nom] = Convertit(colonneDeRubrique[i], brut, table, bilan, lecteur.NumeroLigne);
             }
             // PERSONNE : le login de l'export n'est pas repris.
             if (table.Equals("PERSONNE", StringComparison.OrdinalIgnoreCase) && valeurs.ContainsKey("LOGIN"))
@@ -872,8 +872,8 @@ SELECT TRIM(RC.RDB$RELATION_NAME), TRIM(S.RDB$FIELD_NAME),
         {
             // Aucun collaborateur sans groupware : le premier est mis sans groupware
             // pour pouvoir gérer les autres.
-            using var titre = new FbCommand("UPDATE PERSONNE SET IDGROUPWARE = NULL WHERE PECLEUNIK = (SELECT MIN(PECLEUNIK) FROM PERSONNE)", cnx, t);
-            titre.ExecuteNonQuery();
+            using var superviseur = new FbCommand("UPDATE PERSONNE SET IDGROUPWARE = NULL WHERE PECLEUNIK = (SELECT MIN(PECLEUNIK) FROM PERSONNE)", cnx, t);
+            superviseur.ExecuteNonQuery();
             res.Remarques.Add("Aucun collaborateur sans groupware : le premier collaborateur " +
                 "devient « Superviseur » (tous les droits) pour pouvoir gérer les autres.");
         }
