@@ -311,7 +311,7 @@ public static class ImportWinDev
             if (lus >= 2 && entete[1] == 0) return Encoding.Unicode;
             // Code page 1252 is not available by default on .NET; the provider must be registered
             // before GetEncoding(1252).
-            Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             return Encoding.GetEncoding(1252);
         }
 
