@@ -73,7 +73,7 @@ public class Fen_ImportWinDev : FenetreTitre
         // workstation, then confirmation. Any failure returns with the data untouched.
         if (!ImportWinDev.BaseSansProduit(Bdd.ChaineConnexion()))
         {
-            Outils.Info("La reprise des données n'est possible que sur une base sans aucun produit : elle efface toutes les données du dossier avant l'import.");
+            Outils.Info(ImportWinDev.MessageBaseNonVide);
             return;
         }
         List<string> manquants = ImportWinDev.FichiersManquants(sDossier);
