@@ -42,10 +42,10 @@ namespace QuestPDF.Elements
             var cle = (l, Rendu.Page, Rendu.Total, Rendu.StylePage);
             if (_cache != null && _cle.Equals(cle)) return _cache;
             _cle = cle;
-            return _cache = Dispose(l);
+            return _cache = MetEnLignes(l);
         }
 
-        private List<LigneTexte> Dispose(float l)
+        private List<LigneTexte> MetEnLignes(float l)
         {
             var lignes = new List<LigneTexte>();
             var cur = new LigneTexte();
