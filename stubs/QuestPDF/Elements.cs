@@ -177,8 +177,7 @@ namespace QuestPDF.Elements
                     return i == premier ? Plan.Rien : new Plan(Genre.Partiel, lmax, y - Espace);
                 if (dessine)
                 {
-                    float y0 = y;
-                    Rendu.Decale(0, y0, () => Elements[i].Dessine(l, p.H));
+                    Rendu.Decale(0, y, () => Elements[i].Dessine(l, p.H));
                     if (p.Genre == Genre.Complet) _premier = i + 1;
                 }
                 y += p.H; lmax = Math.Max(lmax, p.L);
@@ -265,8 +264,7 @@ namespace QuestPDF.Elements
                     for (int j = 0; j < Poids.Count && i + j < cellules.Count; j++) ligne.Elements.Add((cellules[i + j], null, Poids[j]));
                     // Une dernière ligne incomplète garde les largeurs des colonnes.
                     for (int j = cellules.Count - i; j < Poids.Count; j++) ligne.Elements.Add((new Conteneur(), null, Poids[j]));
-                    var c = new Conteneur { Enfant = ligne };
-                    col.Elements.Add(c);
+                    col.Elements.Add(new Conteneur { Enfant = ligne });
                 }
                 return col;
             }
