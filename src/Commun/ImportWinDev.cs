@@ -1,7 +1,6 @@
 using System.Data;
 using System.Globalization;
 using System.Text;
-using ZalriTix;
 using FirebirdSql.Data.FirebirdClient;
 
 namespace ZalriTix.Commun;
