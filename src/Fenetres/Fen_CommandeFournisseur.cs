@@ -55,18 +55,18 @@ public class Fen_CommandeFournisseur : FenPiece
         _fournisseur = fournisseur ?? "";
         _source = commandeADupliquer;
 
-        LibNoPC = new Label { Location = new System.Drawing.Point(16, 40), Size = new System.Drawing.Size(1200, 30), Font = new System.Drawing.Font("Segoe UI", 13F, System.Drawing.FontStyle.Bold), ForeColor = Look.TexteTitre, UseMnemonic = false, BackColor = Look.Fond };
-        Etat = new Label { Location = new System.Drawing.Point(16, 70), Size = new System.Drawing.Size(1200, 20), Font = Theme.Police, ForeColor = Theme.Gris, UseMnemonic = false, BackColor = Look.Fond };
+        LibNoPC = new Label { Location = new Point(16, 40), Size = new Size(1200, 30), Font = new Font("Segoe UI", 13F, FontStyle.Bold), ForeColor = Look.TexteTitre, UseMnemonic = false, BackColor = Look.Fond };
+        Etat = new Label { Location = new Point(16, 70), Size = new Size(1200, 20), Font = Theme.Police, ForeColor = Theme.Gris, UseMnemonic = false, BackColor = Look.Fond };
         Controls.Add(LibNoPC);
         Controls.Add(Etat);
 
         //  En-tête : fournisseur à gauche, dates à droite
-        var carte = Carte(16, 96, 760, 128, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
+        var carte = Carte(16, 96, 760, 128, AnchorStyles.Top | AnchorStyles.Left);
 
         // Local helper: every field it builds is added to the header card.
         ChampSaisie Saisie(string libelle, int x, int y, int largeur, int longueurMax, int largeurLibelle = 80)
         {
-            var champ = new ChampSaisie { Libelle = libelle, LargeurLibelle = largeurLibelle, Location = new System.Drawing.Point(x, y), Size = new System.Drawing.Size(largeur, 28), MaxLength = longueurMax };
+            var champ = new ChampSaisie { Libelle = libelle, LargeurLibelle = largeurLibelle, Location = new Point(x, y), Size = new Size(largeur, 28), MaxLength = longueurMax };
             carte.Controls.Add(champ);
             return champ;
         }
@@ -77,18 +77,18 @@ public class Fen_CommandeFournisseur : FenPiece
         SAIS_CODPOS = Saisie("Code postal", 12, 82, 200, 10);
         SAIS_VILLE = Saisie("Ville", 222, 82, 250, 100, 40);
 
-        SAIS_DATEPC = new ChampDate { Libelle = "Commande du", LargeurLibelle = 100, Location = new System.Drawing.Point(500, 10), Size = new System.Drawing.Size(240, 28) };
-        SAIS_DATELIVRAISON = new ChampDate { Libelle = "Livraison le", LargeurLibelle = 100, Location = new System.Drawing.Point(500, 46), Size = new System.Drawing.Size(240, 28) };
+        SAIS_DATEPC = new ChampDate { Libelle = "Commande du", LargeurLibelle = 100, Location = new Point(500, 10), Size = new Size(240, 28) };
+        SAIS_DATELIVRAISON = new ChampDate { Libelle = "Livraison le", LargeurLibelle = 100, Location = new Point(500, 46), Size = new Size(240, 28) };
         carte.Controls.Add(SAIS_DATEPC);
         carte.Controls.Add(SAIS_DATELIVRAISON);
         SAIS_DATEPC.Modification += (s, e) => Modifiee = true;
         SAIS_DATELIVRAISON.Modification += (s, e) => Modifiee = true;
 
         //  Commentaire
-        var carteCmt = Carte(788, 96, 436, 128, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
-        SAI_Commentaire = new ChampSaisie { Libelle = "Commentaire", LibelleEnHaut = true, Location = new System.Drawing.Point(12, 4), Size = new System.Drawing.Size(410, 84), MaxLength = 1000, Multiligne = true };
+        var carteCmt = Carte(788, 96, 436, 128, AnchorStyles.Top | AnchorStyles.Left);
+        SAI_Commentaire = new ChampSaisie { Libelle = "Commentaire", LibelleEnHaut = true, Location = new Point(12, 4), Size = new Size(410, 84), MaxLength = 1000, Multiligne = true };
         carteCmt.Controls.Add(SAI_Commentaire);
-        var btnCmt = new BoutonCampinGest { Text = "Ajouter un texte métier...", Location = new System.Drawing.Point(12, 94), Size = new System.Drawing.Size(180, 24) };
+        var btnCmt = new BoutonCampinGest { Text = "Ajouter un texte métier...", Location = new Point(12, 94), Size = new Size(180, 24) };
         btnCmt.Click += (s, e) => Protege(() => { SAI_Commentaire.Valeur = Popup_Commentaire.Ouvre(this, SAI_Commentaire.Valeur); FocusCB(); });
         carteCmt.Controls.Add(btnCmt);
 
@@ -113,7 +113,7 @@ public class Fen_CommandeFournisseur : FenPiece
 
         //  Boutons de la table
         int xBouton = 16;
-        foreach ((string libelle, string astuce, System.Action action) b in new List<(string, string, System.Action)>
+        foreach ((string libelle, string astuce, Action action) b in new List<(string, string, Action)>
         {
             ("▲  Monter", "Monter la ligne sélectionnée", () => Deplace(-1)),
             ("▼  Descendre", "Descendre la ligne sélectionnée", () => Deplace(1)),
@@ -123,42 +123,42 @@ public class Fen_CommandeFournisseur : FenPiece
             ("Corriger reçu", "Corriger la quantité déjà reçue du produit de la ligne choisie", CorrigeRecu)
         })
         {
-            Bouton(b.libelle, xBouton, 640, 104, 30, b.astuce, b.action, false, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
+            Bouton(b.libelle, xBouton, 640, 104, 30, b.astuce, b.action, false, AnchorStyles.Top | AnchorStyles.Left);
             xBouton += 110;
         }
 
-        SAIS_TOTALHT = new Label { Location = new System.Drawing.Point(680, 640), Size = new System.Drawing.Size(208, 30), TextAlign = System.Drawing.ContentAlignment.MiddleRight, Font = new System.Drawing.Font("Segoe UI", 10F, System.Drawing.FontStyle.Bold), ForeColor = Look.TexteTitre, BackColor = Look.Fond, UseMnemonic = false };
+        SAIS_TOTALHT = new Label { Location = new Point(680, 640), Size = new Size(208, 30), TextAlign = ContentAlignment.MiddleRight, Font = new Font("Segoe UI", 10F, FontStyle.Bold), ForeColor = Look.TexteTitre, BackColor = Look.Fond, UseMnemonic = false };
         Controls.Add(SAIS_TOTALHT);
 
         //  Produits du fournisseur : double-clic pour ajouter
         var carteAchat = Carte(900, 292, 324, 340, AnchorStyles.Top | AnchorStyles.Left);
-        var titreAchat = new Label { Text = "PRODUITS DE CE FOURNISSEUR (double-clic pour ajouter)", Dock = System.Windows.Forms.DockStyle.Top, Height = 26, BackColor = Look.FondTitre, ForeColor = Look.TexteTitre, Font = new System.Drawing.Font("Segoe UI", 8.25F, System.Drawing.FontStyle.Bold), TextAlign = System.Drawing.ContentAlignment.MiddleLeft, Padding = new System.Windows.Forms.Padding(8, 0, 0, 0), UseMnemonic = false };
-        Table_Rech_ProduitFournisseur = new System.Windows.Forms.DataGridView
+        var titreAchat = new Label { Text = "PRODUITS DE CE FOURNISSEUR (double-clic pour ajouter)", Dock = DockStyle.Top, Height = 26, BackColor = Look.FondTitre, ForeColor = Look.TexteTitre, Font = new Font("Segoe UI", 8.25F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft, Padding = new Padding(8, 0, 0, 0), UseMnemonic = false };
+        Table_Rech_ProduitFournisseur = new DataGridView
         {
-            Dock = System.Windows.Forms.DockStyle.Fill,
-            BorderStyle = System.Windows.Forms.BorderStyle.None,
-            BackgroundColor = System.Drawing.Color.White,
+            Dock = DockStyle.Fill,
+            BorderStyle = BorderStyle.None,
+            BackgroundColor = Color.White,
             GridColor = Theme.GrisClair,
             ReadOnly = true, AllowUserToAddRows = false, AllowUserToDeleteRows = false, AllowUserToResizeRows = false,
             RowHeadersVisible = false, AutoGenerateColumns = false,
-            SelectionMode = System.Windows.Forms.DataGridViewSelectionMode.FullRowSelect, MultiSelect = false,
+            SelectionMode = DataGridViewSelectionMode.FullRowSelect, MultiSelect = false,
             EnableHeadersVisualStyles = false, Font = Theme.Police,
-            CellBorderStyle = System.Windows.Forms.DataGridViewCellBorderStyle.SingleHorizontal,
+            CellBorderStyle = DataGridViewCellBorderStyle.SingleHorizontal,
             ColumnHeadersHeight = 28,
-            ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.DisableResizing
+            ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing
         };
         StyleTable(Table_Rech_ProduitFournisseur);
         Table_Rech_ProduitFournisseur.RowTemplate.Height = 24;
-        Table_Rech_ProduitFournisseur.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { DataPropertyName = "LIBPROD", HeaderText = "Produit", AutoSizeMode = System.Windows.Forms.DataGridViewAutoSizeColumnMode.Fill });
-        Table_Rech_ProduitFournisseur.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { DataPropertyName = "STOCK", HeaderText = "Stock", Width = 60, DefaultCellStyle = StyleNombre() });
-        Table_Rech_ProduitFournisseur.Columns.Add(new System.Windows.Forms.DataGridViewTextBoxColumn { DataPropertyName = "STOCKMINI", HeaderText = "Mini", Width = 56, DefaultCellStyle = StyleNombre() });
+        Table_Rech_ProduitFournisseur.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "LIBPROD", HeaderText = "Produit", AutoSizeMode = DataGridViewAutoSizeColumnMode.Fill });
+        Table_Rech_ProduitFournisseur.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "STOCK", HeaderText = "Stock", Width = 60, DefaultCellStyle = StyleNombre() });
+        Table_Rech_ProduitFournisseur.Columns.Add(new DataGridViewTextBoxColumn { DataPropertyName = "STOCKMINI", HeaderText = "Mini", Width = 56, DefaultCellStyle = StyleNombre() });
         Table_Rech_ProduitFournisseur.CellFormatting += (s, e) =>
         {
             // Header cells and unbound rows have no data to compare.
             if (e.RowIndex < 0 || Table_Rech_ProduitFournisseur.Rows[e.RowIndex].DataBoundItem is not DataRowView drv) return;
             // Rows whose stock is below the minimum are shown in orange. Equal to the minimum is
             // not flagged.
-            if (Dec(drv["STOCK"]) < Dec(drv["STOCKMINI"])) e.CellStyle.ForeColor = System.Drawing.Color.FromArgb(194, 65, 12); // stock mini atteint
+            if (Dec(drv["STOCK"]) < Dec(drv["STOCKMINI"])) e.CellStyle.ForeColor = Color.FromArgb(194, 65, 12); // stock mini atteint
         };
         // A negative index is the header row, so double-clicking it adds nothing.
         Table_Rech_ProduitFournisseur.CellDoubleClick += (s, e) => { if (e.RowIndex >= 0) Protege(AjouteProduitFournisseur); };
@@ -173,10 +173,10 @@ public class Fen_CommandeFournisseur : FenPiece
             if (Modifiee)
                 Outils.Info("Les modifications ne sont pas encore enregistrées : c'est la commande enregistrée qui sera imprimée.");
             ImpressionsStock.Commande(this, _numCommande);
-        }, false, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
-        Bouton("Annuler", 868, 684, 110, 34, "", Annule, false, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
-        BT_CdeAttente = Bouton("Mettre en attente", 986, 684, 130, 34, "Enregistrer sans valider : la commande reste modifiable et ne peut pas être réceptionnée", () => Enregistre(true), false, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
-        Bouton("Valider", 1124, 684, 100, 34, "", () => Enregistre(false), true, System.Windows.Forms.AnchorStyles.Top | System.Windows.Forms.AnchorStyles.Left);
+        }, false, AnchorStyles.Top | AnchorStyles.Left);
+        Bouton("Annuler", 868, 684, 110, 34, "", Annule, false, AnchorStyles.Top | AnchorStyles.Left);
+        BT_CdeAttente = Bouton("Mettre en attente", 986, 684, 130, 34, "Enregistrer sans valider : la commande reste modifiable et ne peut pas être réceptionnée", () => Enregistre(true), false, AnchorStyles.Top | AnchorStyles.Left);
+        Bouton("Valider", 1124, 684, 100, 34, "", () => Enregistre(false), true, AnchorStyles.Top | AnchorStyles.Left);
 
         //  Déverrouillage de la commande à la fermeture
         FormClosed += (s, e) => { if (_bloque) Verrous.Debloque("COMMANDEFOURNISSEUR", _numCommande); };
@@ -216,7 +216,7 @@ public class Fen_CommandeFournisseur : FenPiece
             _bloque = true;
             // The value is clamped to 1..3 so it can always index Etats. An out-of-range stored
             // state is shown and handled as the nearest valid one.
-            _etat = System.Math.Clamp((int)Dec(cde["ETATCOMMANDE"]), 1, 3);
+            _etat = Math.Clamp((int)Dec(cde["ETATCOMMANDE"]), 1, 3);
             SAIS_Fournisseur.Valeur = Txt(cde["NOMFOURNISSEUR"]);
             SAIS_ADRESSE.Valeur = Txt(cde["ADRESSE"]);
             SAIS_CODPOS.Valeur = Txt(cde["CODEPOSTAL"]);
@@ -267,7 +267,7 @@ public class Fen_CommandeFournisseur : FenPiece
     private void RemplitLignes(long numCommande, bool avecRecus)
     {
         Table.Rows.Clear();
-        foreach (System.Data.DataRow l in Bdd.Requete("SELECT REFERENCE, LIBPROD, NOMZONE, UNITE, QUANTITE, CONDITIONNEMENT, QLIVREE, PRIXACHAT, REMISE FROM LIGNECDEFOURNISSEUR WHERE NUMCOMMANDE = @N ORDER BY IDLIGNECDEFOURNISSEUR", ("@N", numCommande)).Rows)
+        foreach (DataRow l in Bdd.Requete("SELECT REFERENCE, LIBPROD, NOMZONE, UNITE, QUANTITE, CONDITIONNEMENT, QLIVREE, PRIXACHAT, REMISE FROM LIGNECDEFOURNISSEUR WHERE NUMCOMMANDE = @N ORDER BY IDLIGNECDEFOURNISSEUR", ("@N", numCommande)).Rows)
         {
             string zone = Txt(l["NOMZONE"]);
             ZoneConnue(zone);
@@ -305,7 +305,7 @@ public class Fen_CommandeFournisseur : FenPiece
     /// AnnuleReliquat recomputes TOTALHT in SQL with the same product, so the two formulas must
     /// stay in step.
     /// </summary>
-    private static decimal TotalLigne(decimal q, decimal pu, decimal remise) => System.Math.Round(pu * q * (1 - remise / 100), 2);
+    private static decimal TotalLigne(decimal q, decimal pu, decimal remise) => Math.Round(pu * q * (1 - remise / 100), 2);
 
     /// <summary>
     /// A packaging of 0 is treated as 1, so the colis price never becomes 0 and the division by
@@ -318,7 +318,7 @@ public class Fen_CommandeFournisseur : FenPiece
     }
 
     /// <summary>Ligne garnie depuis un produit : prix achat au conditionnement.</summary>
-    protected override void RemplitLigne(System.Windows.Forms.DataGridViewRow row, DataRow p)
+    protected override void RemplitLigne(DataGridViewRow row, DataRow p)
     {
         decimal cond = Cond(p);
         // The unit purchase price is converted to a price per colis. For example, 2.40 per unit ×
@@ -382,7 +382,7 @@ public class Fen_CommandeFournisseur : FenPiece
     }
 
     /// <summary>Prix et remise sont protégés par des droits groupware.</summary>
-    protected override bool PeutModifier(System.Windows.Forms.DataGridViewRow ligne, string colonne)
+    protected override bool PeutModifier(DataGridViewRow ligne, string colonne)
     {
         // Only the price and discount columns need a groupware right. Every other column is always
         // editable here.
@@ -390,7 +390,7 @@ public class Fen_CommandeFournisseur : FenPiece
         if (droit is null || Droits.VerifGroupware(droit)) return true;
         // The message is deferred with BeginInvoke so the box opens after the grid has finished
         // handling the edit attempt.
-        BeginInvoke(new System.Action(() => Outils.Info("Vous n'avez pas les droits nécessaires pour réaliser cette action.")));
+        BeginInvoke(new Action(() => Outils.Info("Vous n'avez pas les droits nécessaires pour réaliser cette action.")));
         return false;
     }
 
@@ -414,12 +414,12 @@ public class Fen_CommandeFournisseur : FenPiece
         }
     }
 
-    private void Table_CellValidating(object? sender, System.Windows.Forms.DataGridViewCellValidatingEventArgs e)
+    private void Table_CellValidating(object? sender, DataGridViewCellValidatingEventArgs e)
     {
         // The grid's new-row placeholder is not validated.
         if (Table.Rows[e.RowIndex].IsNewRow) return;
         string colonne = Table.Columns[e.ColumnIndex].Name;
-        decimal val = Outils.Val(System.Convert.ToString(e.FormattedValue));
+        decimal val = Outils.Val(Convert.ToString(e.FormattedValue));
         // The ordered quantity may not go below what was already received. CancelEdit restores the
         // cell's previous value, and e.Cancel keeps the rejected entry from being committed.
         if (colonne == ColQte && val < Dec(Table.Rows[e.RowIndex].Cells[ColRecue].Value))
@@ -439,7 +439,7 @@ public class Fen_CommandeFournisseur : FenPiece
     private void CalculTotaux()
     {
         decimal ht = 0, colis = 0;
-        foreach (System.Windows.Forms.DataGridViewRow l in Lignes())
+        foreach (DataGridViewRow l in Lignes())
         {
             ht += Dec(l.Cells[ColTotal].Value);
             colis += Dec(l.Cells[ColQte].Value);
@@ -453,7 +453,7 @@ public class Fen_CommandeFournisseur : FenPiece
     /// Sums line totals that are already rounded, then rounds again. The stored total therefore
     /// matches the sum of the lines shown.
     /// </summary>
-    private decimal TotalHT() => System.Math.Round(Lignes().Sum(l => Dec(l.Cells[ColTotal].Value)), 2);
+    private decimal TotalHT() => Math.Round(Lignes().Sum(l => Dec(l.Cells[ColTotal].Value)), 2);
 
     #endregion
 
@@ -505,7 +505,7 @@ public class Fen_CommandeFournisseur : FenPiece
             RemplitLignes(_numCommande, avecRecus: true);
             // The state is read again after the correction, since a change to received quantities
             // may have changed it in the database.
-            _etat = System.Math.Clamp((int)Dec(Bdd.Valeur("SELECT ETATCOMMANDE FROM COMMANDEFOURNISSEUR WHERE NUMCOMMANDE = @N", ("@N", _numCommande))), 1, 3);
+            _etat = Math.Clamp((int)Dec(Bdd.Valeur("SELECT ETATCOMMANDE FROM COMMANDEFOURNISSEUR WHERE NUMCOMMANDE = @N", ("@N", _numCommande))), 1, 3);
             CalculTotaux();
             Modifiee = false;
             // The stored order was changed even if this window is later cancelled, so the code is
@@ -561,13 +561,13 @@ public class Fen_CommandeFournisseur : FenPiece
             ["VILLE"] = VideEnNull(SAIS_VILLE.Valeur),
             ["ETATCOMMANDE"] = etat,
             ["OBSERVATIONS"] = VideEnNull(SAI_Commentaire.Valeur),
-            ["DATELIVRAISON"] = SAIS_DATELIVRAISON.Valeur?.Date ?? (object)System.DBNull.Value
+            ["DATELIVRAISON"] = SAIS_DATELIVRAISON.Valeur?.Date ?? (object)DBNull.Value
         };
 
         // Starts from the existing code. It is replaced only when a new header row is inserted.
         long numeroC = _numCommande;
         string numero = _numeroPiece;
-        Cursor = System.Windows.Forms.Cursors.WaitCursor;
+        Cursor = Cursors.WaitCursor;
         Bdd.TransactionDebut();
         try
         {
@@ -588,7 +588,7 @@ public class Fen_CommandeFournisseur : FenPiece
                 Bdd.Execute("DELETE FROM LIGNECDEFOURNISSEUR WHERE NUMCOMMANDE = @N", ("@N", _numCommande));
                 Bdd.Modifie("COMMANDEFOURNISSEUR", rangee, "NUMCOMMANDE", _numCommande);
             }
-            foreach (System.Windows.Forms.DataGridViewRow l in lignes)
+            foreach (DataGridViewRow l in lignes)
             {
                 Bdd.Ajoute("LIGNECDEFOURNISSEUR", new Dictionary<string, object?>
                 {
@@ -606,23 +606,23 @@ public class Fen_CommandeFournisseur : FenPiece
             }
             Bdd.TransactionFin();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Bdd.TransactionAnnule();
-            Cursor = System.Windows.Forms.Cursors.Default;
+            Cursor = Cursors.Default;
             // The piece number drawn inside the failed transaction is discarded. The window falls
             // back to the previous number, which is empty for a new order.
             _numeroPiece = numero;
             ErreurTransaction(ex);
             return;
         }
-        Cursor = System.Windows.Forms.Cursors.Default;
+        Cursor = Cursors.Default;
         CommandeEnregistree = numeroC;
         if (attente)
             Outils.Info("La commande " + _numeroPiece + " a été mise en attente.");
         else if (Outils.OuiNon("La commande " + _numeroPiece + (etat == 3 ? " a été enregistrée (soldée : tout est reçu)." : " a été enregistrée.") + Environment.NewLine + "Souhaitez-vous l'imprimer ?"))
             ImpressionsStock.Commande(this, numeroC);
-        DialogResult = System.Windows.Forms.DialogResult.OK;
+        DialogResult = DialogResult.OK;
         Close();
     }
 
@@ -652,36 +652,36 @@ public class Fen_CommandeFournisseur : FenPiece
     private static int EtatDe(long numCommande) => (int)Dec(Bdd.Valeur("SELECT ETATCOMMANDE FROM COMMANDEFOURNISSEUR WHERE NUMCOMMANDE = @N", ("@N", numCommande)));
 
     /// <summary>Création d'une nouvelle commande pour le fournisseur donné par son nom. Renvoie son code, ou 0.</summary>
-    public static long Nouvelle(System.Windows.Forms.IWin32Window? parent, string fournisseur)
+    public static long Nouvelle(IWin32Window? parent, string fournisseur)
     {
         if (!Controles(creation: true)) return 0;
         using var frm = new Fen_CommandeFournisseur(0, fournisseur);
-        return frm.ShowDialog(parent) == System.Windows.Forms.DialogResult.OK ? frm.CommandeEnregistree : 0;
+        return frm.ShowDialog(parent) == DialogResult.OK ? frm.CommandeEnregistree : 0;
     }
 
     /// <summary>Modification d'une commande : renvoie true si elle a été enregistrée.</summary>
-    public static bool Modifie(System.Windows.Forms.IWin32Window? parent, long numCommande)
+    public static bool Modifie(IWin32Window? parent, long numCommande)
     {
         if (!Controles(creation: false)) return false;
         // A missing row or a null supplier name both mean the order cannot be opened.
         object fou = Bdd.Valeur("SELECT NOMFOURNISSEUR FROM COMMANDEFOURNISSEUR WHERE NUMCOMMANDE = @N", ("@N", numCommande));
-        if (fou is null || fou is System.DBNull) { Outils.Info("Impossible de se positionner sur la commande sélectionnée."); return false; }
+        if (fou is null || fou is DBNull) { Outils.Info("Impossible de se positionner sur la commande sélectionnée."); return false; }
         // A soldée order cannot be reopened for modification.
         if (EtatDe(numCommande) == 3) { Outils.Info("Vous ne pouvez pas modifier une commande soldée."); return false; }
-        using var frm = new Fen_CommandeFournisseur(numCommande, System.Convert.ToString(fou));
-        return frm.ShowDialog(parent) == System.Windows.Forms.DialogResult.OK;
+        using var frm = new Fen_CommandeFournisseur(numCommande, Convert.ToString(fou));
+        return frm.ShowDialog(parent) == DialogResult.OK;
     }
 
     /// <summary>Duplication d'une commande : ouvre une nouvelle commande recopiée. Renvoie son code, ou 0.</summary>
-    public static long Duplique(System.Windows.Forms.IWin32Window? parent, long numCommande)
+    public static long Duplique(IWin32Window? parent, long numCommande)
     {
         if (!Controles(creation: true)) return 0;
         if (!Outils.OuiNon("Etes vous certain de vouloir dupliquer cette commande ?")) return 0;
         object fou = Bdd.Valeur("SELECT NOMFOURNISSEUR FROM COMMANDEFOURNISSEUR WHERE NUMCOMMANDE = @N", ("@N", numCommande));
         // Duplication stops without a message if the source order or its supplier cannot be read.
-        if (fou is null || fou is System.DBNull) return 0;
-        using var frm = new Fen_CommandeFournisseur(0, System.Convert.ToString(fou), numCommande);
-        return frm.ShowDialog(parent) == System.Windows.Forms.DialogResult.OK ? frm.CommandeEnregistree : 0;
+        if (fou is null || fou is DBNull) return 0;
+        using var frm = new Fen_CommandeFournisseur(0, Convert.ToString(fou), numCommande);
+        return frm.ShowDialog(parent) == DialogResult.OK ? frm.CommandeEnregistree : 0;
     }
 
     public static bool Supprime(long numCommande)
@@ -690,7 +690,7 @@ public class Fen_CommandeFournisseur : FenPiece
         // Deletion is refused for a soldée order and for any order with a nonzero received
         // quantity on a line.
         if (EtatDe(numCommande) == 3) { Outils.Info("Vous ne pouvez pas supprimer une commande intégralement soldée."); return false; }
-        if (System.Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM LIGNECDEFOURNISSEUR WHERE NUMCOMMANDE = @N AND COALESCE(QLIVREE, 0) <> 0", ("@N", numCommande))) > 0) { Outils.Info("Vous ne pouvez pas supprimer une commande pour laquelle des réceptions de marchandises ont été constatées."); return false; }
+        if (Convert.ToInt32(Bdd.Valeur("SELECT COUNT(*) FROM LIGNECDEFOURNISSEUR WHERE NUMCOMMANDE = @N AND COALESCE(QLIVREE, 0) <> 0", ("@N", numCommande))) > 0) { Outils.Info("Vous ne pouvez pas supprimer une commande pour laquelle des réceptions de marchandises ont été constatées."); return false; }
         if (!Outils.OuiNon("Etes vous certain de vouloir supprimer cette commande ?" + Environment.NewLine + "ATTENTION : opération irréversible !")) return false;
         // Checks for another workstation's lock right before deleting. The order itself is not
         // locked here.
@@ -707,7 +707,7 @@ public class Fen_CommandeFournisseur : FenPiece
     /// </summary>
     public static List<(long num, string numeroPiece)> CreeDepuisACommander(List<DataRow> produits, string zone)
     {
-        var crees = new System.Collections.Generic.List<(long, string)>();
+        var crees = new List<(long, string)>();
         if (!Controles(creation: true)) return crees;
         // An empty zone falls back to the workstation's zone for every line created.
         if (zone == "") zone = ZonePoste.Nom;
@@ -719,7 +719,7 @@ public class Fen_CommandeFournisseur : FenPiece
         var groupes = produits.Where(r => Txt(r["NOMFOURNISSEUR"]).Trim() != "").GroupBy(r => Txt(r["NOMFOURNISSEUR"])).ToList();
         if (groupes.Count == 0) { Outils.Info("Aucun des produits listés n'a de fournisseur : aucune commande ne peut être créée."); return crees; }
         if (!Outils.OuiNon("Créer " + groupes.Count + " commande(s) en attente (une par fournisseur) pour la zone " + zone + " ?" + (sansFournisseur > 0 ? Environment.NewLine + Environment.NewLine + sansFournisseur + " produit(s) sans fournisseur seront laissés de côté." : ""))) return crees;
-        long clePersonne = Mouvements.PersonneQuiValide(System.Windows.Forms.Form.ActiveForm, "CA_CDF");
+        long clePersonne = Mouvements.PersonneQuiValide(Form.ActiveForm, "CA_CDF");
         if (clePersonne == 0) return crees;
         // Each supplier's order gets its own transaction. A failure rolls back only that supplier
         // and stops the loop. Orders already committed stay in place and are returned to the
@@ -733,9 +733,9 @@ public class Fen_CommandeFournisseur : FenPiece
                 var fou = Bdd.LitRecherchePremier("FOURNISSEUR", "NOMFOURNISSEUR", groupe.Key);
                 long numCde = Bdd.AjouteId("COMMANDEFOURNISSEUR", new Dictionary<string, object?>
                 {
-                    ["NUMEROPIECE"] = numero, ["DATECOMMANDE"] = System.DateTime.Today, ["DATELIVRAISON"] = System.DateTime.Today.AddDays(7),
+                    ["NUMEROPIECE"] = numero, ["DATECOMMANDE"] = DateTime.Today, ["DATELIVRAISON"] = DateTime.Today.AddDays(7),
                     ["TOTALHT"] = 0m, ["NOMFOURNISSEUR"] = groupe.Key, ["ETATCOMMANDE"] = 1,
-                    ["PECLEUNIK"] = clePersonne, ["ADRESSE"] = fou is null ? System.DBNull.Value : fou["ADRESSE"], ["CODEPOSTAL"] = fou is null ? System.DBNull.Value : fou["CODEPOSTAL"], ["VILLE"] = fou is null ? System.DBNull.Value : fou["VILLE"]
+                    ["PECLEUNIK"] = clePersonne, ["ADRESSE"] = fou is null ? DBNull.Value : fou["ADRESSE"], ["CODEPOSTAL"] = fou is null ? DBNull.Value : fou["CODEPOSTAL"], ["VILLE"] = fou is null ? DBNull.Value : fou["VILLE"]
                 }, "NUMCOMMANDE");
                 decimal ht = 0;
                 foreach (var r in groupe)
@@ -750,7 +750,7 @@ public class Fen_CommandeFournisseur : FenPiece
                     // colis. For example, 25 units proposed with 12 per colis gives 25 / 12 =
                     // 2.08, which becomes 3 colis (36 units). 0.5 units with a packaging of 1
                     // becomes 1 colis.
-                    decimal q = System.Math.Max(1, System.Math.Ceiling(Dec(r["PROPOSE"]) / cond));
+                    decimal q = Math.Max(1, Math.Ceiling(Dec(r["PROPOSE"]) / cond));
                     decimal pu = Dec(p["PRIXACHATHT"]) * cond;
                     ht += TotalLigne(q, pu, 0);
                     Bdd.Ajoute("LIGNECDEFOURNISSEUR", new Dictionary<string, object?>
@@ -766,7 +766,7 @@ public class Fen_CommandeFournisseur : FenPiece
                 Bdd.TransactionFin();
                 crees.Add((numCde, numero));
             }
-            catch (System.Exception ex)
+            catch (Exception ex)
             {
                 Bdd.TransactionAnnule();
                 ErreurTransaction(ex);
@@ -804,7 +804,7 @@ public class Fen_CommandeFournisseur : FenPiece
                 ("@N", numCommande));
             Bdd.TransactionFin();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Bdd.TransactionAnnule();
             ErreurTransaction(ex);
