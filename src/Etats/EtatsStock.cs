@@ -79,12 +79,12 @@ public sealed class EtatTable : IDocument
             {
                 col.Item().Row(r =>
                 {
-                    r.RelativeItem().Text(_titre).FontSize(13).Bold().FontColor("#1F3F60");
+                    r.RelativeItem().Text(_titre).FontSize(13).Bold().FontColor(Style.Titre);
                     // This is the time of printing, not of the data.
                     r.ConstantItem(70, Unit.Millimetre).AlignRight().Text(_s.Nom + "\n" + DateTime.Now.ToString("dd/MM/yyyy HH:mm", Style.Fr))
-                        .FontSize(8).FontColor("#6B7785");
+                        .FontSize(8).FontColor(Style.Gris);
                 });
-                if (_sousTitre != "") col.Item().Text(_sousTitre).FontColor("#6B7785");
+                if (_sousTitre != "") col.Item().Text(_sousTitre).FontColor(Style.Gris);
                 col.Item().Height(6);
             });
 
@@ -99,7 +99,7 @@ public sealed class EtatTable : IDocument
                         {
                             var titreCell = h.Cell().Element(Style.CelluleTitre);
                             (c.droite ? titreCell.AlignRight() : titreCell).Text(c.titre)
-                                .Bold().FontColor("#1F3F60");
+                                .Bold().FontColor(Style.Titre);
                         }
                     });
                     // Each row emits exactly one cell per column, and both constructors build
@@ -108,14 +108,14 @@ public sealed class EtatTable : IDocument
                         for (int i = 0; i < _colonnes.Count; i++)
                         {
                             var cell = t.Cell().Element(Style.Cellule);
-                            if (gras) cell = cell.Background("#E3ECF5");
+                            if (gras) cell = cell.Background(Style.FondTitre);
                             var txt = (_colonnes[i].droite ? cell.AlignRight() : cell).Text(vals[i]);
                             if (gras) txt.Bold();
                         }
                 });
                 // The total is printed once, after the last row, not on every page.
                 if (_total != "")
-                    col.Item().PaddingTop(6).Text(_total).Bold().FontColor("#1F3F60");
+                    col.Item().PaddingTop(6).Text(_total).Bold().FontColor(Style.Titre);
             });
 
             page.Footer().Element(c => Style.Pied(c, _s));
