@@ -306,9 +306,9 @@ namespace ZalriTix.Fenetres
                     ["REFERENCE"] = reference,
                     ["LIBPROD"] = libelle,
                     ["GENCODE"] = Fiche_Produit.NouveauGenCode(),
-                    ["GENCODEPERSO"] = FicheSimple.VideEnNull(gencode),
-                    ["NOMFOURNISSEUR"] = FicheSimple.VideEnNull(CB_Fournisseur.ValeurTexte),
-                    ["FAMILLE"] = FicheSimple.VideEnNull(CB_FamilleProduit.ValeurTexte),
+                    ["GENCODEPERSO"] = VideEnNull(gencode),
+                    ["NOMFOURNISSEUR"] = VideEnNull(CB_Fournisseur.ValeurTexte),
+                    ["FAMILLE"] = VideEnNull(CB_FamilleProduit.ValeurTexte),
                     ["IDSSFAMILLE"] = ssfamille == 0 ? (object)DBNull.Value : ssfamille,
                     ["PRIXACHATHT"] = pa,
                     ["PMP"] = pa,
@@ -324,10 +324,10 @@ namespace ZalriTix.Fenetres
                     ["LONGUE"] = l,
                     ["LARGE"] = la,
                     ["EPAISSE"] = ep,
-                    ["MATIERE"] = FicheSimple.VideEnNull(matiere),
-                    ["COLORIS"] = FicheSimple.VideEnNull(CB_COLORIS.ValeurTexte),
-                    ["EMPLACE"] = FicheSimple.VideEnNull(SAI_EMPLACE.Valeur.Trim()),
-                    ["ETAT"] = FicheSimple.VideEnNull(SAI_Etat.Valeur.Trim()),
+                    ["MATIERE"] = VideEnNull(matiere),
+                    ["COLORIS"] = VideEnNull(CB_COLORIS.ValeurTexte),
+                    ["EMPLACE"] = VideEnNull(SAI_EMPLACE.Valeur.Trim()),
+                    ["ETAT"] = VideEnNull(SAI_Etat.Valeur.Trim()),
                     ["NEUFCHUTE"] = 2 // 2 : chute
                 });
                 if (qte != 0)
