@@ -28,7 +28,7 @@ public static class ImportWinDev
     /// <summary>Tables à importer, dans l'ordre de ScriptBase.Tables (elles sont vidées
     /// dans l'ordre inverse).</summary>
     public static List<string> TablesAImporter() =>
-        ScriptBase.Tables.Select(t => t.Item1).Where(t => !TablesCSharpSeul.Contains(t)).ToList();
+        ScriptBase.Tables.Select(t => t.Table).Where(t => !TablesCSharpSeul.Contains(t)).ToList();
 
     /// <summary>
     /// Vrai si le dossier ne contient aucune des tables propres à Telralor.
