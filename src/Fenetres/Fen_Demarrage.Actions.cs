@@ -572,13 +572,12 @@ public partial class Fen_Demarrage : Form
         if (crees.Count == 0) return;
         _fournisseurChoisi.Clear();
         RafraichitTout();
-        // Each created order is opened in turn with a modal dialog. Item2 is what the message
-        // lists and Item1 is the order number. The list is reloaded again afterwards because those
-        // dialogs can change the orders.
+        // Each created order is opened in turn with a modal dialog. The message lists the document
+        // numbers. The list is reloaded again afterwards because those dialogs can change the orders.
         if (OuiNon(crees.Count + " commande(s) en attente créée(s) : "
-            + string.Join(", ", crees.Select(c => c.Item2)) + "." + Environment.NewLine + Environment.NewLine
+            + string.Join(", ", crees.Select(c => c.numeroPiece)) + "." + Environment.NewLine + Environment.NewLine
             + "Voulez-vous les ouvrir maintenant pour les vérifier ?"))
-            foreach (var c in crees) Fen_CommandeFournisseur.Modifie(this, c.Item1);
+            foreach (var c in crees) Fen_CommandeFournisseur.Modifie(this, c.num);
         RafraichitTout();
     }
 
