@@ -99,7 +99,7 @@ public class Fiche_Produit : FicheSimple
         CB_FamilleProduit.SelectionLigne += (_, _) => Protege(() => RemplitSousFamilles(0));
 
         // --- Photo et code-barres -----------------------------------------------------------------
-        IMG_Photo = Pose(detail, new PictureBox { Location = new Point(512, 14), Size = new Size(250, 170), BorderStyle = BorderStyle.FixedSingle, BackColor = Color.FromArgb(241, 244, 249), SizeMode = PictureBoxSizeMode.Zoom });
+        IMG_Photo = Pose(detail, new PictureBox { Location = new Point(512, 14), Size = new Size(250, 170), BorderStyle = BorderStyle.FixedSingle, BackColor = Look.Fond, SizeMode = PictureBoxSizeMode.Zoom });
         // Rappel discret quand aucune photo n'est choisie.
         IMG_Photo.Paint += (_, e) => { if (IMG_Photo.Image is null) TextRenderer.DrawText(e.Graphics, "Aucune photo", Theme.Police, IMG_Photo.ClientRectangle, Color.FromArgb(159, 179, 200), TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter); };
         Pose(detail, new BoutonCampinGest { Text = "Choisir une photo...", Location = new Point(512, 190), Size = new Size(150, 24) }).Click += (_, _) => Protege(ChoisitPhoto);
