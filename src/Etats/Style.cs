@@ -61,5 +61,5 @@ internal static class Style
     /// Two decimals at most and none when whole: 1234.5 → "1 234,5", 3 → "3".
     /// </summary>
     public static string N(decimal v) => v.ToString("#,##0.##", Fr);
-    public static string Euro(decimal v) => Commun.Globales.Montant(v);
+    public static string Euro(decimal v) => Globales.Montant(v);
 }
